@@ -1,0 +1,24 @@
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using Microsoft.Extensions.Logging;
+using Jalmera.Core;
+
+namespace Jalmera.Services;
+
+/// <summary>
+/// Returns a snapshot rather than raising events, so each caller asks again when it wants fresh
+/// state.
+/// </summary>
+public interface IConnectionService
+{
+    Task<ConnectionSnapshot> CheckAsync(CancellationToken cancellationToken);
+}
+
+public enum IntegrationStatus
+{
+    NotConfigured,
+    NotChecked,
+    Ready,
+    Pending,
+    Error
+}

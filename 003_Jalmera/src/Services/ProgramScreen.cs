@@ -1,0 +1,24 @@
+using System.Collections.Generic;
+
+namespace Jalmera.Services;
+
+/// <summary>A snapshot of a program's visible screen.</summary>
+public sealed record ProgramScreen(
+    string Program,
+    string Version,
+    string VersionSource,
+    string Process,
+    string Window,
+    IReadOnlyList<string> Dialogs,
+    IReadOnlyList<string> MenuBar,
+    IReadOnlyList<string> MenuPath,
+    IReadOnlyList<IReadOnlyList<string>> OpenMenus,
+    IReadOnlyList<string> Tabs,
+    string SelectedTab,
+    IReadOnlyList<string> SelectedItems,
+    IReadOnlyList<ScreenField> Parameters,
+    IReadOnlyList<ScreenTable> Tables,
+    IReadOnlyList<string> Buttons,
+    int Elements,
+    IReadOnlyList<string>? Status = null,
+    IReadOnlyList<string>? Unavailable = null);

@@ -1,0 +1,16 @@
+namespace Jalmera.Services.Updates;
+
+/// <summary>
+/// Finer steps of one update run, separate from the coarser UpdateStatus shown to the user.
+/// </summary>
+public enum UpdateStage
+{
+    Unavailable,
+    Idle,
+    Checking,
+    UpToDate,
+    Downloading,
+    Ready,
+    Installing,
+    Failed
+}
