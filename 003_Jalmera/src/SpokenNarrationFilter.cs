@@ -66,10 +66,9 @@ internal static partial class SpokenNarrationFilter
             while (rest < cleaned.Length && char.IsPunctuation(cleaned[rest])) rest++;
             string tail = cleaned[rest..].Trim();
             string sentence = cleaned[start..end].Trim();
-            // The last sentence, with an empty tail, is never dropped by this loop, so some text
-            // always survives here. The loop stops at the first sentence that is long or is not
-            // narration, so narration that follows real content stays in place.
-            if (tail.Length == 0 || sentence.Length > 120 ||
+            // The loop stops at the first sentence that is long or is not narration, so narration
+            // that follows real content stays in place; a reply made only of announcements empties.
+            if (sentence.Length > 120 ||
                 !narrationRegex.IsMatch(CollapseSpaces(Regex.Replace(sentence, @"\s+", " "))))
                 break;
             start = rest;
@@ -82,11 +81,11 @@ internal static partial class SpokenNarrationFilter
         Regex.Replace(text.Trim(), @"\s{2,}", " ");
 
     /// <summary>
-    /// The acknowledgement is optional and can be followed by one comma, period or exclamation
-    /// mark.
+    /// Acknowledgements are optional, each can be followed by one comma, period or exclamation
+    /// mark, and a sentence made only of them counts as an announcement.
     /// </summary>
     private const string preamble =
-        @"^\s*(?:(?:claro|vale|ok|okay|perfecto|bien|muy bien|est[áa] bien|entendido|listo|de acuerdo|sure|alright|got it|right)\s*[,.!]?\s*)?";
+        @"^\s*(?:(?:claro|vale|ok|okay|okey|perfecto|bien|muy bien|est[áa] bien|entendido|listo|de acuerdo|d[áa]melo|sure|alright|all right|got it|right)\s*[,.!]?\s*)*";
 
     /// <summary>
     /// "voy a \p{L}+" accepts any verb after "voy a", whereas "vamos a" only matches the listed
@@ -94,7 +93,7 @@ internal static partial class SpokenNarrationFilter
     /// </summary>
     private const string spanish =
         @"(?:d[ée]jame|perm[ií]teme|dame un (?:momento|segundo)|un (?:momento|segundo)|" +
-        @"ahora (?:voy|vamos)|voy a \p{L}+|" +
+        @"ahora (?:voy|vamos)|voy a \p{L}+|revisar|" +
         @"vamos a (?:revisar|buscar|ubicar|localizar|abrir|mirar|ver|enfocar(?:nos|me)?|centrar(?:nos|me)|confirmar|tomar|acercar|leer|pensar|consultar|analizar|identificar|ajustar|afinar|preparar|cambiar|ir por partes|hacer(?:lo)? con cuidado|seguir desde|mostrar(?:te|lo|la)?|dejar(?:lo|la)?|poner(?:lo|la)?|cargar(?:lo|la)?|traer(?:te|lo|la)?|sacar(?:lo|la)?|encontrar(?:lo|la)?|checar|chequear|echar(?:le)? un vistazo|dar(?:le)? un vistazo|ver qu[ée])|" +
         @"ajustar[ée]|" +
         @"estoy (?:revisando|buscando|mirando|analizando)|" +
@@ -108,17 +107,18 @@ internal static partial class SpokenNarrationFilter
 
     /// <summary>
     /// Consumes up to the first terminator. "¿" is excluded so that a Spanish question starting
-    /// mid-sentence ends the match there.
+    /// mid-sentence ends the match there, and a finding ("veo", "I see") ends it too, so the
+    /// sentence that reports one is not an announcement.
     /// </summary>
-    private const string tail = @"[^.!?¿]*(?:[.!?…]+|$)\s*";
+    private const string tail = @"(?:(?!\b(?:veo|I see)\b)[^.!?¿])*(?:[.!?…]+|$)\s*";
 
     /// <summary>
-    /// Only the start is anchored. The reply has to open with an optional acknowledgement followed
-    /// by a narration phrase. For example, "Claro, dame un momento." matches "Claro, " and then
+    /// Only the start is anchored. The reply has to open with optional acknowledgements followed
+    /// by a narration phrase, or be made only of acknowledgements. For example, "Claro, dame un momento." matches "Claro, " and then
     /// "dame un momento".
     /// </summary>
     [GeneratedRegex(
-        preamble + "(?:" + spanish + "|" + english + ")" + tail,
+        preamble + "(?:(?:" + spanish + "|" + english + ")" + tail + "|$)",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex BuildNarrationRegex();
 }

@@ -1,7 +1,5 @@
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using Microsoft.Extensions.Logging;
-using Jalmera.Core;
 
 namespace Jalmera.Services;
 

@@ -1,4 +1,3 @@
-using Jalmera.Localization;
 using Jalmera.Voice;
 
 namespace Jalmera.Services;

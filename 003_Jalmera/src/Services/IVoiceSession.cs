@@ -1,4 +1,3 @@
-using Jalmera.Core;
 
 namespace Jalmera.Services;
 

@@ -1,7 +1,5 @@
 using System.IO.Pipes;
 using System.Text.Json;
-using Microsoft.Extensions.Logging;
-using Jalmera.Core;
 
 namespace Jalmera.Services;
 

@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net.WebSockets;
-using Microsoft.Extensions.Logging;
 
 namespace Jalmera.Voice;
 

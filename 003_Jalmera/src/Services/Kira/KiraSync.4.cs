@@ -9,7 +9,6 @@ using System.Net.Http.Json;
 using System.Threading;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 /// <summary>KIRA's bridge to the workshop server: case context, knowledge, library search and workshop memory.</summary>
 public sealed partial class KiraSync : IDisposable
 {
