@@ -2173,7 +2173,7 @@ public sealed class WorkspacePanel : Window
     {
         var updater = _main.Updates;
         Text(Language.T("Versión instalada: ", "Installed version: ") + updater.Installed, true);
-        if (updater.Stage == UpdateStage.NotEnabled)
+        if (updater.Stage == UpdateStage.Unavailable)
         {
             Text(Language.T("Esta instalación no usa el canal de actualizaciones de los talleres.",
                 "This installation does not use the workshop update channel."));

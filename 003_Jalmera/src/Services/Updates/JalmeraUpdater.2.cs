@@ -72,8 +72,8 @@ public sealed partial class JalmeraUpdater : IDisposable
         _delay = delay ?? Task.Delay;
 
         // With no install root there is nowhere for the installer to write, so the updater starts
-        // as Unsupported.
-        Stage = installRoot is null ? UpdateStage.Unsupported : UpdateStage.Idle;
+        // as Unavailable.
+        Stage = installRoot is null ? UpdateStage.Unavailable : UpdateStage.Idle;
     }
 
     /// <summary>La versión que corre este proceso, de un solo lugar.</summary>
@@ -198,6 +198,83 @@ public sealed partial class JalmeraUpdater : IDisposable
         catch ( IOException )
         {
             return false;
+        }
+    }
+
+    private static readonly JsonSerializerOptions Wire = new( JsonSerializerDefaults.Web )
+    {
+        RespectNullableAnnotations = true,
+        RespectRequiredConstructorParameters = true
+    };
+
+    /// <summary>
+    /// El único lugar donde los bytes de un manifest se vuelven UpdateManifest: el sobre
+    /// {"payload": base64, "signature": base64} tiene que verificar y el canal ser el pedido.
+    /// Cualquier falla es UpdateRejected.
+    /// </summary>
+    private UpdateManifest Parse( byte[] envelope, string channel )
+    {
+        try
+        {
+            using var document = JsonDocument.Parse( envelope );
+
+            var payload = document.RootElement.GetProperty( "payload" ).GetBytesFromBase64();
+
+            var signature = document.RootElement.GetProperty( "signature" ).GetBytesFromBase64();
+
+            // The signature covers the payload bytes as sent; they are read only after it verifies.
+            // A manifest signed for another channel is not replayed on this one.
+            if ( _verify( payload, signature ) && JsonSerializer.Deserialize<UpdateManifest>( payload, Wire ) is { } m && m.Channel == channel )
+            {
+                return m;
+            }
+        }
+        catch ( Exception exception ) when ( exception is JsonException or KeyNotFoundException or InvalidOperationException
+                                                 or FormatException or CryptographicException or ArgumentException )
+        {
+        }
+
+        throw new UpdateRejected( "update-signature" );
+    }
+
+    /// <summary>El zip de la versión está bajado entero y con el hash del manifest.</summary>
+    private bool Complete( UpdateManifest m ) =>
+        File.Exists( Zip( m.Version ) ) && Hash( Zip( m.Version ) ).Equals( m.Sha256, StringComparison.OrdinalIgnoreCase );
+
+    /// <summary>
+    /// Al reabrir, un manifest guardado que sigue verificando, es más nuevo que la versión que
+    /// corre, no fue rechazado y tiene el paquete completo deja otra vez Ready.
+    /// </summary>
+    public void RestoreReady()
+    {
+        if ( _installRoot is null || !Directory.Exists( _updates ) )
+        {
+            return;
+        }
+
+        UpdateManifest? ready = null;
+
+        foreach ( var path in Directory.GetFiles( _updates, "*.manifest.json" ) )
+        {
+            try
+            {
+                var m = Parse( File.ReadAllBytes( path ), Channel() );
+
+                if ( m.Version > Installed && !IsRejected( m.Version ) && m.Version > ready?.Version && Complete( m ) )
+                {
+                    ready = m;
+                }
+            }
+            catch ( Exception exception ) when ( exception is UpdateRejected or IOException or UnauthorizedAccessException )
+            {
+            }
+        }
+
+        if ( ready is not null )
+        {
+            _manifest = ready;
+
+            Set( UpdateStage.Ready );
         }
     }
 

@@ -9,6 +9,95 @@ namespace Jalmera.Services.Updates;
 public sealed partial class JalmeraUpdater
 {
     /// <summary>
+    /// Busca el manifest firmado del canal y, si trae una versión más nueva que se puede
+    /// instalar, lo guarda y baja el paquete hasta dejarlo Ready. Corre desde un async void:
+    /// sólo la cancelación sale de acá, todo lo demás queda en Stage y ErrorCode.
+    /// </summary>
+    public async Task CheckAsync( bool manual, CancellationToken token )
+    {
+        // Without a channel there is nothing to check, an install in progress is left alone, and
+        // a check that arrives while another runs returns at once.
+        if ( Stage is UpdateStage.Unavailable or UpdateStage.Installing || !await _running.WaitAsync( 0, token ) )
+        {
+            return;
+        }
+
+        try
+        {
+            Set( UpdateStage.Checking );
+
+            var channel = Channel();
+
+            // The manifest gets the same 30 s limit as a package attempt.
+            using var limit = CancellationTokenSource.CreateLinkedTokenSource( token );
+
+            limit.CancelAfter( TimeSpan.FromSeconds( 30 ) );
+
+            var envelope = await _http.GetByteArrayAsync( new Uri( _base, $"{channel}/manifest.json" ), limit.Token );
+
+            var m = Parse( envelope, channel );
+
+            if ( m.Version <= Installed )
+            {
+                Set( UpdateStage.UpToDate );
+
+                return;
+            }
+
+            if ( m.Size <= 0 || m.Size > MaxPackage )
+            {
+                throw new UpdateRejected( "update-integrity" );
+            }
+
+            // From here on the manifest is kept even when the run fails, so the bar keeps offering
+            // the retry.
+            _manifest = m;
+
+            // A version the installer rolled back is offered again only when asked for by hand.
+            if ( IsRejected( m.Version ) && !manual )
+            {
+                Fail( "update-rolled-back" );
+
+                return;
+            }
+
+            Directory.CreateDirectory( _updates );
+
+            File.WriteAllBytes( Saved( m.Version ), envelope );
+
+            Set( UpdateStage.Available );
+
+            // A package already complete from an earlier run is not downloaded again.
+            if ( !Complete( m ) )
+            {
+                await DownloadAsync( m, token );
+            }
+
+            Log( "download", m.Version.ToString(), "ok" );
+
+            Set( UpdateStage.Ready );
+        }
+        catch ( UpdateRejected rejected )
+        {
+            Fail( rejected.Message );
+        }
+        catch ( Exception exception ) when ( exception is not OperationCanceledException || !token.IsCancellationRequested )
+        {
+            // A full disk is told as such, even wrapped by the download retries; any other network,
+            // file or time failure means the channel could not be used this time.
+            Fail( DiskFull( exception ) || DiskFull( exception.InnerException ) ? "update-disk" : "update-offline" );
+        }
+        finally
+        {
+            _running.Release();
+        }
+    }
+
+    // ERROR_DISK_FULL and ERROR_HANDLE_DISK_FULL.
+    private static bool DiskFull( Exception? exception ) =>
+        exception is IOException { HResult: unchecked( (int)0x80070070 ) or unchecked( (int)0x80070027 ) };
+
+    /// <summary>
     /// Up to five attempts share one ".partial" file, so each retry resumes from whatever bytes
     /// earlier attempts left. Only a complete file of the manifest size and hash is moved to the
     /// final zip name.

@@ -9,6 +9,7 @@ public enum UpdateStage
     Idle,
     Checking,
     UpToDate,
+    Available,
     Downloading,
     Ready,
     Installing,
