@@ -39,7 +39,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         // Each field keeps at most four distinct lines, and fields with no matching line are left
         // out, so an empty list means the page documents nothing for this sensor.
         return SensorFields
-            .Select(f => (Field: Language.Code == "en" ? f.Item2 : f.Item1, Lines: relevant.Where(l => f.Item3.IsMatch(l)).Distinct().Take(4).ToArray()))
+            .Select(f => (Field: Presentation.Language.Code == "en" ? f.Item2 : f.Item1, Lines: relevant.Where(l => f.Item3.IsMatch(l)).Distinct().Take(4).ToArray()))
             .Where(f => f.Lines.Length > 0).ToArray();
     }
 
@@ -47,7 +47,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
     {
         _tabs.SelectedItem = SensorsTab;
         _sensorQuery.Text = sensor;
-        Note(_sensors, Language.T("Buscando el sensor en KIRA…", "Searching KIRA for the sensor…"));
+        Note(_sensors, Presentation.Language.T("Buscando el sensor en KIRA…", "Searching KIRA for the sensor…"));
         // Findings are cleared before the search as well as after it, so a failed search never
         // leaves the previous sensor's findings behind.
         SensorFindings.Clear();
@@ -57,7 +57,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         SensorFindings.Clear();
         _sensors.Children.Add(new TextBlock
         {
-            Text = Language.T("Líneas literales del texto indexado de cada página. Comprueba siempre en la página original; la aplicabilidad a su vehículo no está confirmada.",
+            Text = Presentation.Language.T("Líneas literales del texto indexado de cada página. Comprueba siempre en la página original; la aplicabilidad a su vehículo no está confirmada.",
                 "Literal lines of each page's indexed text. Always check the original page; applicability to your vehicle is unconfirmed."),
             TextWrapping = TextWrapping.Wrap, Foreground = Brushes.Khaki, FontSize = 12, Margin = new Thickness(2, 0, 2, 8)
         });
@@ -82,7 +82,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
                     card.Children.Add(new TextBlock { Text = "• " + t, TextWrapping = TextWrapping.Wrap, FontSize = 13 });
             }
             var row = new WrapPanel();
-            row.Children.Add(Action(Language.T($"Ver página {hit.Page}", $"View page {hit.Page}"),
+            row.Children.Add(Action(Presentation.Language.T($"Ver página {hit.Page}", $"View page {hit.Page}"),
                 () => { _ = OpenHitAsync(hit, IsDiagram(hit)); }));
             card.Children.Add(row);
             _sensors.Children.Add(new Border { Child = card, BorderBrush = Brushes.SlateGray, BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(4, 6, 4, 8) });
@@ -90,7 +90,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         // A search can succeed and still show nothing, because every hit is skipped when its page
         // has no field lines.
         if (shown == 0)
-            Note(_sensors, Language.T("Las páginas encontradas no documentan ubicación, conector, alimentación, tierra, señal ni valores de ese sensor.",
+            Note(_sensors, Presentation.Language.T("Las páginas encontradas no documentan ubicación, conector, alimentación, tierra, señal ni valores de ese sensor.",
                 "The pages found do not document location, connector, supply, ground, signal or values for that sensor."));
     }
 
@@ -99,7 +99,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         _pinouts.Children.Clear();
         _pinouts.Children.Add(new TextBlock
         {
-            Text = Language.T("Los pines válidos son los de la página original. El texto extraído puede perder la relación entre etiqueta y pin: úsalo solo para localizar la página.",
+            Text = Presentation.Language.T("Los pines válidos son los de la página original. El texto extraído puede perder la relación entre etiqueta y pin: úsalo solo para localizar la página.",
                 "Valid pins are those on the original page. Extracted text may lose the label–pin link: use it only to locate the page."),
             TextWrapping = TextWrapping.Wrap, Foreground = Brushes.Khaki, FontSize = 12, Margin = new Thickness(2, 0, 2, 8)
         });
@@ -120,14 +120,14 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
             foreach (var t in lines)
                 card.Children.Add(new TextBlock { Text = "• " + t, TextWrapping = TextWrapping.Wrap, FontSize = 13 });
             var row = new WrapPanel();
-            row.Children.Add(Action(Language.T($"Ver pinout original (pág. {hit.Page})", $"View original pinout (p. {hit.Page})"), () => { _ = OpenHitAsync(hit, true); }));
+            row.Children.Add(Action(Presentation.Language.T($"Ver pinout original (pág. {hit.Page})", $"View original pinout (p. {hit.Page})"), () => { _ = OpenHitAsync(hit, true); }));
             card.Children.Add(row);
             _pinouts.Children.Add(new Border { Child = card, BorderBrush = Brushes.SlateGray, BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(4, 6, 4, 8) });
         }
         // The empty note is shown only if this search is still the current one, so a stale run
         // never overwrites the tab of a newer one.
         if (shown == 0 && ReferenceEquals(Results, outcome))
-            Note(_pinouts, Language.T("Ningún resultado documenta conectores o pines.", "No result documents connectors or pins."));
+            Note(_pinouts, Presentation.Language.T("Ningún resultado documenta conectores o pines.", "No result documents connectors or pins."));
     }
 
     /// <summary>
@@ -141,7 +141,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         // remain on screen.
         if (_d.CurrentCase() is not { } caseId)
         {
-            _photoInfo.Text = Language.T("Elige un caso en Jalmera para ver sus fotos y capturas.", "Choose a case in Jalmera to see its photos and captures.");
+            _photoInfo.Text = Presentation.Language.T("Elige un caso en Jalmera para ver sus fotos y capturas.", "Choose a case in Jalmera to see its photos and captures.");
             return;
         }
         CaseFile file;
@@ -149,12 +149,12 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         {
             file = _d.Cases.Read(caseId);
         }
-        catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException) { _photoInfo.Text = Language.Error(ex); return; }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException) { _photoInfo.Text = Presentation.Language.Error(ex); return; }
         // Removed assets are left out, and the newest are listed first.
         var assets = file.Assets.Where(a => !a.Removed)
             .OrderByDescending(a => a.ReceivedAt).ToArray();
-        _photoInfo.Text = assets.Length == 0 ? Language.T("Este caso no tiene fotos ni capturas.", "This case has no photos or captures.")
-            : Language.T($"{assets.Length} imágenes del caso {file}.", $"{assets.Length} images of case {file}.");
+        _photoInfo.Text = assets.Length == 0 ? Presentation.Language.T("Este caso no tiene fotos ni capturas.", "This case has no photos or captures.")
+            : Presentation.Language.T($"{assets.Length} imágenes del caso {file}.", $"{assets.Length} images of case {file}.");
         foreach (var asset in assets)
         {
             try
@@ -188,12 +188,12 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
             ShownPhoto = asset;
             ShowMarks();
             _photoFold.IsExpanded = false; // the image itself is the thumbnail
-            _photoInfo.Text = $"{asset.OriginalName} · {(asset.Kind == "capture" ? Language.T("captura", "capture") : Language.T("foto", "photo"))} · {asset.ReceivedAt.LocalDateTime:g}";
+            _photoInfo.Text = $"{asset.OriginalName} · {(asset.Kind == "capture" ? Presentation.Language.T("captura", "capture") : Presentation.Language.T("foto", "photo"))} · {asset.ReceivedAt.LocalDateTime:g}";
         }
         catch (Exception ex) when (ex is IOException or NotSupportedException or InvalidDataException or UnauthorizedAccessException)
         {
             // The viewer shows the reason instead of going blank.
-            _photo.Clear(Language.Error(ex));
+            _photo.Clear(Presentation.Language.Error(ex));
         }
     }
 
@@ -212,17 +212,17 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         var bytes = await File.ReadAllBytesAsync(path);
         // The random Guid is the document's only identity. Marks on this file are keyed by it, so
         // reopening the same file starts with no marks.
-        var doc = new LibraryDocument(Guid.NewGuid(), Path.GetFileNameWithoutExtension(path), "", "local_file", "", "", Language.T("Archivo del técnico: ", "Technician's file: ") + info.Name, "", "", 0, false, bytes, false, true);
+        var doc = new LibraryDocument(Guid.NewGuid(), Path.GetFileNameWithoutExtension(path), "", "local_file", "", "", Presentation.Language.T("Archivo del técnico: ", "Technician's file: ") + info.Name, "", "", 0, false, bytes, false, true);
         ShowPanel();
         Select(DiagramTab);
         _lastPane = Diagram;
-        if (!await Diagram.OpenAsync(doc, 1)) { Status(Language.T("Windows no pudo abrir este PDF.", "Windows could not open this PDF.")); return ("error", 0); }
+        if (!await Diagram.OpenAsync(doc, 1)) { Status(Presentation.Language.T("Windows no pudo abrir este PDF.", "Windows could not open this PDF.")); return ("error", 0); }
         _lastShown = (doc.Id, true);
         // Local files go to the front of a small cache that keeps at most three documents, and the
         // oldest is dropped first.
         _cache.AddFirst(doc);
         while (_cache.Count > 3) _cache.RemoveLast();
-        Status(Language.T($"«{doc.Title}», página 1 de {Diagram.PageCount} (archivo del técnico, no está en KIRA).",
+        Status(Presentation.Language.T($"«{doc.Title}», página 1 de {Diagram.PageCount} (archivo del técnico, no está en KIRA).",
             $"“{doc.Title}”, page 1 of {Diagram.PageCount} (technician's file, not in KIRA)."));
         return ("ok", Diagram.PageCount);
     }

@@ -71,7 +71,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
                         var context = MarkVerifier.TableContext(o.Box, pageWords);
                         return new { text = o.Text, box = Box(o.Box),
                             cavity_printed_on_row = context.Cavity?.Text,
-                            table_heading_above = context.Heading, row_text = context.RowText,
+                            table_heading_above = context.Heading, row_text = context.Text,
                             read_from = "ocr_original_page" };
                     }),
                     basis = "Only the printed text is highlighted at each place; it says nothing about which wires or pins are connected. cavity_printed_on_row and table_heading_above are read from the page: to mark the connector of this text, mark exactly that heading; never select a connector solely because it carries a similar signal. row_text is OCR evidence: verify the full row on the original image. Null fields mean OCR did not establish the association, not that the page lacks it."

@@ -118,7 +118,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         // Numbers count the technician's marks only, not the manual's, so with two own marks on
         // this page the new one is "Technician mark 3".
         int count = list.Count(m => m.Evidence == OwnEvidence) + 1;
-        list.Add(new PanelMark("component", region, null, Language.T("Marca del técnico ", "Technician mark ") + count, OwnEvidence, null, null, null, null, null, null, default, default));
+        list.Add(new PanelMark("component", region, null, Presentation.Language.T("Marca del técnico ", "Technician mark ") + count, OwnEvidence, null, null, null, null, null, null, default, default));
         ShowMarks();
     }
 
@@ -158,9 +158,8 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         var given = a.GetProperty("references").EnumerateArray().Select(r =>
         {
             var kind = r.TryGetProperty("kind", out var kindValue) ? (kindValue.GetString() ?? "").Trim().ToLowerInvariant() : "";
-            var name = r.TryGetProperty("name", out var nameValue) ? (nameValue.GetString() ?? "").Trim() : "";
-            var cavity = r.TryGetProperty("cavity", out var cavityValue) ? (cavityValue.GetString() ?? "").Trim() : "";
-            return new Given(kind, r.GetProperty("x").GetDouble(), r.GetProperty("y").GetDouble(), name, cavity);
+            var name = r.TryGetProperty("label", out var nameValue) ? (nameValue.GetString() ?? "").Trim() : "";
+            return new Given(name, kind, r.GetProperty("x").GetDouble(), r.GetProperty("y").GetDouble());
         }).Take(16).ToList();
         // Any row or column reference switches to the axis method. That method needs at least one
         // row and one column, and in every case at least two references are required.
@@ -189,7 +188,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         // Gray8 is one byte per pixel, so the stride is the width and the buffer is exactly w*h.
         var data = new byte[w * h];
         gray.CopyPixels(data, w, 0);
-        var layout = await Task.Run(() => CavityGrid.Find(data, w, h));
+        var layout = await Task.Run(() => CavityGrid.Detect(data, w, h));
         // The grid is brought back to source units here. Every later test, against reference
         // points, pitch fractions and the mark boxes, compares values in the same units as the
         // given x and y.
@@ -317,12 +316,12 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
             var patterns = new List<(CavityGrid.Pattern Pattern, string Alphabet)>();
             foreach (var alphabet in CavityGrid.Alphabets)
             {
-                var refs = cavityPins.Select(p => new CavityGrid.Reference(p.Name, p.I, alphabet)).ToList();
+                var refs = cavityPins.Select(p => (G: CavityGrid.Index(p.Name, alphabet), p.I)).ToList();
                 // An alphabet is tried only when every reference name reads under it and no target
                 // begins with one of its characters.
                 if (!refs.Any(r => r.G is null) && !targets.Any(t => alphabet.Contains(t[0])))
                 {
-                    patterns.AddRange(CavityGrid.Consistent(layout, refs).Select(p => (p, alphabet)));
+                    patterns.AddRange(CavityGrid.Consistent(layout, refs.Select(r => new CavityGrid.Reference(r.G!.Value, r.I)).ToList()).Select(p => (p, alphabet)));
                     // When every reference name is two characters, the first alphabet that reads
                     // them all is the only one tried.
                     if (cavityPins.All(p => p.Name.Length == 2)) break;
@@ -338,7 +337,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
                 });
             foreach (var t in targets)
             {
-                var options = patterns.Select(pt => (pt.Pattern, pt.Alphabet, Col: CavityGrid.FindIndex(layout, pt.Pattern, pt.Alphabet, t))).ToList();
+                var options = patterns.Select(pt => (pt.Pattern, pt.Alphabet, Col: CavityGrid.Index(t, pt.Alphabet) is int n ? CavityGrid.Locate(layout, pt.Pattern, n) : null)).ToList();
                 var answered = options.Where(p => p.Col is not null).Select(p => p.Col!.Value).Distinct().ToList();
                 // A cavity counts only when every fitting pattern places it, and all in the same
                 // cavity. One pattern leaving it out makes it unlocated.
@@ -355,14 +354,17 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
                         alternatives = options.Where(p => p.Col is not null)
                             .GroupBy(p => p.Col).Select(g => new
                             {
-                                patterns = string.Join(", ", g.Select(p => CavityGrid.Describe(layout, p.Pattern, p.Alphabet))),
+                                patterns = string.Join(", ", g.Select(p => Describe(p.Pattern, p.Alphabet))),
                                 column = g.Key!.Value + 1,
                                 cavity_row = CavityGrid.FromTopInColumn(layout, g.Key!.Value),
                             }),
                     });
             }
-            patternWords = patterns.Select(p => (object)CavityGrid.Describe(layout, p.Pattern, p.Alphabet)).Distinct().ToArray();
+            patternWords = patterns.Select(p => (object)Describe(p.Pattern, p.Alphabet)).Distinct().ToArray();
             evidence = "deduced from the printed " + string.Join(", ", cavityPins.Select(p => p.Name));
+            // A pattern as said to the model: how it numbers the grid and which names it reads.
+            static string Describe(CavityGrid.Pattern pattern, string alphabet) =>
+                pattern.Describe() + (alphabet == "" ? ", plain numbers" : ", letters " + CavityGrid.AlphabetName(alphabet));
         }
 
         // Each located cavity, marked on the original at the coordinate the
@@ -371,8 +373,8 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         foreach (var (name, i, method) in located)
         {
             var c = layout.Cavities[i];
-            int cavityRowBox = rowBlocks.FindIndex(b => b.Lo <= c.Row && c.Row <= b.Hi);
-            int cavityColumnBox = colBlocks.FindIndex(b => b.Lo <= c.Column && c.Column <= b.Hi);
+            int cavityRowBox = rowBlocks.FindIndex(b => b.From <= c.Row && c.Row <= b.To);
+            int cavityColumnBox = colBlocks.FindIndex(b => b.From <= c.Column && c.Column <= b.To);
             // The mark box is 1.8 times the cavity size, and never smaller than 6 source units, so
             // small cavities stay visible.
             double box = Math.Max(c.Size * 1.8, 6);
@@ -390,8 +392,8 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
                 cavity_row_from_top_on_this_view = c.Row + 1,
                 rows_of_the_grid = layout.Rows.Length,
                 cavity_row_from_top_in_column = CavityGrid.FromTopInColumn(layout, i),
-                block_on_this_view = rowBlocks.Count > 1 ? $"row {c.Row - rowBlocks[cavityRowBox].Lo + 1} of {rowBlocks[cavityRowBox].Hi - rowBlocks[cavityRowBox].Lo + 1} in block {cavityRowBox + 1} of {rowBlocks.Count} from the top" : (string?)null,
-                column_block_on_this_view = colBlocks.Count > 1 ? $"column {c.Column - colBlocks[cavityColumnBox].Lo + 1} of {colBlocks[cavityColumnBox].Hi - colBlocks[cavityColumnBox].Lo + 1} in block {cavityColumnBox + 1} of {colBlocks.Count} from the left" : (string?)null,
+                block_on_this_view = rowBlocks.Count > 1 ? $"row {c.Row - rowBlocks[cavityRowBox].From + 1} of {rowBlocks[cavityRowBox].To - rowBlocks[cavityRowBox].From + 1} in block {cavityRowBox + 1} of {rowBlocks.Count} from the top" : (string?)null,
+                column_block_on_this_view = colBlocks.Count > 1 ? $"column {c.Column - colBlocks[cavityColumnBox].From + 1} of {colBlocks[cavityColumnBox].To - colBlocks[cavityColumnBox].From + 1} in block {cavityColumnBox + 1} of {colBlocks.Count} from the left" : (string?)null,
                 column_from_left_seen_from_the_other_side = layout.Columns.Length - c.Column,
                 located_at = Box(new(c.X - box / 2, c.Y - box / 2, box, box)),
             });
