@@ -469,7 +469,7 @@ public sealed partial class KiraSync
         switch (tool)
         {
             case "approve_diagnostic_repair":
-                endpoint = "rpc/approve_diagnostic_repair";
+                endpoint = "approve_diagnostic_repair";
                 body = link;
                 break;
             case "approved":
@@ -484,7 +484,7 @@ public sealed partial class KiraSync
                     return OwnerStatus("not-found", KiraText.NoRemoteProposal);
                 // Approval validates inside KIRA too; the remote row remains the
                 // source of truth afterwards.
-                endpoint = "rpc/review_memory";
+                endpoint = "review_memory";
                 body = new JsonObject
                 {
                     ["memory_id"] = pending.Id,

@@ -1,0 +1,40 @@
+using System.Text.Json;
+using Jalmera.Services.Kira;
+using Xunit;
+
+namespace Jalmera.Tests.Kira;
+
+public sealed class KiraConfigTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("kira-config").FullName;
+
+    [Fact]
+    public void SavedConfigurationLoadsBack()
+    {
+        Assert.Null(KiraConfig.Load(_root));
+        KiraConfig.Save(_root, KiraConfig.Create("https://kira.taller.test", " sb_publishable_AbCdEf0123456789xyz "));
+
+        var loaded = KiraConfig.Load(_root)!;
+        Assert.Equal(("https://kira.taller.test/", "sb_publishable_AbCdEf0123456789xyz"), (loaded.Url.ToString(), loaded.PublishableKey));
+        Assert.Contains("\"publishableKey\"", File.ReadAllText(Path.Combine(_root, KiraConfig.FileName)));
+    }
+
+    [Theory]
+    [InlineData("sb_secret_AbCdEf0123456789xyz", "kira-admin-key")]
+    // A legacy JWT key whose role is service_role: {"role":"service_role"}.
+    [InlineData("eyJhbGciOiJIUzI1NiJ9.eyJyb2xlIjoic2VydmljZV9yb2xlIn0.c2ln", "kira-admin-key")]
+    [InlineData("not-a-key", "kira-key")]
+    public void RefusesKeysThatAreNotPublishable(string key, string error)
+        => Assert.Equal(error, Assert.Throws<InvalidDataException>(() => KiraConfig.Create("https://kira.taller.test", key)).Message);
+
+    [Theory]
+    [InlineData("{\"url\":", typeof(JsonException))]
+    [InlineData("{\"url\":\"http://kira.taller.test\",\"publishableKey\":\"sb_publishable_AbCdEf0123456789xyz\"}", typeof(InvalidDataException))]
+    public void ABadFileThrows(string text, Type error)
+    {
+        File.WriteAllText(Path.Combine(_root, KiraConfig.FileName), text);
+        Assert.Throws(error, () => KiraConfig.Load(_root));
+    }
+
+    public void Dispose() => Directory.Delete(_root, true);
+}
