@@ -160,7 +160,9 @@ public sealed class KiraClientTests(KiraStandIn kira) : IClassFixture<KiraStandI
         Assert.Equal("billing-not-configured", checkout.Code);
 
         await kira.Test.PostAsJsonAsync($"test/access/{workshop}", new { open = true });
-        await client.RpcAsync("sync_diagnostic", new JsonObject { ["p_id"] = Guid.NewGuid(), ["p_workshop_id"] = workshop }, session.AccessToken, None);
+        await client.RpcAsync("my_notices", new JsonObject(), session.AccessToken, None);
+        Assert.Equal(["none"], changes);
+        await client.UpsertIgnoreAsync("conversations", new JsonObject { ["id"] = Guid.NewGuid(), ["workshop_id"] = workshop }, session.AccessToken, None);
         Assert.Equal(["none", null], changes);
         // A write into a workshop that isn't the user's keeps PostgREST's code.
         var foreign = await Assert.ThrowsAsync<KiraException>(() => client.RpcAsync("sync_diagnostic",

@@ -19,8 +19,8 @@ public sealed class KiraClient : IDisposable
     private string? _refused;
 
     /// <summary>
-    /// A <c>kira-access-&lt;state&gt;</c> refusal raises the state; a write accepted after a
-    /// refusal raises null.
+    /// A <c>kira-access-&lt;state&gt;</c> refusal raises the state; a row or photo write accepted
+    /// after a refusal raises null.
     /// </summary>
     public event Action<string?>? AccessChanged;
 
@@ -116,7 +116,7 @@ public sealed class KiraClient : IDisposable
         content.Headers.ContentType = new MediaTypeHeaderValue(contentType);
         var request = new HttpRequestMessage(HttpMethod.Post, $"storage/v1/object/{PhotoBucket}/{path}") { Content = content };
         request.Headers.Add("x-upsert", "true");
-        return SendAsync(request, access, token);
+        return SendAsync(request, access, token, true);
     }
 
     public Task<byte[]> DownloadAsync(string path, string access, CancellationToken token)
@@ -154,16 +154,15 @@ public sealed class KiraClient : IDisposable
         var request = new HttpRequestMessage(method, path);
         if (body is not null) request.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
         if (prefer is not null) request.Headers.Add("Prefer", prefer);
-        var reply = await SendAsync(request, access, token);
+        // The row writes are the requests with a Prefer header.
+        var reply = await SendAsync(request, access, token, prefer is not null);
         return reply.Length == 0 ? null : JsonNode.Parse(reply);
     }
 
-    private async Task<byte[]> SendAsync(HttpRequestMessage request, string? access, CancellationToken token)
+    private async Task<byte[]> SendAsync(HttpRequestMessage request, string? access, CancellationToken token, bool write = false)
     {
         using (request)
         {
-            // The request's path is still relative here; sending makes it absolute.
-            var write = request.Method != HttpMethod.Get && request.RequestUri!.OriginalString.StartsWith("rest/v1/", StringComparison.Ordinal);
             request.Headers.Add("apikey", _config.PublishableKey);
             if (access is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", access);
             HttpResponseMessage response;
@@ -185,7 +184,8 @@ public sealed class KiraClient : IDisposable
                     if (code.StartsWith(AccessPrefix, StringComparison.Ordinal)) Refused(code[AccessPrefix.Length..]);
                     throw new KiraException(code, status);
                 }
-                // A write the server accepted shows the workshop's access is working again.
+                // A write the server accepted shows the workshop's access is working again; reads
+                // and RPCs such as the notices may answer while access is closed.
                 if (write && _refused is not null) Refused(null);
                 return body;
             }
