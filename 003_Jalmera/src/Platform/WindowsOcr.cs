@@ -1,5 +1,8 @@
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 
 namespace Jalmera.Platform;
 
@@ -50,7 +53,7 @@ public static partial class WindowsOcr
     /// Calls are serialized by Gate, so a second caller waits; cancellation can end the wait before
     /// the engine is touched.
     /// </summary>
-    public static async Task<IReadOnlyList<OcrWord>> RecognizeAsync(byte[] image, CancellationToken token)
+    public static async Task<IReadOnlyList<OcrWord>> RecognizeAsync(byte[] image, CancellationToken token = default)
     {
         await Gate.WaitAsync(token);
         try
@@ -83,7 +86,7 @@ public static partial class WindowsOcr
         return new string(buffer, 0, (int)length);
     }
 
-    private static nint Factory(string runtimeClass, Guid iid)
+    internal static nint Factory(string runtimeClass, Guid iid)
     {
         var name = Str(runtimeClass);
         try
@@ -99,7 +102,7 @@ public static partial class WindowsOcr
         }
     }
 
-    private static nint Query(nint unknown, Guid iid)
+    internal static nint Query(nint unknown, Guid iid)
     {
         Check(Marshal.QueryInterface(unknown, in iid, out var result));
         return result;
@@ -108,9 +111,9 @@ public static partial class WindowsOcr
     /// Reads entry number slot from the object's vtable; the index must match the interface layout
     /// or the call jumps to the wrong method.
     /// </summary>
-    private static unsafe void* Slot(nint com, int slot) => (void*)((*(nint**)com)[slot]);
+    internal static unsafe void* Slot(nint com, int slot) => (void*)((*(nint**)com)[slot]);
 
-    private static void Release(nint com)
+    internal static void Release(nint com)
     {
         if (com != 0)
         {
@@ -122,7 +125,7 @@ public static partial class WindowsOcr
     /// Only negative HRESULTs are failures; zero and positive success codes such as S_FALSE pass
     /// through.
     /// </summary>
-    private static void Check(int hr)
+    internal static void Check(int hr)
     {
         if (hr < 0)
         {
@@ -135,5 +138,193 @@ public static partial class WindowsOcr
         // The length is passed in UTF-16 units, which is what string.Length counts.
         Check(WindowsCreateString(value, (uint)value.Length, out var hstring));
         return hstring;
+    }
+
+    // The engine is made once, in the first language that has Windows OCR installed.
+    private static nint _engine;
+
+    /// <summary>
+    /// Reads the words of one encoded image (PNG, JPEG, BMP…), line by line. An image with a side
+    /// beyond MaxDimension is shrunk for the engine and its boxes are scaled back, so boxes are
+    /// always in the pixels of the image given.
+    /// </summary>
+    private static unsafe IReadOnlyList<OcrWord> Recognize(byte[] image, CancellationToken token)
+    {
+        var engine = Engine();
+        var frame = BitmapFrame.Create(new MemoryStream(image), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+        double scaleX = 1, scaleY = 1;
+        var shrink = (double)MaxDimension / Math.Max(frame.PixelWidth, frame.PixelHeight);
+        if (shrink < 1)
+        {
+            var smaller = new TransformedBitmap(frame, new ScaleTransform(shrink, shrink));
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(smaller));
+            using var bytes = new MemoryStream();
+            encoder.Save(bytes);
+            image = bytes.ToArray();
+            scaleX = (double)frame.PixelWidth / smaller.PixelWidth;
+            scaleY = (double)frame.PixelHeight / smaller.PixelHeight;
+        }
+        var stream = RandomAccess(image, out var memory);
+        Release(memory);
+        nint decoder = 0, frameWithBitmap = 0, bitmap = 0, result = 0, lines = 0, operation;
+        var box = stackalloc float[4];
+        try
+        {
+            var decoders = Factory("Windows.Graphics.Imaging.BitmapDecoder", IidDecoderStatics);
+            // IBitmapDecoderStatics.CreateAsync(stream)
+            try { Check(((delegate* unmanaged<nint, nint, nint*, int>)Slot(decoders, 14))(decoders, stream, &operation)); }
+            finally { Release(decoders); }
+            decoder = Await(operation, token);
+            frameWithBitmap = Query(decoder, IidFrameWithSoftwareBitmap);
+            Check(Get(frameWithBitmap, 6, &operation)); // GetSoftwareBitmapAsync()
+            bitmap = Await(operation, token);
+            // IOcrEngine.RecognizeAsync(bitmap)
+            Check(((delegate* unmanaged<nint, nint, nint*, int>)Slot(engine, 6))(engine, bitmap, &operation));
+            result = Await(operation, token);
+            Check(Get(result, 6, &lines)); // IOcrResult.Lines
+            var words = new List<OcrWord>();
+            for (uint l = 0, count = Count(lines); l < count; l++)
+            {
+                nint line = At(lines, l), lineWords = 0;
+                try
+                {
+                    Check(Get(line, 6, &lineWords)); // IOcrLine.Words
+                    for (uint w = 0, n = Count(lineWords); w < n; w++)
+                    {
+                        nint word = At(lineWords, w), text = 0;
+                        try
+                        {
+                            // IOcrWord.BoundingRect (X, Y, Width, Height as floats) and IOcrWord.Text
+                            Check(((delegate* unmanaged<nint, float*, int>)Slot(word, 6))(word, box));
+                            Check(Get(word, 7, &text));
+                            words.Add(new OcrWord(Read(text),
+                                new Rect(box[0] * scaleX, box[1] * scaleY, box[2] * scaleX, box[3] * scaleY), (int)l));
+                        }
+                        finally { WindowsDeleteString(text); Release(word); }
+                    }
+                }
+                finally { Release(lineWords); Release(line); }
+            }
+            return words;
+        }
+        finally
+        {
+            Close(bitmap);
+            Close(stream);
+            Release(lines); Release(result); Release(bitmap); Release(frameWithBitmap); Release(decoder); Release(stream);
+        }
+    }
+
+    /// <summary>
+    /// The OCR engine in the Windows display language when its OCR is installed, otherwise in the
+    /// first language of the user's profile that has it. MaxDimension is read from the engine.
+    /// </summary>
+    private static unsafe nint Engine()
+    {
+        if (_engine != 0) return _engine;
+        var statics = Factory("Windows.Media.Ocr.OcrEngine", IidOcrStatics);
+        nint languages = 0, language = 0, tag = 0, engine = 0;
+        try
+        {
+            uint max;
+            Check(((delegate* unmanaged<nint, uint*, int>)Slot(statics, 6))(statics, &max)); // MaxImageDimension
+            MaxDimension = (int)max;
+            var name = CultureInfo.CurrentUICulture.Name;
+            if (name.Length > 0)
+            {
+                languages = Factory("Windows.Globalization.Language", IidLanguageFactory);
+                tag = Str(name);
+                // ILanguageFactory.CreateLanguage(tag), then IOcrEngineStatics.TryCreateFromLanguage
+                Check(((delegate* unmanaged<nint, nint, nint*, int>)Slot(languages, 6))(languages, tag, &language));
+                Check(((delegate* unmanaged<nint, nint, nint*, int>)Slot(statics, 9))(statics, language, &engine));
+            }
+            if (engine == 0) Check(Get(statics, 10, &engine)); // TryCreateFromUserProfileLanguages
+            if (engine == 0) throw new InvalidOperationException("ocr-language-missing");
+            return _engine = engine;
+        }
+        finally
+        {
+            WindowsDeleteString(tag);
+            Release(language); Release(languages); Release(statics);
+        }
+    }
+
+    /// <summary>
+    /// An IRandomAccessStream over a memory stream holding data (empty for null); memory is the
+    /// IStream under it, from which what a writer put in the stream can be read back.
+    /// </summary>
+    internal static nint RandomAccess(byte[]? data, out nint memory)
+    {
+        memory = SHCreateMemStream(data!, (uint)(data?.Length ?? 0));
+        if (memory == 0) throw new OutOfMemoryException();
+        Check(CreateRandomAccessStreamOverStream(memory, 0, in IidRandomAccessStream, out var stream));
+        return stream;
+    }
+
+    /// <summary>
+    /// Waits for a WinRT asynchronous operation by polling its IAsyncInfo, then returns its result
+    /// (IAsyncOperation.GetResults, slot 8); an IAsyncAction has no result and gives 0. The
+    /// operation is released here. A cancelled token cancels the operation.
+    /// </summary>
+    internal static unsafe nint Await(nint operation, CancellationToken token, bool result = true)
+    {
+        var info = Query(operation, IidAsyncInfo);
+        try
+        {
+            // AsyncStatus: 0 started, 1 completed, 2 canceled, 3 error.
+            int status;
+            while (true)
+            {
+                Check(((delegate* unmanaged<nint, int*, int>)Slot(info, 7))(info, &status));
+                if (status != 0) break;
+                if (token.IsCancellationRequested) ((delegate* unmanaged<nint, int>)Slot(info, 9))(info);
+                Thread.Sleep(5);
+            }
+            if (status == 2) throw new OperationCanceledException(token);
+            if (status == 3)
+            {
+                int error;
+                Check(((delegate* unmanaged<nint, int*, int>)Slot(info, 8))(info, &error));
+                Check(error);
+            }
+            nint value = 0;
+            if (result) Check(Get(operation, 8, &value));
+            return value;
+        }
+        finally
+        {
+            ((delegate* unmanaged<nint, int>)Slot(info, 10))(info); // IAsyncInfo.Close
+            Release(info);
+            Release(operation);
+        }
+    }
+
+    /// <summary>Calls a method whose only argument is one out pointer: a getter of an object or an HSTRING.</summary>
+    internal static unsafe int Get(nint com, int slot, nint* value)
+        => ((delegate* unmanaged<nint, nint*, int>)Slot(com, slot))(com, value);
+
+    /// <summary>IClosable.Close, for objects that hold a stream or pixels beyond their last reference.</summary>
+    internal static unsafe void Close(nint com)
+    {
+        if (com == 0) return;
+        var closable = Query(com, IidClosable);
+        try { Check(((delegate* unmanaged<nint, int>)Slot(closable, 6))(closable)); }
+        finally { Release(closable); }
+    }
+
+    // IVectorView: GetAt is slot 6 and Size slot 7.
+    private static unsafe uint Count(nint vector)
+    {
+        uint size;
+        Check(((delegate* unmanaged<nint, uint*, int>)Slot(vector, 7))(vector, &size));
+        return size;
+    }
+
+    private static unsafe nint At(nint vector, uint index)
+    {
+        nint item;
+        Check(((delegate* unmanaged<nint, uint, nint*, int>)Slot(vector, 6))(vector, index, &item));
+        return item;
     }
 }

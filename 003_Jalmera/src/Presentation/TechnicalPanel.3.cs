@@ -320,8 +320,8 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         var found = await WindowsOcr.RecognizeAsync(bytes.ToArray(), CancellationToken.None);
         // Converts OCR pixels back to page units, undoing both the render scale and the shrink.
         var toView = 1 / (factor * shrink);
-        return found.Select(w => new OcrWord(w.Text, new Rect(area.X + w.Left * toView,
-            area.Y + w.Top * toView, w.Width * toView, w.Height * toView), w.Confidence)).ToList();
+        return found.Select(w => w with { Box = new Rect(area.X + w.Box.X * toView,
+            area.Y + w.Box.Y * toView, w.Box.Width * toView, w.Box.Height * toView) }).ToList();
     }
     /// <summary>Keeps the marks of a page, replacing its earlier marks when asked,
     /// and redraws them.</summary>
