@@ -11,9 +11,8 @@ namespace Jalmera.Platform;
 /// </summary>
 public sealed unsafe class PdfRenderer : IDisposable
 {
-    private static readonly Guid IidDocumentStatics = new("433A0B5F-C007-4788-90F2-08143D922599");
-    private static readonly Guid IidActivationFactory = new("00000035-0000-0000-C000-000000000046");
-    private static readonly Guid IidRenderOptions = new("3C98056F-B7CF-4C29-9A04-52D90267F425");
+    private static readonly Guid IidDocumentStatics = new Guid("433A0B5F-C007-4788-90F2-08143D922599");
+    private static readonly Guid IidRenderOptions = new Guid("3C98056F-B7CF-4C29-9A04-52D90267F425");
 
     private readonly object _gate = new();
     // IPdfDocument; zero once disposed.
@@ -54,13 +53,11 @@ public sealed unsafe class PdfRenderer : IDisposable
     /// <summary>A page drawn pixelWidth pixels wide, its height in the page's proportion; frozen for any thread.</summary>
     public Task<BitmapSource> RenderAsync(int page, int pixelWidth, CancellationToken token = default) => Run(() => WithPage(page, pdfPage =>
     {
-        var factory = Factory("Windows.Data.Pdf.PdfPageRenderOptions", IidActivationFactory);
+        var options = Activate("Windows.Data.Pdf.PdfPageRenderOptions", IidRenderOptions);
         var output = RandomAccess(null, out var memory);
-        nint instance = 0, options = 0, operation;
+        nint operation;
         try
         {
-            Check(Get(factory, 6, &instance)); // IActivationFactory.ActivateInstance
-            options = Query(instance, IidRenderOptions);
             Check(((delegate* unmanaged<nint, uint, int>)Slot(options, 9))(options, (uint)pixelWidth)); // DestinationWidth
             // IPdfPage.RenderToStreamAsync(stream, options), which writes a PNG.
             Check(((delegate* unmanaged<nint, nint, nint, nint*, int>)Slot(pdfPage, 7))(pdfPage, output, options, &operation));
@@ -72,7 +69,7 @@ public sealed unsafe class PdfRenderer : IDisposable
         finally
         {
             Close(output);
-            Release(output); Release(memory); Release(options); Release(instance); Release(factory);
+            Release(output); Release(memory); Release(options);
         }
     }), token);
 

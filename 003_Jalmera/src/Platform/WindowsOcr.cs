@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Media;
-using System.Windows.Media.Imaging;
 
 namespace Jalmera.Platform;
 
@@ -45,6 +43,9 @@ public static partial class WindowsOcr
     private static readonly Guid IidRandomAccessStream = new Guid("905A0FE1-BC53-11DF-8C49-001E4FC686DA");
     private static readonly Guid IidAsyncInfo = new Guid("00000036-0000-0000-C000-000000000046");
     private static readonly Guid IidClosable = new Guid("30D5A829-7FA4-4026-83BB-D75BAE4EA99E");
+    private static readonly Guid IidFrame = new Guid("72A49A1C-8081-438D-91BC-94ECFC8185C6");
+    private static readonly Guid IidTransform = new Guid("AE755344-E268-4D35-ADCF-E995D31A8D34");
+    private static readonly Guid IidActivationFactory = new Guid("00000035-0000-0000-C000-000000000046");
 
     // Tope de ambos lados del cuadro, en píxeles.
     public static int MaxDimension { get; private set; } = 2600;
@@ -151,23 +152,9 @@ public static partial class WindowsOcr
     private static unsafe IReadOnlyList<OcrWord> Recognize(byte[] image, CancellationToken token)
     {
         var engine = Engine();
-        var frame = BitmapFrame.Create(new MemoryStream(image), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-        double scaleX = 1, scaleY = 1;
-        var shrink = (double)MaxDimension / Math.Max(frame.PixelWidth, frame.PixelHeight);
-        if (shrink < 1)
-        {
-            var smaller = new TransformedBitmap(frame, new ScaleTransform(shrink, shrink));
-            var encoder = new PngBitmapEncoder();
-            encoder.Frames.Add(BitmapFrame.Create(smaller));
-            using var bytes = new MemoryStream();
-            encoder.Save(bytes);
-            image = bytes.ToArray();
-            scaleX = (double)frame.PixelWidth / smaller.PixelWidth;
-            scaleY = (double)frame.PixelHeight / smaller.PixelHeight;
-        }
         var stream = RandomAccess(image, out var memory);
         Release(memory);
-        nint decoder = 0, frameWithBitmap = 0, bitmap = 0, result = 0, lines = 0, operation;
+        nint decoder = 0, frame = 0, transform = 0, frameWithBitmap = 0, bitmap = 0, result = 0, lines = 0, operation;
         var box = stackalloc float[4];
         try
         {
@@ -176,9 +163,24 @@ public static partial class WindowsOcr
             try { Check(((delegate* unmanaged<nint, nint, nint*, int>)Slot(decoders, 14))(decoders, stream, &operation)); }
             finally { Release(decoders); }
             decoder = Await(operation, token);
+            // IBitmapFrame.PixelWidth and PixelHeight give the shrink, if any.
+            frame = Query(decoder, IidFrame);
+            uint width, height;
+            Check(((delegate* unmanaged<nint, uint*, int>)Slot(frame, 12))(frame, &width));
+            Check(((delegate* unmanaged<nint, uint*, int>)Slot(frame, 13))(frame, &height));
+            var shrink = Math.Min(1, (double)MaxDimension / Math.Max(width, height));
+            uint scaledWidth = Math.Max(1, (uint)(width * shrink)), scaledHeight = Math.Max(1, (uint)(height * shrink));
+            // A BitmapTransform to that size (ScaledWidth, ScaledHeight), smoothed (Fant = 3).
+            transform = Activate("Windows.Graphics.Imaging.BitmapTransform", IidTransform);
+            Check(((delegate* unmanaged<nint, uint, int>)Slot(transform, 7))(transform, scaledWidth));
+            Check(((delegate* unmanaged<nint, uint, int>)Slot(transform, 9))(transform, scaledHeight));
+            Check(((delegate* unmanaged<nint, int, int>)Slot(transform, 11))(transform, 3));
+            // GetSoftwareBitmapAsync(Bgra8 = 87, premultiplied, transform, EXIF ignored, no colour management)
             frameWithBitmap = Query(decoder, IidFrameWithSoftwareBitmap);
-            Check(Get(frameWithBitmap, 6, &operation)); // GetSoftwareBitmapAsync()
+            Check(((delegate* unmanaged<nint, int, int, nint, int, int, nint*, int>)Slot(frameWithBitmap, 8))(
+                frameWithBitmap, 87, 0, transform, 0, 0, &operation));
             bitmap = Await(operation, token);
+            double scaleX = (double)width / scaledWidth, scaleY = (double)height / scaledHeight;
             // IOcrEngine.RecognizeAsync(bitmap)
             Check(((delegate* unmanaged<nint, nint, nint*, int>)Slot(engine, 6))(engine, bitmap, &operation));
             result = Await(operation, token);
@@ -212,7 +214,8 @@ public static partial class WindowsOcr
         {
             Close(bitmap);
             Close(stream);
-            Release(lines); Release(result); Release(bitmap); Release(frameWithBitmap); Release(decoder); Release(stream);
+            Release(lines); Release(result); Release(bitmap); Release(frameWithBitmap); Release(transform); Release(frame);
+            Release(decoder); Release(stream);
         }
     }
 
@@ -303,6 +306,19 @@ public static partial class WindowsOcr
     /// <summary>Calls a method whose only argument is one out pointer: a getter of an object or an HSTRING.</summary>
     internal static unsafe int Get(nint com, int slot, nint* value)
         => ((delegate* unmanaged<nint, nint*, int>)Slot(com, slot))(com, value);
+
+    /// <summary>A new instance of an activatable runtime class (IActivationFactory.ActivateInstance), as iid.</summary>
+    internal static unsafe nint Activate(string runtimeClass, Guid iid)
+    {
+        var factory = Factory(runtimeClass, IidActivationFactory);
+        nint instance = 0;
+        try
+        {
+            Check(Get(factory, 6, &instance));
+            return Query(instance, iid);
+        }
+        finally { Release(instance); Release(factory); }
+    }
 
     /// <summary>IClosable.Close, for objects that hold a stream or pixels beyond their last reference.</summary>
     internal static unsafe void Close(nint com)
