@@ -123,11 +123,12 @@ public sealed unsafe class PdfRenderer : IDisposable
         return bytes;
     }
 
-    // Windows reports a PDF it cannot read, or a page it cannot draw, as a COM error.
+    // Windows reports a PDF it cannot read (a password-protected one as access denied), or a page it
+    // cannot draw, as a failed HRESULT.
     private static Task<T> Run<T>(Func<T> work, CancellationToken token) => Task.Run(() =>
     {
         try { return work(); }
-        catch (Exception error) when (error is COMException or ArgumentException)
+        catch (Exception error) when (error is COMException or ArgumentException or UnauthorizedAccessException)
         {
             throw new InvalidDataException(error.Message, error);
         }
