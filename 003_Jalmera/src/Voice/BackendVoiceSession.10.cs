@@ -351,7 +351,7 @@ public sealed partial class BackendVoiceSession : Services.IVoiceSession, IDispo
             closed=!_rtResponseActive && !_rtCreateWanted && !_rtResponseCreating;
         // Speaking ends only when no response is active, wanted or being created; otherwise the
         // next response keeps the state.
-        if (closed && State == VoiceState.Speaking) Change(_muted ? VoiceState.MutedIdle : _paused ? VoiceState.VoicePaused : VoiceState.Idle);
+        if (closed && State == VoiceState.Speaking) Change(_muted ? VoiceState.Muted : _paused ? VoiceState.Paused : VoiceState.Listening);
         FlushFinished();
         // Playback end is one of the conditions creation waits for, so a deferred response is
         // retried here.

@@ -8,7 +8,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Jalmera.Services;
-using static Jalmera.UiText;
 
 namespace Jalmera.Voice;
 
@@ -111,7 +110,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
         // Metrics are attached only for the current response. Stale responses are traced without a
         // response ID.
         RtTrace(VoiceTraceEvent.ResponseCompleted, null, responseId, reason,
-            !current ? null : new VoiceTraceMetrics(ResponseId: historical.Response));
+            !current ? null : new VoiceTraceMetrics(ResponseSequence: historical.Response));
         if (!current) return;
         if (status is "completed" or "incomplete")
         {
@@ -136,7 +135,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
             else if (tool == "cancel_technical_analysis")
                 StopAnalysisFromVoice(finishingCallId, origin);
             else if (libraryArguments == null)
-                _ = ScreenshotToolAsync(finishingCallId, origin, token, cropArguments);
+                _ = HandleScreenshot(cropArguments, origin, finishingCallId, token);
             else
                 _ = LibraryToolAsync(finishingCallId, origin, token, libraryArguments, tool!);
             if (requestedScreenshot) AskConsentAloud();
@@ -454,7 +453,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
             UnsupportedClaims?.Invoke(unsupported);
         VerifiedBeforeSpeaking?.Invoke(unsupported, spoken);
         RtTrace(VoiceTraceEvent.VerifiedSpeechRequested, null, null, null,
-            new VoiceTraceMetrics(ResponseId: responseSeq));
+            new VoiceTraceMetrics(ResponseSequence: responseSeq));
         return true;
     }
 }

@@ -114,7 +114,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
         // Left-over summaries of the old model do not belong to the new one's conversation.
         for (int i = input.Count - 1; i >= 0; i--)
             if (input[i]?["type"]?.GetValue<string>() == "reasoning") input.RemoveAt(i);
-        AnalysisTrace(VoiceTraceEvent.AgentStop, a, VoiceTraceReason.Failed, new VoiceTraceMetrics { Rounds = a.Rounds, Error = why, Model = fallback });
+        AnalysisTrace(VoiceTraceEvent.AgentStop, a, VoiceTraceReason.Failed, new VoiceTraceMetrics { Round = a.Rounds, ErrorCode = why, Model = fallback });
         return true;
     }
 
@@ -295,16 +295,16 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
 
         AnalysisTrace(VoiceTraceEvent.ScreenCaptureCompleted, a, VoiceTraceReason.Tool, new VoiceTraceMetrics
         {
-            ImageBytes = shown.Overview.Length + shown.Crops.Sum(c => c.Png.Length),
-            Outcome = "screen_capture",
-            Source = "attached",
-            Rounds = 0,
-            CaptureId = shown.CaptureId.ToString("N"),
-            Composition = string.Join(",", new[] { "overview" }.Concat(shown.Crops.Select(_ => "crop")))
+            ImageBytes = shown.Overview.Length + shown.Crops.Sum(c => c.Bytes.Length),
+            Tool = "screen_capture",
+            ToolStatus = "attached",
+            Round = 0,
+            CaptureId = shown.CaptureId,
+            Tools = string.Join(",", new[] { "overview" }.Concat(shown.Crops.Select(_ => "crop")))
         });
         // The overview is read first and then each crop in order. Each image has its own 10 s
         // limit, and a failure skips only that image.
-        foreach (byte[] image in shown.Crops.Select(c => c.Png).Prepend(shown.Overview))
+        foreach (byte[] image in shown.Crops.Select(c => c.Bytes).Prepend(shown.Overview))
         {
             try
             {

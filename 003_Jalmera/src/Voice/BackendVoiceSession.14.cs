@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Jalmera.Panels;
 using Jalmera.Services;
 
 namespace Jalmera.Voice;
@@ -20,14 +19,9 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
         // Interlocked.Read gives an untorn 64-bit read of a counter that other threads may be
         // advancing; a plain read of a long is not guaranteed atomic on every platform.
         var turn = Interlocked.Read(ref _traceTurn);
-        // The captured ids overwrite the matching fields of whatever metrics the caller passes, so
-        // callers cannot give an event a different session, response or turn.
-        return (evt, metrics) => VoiceTrace.Event(evt, metrics with
-        {
-            SessionId = session,
-            ResponseId = response,
-            TurnId = turn == 0 ? null : TurnIdOf(turn),
-        });
+        // The captured ids are written as the entry's session, response and turn, so callers cannot
+        // give an event a different session, response or turn.
+        return (evt, metrics) => _timeline?.Write(evt, turn == 0 ? null : turn, State, null, null, metrics, session, response);
     }
 
     /// <summary>

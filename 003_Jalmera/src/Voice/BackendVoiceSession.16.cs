@@ -257,7 +257,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
                                 // wait for later frames. If capture ends first, they are dropped.
                                 if (pending.Length >= 4800)
                                 {
-                                    Send(new dw<string, string>("input_audio_buffer.append", Convert.ToBase64String(pending.GetBuffer(), 0, (int)pending.Length)));
+                                    Send(new { type = "input_audio_buffer.append", audio = Convert.ToBase64String(pending.GetBuffer(), 0, (int)pending.Length) });
                                     pending.SetLength(0L);
                                 }
                             }
@@ -279,7 +279,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
 
                     // Whatever the backend buffered from this pass is discarded before capture
                     // reopens.
-                    Send(new de<string>("input_audio_buffer.clear"));
+                    Send(new { type = "input_audio_buffer.clear" });
                 }
             }
         }

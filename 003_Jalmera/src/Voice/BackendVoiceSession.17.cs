@@ -79,7 +79,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
                     if (carry is not null)
                     {
                         samples = JoinWav(carry, samples);
-                        Trace(VoiceTraceEvent.VoiceCarryJoined, traceTurn, metrics: new VoiceTraceMetrics(BytesOut: samples.Length));
+                        Trace(VoiceTraceEvent.VoiceCarryJoined, traceTurn, metrics: new VoiceTraceMetrics(AudioBytes: samples.Length));
                     }
                     lock (_responseGate)
                     {

@@ -62,9 +62,9 @@ public sealed partial class BackendVoiceSession : IVoiceSession
             try
             {
                 var context = Context();
-                _rtLastContext = context.Context;
+                _rtLastContext = context.Summary;
                 using var request = Request(HttpMethod.Post, $"sessions/{_session}/realtime");
-                request.Content = JsonContent.Create(new RealtimeStartRequest(caseId, context.Context));
+                request.Content = JsonContent.Create(new RealtimeStartRequest(caseId, context.Summary));
                 using var response = await _http.SendAsync(request, cancellationToken);
                 if (!response.IsSuccessStatusCode)
                 {
@@ -80,7 +80,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession
                 await transport.ConnectAsync(new Uri($"{RealtimeAddress}?model={Uri.EscapeDataString(start.Model)}"), start.ClientSecret, cancellationToken);
                 Trace(VoiceTraceEvent.ConnectionOpen);
                 sending = Task.Run(() => SendOutgoingAsync(transport, outgoing.Reader, running.Token), running.Token);
-                capturing = CaptureRealtimeAsync(running.Token);
+                capturing = RunRealtimeCaptureAsync(running.Token);
                 Change(_paused ? VoiceState.Paused : _muted ? VoiceState.Muted : VoiceState.Listening);
                 SendPanelRules();
                 SendDiagnosisRules();

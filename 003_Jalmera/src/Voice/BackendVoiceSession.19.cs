@@ -17,8 +17,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession
         var crop = cropArguments != null ? ScreenshotCrop.Parse(cropArguments) : null;
         if (cropArguments != null)
         {
-            origin.Capture = crop?.CaptureId;
-            origin.Call = callId;
+            origin = origin with { Capture = crop?.CaptureId, Call = callId };
         }
         var operation = new ScreenshotOperation(callId, origin, token) { Consent = cropArguments == null };
         var answered = false;

@@ -24,14 +24,14 @@ public sealed partial class BackendVoiceSession : Services.IVoiceSession, IDispo
         if (a.Requeued < 1)
         {
             a.Requeued++;
-            AnalysisTrace(VoiceTraceEvent.AnalysisRequeued, a, VoiceTraceReason.Cancelled, new VoiceTraceMetrics(responseSeq: responseSeq));
+            AnalysisTrace(VoiceTraceEvent.AnalysisRequeued, a, VoiceTraceReason.Cancelled, new VoiceTraceMetrics(ResponseSequence: responseSeq));
             return;
         }
         a.Ended = true;
         // Clearing the field before writing the notes keeps later callbacks from seeing an ended
         // analysis as current.
         _rtAnalysis = null;
-        AnalysisTrace(VoiceTraceEvent.AnalysisEnded, a, VoiceTraceReason.Cancelled, new VoiceTraceMetrics(responseSeq: responseSeq));
+        AnalysisTrace(VoiceTraceEvent.AnalysisEnded, a, VoiceTraceReason.Cancelled, new VoiceTraceMetrics(ResponseSequence: responseSeq));
         CloseAnalysisNotes(a, "The technical analysis for «" + a.Request + "» has finished, but its answer was interrupted before the technician heard it: «" + a.Spoken +
             "». If the technician asks for it again, give it. No technical analysis is in progress now: send every new technical request to diagnose_technical, as the technical reasoning rules say.");
     }
@@ -82,7 +82,7 @@ public sealed partial class BackendVoiceSession : Services.IVoiceSession, IDispo
         // empty item.
         if (IsStopPhrase(user.Transcript ?? ""))
         {
-            AnalysisTrace(VoiceTraceEvent.AnalysisUserHeard, a, VoiceTraceReason.Voice, new VoiceTraceMetrics(words: EchoMatch.Words(user.Transcript ?? "").Length));
+            AnalysisTrace(VoiceTraceEvent.AnalysisUserHeard, a, VoiceTraceReason.Voice, new VoiceTraceMetrics(Words: EchoMatch.Words(user.Transcript ?? "").Length));
             EndAnalysis(a, VoiceTraceReason.StopPhrase);  // El análisis en curso corta aquí.
             return;
         }
@@ -91,11 +91,11 @@ public sealed partial class BackendVoiceSession : Services.IVoiceSession, IDispo
         if (!EchoMatch.HasContent(user.Transcript ?? "") || a.Forwarded >= 3)
         {
             a.Added.Remove(itemId);                               // Vacío o tope por análisis: no cuenta.
-            AnalysisTrace(VoiceTraceEvent.AnalysisUserHeard, a, VoiceTraceReason.Filtered, new VoiceTraceMetrics(words: EchoMatch.Words(user.Transcript ?? "").Length));
+            AnalysisTrace(VoiceTraceEvent.AnalysisUserHeard, a, VoiceTraceReason.Filtered, new VoiceTraceMetrics(Words: EchoMatch.Words(user.Transcript ?? "").Length));
             return;
         }
         a.Forwarded++;
-        AnalysisTrace(VoiceTraceEvent.AnalysisUserHeard, a, VoiceTraceReason.Voice, new VoiceTraceMetrics(words: EchoMatch.Words(user.Transcript ?? "").Length));
+        AnalysisTrace(VoiceTraceEvent.AnalysisUserHeard, a, VoiceTraceReason.Voice, new VoiceTraceMetrics(Words: EchoMatch.Words(user.Transcript ?? "").Length));
     }
 
     /// <summary>
@@ -251,10 +251,10 @@ public sealed partial class BackendVoiceSession : Services.IVoiceSession, IDispo
                 },
             });
         }
-        AnalysisTrace(VoiceTraceEvent.AnalysisDelivered, a, VoiceTraceReason.Completed, new VoiceTraceMetrics(responseSeq: deliverySeq, detail: Status(a.Result)));
+        AnalysisTrace(VoiceTraceEvent.AnalysisDelivered, a, VoiceTraceReason.Completed, new VoiceTraceMetrics(ResponseSequence: deliverySeq, ToolStatus: Status(a.Result)));
         if (unsupported.Count > 0) UnsupportedClaims?.Invoke(unsupported);
         VerifiedBeforeSpeaking?.Invoke(unsupported, altered);
-        RtTrace(VoiceTraceEvent.ResponseCreate, null, null, VoiceTraceReason.Tool, new VoiceTraceMetrics(responseSeq: deliverySeq)); // Entregar el resultado fuera del ciclo normal.
+        RtTrace(VoiceTraceEvent.ResponseCreate, null, null, VoiceTraceReason.Tool, new VoiceTraceMetrics(ResponseSequence: deliverySeq)); // Entregar el resultado fuera del ciclo normal.
         ProcessingStage = "response";
         LastFirstAudioMilliseconds = null;                  // Se vuelve a medir el tiempo hasta el primer audio.
         _firstAudioClock.Restart();
@@ -289,7 +289,7 @@ public sealed partial class BackendVoiceSession : Services.IVoiceSession, IDispo
             // Un pedido de una respuesta o conexión ya pasada no para nada.
             if (!ScreenshotIsCurrent(origin, CancellationToken.None))
             {
-                TraceStale(VoiceTraceReason.Tool, origin.Response);
+                TraceStale(VoiceTraceReason.Tool, origin.Response, null);
                 if (ReferenceEquals(origin.Outgoing, _rtOut)) ScreenshotOutput(callId, "{\"status\":\"cancelled\"}");
                 return;
             }
@@ -362,11 +362,11 @@ public sealed partial class BackendVoiceSession : Services.IVoiceSession, IDispo
         {
             var evidence = new JsonObject
             {
-                ["status"] = s.Status,
+                ["status"] = s.Outcome,
                 ["results"] = s.Count,
                 ["opened"] = false,
                 ["analysis_id"] = a.Id.ToString(),
-                ["top"] = new JsonArray(s.Top.Select(t => (JsonNode)t).ToArray()),
+                ["top"] = new JsonArray(s.Hits.Select(t => (JsonNode)t).ToArray()),
                 ["source"] = "jalmera-engine",
             };
             // Reports run in the background without a cancellation token, and their exceptions are
@@ -379,6 +379,6 @@ public sealed partial class BackendVoiceSession : Services.IVoiceSession, IDispo
         }
         // The word count in this trace is the number of recorded searches, duplicates included,
         // not the number of reports sent.
-        AnalysisTrace(VoiceTraceEvent.AnalysisLibraryGap, a, VoiceTraceReason.Tool, new VoiceTraceMetrics(words: a.Searches.Count, status: "library_gap", detail: "reported"));
+        AnalysisTrace(VoiceTraceEvent.AnalysisLibraryGap, a, VoiceTraceReason.Tool, new VoiceTraceMetrics(Words: a.Searches.Count, Tool: "library_gap", ToolStatus: "reported"));
     }
 }

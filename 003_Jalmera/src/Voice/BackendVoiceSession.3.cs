@@ -96,7 +96,7 @@ public sealed partial class BackendVoiceSession : Jalmera.Services.IVoiceSession
     }
     public bool Paused => _paused;
     public long Revision => Interlocked.Read(ref _revision);
-    public bool IsAnswering => State is VoiceState.Responding or VoiceState.Acting or VoiceState.Resuming;
+    public bool IsAnswering => State is VoiceState.Responding or VoiceState.Speaking or VoiceState.AwaitingVisual;
     public Guid? CaseId
     {
         get => _caseId;
@@ -162,13 +162,7 @@ public sealed partial class BackendVoiceSession : Jalmera.Services.IVoiceSession
         _token = token; _audio = audio ?? new WindowsAudio(); _timeline = timeline;
         // The trace session, response and turn are read when the diagnostics callback is built, so
         // audio events stay tagged with the turn that was current at that time.
-        _audio.ConfigureDiagnostics(() =>
-        {
-            var session = _traceSession;
-            var response = _turnId;
-            var turn = Interlocked.Read(ref _traceTurn);
-            return (item, metrics) => Trace(item, turn, response: response);
-        });
+        _audio.ConfigureDiagnostics(Trace);
     }
     void Trace(VoiceTraceEvent kind, long? turn = null, VoiceTraceReason? reason = null, VoiceTraceStage? stage = null,
         VoiceTraceMetrics? metrics = null, Guid? response = null, long? relatedTurn = null)
@@ -180,7 +174,7 @@ public sealed partial class BackendVoiceSession : Jalmera.Services.IVoiceSession
     void Change(VoiceState state)
     {
         // Once a response or action has begun, the response is treated as audible.
-        if (state is VoiceState.Responding or VoiceState.Acting) _responseAudible = true;
+        if (state is VoiceState.Responding or VoiceState.Speaking) _responseAudible = true;
         State = state;
         Trace(VoiceTraceEvent.StateChanged);
         Changed?.Invoke();
@@ -272,7 +266,7 @@ public sealed partial class BackendVoiceSession : Jalmera.Services.IVoiceSession
             Trace(VoiceTraceEvent.VoiceStart);
             _audio.ConfigureListening(SilenceMilliseconds, ManualFinish);
             _audio.ConfigureOutput(OutputDevice);
-            _run = DirectVoice ? RunRealtimeAsync(caseId, _lifetime.Token) : RunAsync(caseId, _lifetime.Token);
+            _run = DirectVoice ? RunRealtimeAsync(caseId, _lifetime.Token) : ExecuteAsync(caseId, _lifetime.Token);
         }
         finally { Interlocked.Exchange(ref _starting, 0); }
     }

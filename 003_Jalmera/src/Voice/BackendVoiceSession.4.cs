@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Windows.Automation;
-using Jalmera.Native;
 using Jalmera.Services;
 using Jalmera.Voice;
 
@@ -50,10 +49,10 @@ public sealed partial class BackendVoiceSession
                     {
                         var timing = signal is null ? null : new VoiceTraceMetrics(
                             Rms: signal.Rms,
-                            CandidateMs: signal.CandidateMilliseconds,
-                            CaptureMs: signal.CaptureMilliseconds,
-                            VadClassifiedSpeech: signal.ClassifiedSpeech,
-                            SpeechStarted: signal.SpeechStartedTicks,
+                            CandidateMilliseconds: signal.CandidateMilliseconds,
+                            CaptureMilliseconds: signal.CaptureMilliseconds,
+                            ClassifiedSpeech: signal.ClassifiedSpeech,
+                            SpeechStartedTicks: signal.SpeechStartedTicks,
                             NoiseFloor: signal.NoiseFloor,
                             Gate: signal.Gate,
                             PlayedLevel: signal.PlayedLevel);
@@ -72,7 +71,7 @@ public sealed partial class BackendVoiceSession
                                 Trace(VoiceTraceEvent.BargeInIgnored, captureTurn,
                                     captureCurrent ? VoiceTraceReason.RaceFence : VoiceTraceReason.StaleCapture,
                                     metrics: new VoiceTraceMetrics(
-                                    SpeechStarted: speechStarted, LatestTurn: _responseStartedTicks));
+                                    SpeechStartedTicks: speechStarted, ResponseStartedTicks: _responseStartedTicks));
                                 return;
                             }
                             // Re-checks state and epoch under the gate because pause, mute or a
@@ -81,7 +80,7 @@ public sealed partial class BackendVoiceSession
                             if (!_paused && !_muted && !_ready && epoch == Interlocked.Read(ref _captureEpoch) && IsAnswering && _turnId is not null)
                             {
                                 Trace(VoiceTraceEvent.BargeInRequested, null, null, null, null, null, captureTurn);
-                                InterruptResponse(stopPlayback: false, pauseAfter: false, "speech-start", captureTurn);
+                                InterruptResponse(ready: false, stopCapture: false, "speech-start", captureTurn);
                             }
                         }
                     }, value =>
@@ -90,9 +89,9 @@ public sealed partial class BackendVoiceSession
                         // carry its timing.
                         if (value.Event == VoiceTraceEvent.SpeechDetected) { signal = value; return; }
                         Trace(value.Event, captureTurn, metrics: new VoiceTraceMetrics(
-                            Rms: value.Rms, CandidateMs: value.CandidateMilliseconds,
-                            CaptureMs: value.CaptureMilliseconds,
-                            VadClassifiedSpeech: value.ClassifiedSpeech,
+                            Rms: value.Rms, CandidateMilliseconds: value.CandidateMilliseconds,
+                            CaptureMilliseconds: value.CaptureMilliseconds,
+                            ClassifiedSpeech: value.ClassifiedSpeech,
                             InputDevice: InputDevice, OutputDevice: OutputDevice,
                             InputEndpoint: value.InputEndpoint, OutputEndpoint: value.OutputEndpoint,
                             EchoSuppression: value.EchoSuppression,
@@ -100,7 +99,7 @@ public sealed partial class BackendVoiceSession
                             PlayedLevel: value.PlayedLevel));
                     }, capture.Token);
                     var sound = await _recording;
-                    Trace(VoiceTraceEvent.CaptureEnded, captureTurn, metrics: new VoiceTraceMetrics(CaptureMs: captureClock.ElapsedMilliseconds, Bytes: sound.Length));
+                    Trace(VoiceTraceEvent.CaptureEnded, captureTurn, metrics: new VoiceTraceMetrics(CaptureMilliseconds: captureClock.ElapsedMilliseconds, AudioBytes: sound.Length));
                     // Empty sound, a cancelled capture or a changed epoch means the turn is
                     // dropped without being queued.
                     if (sound.Length > 0 && !capture.IsCancellationRequested && epoch == Interlocked.Read(ref _captureEpoch))
@@ -111,7 +110,7 @@ public sealed partial class BackendVoiceSession
                             // answer.
                             if (IsAnswering && captureTurn > Interlocked.Read(ref _traceTurn))
                             {
-                                InterruptResponse(stopPlayback: false, pauseAfter: false, "new-question", captureTurn);
+                                InterruptResponse(ready: false, stopCapture: false, "new-question", captureTurn);
                             }
                         }
                         // TryWrite never waits; a rejected write is traced and the turn is lost.
@@ -212,7 +211,7 @@ public sealed partial class BackendVoiceSession
         }
         // A manual stop halts playback and pauses afterwards; the reason records whether the
         // session was already paused.
-        InterruptResponse(stopPlayback: true, pauseAfter: true, _paused ? "pause" : "manual-stop");
+        InterruptResponse(ready: true, stopCapture: true, _paused ? "pause" : "manual-stop");
         return Task.CompletedTask;
     }
 }

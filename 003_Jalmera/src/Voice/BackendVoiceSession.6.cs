@@ -16,7 +16,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
         => RtTrace(granted ? VoiceTraceEvent.ScreenPermissionGranted
             : VoiceTraceEvent.ScreenPermissionDenied,
             metrics: new VoiceTraceMetrics(
-                caseId: CaseId, source: source, mode: mode, screen: screen));
+                CaseId: CaseId, PermissionSource: source, PermissionMode: mode, Screen: screen));
 
     public string ScreenshotMode { get; private set; } = "once";            // "once" | "always"
     public Func<bool, bool>? AnswerScreenPermission { get; set; }
@@ -139,8 +139,8 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
         var timeline = _timeline;
         if (timeline is null) return;
         var metrics = new VoiceTraceMetrics(
-            sequence: origin.Response.Response, capture: origin.Capture, caseId: origin.Case,
-            turn: origin.Turn?.Id, crop: result);
+            ResponseSequence: origin.Response.Response, CaptureId: origin.Capture, CaseId: origin.Case,
+            TurnId: origin.Turn?.Id, CropResult: result);
         timeline.Write(kind, null, State, VoiceTraceReason.Tool, null, metrics, origin.Session, null, null,
             null, origin.Response.ResponseId, origin.Call);
     }
@@ -282,8 +282,8 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
         // consistent value.
         lock (_rtGate) current = _rtResponseSeq;
         RtTrace(VoiceTraceEvent.StaleEvent, item, scope.ResponseId, reason, new VoiceTraceMetrics(
-            sequence: scope.Response, playback: scope.Playback,
-            check: scope.Check != 0 ? scope.Check : null, current: current));
+            ResponseSequence: scope.Response, PlaybackSequence: scope.Playback,
+            CheckId: scope.Check != 0 ? scope.Check : null, CurrentResponseSequence: current));
     }
 
     private bool PlaybackAudible => _rtAudioStarted && _rtPlayback is { IsCompleted: false };
@@ -312,12 +312,12 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
             {
                 // Only a Renew end loops; the loop also stops on cancellation or if the case
                 // changed meanwhile.
-                if (await RunRealtimeConnectionAsync(caseId, first, cancellationToken) != RealtimeEnd.Renew
+                if (await RealtimeLoopAsync(caseId, cancellationToken, first) != RealtimeEnd.Renew
                     || cancellationToken.IsCancellationRequested || CaseId != caseId) break;
                 first = false;                                      // RENEWAL
                 RealtimeRenewals++;
                 Trace(VoiceTraceEvent.RealtimeRenewed, null, null, null,
-                    new VoiceTraceMetrics(sequence: RealtimeRenewals), null, null);
+                    new VoiceTraceMetrics(Revision: RealtimeRenewals), null, null);
             }
         }
         finally

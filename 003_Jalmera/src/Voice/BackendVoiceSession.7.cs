@@ -5,8 +5,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Channels;
-using Jalmera.Options;
-using Jalmera.Sage;
 using Jalmera.Services;
 
 #nullable enable
@@ -132,7 +130,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
             _rtBarged = true;
         }
         RtTrace(VoiceTraceEvent.LocalBargeIn, null, expected.ResponseId, VoiceTraceReason.Voice,
-            new VoiceTraceMetrics(Rms: rms, PlayedMilliseconds: played,
+            new VoiceTraceMetrics(Rms: rms, PlaybackMilliseconds: (long)played,
                 ResponseSequence: expected.Response, PlaybackSequence: expected.Playback));
         if (InterruptRealtime("speech-start", expected)) return true;
         // If the interrupt did not go through, the flag is cleared so a later check can try again.
@@ -168,7 +166,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
         }
         Send(new { type = "input_audio_buffer.commit" });
         RtTrace(VoiceTraceEvent.TurnForced, null, null, VoiceTraceReason.Other,
-            new VoiceTraceMetrics(DurationMilliseconds: (ticks - speechTicks) * 1000L / Stopwatch.Frequency));
+            new VoiceTraceMetrics(CaptureMilliseconds: (ticks - speechTicks) * 1000L / Stopwatch.Frequency));
         return 0;
     }
 
@@ -328,7 +326,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
             break;
         case "conversation.item.truncated":
             RtTrace(VoiceTraceEvent.ItemTruncated, Str("item_id"), null, null,
-                new VoiceTraceMetrics(InputEndMilliseconds: root.TryGetProperty("audio_end_ms", out var x) ? x.GetInt64() : null));
+                new VoiceTraceMetrics(PlaybackMilliseconds: root.TryGetProperty("audio_end_ms", out var x) ? x.GetInt64() : null));
             Send(new { type = "conversation.item.retrieve", item_id = Str("item_id") });
             break;
         case "conversation.item.retrieved":

@@ -31,9 +31,9 @@ public sealed partial class BackendVoiceSession
                 Send(new { type = "response.cancel", response_id = responseId });
             }
         }
-        RtTrace(VoiceTraceEvent.ResponseCreated, responseId: responseId,
+        RtTrace(VoiceTraceEvent.ResponseCreated, response: responseId,
             reason: cancelled ? VoiceTraceReason.Cancelled : null,
-            metrics: new VoiceTraceMetrics(EpochSeq: seq));
+            metrics: new VoiceTraceMetrics(ResponseSequence: seq));
         // The cancelled response is replaced by a new one if the turn is otherwise ready.
         if (cancelled) CreateResponseIfReady();
     }
@@ -81,9 +81,9 @@ public sealed partial class BackendVoiceSession
             }
             else user.Real = true;
         }
-        RtTrace(VoiceTraceEvent.SpeechStarted, itemId: itemId, responseId: scope.ResponseId,
+        RtTrace(VoiceTraceEvent.SpeechStarted, item: itemId, response: scope.ResponseId,
             metrics: !verify ? null : new VoiceTraceMetrics(
-                EpochSeq: scope.Response, PlaybackSeq: scope.Playback, CheckSeq: scope.Check));
+                ResponseSequence: scope.Response, PlaybackSequence: scope.Playback, CheckId: scope.Check));
         if (verify)
         {
             if (_audio.PausePlayback())
@@ -126,11 +126,11 @@ public sealed partial class BackendVoiceSession
             // An empty window counts as not loud, so missing evidence leans toward echo and
             // resumes playback.
             bool inputStillLoud = inWindow > 0 && loudFraction >= 0.5;
-            RtTrace(VoiceTraceEvent.PostDeliveryEvidence, itemId, responseId: scope.ResponseId,
+            RtTrace(VoiceTraceEvent.PostDeliveryEvidence, itemId, response: scope.ResponseId,
                 reason: inputStillLoud ? VoiceTraceReason.StillLoudAfterPause : VoiceTraceReason.MicrophoneDropped,
                 metrics: new VoiceTraceMetrics(
-                    EpochSeq: scope.Response, PlaybackSeq: scope.Playback,
-                    CheckSeq: scope.Check, AudioFraction: loudFraction));
+                    ResponseSequence: scope.Response, PlaybackSequence: scope.Playback,
+                    CheckId: scope.Check, SpeechFraction: loudFraction));
             bool confirmed, current, owner;
             lock (_rtGate) { confirmed = user.Rejected || user.Real; current = IsCurrent(scope); owner = _rtPauseOwner == scope.Check; }
             if (inputStillLoud && !confirmed)
@@ -161,7 +161,7 @@ public sealed partial class BackendVoiceSession
                 if (confirmed) return;
                 if (backchannel)
                 {
-                    RtTrace(VoiceTraceEvent.EchoRejected, itemId, responseId: scope.ResponseId);
+                    RtTrace(VoiceTraceEvent.EchoRejected, itemId, response: scope.ResponseId);
                     if (current && owner) ResumeIfStillValid(scope);
                     return;
                 }
@@ -191,9 +191,9 @@ public sealed partial class BackendVoiceSession
         {
             lock (_rtGate) if (_rtPausedPlayback == scope.Playback) _rtPausedPlayback = 0;
         }
-        else RtTrace(VoiceTraceEvent.ResumeRejected, responseId: scope.ResponseId,
+        else RtTrace(VoiceTraceEvent.ResumeRejected, response: scope.ResponseId,
             reason: VoiceTraceReason.Cancelled, metrics: new VoiceTraceMetrics(
-                EpochSeq: scope.Response, PlaybackSeq: scope.Playback, CheckSeq: scope.Check));
+                ResponseSequence: scope.Response, PlaybackSequence: scope.Playback, CheckId: scope.Check));
     }
 
     private void OnCommitted(string itemId)

@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using Jalmera.Services;
-using Jalmera.Diagnostics;
-using Jalmera.Voice.TextWaveGlow;
 
 namespace Jalmera.Voice;
 
@@ -45,7 +43,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
 				transcript = "";
 				words = 0;
 			}
-			certainty = EchoMatch.Compare(transcript, reply).Score;
+			certainty = EchoMatch.Compare(transcript, reply).MaxRun;
 			user.Transcript = transcript;
 			user.TranscriptDone = true;
 			// A real item that was nothing but echoed prompt is rejected once; Rejected keeps a
@@ -55,7 +53,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
 				user.Rejected = true;
 				reason = "reject";
 				if (user.Committed)
-					Send(new ConversationItemDeleteEvent("conversation.item.delete", itemId));
+					Send(new { type = "conversation.item.delete", item_id = itemId });
 				// Cancel the reply only if every other item in its turn is already rejected, so
 				// one noisy item never cancels a reply to genuine speech.
 				var turn = _rtTurn; cancelReply = turn is not null && turn.Items.Contains(itemId) &&
@@ -77,7 +75,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
 					user.Rejected = true;
 					reason = "reject";
 					if (user.Committed)
-						Send(new ConversationItemDeleteEvent("conversation.item.delete", itemId));
+						Send(new { type = "conversation.item.delete", item_id = itemId });
 				}
 				else
 				{
@@ -91,15 +89,15 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
 		}
 		if (removedPrompt > 0)
 			RtTrace(VoiceTraceEvent.EchoTranscriptRemoved, itemId, scope.ResponseId, null,
-					new(WordCount: removedPrompt));
+					new(Words: removedPrompt));
 		if (removedImplausible > 0)
 			RtTrace(VoiceTraceEvent.ImplausibleTranscriptCleared, itemId, scope.ResponseId, null,
-					new(WordCount: removedImplausible));
+					new(Words: removedImplausible));
 		RtTrace(VoiceTraceEvent.MicTranscriptCompleted, itemId, scope.ResponseId,
 			reason == "reject" ? VoiceTraceReason.Echo :
 			reason is "late" or "accept" or "stale" ? VoiceTraceReason.Voice : null,
-			new(WordCount: words, CertaintyPercent: certainty,
-				ResponseId: scope.Response == 0 ? null : scope.Response));
+			new(Words: words, MatchedWords: certainty,
+				ResponseSequence: scope.Response == 0 ? null : scope.Response));
 		if (reason == "reject")
 		{
 			RtTrace(VoiceTraceEvent.MicAudioRejected, itemId, scope.ResponseId);

@@ -570,8 +570,8 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
             };
         }
         AnalysisTrace(VoiceTraceEvent.AnalysisStarted, a, VoiceTraceReason.Tool, new VoiceTraceMetrics(
-            request: EchoMatch.Words(request).Length,
-            responseId: origin.Response.Response), origin.Response.ResponseId);
+            Words: EchoMatch.Words(request).Length,
+            ResponseSequence: origin.Response.Response), origin.Response.ResponseId);
         // Running is set only after the start has been traced, and it is set under the gate so
         // readers holding _rtGate see it consistently.
         lock (_rtGate) a.Running = true;
@@ -606,7 +606,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
         // is left in place.
         if (ReferenceEquals(_rtAnalysis, a)) _rtAnalysis = null;
         AnalysisTrace(VoiceTraceEvent.AnalysisEnded, a, reason,
-            new VoiceTraceMetrics(deliveries: a.Added.Count));
+            new VoiceTraceMetrics(Deliveries: a.Added.Count));
         // The model is told the analysis is over, and is told to route the next technical request
         // to diagnose_technical again.
         CloseAnalysisNotes(a, "The technical analysis for «" + a.Request +
@@ -658,7 +658,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
         a.Ended = true;
         _rtAnalysis = null;
         AnalysisTrace(VoiceTraceEvent.AnalysisDelivered, a, VoiceTraceReason.Completed,
-            new VoiceTraceMetrics(responseId: responseSeq));
+            new VoiceTraceMetrics(ResponseSequence: responseSeq));
     }
 
     /// <summary>

@@ -66,6 +66,23 @@ public static partial class CodeMatch
         return codes;
     }
 
+    /// <summary>
+    /// Each code the page prints paired with a reported code of the same ID: an "SPN?" candidate
+    /// matches a printed SPN; the FMI is confirmed when both state the same one and differs when
+    /// both state different ones.
+    /// </summary>
+    public static List<CodeHit> Matches(string page, string technician)
+    {
+        var hits = new List<CodeHit>();
+        var reported = Reported(technician);
+        foreach (var printed in Printed(page))
+            foreach (var r in reported)
+                if (r.Id == printed.Id && (r.Kind == printed.Kind || (r.Kind == "SPN?" && printed.Kind == "SPN")))
+                    hits.Add(new CodeHit(printed, r, r.Fmi is int heard && heard == printed.Fmi,
+                        r.Fmi is int said && printed.Fmi is int shown && said != shown));
+        return hits;
+    }
+
     private static void Add(List<Code> codes, Code c)
     {
         // Equality covers kind, ID and FMI, so "SPN 100" and "SPN 100 FMI 3" are both kept.

@@ -45,3 +45,7 @@ public sealed class EchoFrameDecoder
         return frames;
     }
 }
+
+/// <summary>One 16 kHz mono PCM-16 frame of the echo-cancelled capture; CapturedAtTicks is the
+/// Stopwatch time it was captured, 0 when unknown.</summary>
+public sealed record EchoAudioFrame(byte[] Pcm, bool IsSpeech, long CapturedAtTicks);

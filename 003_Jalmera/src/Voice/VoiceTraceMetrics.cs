@@ -57,7 +57,8 @@ namespace Jalmera.Voice
         string? PermissionMode = null,
         string? Screen = null,
         string? ErrorCode = null,
-        string? Model = null)
+        string? Model = null,
+        int? Deliveries = null)
     {
     }
 }

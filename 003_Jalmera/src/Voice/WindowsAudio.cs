@@ -27,7 +27,7 @@ public sealed class WindowsAudio : IAudioDeviceEngine
     /// Both the request and the native result are traced, so a reset that hangs or fails can be
     /// seen in diagnostics.
     /// </summary>
-    private static void ResetOutput(nint handle, Action<VoiceTraceEvent, VoiceTraceMetrics>? diagnostic) { diagnostic?.Invoke(VoiceTraceEvent.OutputAbortRequested, new(RenderNative: handle != 0)); var value = Native.waveOutReset(handle); diagnostic?.Invoke(VoiceTraceEvent.OutputResetReturned, new(NativeResult: value, RenderNative: handle != 0)); }
+    private static void ResetOutput(nint handle, Action<VoiceTraceEvent, VoiceTraceMetrics>? diagnostic) { diagnostic?.Invoke(VoiceTraceEvent.OutputAbortRequested, new(HandlePresent: handle != 0)); var value = Native.waveOutReset(handle); diagnostic?.Invoke(VoiceTraceEvent.OutputResetReturned, new(NativeResult: value, HandlePresent: handle != 0)); }
     private void StopMicrophone()
     {
         lock (_inputGate)
@@ -203,8 +203,8 @@ public sealed class WindowsAudio : IAudioDeviceEngine
             // With no open device the same two trace events are still emitted, marked as having no
             // native render.
             if (_outputHandle != 0) { ResetOutput(_outputHandle, _outputDiagnostics); return; }
-            _outputDiagnostics?.Invoke(VoiceTraceEvent.OutputAbortRequested, new(RenderNative: false));
-            _outputDiagnostics?.Invoke(VoiceTraceEvent.OutputResetReturned, new(RenderNative: false));
+            _outputDiagnostics?.Invoke(VoiceTraceEvent.OutputAbortRequested, new(HandlePresent: false));
+            _outputDiagnostics?.Invoke(VoiceTraceEvent.OutputResetReturned, new(HandlePresent: false));
         }
     }
     public static IReadOnlyList<AudioDevice> Inputs() => Enumerate(true);
@@ -351,7 +351,7 @@ public sealed class WindowsAudio : IAudioDeviceEngine
                     _outputHandle = device_handle;
                     _outputDiagnostics = diagnostic;
                     ApplyOutputVolume(device_handle);
-                    diagnostic?.Invoke(VoiceTraceEvent.OutputRenderOpened, new(RenderDevice: device));
+                    diagnostic?.Invoke(VoiceTraceEvent.OutputRenderOpened, new(OutputDevice: device));
                     Check(Native.waveOutPrepareHeader(device_handle, buffer.Header, Buffer.HeaderSize));
                     buffer.Prepared = true;
                     Check(Native.waveOutWrite(device_handle, buffer.Header, Buffer.HeaderSize));
@@ -395,7 +395,7 @@ public sealed class WindowsAudio : IAudioDeviceEngine
                         ResetOutput(device_handle, diagnostic);
                         if (buffer.Prepared) Native.waveOutUnprepareHeader(device_handle, buffer.Header, Buffer.HeaderSize);
                         Native.waveOutClose(device_handle);
-                        diagnostic?.Invoke(VoiceTraceEvent.OutputRenderClosed, new(remainingBytes: 0, suppliedBytes: pcm.Length));
+                        diagnostic?.Invoke(VoiceTraceEvent.OutputRenderClosed, new(PendingBuffers: 0, AudioBytes: pcm.Length));
                     }
                 }
                 // A final inactive frame is always sent, even on failure or cancellation, so
@@ -542,7 +542,7 @@ public sealed class WindowsAudio : IAudioDeviceEngine
                                 _outputHandle = device_handle;
                                 _outputDiagnostics = diagnostic;
                                 ApplyOutputVolume(device_handle);
-                                diagnostic?.Invoke(VoiceTraceEvent.OutputRenderOpened, new(RenderDevice: device));
+                                diagnostic?.Invoke(VoiceTraceEvent.OutputRenderOpened, new(OutputDevice: device));
                             }
                             Check(Native.waveOutPrepareHeader(device_handle, buffer.Header, Buffer.HeaderSize));
                             buffer.Prepared = true;
