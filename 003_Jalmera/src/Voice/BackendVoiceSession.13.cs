@@ -427,6 +427,12 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
         }
     }
 
+    /// <summary>Tries per usage report: after each failed one the wait doubles from 2 s.</summary>
+    private const int UsageAttempts = 3;
+
+    /// <summary>A diagnostic line for an attached trace listener.</summary>
+    private static void Log(string message) => System.Diagnostics.Trace.WriteLine(message, "Jalmera.Voice");
+
     /// <summary>One usage batch to the session's backend record.</summary>
     private async Task SendUsageAsync(Guid session, JsonObject body)
     {

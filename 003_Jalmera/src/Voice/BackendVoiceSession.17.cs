@@ -1,4 +1,5 @@
 using System.Net.Http;
+using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -167,4 +168,96 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
             Trace(VoiceTraceEvent.SessionStopped);
         }
     }
+
+    /// <summary>A recorded question displaced by a newer one before it was answered: its WAV and capture epoch.</summary>
+    public event Action<byte[], long>? Rolled;
+
+    /// <summary>Asks the user to let Jalmera see the screen for this turn; the answer is awaited later.</summary>
+    private SensitivePermission RequestScreenshotPermission(CancellationToken token)
+    {
+        Change(VoiceState.AwaitingVisual);
+        return new SensitivePermission(RequestScreenshot(token));
+    }
+
+    /// <summary>
+    /// Sends one turn to the backend and reads its NDJSON events: stages, the partial turn, the
+    /// reply audio (played as it arrives while the turn is still valid) and the final turn, which
+    /// is returned once its audio has played.
+    /// </summary>
+    private async Task<VoiceTurnResponse> SendTurnAsync(VoiceTurnRequest turn, long revision, Func<bool> contextValid,
+        Action<VoiceTurnResponse> onPartial, CancellationToken token)
+    {
+        using var request = Request(HttpMethod.Post, $"sessions/{_session}/turns");
+        request.Headers.Accept.ParseAdd("application/x-ndjson");
+        request.Content = JsonContent.Create(turn);
+        using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
+        if (!response.IsSuccessStatusCode)
+        {
+            var failure = (int)response.StatusCode == 502
+                ? await response.Content.ReadFromJsonAsync<VoiceFailure>(token)
+                : null;
+            throw new VoiceServiceException(failure ?? new VoiceFailure("backend-error", "turn", (int)response.StatusCode));
+        }
+        var web = new JsonSerializerOptions(JsonSerializerDefaults.Web);
+        Channel<byte[]>? audio = null;
+        Task? playing = null;
+        VoiceTurnResponse? done = null;
+        _firstAudioClock.Restart();
+        try
+        {
+            using var lines = new StreamReader(await response.Content.ReadAsStreamAsync(token));
+            while (done is null && await lines.ReadLineAsync(token) is { } line)
+            {
+                if (line.Length == 0) continue;
+                var item = JsonSerializer.Deserialize<VoiceStreamEvent>(line, web) ?? throw new InvalidOperationException("voice-protocol");
+                switch (item.Type)
+                {
+                    case "stage":
+                        ProcessingStage = item.Stage;
+                        Trace(VoiceTraceEvent.ProcessingStage, stage: item.Stage switch
+                        {
+                            "transcription" => VoiceTraceStage.Transcription,
+                            "response" => VoiceTraceStage.Response,
+                            "speech" => VoiceTraceStage.Speech,
+                            _ => VoiceTraceStage.Other,
+                        });
+                        Changed?.Invoke();
+                        break;
+                    case "metadata" when item.Turn is not null:
+                        onPartial(item.Turn);
+                        break;
+                    case "audio" when item.Pcm is { Length: > 0 } pcm && contextValid():
+                        if (audio is null)
+                        {
+                            // The first chunk opens the playback stream; later chunks join it.
+                            audio = Channel.CreateUnbounded<byte[]>(new UnboundedChannelOptions { SingleReader = true });
+                            LastFirstAudioMilliseconds = _firstAudioClock.ElapsedMilliseconds;
+                            ProcessingStage = null;
+                            playing = _audio.PlayStreamAsync(audio.Reader.ReadAllAsync(token), 24000, OutputDevice,
+                                frame => { if (revision == Revision) PlaybackChanged?.Invoke(frame with { Revision = revision }); }, token);
+                            Change(VoiceState.Speaking);
+                        }
+                        audio.Writer.TryWrite(pcm);
+                        break;
+                    case "done" when item.Turn is not null:
+                        done = item.Turn;
+                        break;
+                    case "error":
+                        throw new VoiceServiceException(item.Failure ?? new VoiceFailure("backend-error", "turn"));
+                }
+            }
+        }
+        finally { audio?.Writer.TryComplete(); }
+        // A stream that ends without its final event was cut off by the backend.
+        if (done is null) throw new InvalidOperationException("voice-protocol");
+        if (playing is not null) await playing;
+        if (!done.NoSpeech && !done.NeedsScreenshot && contextValid()) TurnCompleted?.Invoke(done, revision);
+        return done;
+    }
+}
+
+/// <summary>A pending screen-consent question for one turn; the user's yes or no is awaited.</summary>
+public sealed class SensitivePermission(Task<bool> answer)
+{
+    public Task<bool> WaitAsync(CancellationToken token) => answer.WaitAsync(token);
 }

@@ -156,4 +156,14 @@ public sealed partial class BackendVoiceSession : IVoiceSession
         }
         return RealtimeEnd.Stop;
     }
+
+    /// <summary>
+    /// The connection's single sender: writes the queued messages to the socket in order until the
+    /// channel is completed or the connection is cancelled.
+    /// </summary>
+    private static async Task SendOutgoingAsync(IRealtimeTransport transport, ChannelReader<string> outgoing, CancellationToken token)
+    {
+        await foreach (var json in outgoing.ReadAllAsync(token))
+            await transport.SendAsync(json, token);
+    }
 }

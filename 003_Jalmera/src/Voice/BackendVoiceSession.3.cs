@@ -141,6 +141,8 @@ public sealed partial class BackendVoiceSession : Jalmera.Services.IVoiceSession
         _audio.SetOutputVolume(OutputVolume);
     }
     public bool Muted => _muted;
+    /// <summary>A session loop has been started and has not finished yet.</summary>
+    public bool IsRunning => _run is { IsCompleted: false };
     public VoiceState State { get; private set; }
     public Exception? LastError { get; private set; }
     public string? ProcessingStage { get; private set; }
