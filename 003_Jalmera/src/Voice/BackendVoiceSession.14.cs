@@ -695,6 +695,9 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
         public int Reanswers;
         public bool OpenedDocument;
         public int Forwarded;
+        /// <summary>The views and photos the reasoning loop was shown, and the id of the latest.</summary>
+        public Views Vision { get; } = new();
+        public string? Patient;
     }
 
     /// <summary>

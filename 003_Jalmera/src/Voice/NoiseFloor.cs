@@ -41,4 +41,12 @@ public sealed class NoiseFloor
 /// The outcome of a vision pass over the panel: its status, the JSON it produced and, optionally,
 /// the image with its media type.
 /// </summary>
-public sealed record PanelVisionResult(string Status, string Json, byte[]? Image = null, string MediaType = "image/png");
+public sealed record PanelVisionResult(string Status, string Json, byte[]? Image = null, string MediaType = "image/png")
+{
+    public byte[] Bytes => Image ?? [];
+    /// <summary>The status and document anchors, as said after the name of what is shown.</summary>
+    public string Caption => " (" + Status + "): " + Json;
+    public string What => "view";
+    /// <summary>True when the result carries an image to attach.</summary>
+    public Task<bool> GetImageAsync(CancellationToken token) => Task.FromResult(Image is { Length: > 0 });
+}
