@@ -415,7 +415,7 @@ public partial class MainWindow : Window
         // other owner tool goes to KIRA.
         Voice.OwnerCommand = (tool, arguments, words, token) => tool == "owner_dev_task"
             ? Task.Run(() => DevTask(arguments), token)
-            : Kira.OwnerCommandAsync(tool, arguments, words, token);
+            : Kira.OwnerAsync(tool, arguments, words, token);
         Voice.OwnerActive = () => Kira.OwnerActive;
         Voice.OwnerStatus = token => Kira.OwnerStatusAsync(token);
         Voice.KiraConsult = async (question, context, token) =>

@@ -2375,7 +2375,7 @@ public sealed class WorkspacePanel : Window
             : Language.T("Memorias que KIRA usa en este caso", "Memories KIRA uses for this case"), true);
         // With a case, memories come from the case, truck and workshop, leaving out user memories.
         var approved = caseFile is not null
-            ? kira.Relevant(caseFile, includeUser: false).ToArray()
+            ? kira.Relevant(caseFile).Where(m => m.Scope != "user").ToArray()
             : kira.Memories().Where(m => m.Review == "approved"
                 && m.Scope is "workshop" or "user").ToArray();
         if (approved.Length == 0) Text(Language.T("Todavía no hay memorias aprobadas.", "No approved memories yet."));

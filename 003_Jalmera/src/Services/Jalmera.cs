@@ -64,6 +64,9 @@ public sealed class RelayAccessHandler : DelegatingHandler
 {
     private KiraSync kiraSync;
 
+	// The backend answers on loopback and is never followed to another host.
+	public RelayAccessHandler(KiraSync kira) : base(new HttpClientHandler { AllowAutoRedirect = false }) => kiraSync = kira;
+
 	protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
 	{
 		// The access token is only added for loopback requests when signed in.

@@ -117,6 +117,11 @@ public sealed class CaseFile
 
     public override string ToString() =>
         $"{Id.ToString("N")[..8]} · {Description.Split('\n')[0]} · {Truck.Plate}";
+
+    /// <summary>A case as KIRA sends it; null when the element is not an object.</summary>
+    public static CaseFile? FromJson(System.Text.Json.JsonElement json) =>
+        json.ValueKind == System.Text.Json.JsonValueKind.Object
+            ? System.Text.Json.JsonSerializer.Deserialize<CaseFile>(json, LocalJson.Options) : null;
 }
 
 public sealed class CaseAsset

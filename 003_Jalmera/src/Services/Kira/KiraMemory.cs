@@ -36,6 +36,9 @@ public sealed class KiraMemory
     /// Trimming, folding runs of whitespace and lowercasing make "Bad  Pump" and "bad pump" share
     /// one key, so the same fact is kept once.
     /// </summary>
+    /// <summary>The content as one line, as it is shown and said.</summary>
+    public string DisplayText => Regex.Replace(Content.Trim(), @"\s+", " ");
+
     public string Key => Regex.Replace(Content.Trim(), @"\s+", " ").ToLowerInvariant();
 }
 

@@ -23,6 +23,8 @@ public sealed partial class KiraSync : IDisposable
         _statePath = Path.Combine(root, "kira-sync.json");
         _sessionPath = Path.Combine(root, "Secrets", "kira-session.dpapi");
         _logPath = Path.Combine(root, "Diagnostics", "kira-sync.jsonl");
+        _http = new HttpClient(new KiraAccess(this, handler));
+        _techdata = new TechDataClient(this);
         State = LoadState();
         try { Config = KiraConfig.Load(root); }
         catch (Exception e) when (e is InvalidDataException or System.Text.Json.JsonException or IOException)
@@ -50,7 +52,7 @@ public sealed partial class KiraSync : IDisposable
         Changed?.Invoke();
     }
 
-    public async Task SignInAsync(string email, string password, CancellationToken token)
+    public async Task SignInAsync(string email, string password, CancellationToken token = default)
     {
         Keep(await Client().SignInAsync(email, password, token));
         await ChooseWorkshopOrWaitAsync(token);
@@ -70,8 +72,9 @@ public sealed partial class KiraSync : IDisposable
     public Task<bool> SignUpAsync(string email, string password, string language, CancellationToken token)
         => Client().SignUpAsync(email, password, language, token);
 
-    public async Task SignOutAsync(CancellationToken token)
+    public async Task SignOutAsync(CancellationToken token = default)
     {
+        await OwnerLogoutAsync(token);
         if (_session is not null) await Client().SignOutAsync(_session.AccessToken, token);
         _session = null;
         Email = null;
@@ -104,7 +107,7 @@ public sealed partial class KiraSync : IDisposable
         Changed?.Invoke();
     }
 
-    public async Task<IReadOnlyList<KiraWorkshop>> WorkshopsAsync(CancellationToken token)
+    public async Task<IReadOnlyList<KiraWorkshop>> WorkshopsAsync(CancellationToken token = default)
     {
         var client = Client();
         var access = await SessionAsync(token);
@@ -177,6 +180,13 @@ public sealed partial class KiraSync : IDisposable
         int errors = 0;
         bool offline = false;
         string? error = null;
+        // One item's failure is counted here and backs that item off; the rest of the sync goes on.
+        async Task<bool> IsolateAsync(string key, Func<Task> action)
+        {
+            var done = await RetryAsync(key, action);
+            if (done == false) errors++;
+            return done == true;
+        }
         try
         {
             var access = await SessionAsync(token);
@@ -190,7 +200,7 @@ public sealed partial class KiraSync : IDisposable
                 if (State.Cases.TryGetValue(file.Id, out var modified) && modified == file.ModifiedAt) continue;
                 // Each item goes through IsolateAsync, so one failing case, photo or turn is
                 // isolated from the rest of the loop.
-                if (await IsolateAsync("case:" + file.Id, () => PushCaseAsync(client, access, workshop, file, token)))
+                if (await IsolateAsync("case:" + file.Id, () => UploadAsync(client, file, workshop, access, token)))
                 { cases++; Log("case", file.Id.ToString(), "ok"); }
             }
             foreach (var file in _cases.Search("").Where(CanShare))

@@ -237,6 +237,7 @@ public sealed partial class KiraSync : IDisposable
     public void Dispose()
     {
         _client?.Dispose();
+        _http.Dispose();
         _gate.Dispose();
         _refreshGate.Dispose();
     }
@@ -265,9 +266,11 @@ public sealed partial class KiraSync : IDisposable
         string Text(string key) => args[key] is JsonValue v && v.TryGetValue<string>(out var t) ? t.Trim() : "";
         var kind = Text("kind");
         var status = Text("status");
-        var summary = Text("summary");
-        var detail = (args["detail"] as JsonObject ?? new JsonObject()).DeepClone() as JsonObject ?? new JsonObject();
-        var related = (args["related"] as JsonArray ?? new JsonArray()).Select(x => x is JsonValue v && v.TryGetValue<string>(out var t) && Guid.TryParse(t, out var g) ? g : Guid.Empty).Where(g => g != Guid.Empty).ToList();
+        // The voice tool sends its line as "detail", the fields as "fields" and the supporting ids as "evidence".
+        var summary = Text("summary") is { Length: > 0 } line ? line : Text("detail");
+        var fields = args["fields"] as JsonObject ?? args["detail"] as JsonObject;
+        var detail = (fields ?? new JsonObject()).DeepClone() as JsonObject ?? new JsonObject();
+        var related = (args["evidence"] as JsonArray ?? args["related"] as JsonArray ?? new JsonArray()).Select(x => x is JsonValue v && v.TryGetValue<string>(out var t) && Guid.TryParse(t, out var g) ? g : Guid.Empty).Where(g => g != Guid.Empty).ToList();
         Guid? existing = Guid.TryParse(Text("entry_id"), out var e) ? e : null;
         var says = (said ?? "").Trim();
         // Hypotheses, pending items and planned tests are Kira's own; everything else is a
@@ -285,7 +288,7 @@ public sealed partial class KiraSync : IDisposable
                 if (technicianOwned && says.Length < 2)
                     return Outcome("needs-technician-words", "Ask the technician to say it; their own words are recorded with the change.");
                 var updated = UpdateWork(id, status, technicianOwned ? says : null,
-                    args["detail"] is JsonObject ? detail : null,
+                    fields is not null ? detail : null,
                     related.Count > 0 ? related : null, null);
                 return Outcome("recorded", "Updated.", new JsonObject { ["entry_id"] = updated.Id.ToString(), ["kind"] = updated.Kind, ["entry_status"] = updated.Status });
             }

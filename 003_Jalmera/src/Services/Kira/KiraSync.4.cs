@@ -8,7 +8,6 @@ using System.Text.Json.Nodes;
 using System.Net.Http.Json;
 using System.Threading;
 using System.Net.Sockets;
-using Microsoft.AspNetCore.Http;
 /// <summary>KIRA's bridge to the workshop server: case context, knowledge, library search and workshop memory.</summary>
 public sealed partial class KiraSync : IDisposable
 {
@@ -412,16 +411,18 @@ public sealed partial class KiraSync : IDisposable
                 return KnowledgeStatus("library_unavailable", "The saved source page range returned an unusable document.");
         }
         else manual = documentText;
-        var question = root.GetProperty("question").GetString();
-        var outcome = await PostJsonStatusAsync(Endpoint("lana/consult"), new
+        // The knowledge tools ask with their own arguments (kira_connector: query; kira_procedure_next: code
+        // and answers); KIRA reads them with the tool's name.
+        var question = root.TryGetProperty("question", out var asked) ? asked.GetString() : root.GetRawText();
+        var (outcome, code) = await PostJsonStatusAsync(Endpoint("lana/consult"), new
         {
             workshop_id = State.WorkshopId, user_id = State.UserId, case_id = caseId,
-            manual, question,
+            manual, question, tool,
             context = await KiraContextAsync(caseId, token),
-        }, token, out var code);
-        // Only these statuses return the server's own outcome. Everything else becomes the generic
+        }, token);
+        // An answer and these refusals return the server's own outcome. Everything else becomes the generic
         // "library_unavailable" message.
-        if (code is HttpStatusCode.Forbidden or HttpStatusCode.Unauthorized or HttpStatusCode.NotFound
+        if (code is HttpStatusCode.OK or HttpStatusCode.Forbidden or HttpStatusCode.Unauthorized or HttpStatusCode.NotFound
             || (tool == "ask_question_about_supplied_document" && code is HttpStatusCode.ServiceUnavailable))
             return outcome.ToJsonString();
         return KnowledgeStatus("library_unavailable", "KIRA could not finish that library reading now.");
@@ -447,6 +448,8 @@ public sealed partial class KiraSync : IDisposable
     public async Task ReportLibraryGapAsync(string query, JsonObject evidence, Guid? caseId, CancellationToken token)
     {
         if (!SignedIn || State.WorkshopId is null) return;
+        // The voice side hands only what it counted; the outcome this search returned carries the verdict.
+        lock (_stateGate) if (evidence["jalmera_next"] is null && _searched.TryGetValue(query, out var searched)) evidence = searched;
         // A report is sent only when jalmera_next says "allowed" is exactly false. A missing or
         // true value sends nothing.
         if (evidence["jalmera_next"] is not JsonNode next || next["allowed"]?.GetValue<bool>() != false) return;
@@ -555,7 +558,11 @@ public sealed partial class KiraSync : IDisposable
         {
             var parsed = JsonNode.Parse(outcome);
             if (remedies is { } offered && parsed is JsonObject shown) ReportLibraryRemedies(query, offered, shown);
-            return new JsonObject { ["query"] = query, [parsed is JsonArray ? "results" : "outcome"] = parsed }.ToJsonString();
+            // The outcome's own fields (status, results) stay at the top, where the voice side reads them.
+            var report = parsed as JsonObject ?? new JsonObject { ["results"] = parsed };
+            report["query"] = query;
+            lock (_stateGate) { if (_searched.Count >= 50) _searched.Clear(); _searched[query ?? ""] = (JsonObject)report.DeepClone(); }
+            return report.ToJsonString();
         }
         // A query that is not a code is routed only to libraries that cover it. A code goes to
         // every active library.
@@ -638,7 +645,7 @@ public sealed partial class KiraSync : IDisposable
                                 ["allowed"] = false, ["reason"] = "techdata_exclusion",
                                 ["message"] = "This question is already answered: the colleague's prose is shown derived. Do not search another library and do not send a gap report for it.",
                             },
-                            ["rules"] = LibraryRules.DeepClone(),
+                            ["rules"] = LibraryRules,
                         }.ToJsonString();
                     }
                     // A techdata host that was tried but never claimed gets the "not reachable"

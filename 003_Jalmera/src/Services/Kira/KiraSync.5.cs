@@ -5,7 +5,7 @@ public sealed partial class KiraSync : IDisposable
 {
     // One billing round trip: returns the server's status and, when it is a
     // Stripe page, the URL to open.
-    private async Task<(string, string)> RemoteBilled(string route, JsonObject body, CancellationToken token)
+    private async Task<(string, string?)> UrlAsync(string route, JsonObject body, CancellationToken token)
     {
         KiraClient kira = Client();
         string sealed_ = await SessionAsync(token);

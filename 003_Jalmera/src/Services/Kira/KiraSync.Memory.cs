@@ -2,7 +2,6 @@ using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using Jalmera.Interop.Windows;
 
 namespace Jalmera.Services.Kira;
 
@@ -71,7 +70,7 @@ public sealed partial class KiraSync
         return memory;
     }
 
-    public void ReviewMemory(Guid id, bool approve, string? certainty = null)
+    public void ReviewMemory(Guid id, bool approved, string? certainty = null)
         => ChangeMemory(id, m =>
         {
             // Only pending proposals can be reviewed. A rejection archives the note instead of
@@ -81,7 +80,7 @@ public sealed partial class KiraSync
             // Any other certainty value, including null, leaves the current certainty unchanged.
             if (certainty is "fact" or "hypothesis")
                 m.Certainty = certainty;
-            if (approve) m.Review = "approved";
+            if (approved) m.Review = "approved";
             else m.ArchivedAt = _clock();
         });
 
@@ -331,7 +330,7 @@ public sealed partial class KiraSync
     /// Opens owner mode with the workshop's owner password. The password is
     /// never stored or logged. Returns the outcome as a word.
     /// </summary>
-    public async Task<string> OwnerLoginAsync(string password, CancellationToken token)
+    public async Task<string> OwnerLoginAsync(string password, CancellationToken token = default)
     {
         if (!Configured || !SignedIn) return "signed-out";
         var access = await SessionAsync(token);
@@ -363,7 +362,7 @@ public sealed partial class KiraSync
 
     // Signing out of KIRA closes any open owner session first: the token must
     // not outlive the account it belongs to.
-    public async Task OwnerLogoutAsync(CancellationToken token)
+    public async Task OwnerLogoutAsync(CancellationToken token = default)
     {
         string? open;
         lock (_ownerGate) open = _ownerToken;
@@ -531,7 +530,7 @@ public sealed partial class KiraSync
     /// The structured hits of <b>Jalmera's own consultation</b>.
     /// </summary>
     public async Task<LibrarySearchOutcome> SearchLibraryHitsAsync(string query, int max,
-        CancellationToken token)
+        CancellationToken token = default)
     {
         return Publish(await RemoteLibrary(query, max, token));
     }

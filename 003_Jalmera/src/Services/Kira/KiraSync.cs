@@ -78,7 +78,7 @@ public sealed partial class KiraSync : IDisposable
         return "pending";
     }
 
-    public async Task<string> CheckRequestAsync(CancellationToken token)
+    public async Task<string> CheckRequestAsync(CancellationToken token = default)
     {
         var saved = KiraProtected.Read(RequestPath);
         if (saved is null)
@@ -110,7 +110,7 @@ public sealed partial class KiraSync : IDisposable
         Changed?.Invoke();
     }
 
-    public async Task<IReadOnlyList<(long, string, DateTimeOffset)>> NoticesAsync(CancellationToken token)
+    public async Task<IReadOnlyList<(long, string, DateTimeOffset)>> NoticesAsync(CancellationToken token = default)
     {
         var client = Client();
         var notices = await client.RpcAsync("my_notices", new JsonObject(), await SessionAsync(token), token) as JsonArray;
@@ -119,7 +119,7 @@ public sealed partial class KiraSync : IDisposable
             : Array.Empty<(long, string, DateTimeOffset)>();
     }
 
-    public async Task NoticeSeenAsync(long id, CancellationToken token)
+    public async Task NoticeSeenAsync(long id, CancellationToken token = default)
     {
         var client = Client();
         var body = new JsonObject { ["p_id"] = id };
@@ -162,7 +162,7 @@ public sealed partial class KiraSync : IDisposable
         return state;
     }
 
-    public async Task<string> RegisterAsync(string email, string workshop, string language, CancellationToken token)
+    public async Task<string> RegisterAsync(string email, string workshop, string language, CancellationToken token = default)
     {
         var reply = await Client().BillingAsync("register", new JsonObject
         {
@@ -184,13 +184,13 @@ public sealed partial class KiraSync : IDisposable
         return "ok";
     }
 
-    public async Task SendCodeAsync(string email, CancellationToken token)
+    public async Task SendCodeAsync(string email, CancellationToken token = default)
     {
         await Client().SendCodeAsync(email, token);
         Log("code-sent", null, "ok");
     }
 
-    public async Task VerifyCodeAsync(string email, string code, CancellationToken token)
+    public async Task VerifyCodeAsync(string email, string code, CancellationToken token = default)
     {
         Keep(await Client().VerifyCodeAsync(email, code, token));
         try
@@ -231,8 +231,8 @@ public sealed partial class KiraSync : IDisposable
         ["client"] = "Jalmera " + (typeof(KiraSync).Assembly.GetName().Version?.ToString() ?? "?"),
     };
 
-    public Task<(string, string?)> PortalAsync(bool paymentMethod, CancellationToken token)
-        => UrlAsync("portal", paymentMethod
+    public Task<(string, string?)> PortalAsync(bool updatePayment, CancellationToken token)
+        => UrlAsync("portal", updatePayment
             ? new JsonObject { ["flow"] = "payment_method_update" }
             : new JsonObject(), token);
 

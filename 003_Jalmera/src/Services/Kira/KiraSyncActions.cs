@@ -156,7 +156,7 @@ public sealed partial class KiraSync : IDisposable
 
     /// Asks KIRA's billing whether this customer can still attach new cases,
     /// and raises Changed when the refusal state is not the one held before.
-    public async Task<KiraSubscription> CheckAccessAsync(CancellationToken token)
+    public async Task<KiraSubscription> SubscriptionAsync(CancellationToken token = default)
     {
         var client = Client();
         var node = await client.BillingAsync("status", new JsonObject(), await SessionAsync(token), token);

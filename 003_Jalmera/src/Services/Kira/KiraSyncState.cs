@@ -32,6 +32,9 @@ public sealed class KiraSyncState
     /// holding back the rest.
     /// </summary>
     public Dictionary<string, KiraRetry> Retries { get; set; } = []; // "case/phase/item"
+    /// <summary>Cases as KIRA last returned them.</summary>
+    public List<CaseFile> CaseFiles { get; set; } = [];
+    public Guid? CurrentCaseId { get; set; }
 }
 
 public sealed class KiraTurn
@@ -45,6 +48,8 @@ public sealed class KiraTurn
     public string Transcript { get; set; } = "";
     public string Reply { get; set; } = "";
     public string Evidence { get; set; }
+    /// <summary>The kind of the assistant's message row, when the turn has one.</summary>
+    public string? Kind { get; set; }
     public DateTimeOffset CreatedAt { get; set; } = DateTimeOffset.UtcNow;
 }
 
