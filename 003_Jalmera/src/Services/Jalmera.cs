@@ -57,12 +57,41 @@ namespace Jalmera.Services
 				output * price.Output * outputMultiplier) / 1_000_000;
 		}
 
+		/// <summary>
+		/// Appends one JSONL line per reasoning round: the round's id, model, status and usage, its
+		/// web-search calls and its cost in USD (tokens priced by Cost plus WebSearchCallUsd per
+		/// call; null when the model has no rate).
+		/// </summary>
+		public static void Append(string path, JsonObject usage)
+		{
+			var tokens = Cost(usage["usage"] as JsonObject ?? new JsonObject(), usage["model"]?.GetValue<string>());
+			var cost = tokens + WebCalls(usage) * WebSearchCallUsd;
+			var line = new JsonObject
+			{
+				["at"] = DateTimeOffset.UtcNow,
+				["id"] = usage["id"]?.DeepClone(),
+				["model"] = usage["model"]?.DeepClone(),
+				["status"] = usage["status"]?.DeepClone(),
+				["usage"] = usage["usage"]?.DeepClone(),
+				["web_search_calls"] = WebCalls(usage),
+				["cost_usd"] = double.IsNaN(cost) ? null : JsonValue.Create(Math.Round(cost, 6))
+			}.ToJsonString();
+			lock (Gate)
+			{
+				Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+				File.AppendAllText(path, line + "\n");
+			}
+		}
+
 		private static long WebCalls(JsonObject round) => Long(round["web_search_calls"]);
 		private static long Long(JsonNode? node) => node is JsonValue v && v.TryGetValue<long>(out var value) ? value : 0;
 	}
 public sealed class RelayAccessHandler : DelegatingHandler
 {
-    private KiraSync kiraSync;
+    private readonly KiraSync kiraSync;
+
+	/// <summary>The inner handler follows no redirects, like the voice session's own default.</summary>
+	public RelayAccessHandler(KiraSync kira) : base(new HttpClientHandler { AllowAutoRedirect = false }) => kiraSync = kira;
 
 	protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
 	{
@@ -185,6 +214,4 @@ public static class ScreenProgram
 		["capture_id"] = captureId?.ToString()
 	};
 }
-public sealed record ScreenCaptureReference(Guid CaptureId, Guid CaseId, long PermissionRevision, int OriginalWidth, int OriginalHeight, int OverviewWidth, int OverviewHeight, string OriginalSha256);
-public sealed record ScreenCropRequest(Guid CaptureId, int X, int Y, int Width, int Height);
 }

@@ -22,3 +22,9 @@ public sealed record ProgramScreen(
     int Elements,
     IReadOnlyList<string>? Status = null,
     IReadOnlyList<string>? Unavailable = null);
+
+/// <summary>A named value read from a program window; Source is "field" or "table:&lt;caption&gt;".</summary>
+public sealed record ScreenField(string Name, string Value, string? Unit, string Source);
+
+/// <summary>A data grid read from a program window: caption, header cells and rows of cells.</summary>
+public sealed record ScreenTable(string Caption, IReadOnlyList<string> Headers, IReadOnlyList<IReadOnlyList<string>> Rows);
