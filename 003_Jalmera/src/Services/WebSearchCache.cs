@@ -1,3 +1,6 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
 namespace Jalmera.Services;
 
 /// <summary>Durable per-Workshop web-search answer cache.</summary>
@@ -24,6 +27,46 @@ public sealed class WebSearchCache
     /// An injected clock lets tests control time; otherwise UTC now is used.
     /// </summary>
     private DateTimeOffset Now => _clock?.Invoke() ?? DateTimeOffset.UtcNow;
+
+    /// <summary>
+    /// The stored record for the workshop and cleaned query, or null when there is none, it cannot
+    /// be read, or it was fetched more than Validity ago.
+    /// </summary>
+    public JsonObject? Find(string workshop, string query)
+    {
+        var path = PathOf(workshop, query);
+        lock (_gate)
+        {
+            try
+            {
+                if (!File.Exists(path) || JsonNode.Parse(File.ReadAllText(path)) is not JsonObject record) return null;
+                return record["fetched_at"]?.GetValue<DateTimeOffset>() is { } fetched && Now - fetched <= Validity ? record : null;
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException
+                or InvalidOperationException or FormatException)
+            {
+                return null;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Keeps the answer's summary and sources with the time it was fetched, and returns that
+    /// record, the same shape Find gives back.
+    /// </summary>
+    public JsonObject Store(string workshop, string query, JsonObject answer)
+    {
+        var record = new JsonObject
+        {
+            ["query"] = query,
+            ["fetched_at"] = Now,
+            ["summary"] = answer["summary"]?.DeepClone(),
+            ["sources"] = answer["sources"]?.DeepClone() ?? new JsonArray(),
+        };
+        var path = PathOf(workshop, query);
+        lock (_gate) LocalJson.Save(path, record);
+        return record;
+    }
 
     private string PathOf(string workshop, string query)
     {
