@@ -173,14 +173,15 @@ public sealed class AnnotationLayer : FrameworkElement
 		// it describes.
 		foreach (var m in _marks)
 		{
-			if (m.LabelBox is not { } lb) continue;
+			// A callout the label placer gave out is written in its halo box.
+			if ((m.LabelBox ?? (m.HaloBoxes.Count > 0 ? m.HaloBoxes[0] : null)) is not { } lb) continue;
 			var lines = m.LabelLines;
 			if (lines.Count == 0) continue;
 			var box = new Rect(lb.X * w, lb.Y * h, lb.Width * w, lb.Height * h);
 
 			// The leader runs from the nearest point of the box to the tip and ends in
 			// an arrowhead; nothing is drawn when the tip lies inside or at the box.
-			if (m.Tip is { } tip)
+			if ((m.Tip ?? (m.LabelBox is null ? LabelPlacer.Touch(m.Region, new Point(lb.X + lb.Width / 2, lb.Y + lb.Height / 2)) : null)) is { } tip)
 			{
 				var end = new Point(tip.X * w, tip.Y * h);
 				// Clamping the tip into the box gives the box's nearest point; a tip inside the

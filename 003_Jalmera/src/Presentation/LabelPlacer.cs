@@ -60,8 +60,9 @@ public sealed class LabelPlacer
             // almost white, so pale tints of paper stay blank.
             _ink[i] = lum < 150 || (chroma > 60 && lum < 235);
         }
+        // The zones come in page fractions, like the marks they belong to.
         if (taken != null)
-            _taken.AddRange(taken);
+            _taken.AddRange(taken.Select(t => new Rect(t.X * viewWidth, t.Y * viewHeight, t.Width * viewWidth, t.Height * viewHeight)));
         // Example: a 2600-wide view gives a line height of 10; widths under 2080 stay at 8 and
         // over 4160 at 16.
         LineHeight = Math.Clamp(viewWidth / 260.0, 8, 16);
@@ -194,6 +195,19 @@ public sealed class LabelPlacer
                     -1
                 )
         );
+    }
+
+    /// <summary>
+    /// Places a mark's callout beside it, the mark's region and the label both in page
+    /// fractions: the boxes the callout takes, none when the mark has no text to write.
+    /// </summary>
+    public IEnumerable<Rect> Add(PanelMark mark)
+    {
+        var lines = mark.LabelLines;
+        if (lines.Count == 0) return [];
+        var r = mark.Region;
+        var label = Place(new Rect(r.X * _viewW, r.Y * _viewH, r.Width * _viewW, r.Height * _viewH), Measure(lines)).Label;
+        return [new Rect(label.X / _viewW, label.Y / _viewH, label.Width / _viewW, label.Height / _viewH)];
     }
 
     // Proper intersection, not sharing an edge: two arrows meeting at a

@@ -1,4 +1,3 @@
-using System.Windows.Automation;
 using Jalmera.Platform;
 using Jalmera.Voice;
 

@@ -29,6 +29,22 @@ public sealed record PanelMark(
 	Point? Tip = null)
 {
 	/// <summary>
+	/// The boxes the mark's callout takes on the page, in page fractions, as the label placer
+	/// gave them out: the layer writes the callout there, and later labels keep clear of them.
+	/// </summary>
+	public IReadOnlyList<Rect> HaloBoxes { get; init; } = [];
+
+	/// <summary>True when the mark has no callout to place, so it is shown at its target only.</summary>
+	public bool AtTarget { get; init; }
+
+	/// <summary>The callout written on the page for the mark, or null when none was placed.</summary>
+	public string? Bloom => HaloBoxes.Count > 0 && LabelLines.Count > 0 ? string.Join(" · ", LabelLines) : null;
+
+	/// <summary>Whether anything of the mark is drawn on the page: every kind but a note draws
+	/// itself, and a note only its callout.</summary>
+	public bool Drawn => Kind != "note" || Bloom is not null;
+
+	/// <summary>
 	/// The callout text as lines: the tag first, then the note word-wrapped,
 	/// at most four lines in all.
 	/// </summary>
