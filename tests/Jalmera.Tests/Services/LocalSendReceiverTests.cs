@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Jalmera.Services;
 using Xunit;
@@ -16,10 +15,7 @@ public class LocalSendReceiverTests
         var caseId = cases.Create("Freightliner sin arranque").Id;
         var answers = new Queue<bool>([false, true]);
         var asked = new List<IncomingOffer>();
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
+        var port = Loopback.FreePort();
         await using var receiver = new LocalSendReceiver(cases, caseId, (offer, _) =>
         {
             asked.Add(offer);

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using Jalmera.Services;
 using Xunit;
 
@@ -10,13 +9,7 @@ public class NetworkCheckTests
     [Fact]
     public async Task InternetIsVerifiedOnlyByTheConnectTestText()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        using var server = new HttpListener();
-        server.Prefixes.Add($"http://127.0.0.1:{port}/");
-        server.Start();
+        using var server = Loopback.Listen(out var address);
         _ = Task.Run(async () =>
         {
             while (server.IsListening)
@@ -28,11 +21,11 @@ public class NetworkCheckTests
             }
         });
 
-        var verified = await NetworkCheck.CheckAsync(CancellationToken.None, new Uri($"http://127.0.0.1:{port}/ok"));
+        var verified = await NetworkCheck.CheckAsync(CancellationToken.None, new Uri(address + "ok"));
         Assert.True(verified.InternetVerified);
         Assert.Null(verified.Error);
 
-        var portal = await NetworkCheck.CheckAsync(CancellationToken.None, new Uri($"http://127.0.0.1:{port}/portal"));
+        var portal = await NetworkCheck.CheckAsync(CancellationToken.None, new Uri(address + "portal"));
         Assert.False(portal.InternetVerified);
         Assert.Contains("unexpected-content", portal.Error);
         Assert.All(portal.Links, link => Assert.False(IPAddress.IsLoopback(IPAddress.Parse(link.Address))));
