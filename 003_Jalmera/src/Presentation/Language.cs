@@ -1,5 +1,4 @@
 using System.Windows.Automation;
-using Jalmera.Platform;
 using Jalmera.Voice;
 
 namespace Jalmera.Presentation;

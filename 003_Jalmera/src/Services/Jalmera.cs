@@ -93,9 +93,6 @@ public sealed class RelayAccessHandler : DelegatingHandler
 	/// <summary>The inner handler follows no redirects, like the voice session's own default.</summary>
 	public RelayAccessHandler(KiraSync kira) : base(new HttpClientHandler { AllowAutoRedirect = false }) => kiraSync = kira;
 
-	// The backend answers on loopback and is never followed to another host.
-	public RelayAccessHandler(KiraSync kira) : base(new HttpClientHandler { AllowAutoRedirect = false }) => kiraSync = kira;
-
 	protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
 	{
 		// The access token is only added for loopback requests when signed in.
