@@ -51,7 +51,7 @@ public sealed class OpenAiConversationProvider(
         var upstream = new HttpClient(handler, !ReferenceEquals(_handlerFactory, null))
         {
             BaseAddress = _options.RelayBase
-                ?? new Uri("https://api.openai.com/v1/"), Timeout = timeout };
+                ?? _options.ProviderBase, Timeout = timeout };
         // Through the relay the request authenticates with the current KIRA
         // session, never with the provider key.
         string bearer = _options.RelayBase is not null

@@ -347,15 +347,7 @@ public static partial class VoiceBackend
     internal async Task<IResult> WebSearchAsync(Guid id, HttpContext context, CancellationToken token)
     {
       if(!sessions.TryGetValue(id,out Session? session)||session.Expires<=DateTimeOffset.UtcNow) return Results.StatusCode(410);
-      JsonObject? body;
-      try
-      {
-        body=await JsonNode.ParseAsync(context.Request.Body,cancellationToken:token) as JsonObject;
-      }
-      catch(Exception e)when(e is JsonException or Microsoft.AspNetCore.Http.BadHttpRequestException)
-      {
-        return Results.BadRequest();
-      }
+      JsonObject? body=await ReadObjectAsync(context,token);
       if(body?["query"] is not JsonValue value||!value.TryGetValue(out string? query)||string.IsNullOrWhiteSpace(query)||query.Length>300) return Results.BadRequest();
       if(WebQueryFilter.HasPrivatePattern(query)) return Results.Json(new VoiceFailure("private-data","web-search",null,null),statusCode:422);
       try
