@@ -1,0 +1,155 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using Jalmera.Backend;
+using Jalmera.Services;
+using Jalmera.Stubs.Provider;
+using Jalmera.Voice;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace Jalmera.Tests.Voice;
+
+/// <summary>
+/// The client voice session against the real backend (VoiceBackend.Create) and the provider
+/// stand-in, both on loopback; the microphone and the speaker are the test's own engine.
+/// </summary>
+public sealed class BackendVoiceSessionTests : IAsyncLifetime
+{
+    private const string Token = "0123456789abcdef0123456789abcdef01";
+    private readonly List<WebApplication> _apps = [];
+    private readonly Calls _calls = new();
+    private int _backendPort, _providerPort;
+
+    public async Task InitializeAsync()
+    {
+        _providerPort = FreePort();
+        _apps.Add(ProviderStandIn.Create(_providerPort));
+        _backendPort = FreePort();
+        _apps.Add(VoiceBackend.Create(new BackendOptions
+        {
+            ClientToken = Token, Port = _backendPort, ProviderEnabled = true, ProviderKey = "sk-test",
+            ProviderBase = new Uri($"http://127.0.0.1:{_providerPort}/v1/"),
+        }));
+        foreach (var app in _apps) await app.StartAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        foreach (var app in _apps) await app.DisposeAsync();
+    }
+
+    private static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    private BackendVoiceSession Session(TestAudio audio, bool realtime = true) => new(
+        new Uri($"http://127.0.0.1:{_backendPort}/"), () => Token, audio, _calls)
+    {
+        CaseId = Guid.NewGuid(), DirectVoice = realtime,
+        RealtimeAddress = new Uri($"ws://127.0.0.1:{_providerPort}/v1/realtime"),
+    };
+
+    private static async Task<T> Within<T>(Task<T> task) => await task.WaitAsync(TimeSpan.FromSeconds(20));
+
+    [Fact]
+    public async Task RealtimeTurnPlaysTheReplyAndRecordsTheExchange()
+    {
+        var audio = new TestAudio(Speech(1.0));
+        using var session = Session(audio);
+        var completed = new TaskCompletionSource<VoiceTurnResponse>();
+        session.TurnCompleted += (turn, _) => completed.TrySetResult(turn);
+        await session.StartAsync(CancellationToken.None);
+        await audio.Spoken.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        await session.TalkAsync(CancellationToken.None);
+
+        var turn = await Within(completed.Task);
+        // The stand-in transcribes how much audio was appended; it replies to the transcript.
+        Assert.StartsWith("Hablé durante", turn.Transcript);
+        Assert.Equal("Re: " + turn.Transcript, turn.Reply);
+        // The stand-in speaks 60 ms a character: 2,880 bytes of 24 kHz PCM16 each.
+        Assert.Equal(turn.Reply.Length * 2880, audio.PlayedBytes);
+        Assert.Equal(HttpStatusCode.NoContent, await Within(_calls.Status("/exchanges")));
+        await session.CloseSessionAsync();
+        Assert.Equal(VoiceState.Off, session.State);
+    }
+
+    /// <summary>16 kHz PCM16 of a tone, the microphone's speech.</summary>
+    private static byte[] Speech(double seconds)
+    {
+        var pcm = new byte[(int)(seconds * 16000) * 2];
+        for (var n = 0; n < pcm.Length / 2; n++)
+            BitConverter.TryWriteBytes(pcm.AsSpan(n * 2), (short)(6000 * Math.Sin(2 * Math.PI * 220 * n / 16000)));
+        return pcm;
+    }
+
+    /// <summary>The backend calls the session makes, with the status each got.</summary>
+    private sealed class Calls() : DelegatingHandler(new HttpClientHandler())
+    {
+        private readonly ConcurrentDictionary<string, TaskCompletionSource<HttpStatusCode>> _seen = new();
+
+        public Task<HttpStatusCode> Status(string pathEnd) => _seen.GetOrAdd(pathEnd, _ => new()).Task;
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+        {
+            var response = await base.SendAsync(request, token);
+            var path = request.RequestUri!.AbsolutePath;
+            _seen.GetOrAdd(path[path.LastIndexOf('/')..], _ => new()).TrySetResult(response.StatusCode);
+            return response;
+        }
+    }
+
+    /// <summary>
+    /// The test's audio device: its microphone gives the speech in 20 ms frames, then silence; its
+    /// speaker keeps what it is given to play.
+    /// </summary>
+    private sealed class TestAudio(byte[] speech) : IAudioDeviceEngine
+    {
+        private int _played;
+        public TaskCompletionSource Spoken { get; } = new();
+        public int PlayedBytes => _played;
+
+        public async IAsyncEnumerable<EchoAudioFrame> CaptureFramesAsync(int device, [EnumeratorCancellation] CancellationToken token)
+        {
+            for (var at = 0; ; at += 640)
+            {
+                var voiced = at < speech.Length;
+                if (!voiced) Spoken.TrySetResult();
+                yield return new EchoAudioFrame(voiced ? speech[at..Math.Min(speech.Length, at + 640)] : new byte[640], voiced, Stopwatch.GetTimestamp());
+                await Task.Delay(voiced ? 1 : 20, token);
+            }
+        }
+
+        public async Task PlayStreamAsync(IAsyncEnumerable<byte[]> chunks, int sampleRate, int device, Action<PlaybackFrame>? frame, CancellationToken token)
+        {
+            var position = 0L;
+            await foreach (var chunk in chunks.WithCancellation(token))
+            {
+                Interlocked.Add(ref _played, chunk.Length);
+                position += chunk.Length / 48;
+                frame?.Invoke(new PlaybackFrame(true, [], 0, null, position));
+            }
+            frame?.Invoke(new PlaybackFrame(false, [], 0));
+        }
+
+        public Task PlayAsync(byte[] pcm, int sampleRate, int device, Action<PlaybackFrame>? frame, CancellationToken token)
+        {
+            Interlocked.Add(ref _played, pcm.Length);
+            return Task.CompletedTask;
+        }
+
+        public async Task<byte[]> RecordTurnAsync(int device, CancellationToken token)
+        {
+            if (Spoken.TrySetResult()) return WindowsAudio.Wav(speech, 16000);
+            await Task.Delay(Timeout.Infinite, token);
+            return [];
+        }
+
+        public void FinishTurn() { }
+    }
+}
