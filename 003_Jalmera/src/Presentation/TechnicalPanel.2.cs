@@ -51,7 +51,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         // Findings are cleared before the search as well as after it, so a failed search never
         // leaves the previous sensor's findings behind.
         SensorFindings.Clear();
-        var outcome = await _d.Kira.SearchLibraryHitsAsync(sensor, 8);
+        var outcome = await _d.Kira.SearchLibraryHitsAsync(sensor, 8, CancellationToken.None);
         if (outcome.Status != "ok") { Note(_sensors, StatusText(outcome.Status)); return; }
         _sensors.Children.Clear();
         SensorFindings.Clear();

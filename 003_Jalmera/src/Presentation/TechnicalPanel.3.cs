@@ -23,6 +23,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         // failed and why from this list.
         var results = new List<object>();
         var placed = new List<PanelMark>();
+        void Place(PanelMark mark) => placed.Add(mark);
         var render = await HighResolutionAsync(source, 4);
         foreach (var n in a.GetProperty("marks").EnumerateArray())
         {
@@ -155,7 +156,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
                         ? "unchanged" : drawnFrame.Contains(target) ? "reduced"
                         : target.Contains(drawnFrame) ? "expanded" : "adjusted";
                     Place(new PanelMark(kind, Fraction(target, source), null, label, evidence,
-                        Segments: drawn.Parts.Select(p => Fraction(p, source)).ToArray()));
+                        Parts: drawn.Parts.Select(p => Fraction(p, source)).ToArray(), Tag: tag, Note: note));
                     results.Add(new { label, drawn = true, status = "verified and drawn", read = match.Text, box = Box(target),
                         drawn_frame = Box(drawnFrame), method = "complete component confirmed on the original", frame = id,
                         own_cavities = drawn.OwnCavities,
@@ -165,7 +166,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
                 else
                 {
                     target = match.Box; target.Inflate(3, 2);
-                    Place(new PanelMark("highlight", Fraction(target, source), null, label, evidence));
+                    Place(new PanelMark("highlight", Fraction(target, source), null, label, evidence, Tag: tag, Note: note));
                     results.Add(new { label, drawn = true, status = "label verified; component outline NOT confirmed", method = "printed label only",
                         read = match.Text, box = Box(target),
                         basis = "not confirmed: " + drawn.Reason + ". Only the printed label is highlighted: say that its label is marked, never that the whole component is marked." });
@@ -202,7 +203,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
                         target = safe.Value;
                     }
                 }
-                Place(new PanelMark(kind, Fraction(target, source), null, label, evidence));
+                Place(new PanelMark(kind, Fraction(target, source), null, label, evidence, Tag: tag, Note: note));
                 results.Add(new { label, drawn = true, status = "verified and drawn", read = match.Text, box = Box(target),
                     snapped, excluded = excluded.Length > 0 ? excluded : null });
             }

@@ -9,10 +9,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 
 using Jalmera.Platform;
-using Jalmera.Services.Customers;
 using Jalmera.Services.Kira;
-using Jalmera.Services.Paperwork;
-using Jalmera.Services.Shipments;
 
 namespace Jalmera.Presentation;
 
@@ -243,7 +240,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
 
         var terminals = result.Terminals.Select(t =>
         {
-            var at = Normal(tracer.Node(t.Item1));
+            var at = Normal(tracer.Nodes[t.Item1].At);
             string printed = LabelAt(page, new Point(at.X * page.Width, at.Y * page.Height)) ?? "";
             return new
             {
@@ -255,17 +252,17 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         }).ToList();
         var crossings = result.Crossings.Select(c =>
         {
-            var at = Normal(tracer.Node(c.Item1));
+            var at = Normal(tracer.Nodes[c.Item1].At);
             return new { at = new { x = (int)Math.Round(at.X * 100), y = (int)Math.Round(at.Y * 100) }, note = "crossing without a dot: not followed" };
         }).ToList();
         var joins = result.Joins.Select(j =>
         {
-            var at = Normal(tracer.Node(j.Item1));
+            var at = Normal(tracer.Nodes[j.Item1].At);
             return new { at = new { x = (int)Math.Round(at.X * 100), y = (int)Math.Round(at.Y * 100) }, note = "join without a dot: not followed" };
         }).ToList();
         var stops = result.Stops.Select(s =>
         {
-            var at = Normal(tracer.Node(s.Item1));
+            var at = Normal(tracer.Nodes[s.Item1].At);
             return new
             {
                 at = new { x = (int)Math.Round(at.X * 100), y = (int)Math.Round(at.Y * 100) },
@@ -278,7 +275,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         bool partial = stops.Count > 0 || terminals.Any(t => t.label.Length == 0);
 
         var paths = result.Edges
-            .Select(e => tracer.EdgePoints(e).Select(Normal).ToArray())
+            .Select(e => tracer.Edges[e].Pixels.Select(Normal).ToArray())
             .Where(p => p.Length >= 2)
             .ToArray();
         var origin = new Point((startBox.Left + startBox.Width / 2) / page.Width, (startBox.Top + startBox.Height / 2) / page.Height);
@@ -293,8 +290,8 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
             new Point(all.Max(p => p.X), all.Max(p => p.Y)));
 
         var mark = new PanelMark("circuit", region, null, label, candidates[0].Match.Text, null, paths,
-            result.Junctions.Select(n => Normal(tracer.Node(n))).ToArray(),
-            result.Terminals.Select(t => Normal(tracer.Node(t.Item1))).ToArray(),
+            result.Junctions.Select(n => Normal(tracer.Nodes[n].At)).ToArray(),
+            result.Terminals.Select(t => Normal(tracer.Nodes[t.Item1].At)).ToArray(),
             null, null, null, null);
 
         string status = partial ? "partial" : "ok";

@@ -250,7 +250,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
             var (data, mime) = Encode(bitmap);
             // The remembered source holds the image size, which sets the coordinate space that
             // CropForModelAsync later clamps and scales against.
-            var id = Remember(new ViewSource(doc, pane.Page, null, bitmap.PixelWidth, bitmap.PixelHeight, pane));
+            var id = Remember(new ViewSource(doc, pane.Page, null, bitmap.PixelWidth, bitmap.PixelHeight, pane) { Png = data });
             var region = Region(pane.View.VisibleFraction(), bitmap.PixelWidth, bitmap.PixelHeight);
             var json = JsonSerializer.Serialize(new
             {

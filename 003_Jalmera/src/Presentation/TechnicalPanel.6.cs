@@ -239,7 +239,11 @@ public sealed partial class TechnicalPanel : Window, Platform.IVisibleToJalmera
         CaseStore Cases,
         Func<Guid?> CurrentCase,
         UserSettings Settings,
-        Action SaveSettings);
+        Action SaveSettings)
+    {
+        /// <summary>Where documents kept on this computer are found: the data root the cases share.</summary>
+        public CaseStore Documents => Cases;
+    }
 
     public sealed record PageAnalysis(
         CircuitTracer Tracer,

@@ -4,7 +4,11 @@ namespace Jalmera.Services.Kira;
 public sealed record LibraryDocument
     (Guid Id, string Title, string Manufacturer, string DocType, string DocumentNumber, string Revision,
      string? SourceReference, string ModelYears, string? ExtractionNote, int PageCount, bool Shared,
-     byte[]? Pdf, bool AiRestricted = false, bool Local = false);
+     byte[]? Pdf, bool AiRestricted = false, bool Local = false)
+{
+    /// <summary>Where the document's PDF is kept under a documents root, named by its id.</summary>
+    public string RelativePath => System.IO.Path.Combine("library", Id.ToString("N") + ".pdf");
+}
 
 /// <summary>Result of reading one document for display.</summary>
 public sealed record LibraryDocumentOutcome(string Status, LibraryDocument? Document, string? SourceUrl = null);
