@@ -31,9 +31,9 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
             if (kind is not ("box" or "arrow" or "highlight" or "note")) kind = "box";
             var label = n.TryGetProperty("label", out var l) ? l.GetString() ?? "" : "";
             var evidence = n.TryGetProperty("evidence", out var e) ? e.GetString() ?? "" : "";
-            var tag = n.TryGetProperty("tag", out var t) && t.GetString() is { Length: > 0 } s ? s
+            var tag = n.TryGetProperty("note", out var t) && t.GetString() is { Length: > 0 } s ? s
                 : label.Length is > 0 and <= 28 ? label : label.Length > 28 ? label[..26] + "…" : null;
-            var note = n.TryGetProperty("note", out var w) ? w.GetString() : null;
+            var note = n.TryGetProperty("description", out var w) ? w.GetString() : null;
             var region = Region(n, source);
             if (region == null) { results.Add(new { label, drawn = false, status = "rejected", reason = "region outside the view image" }); continue; }
             if (MarkVerifier.Tokens(evidence).Length == 0)
@@ -210,7 +210,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         }
         // With replace, the page's earlier marks are dropped both when placing labels and when
         // storing.
-        var replace = a.TryGetProperty("replace", out var r) && r.GetBoolean();
+        var replace = a.TryGetProperty("clear_previous", out var r) && r.GetBoolean();
         // The marks get their labels where the page leaves room for them.
         var labelled = await WithLabelsAsync(source, placed, replace);
         placed = labelled;

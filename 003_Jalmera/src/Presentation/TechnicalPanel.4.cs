@@ -22,7 +22,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         string? printed = a.TryGetProperty("printed_evidence", out var printedProp) ? printedProp.GetString()?.Trim() : null;
         string? documentSays = a.TryGetProperty("document_says", out var saysProp) ? saysProp.GetString()?.Trim() : null;
         string? words = a.TryGetProperty("_owner_words", out var wordsProp) ? wordsProp.GetString() : null;
-        var conditions = a.TryGetProperty("conditions", out var condProp) && condProp.ValueKind == JsonValueKind.Object
+        var conditions = a.TryGetProperty("applies_when", out var condProp) && condProp.ValueKind == JsonValueKind.Object
             ? JsonNode.Parse(condProp.GetRawText()) as JsonObject
             : new JsonObject();
         // Only these two kinds are recorded, and the statement must be between 10 and 2000

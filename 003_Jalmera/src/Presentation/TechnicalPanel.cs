@@ -149,8 +149,8 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
                 fix = "The face view region must lie inside the view image.",
             });
         var printedView = a.TryGetProperty("printed_view", out var pvValue) ? pvValue.GetString() ?? "" : "";
-        var label = a.TryGetProperty("label", out var lblValue) ? lblValue.GetString() ?? "" : "";
-        var connector = a.TryGetProperty("connector", out var cnValue) ? (cnValue.GetString() ?? "").Trim() : "";
+        var label = a.TryGetProperty("description", out var lblValue) ? lblValue.GetString() ?? "" : "";
+        var connector = a.TryGetProperty("label", out var cnValue) ? (cnValue.GetString() ?? "").Trim() : "";
         // Blank names are dropped, duplicates are merged after the case is normalized, and at most
         // eight cavities are handled per call.
         var targets = a.GetProperty("cavities").EnumerateArray()
