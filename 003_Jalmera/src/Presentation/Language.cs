@@ -1,4 +1,3 @@
-using Jalmera.Platform;
 using Jalmera.Voice;
 
 namespace Jalmera.Presentation;
