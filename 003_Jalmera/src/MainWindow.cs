@@ -61,6 +61,7 @@ public partial class MainWindow : Window
     }
 
     private readonly CancellationTokenSource _lifetime = new();
+    public CancellationToken Lifetime => _lifetime.Token;
     public KiraAutoSync KiraAuto { get; private set; }
     public IncomingOffer? PendingOffer { get; private set; }
     private readonly Jalmera.Platform.BottomBarPlacement _placement;
@@ -944,7 +945,7 @@ public partial class MainWindow : Window
         AutomationProperties.SetAutomationId(_talk, "TalkButton");
         controls.Children.Add(_talk);
         _mute = BarButton("\uE720", Presentation.Language.T("Silenciar micrófono", "Mute microphone"),
-            () => RunAsync(() => Voice.SetMicrophoneMutedAsync(!Voice.Muted)), false);
+            () => RunAsync(() => Voice.SetMicrophoneMutedAsync(!Voice.Muted, _lifetime.Token)), false);
         _mute.FontFamily = IconFont.Family; controls.Children.Add(_mute);
         // Jalmera's own speaker level lives in the bar: wheel adjusts
         // directly (10 points per notch), a click opens the slider.
@@ -1593,7 +1594,7 @@ public partial class MainWindow : Window
         if (_visualRequest is { } request && request.Id == requestId && request.Pending)
         {
             request.Decline();
-            Voice.TraceScreenPermission(false, source, request.Once ? "once" : "session");
+            Voice.TraceScreenPermission(false, source, request.Once ? "once" : "session", null);
         }
     }
 
@@ -1634,7 +1635,7 @@ public partial class MainWindow : Window
         if (!yes)
         {
             request.Decline();
-            Voice.TraceScreenPermission(false, "voice", request.Once ? "once" : "session");
+            Voice.TraceScreenPermission(false, "voice", request.Once ? "once" : "session", null);
             UpdateStatus(); ApplySize();
             return true;
         }

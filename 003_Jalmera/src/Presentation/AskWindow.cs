@@ -42,7 +42,7 @@ public sealed class AskWindow : Window
     public AskWindow(MainWindow main)
     {
         _main = main;
-        Title = Language.T("Escribir a Jalmera", "Write to Jalmera");
+        Title = Presentation.Language.T("Escribir a Jalmera", "Write to Jalmera");
         Width = 520;
         Height = 560;
         MinWidth = 380;
@@ -60,7 +60,7 @@ public sealed class AskWindow : Window
 
         var intro = new TextBlock
         {
-            Text = Language.T(
+            Text = Presentation.Language.T(
                 "Escribe tu pregunta. Puedes adjuntar fotos o un PDF (botón, Ctrl+V o arrastrándolos aquí). Jalmera responde por voz y la respuesta queda escrita abajo.",
                 "Type your question. You can attach photos or a PDF (button, Ctrl+V or drag them here). Jalmera answers by voice and the answer is also written below."),
             TextWrapping = TextWrapping.Wrap,
@@ -94,19 +94,19 @@ public sealed class AskWindow : Window
             BorderBrush = Brushes.SlateGray
         };
         _input.PreviewKeyDown += OnInputKey;
-        AutomationProperties.SetName(_input, Language.T("Pregunta para Jalmera", "Question for Jalmera"));
+        AutomationProperties.SetName(_input, Presentation.Language.T("Pregunta para Jalmera", "Question for Jalmera"));
         AutomationProperties.SetAutomationId(_input, "AskInput");
         footer.Children.Add(_input);
 
         var buttons = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };
         var attach = new Button
         {
-            Content = Language.T("📎 Adjuntar foto o PDF", "📎 Attach photo or PDF"),
+            Content = Presentation.Language.T("📎 Adjuntar foto o PDF", "📎 Attach photo or PDF"),
             Padding = new Thickness(10, 6, 10, 6)
         };
         attach.Click += (_, _) => PickFiles();
         AutomationProperties.SetAutomationId(attach, "AskAttach");
-        _send.Content = Language.T("Enviar a Jalmera", "Send to Jalmera");
+        _send.Content = Presentation.Language.T("Enviar a Jalmera", "Send to Jalmera");
         _send.Click += async (_, _) => await SendAsync();
         AutomationProperties.SetAutomationId(_send, "AskSend");
         DockPanel.SetDock(_send, Dock.Right);
@@ -117,7 +117,7 @@ public sealed class AskWindow : Window
 
         footer.Children.Add(new TextBlock
         {
-            Text = Language.T(
+            Text = Presentation.Language.T(
                 "Enter envía · Shift+Enter nueva línea · Ctrl+V pega una imagen o archivos",
                 "Enter sends · Shift+Enter new line · Ctrl+V pastes an image or files"),
             FontSize = 11,
@@ -206,7 +206,7 @@ public sealed class AskWindow : Window
             catch (ExternalException)
             {
                 // Clipboard briefly held by another program.
-                Status(Language.T("No se pudo leer el portapapeles. Inténtalo otra vez.", "The clipboard could not be read. Try again."));
+                Status(Presentation.Language.T("No se pudo leer el portapapeles. Inténtalo otra vez.", "The clipboard could not be read. Try again."));
                 e.Handled = true;
             }
         }
@@ -217,10 +217,10 @@ public sealed class AskWindow : Window
     {
         var dialog = new Microsoft.Win32.OpenFileDialog
         {
-            Title = Language.T("Adjuntar fotos o PDF para Jalmera", "Attach photos or PDF for Jalmera"),
+            Title = Presentation.Language.T("Adjuntar fotos o PDF para Jalmera", "Attach photos or PDF for Jalmera"),
             Multiselect = true,
-            Filter = Language.T("Fotos y PDF", "Photos and PDF") + "|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff;*.pdf|" +
-                     "PDF|*.pdf|" + Language.T("Imágenes", "Images") + "|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff"
+            Filter = Presentation.Language.T("Fotos y PDF", "Photos and PDF") + "|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff;*.pdf|" +
+                     "PDF|*.pdf|" + Presentation.Language.T("Imágenes", "Images") + "|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff"
         };
         if (dialog.ShowDialog(this) == true)
             AddFiles(dialog.FileNames);
@@ -261,7 +261,7 @@ public sealed class AskWindow : Window
         // linger.
         Status(skipped.Count == 0
             ? ""
-            : Language.T("No adjuntado (solo fotos o PDF, máximo " + MaxPhotos + " fotos): ", "Not attached (photos or PDF only, at most " + MaxPhotos + " photos): ")
+            : Presentation.Language.T("No adjuntado (solo fotos o PDF, máximo " + MaxPhotos + " fotos): ", "Not attached (photos or PDF only, at most " + MaxPhotos + " photos): ")
               + string.Join(", ", skipped));
     }
 
@@ -269,7 +269,7 @@ public sealed class AskWindow : Window
     {
         if (_attachments.Count(a => !a.Pdf) >= MaxPhotos)
         {
-            Status(Language.T($"Máximo {MaxPhotos} fotos por mensaje.", $"At most {MaxPhotos} photos per message."));
+            Status(Presentation.Language.T($"Máximo {MaxPhotos} fotos por mensaje.", $"At most {MaxPhotos} photos per message."));
             return;
         }
         // Freezing makes the bitmap usable from other threads and stops later changes to it; some
@@ -277,7 +277,7 @@ public sealed class AskWindow : Window
         if (bitmap.CanFreeze && !bitmap.IsFrozen) bitmap.Freeze();
         // Pasted images have no file name, so the time of day labels them. Two pastes within the
         // same second get the same label.
-        _attachments.Add(new Attachment(Language.T("Imagen pegada ", "Pasted image ") + DateTime.Now.ToString("HH:mm:ss"), null, bitmap, false));
+        _attachments.Add(new Attachment(Presentation.Language.T("Imagen pegada ", "Pasted image ") + DateTime.Now.ToString("HH:mm:ss"), null, bitmap, false));
         RefreshChips();
         Status("");
     }
@@ -301,7 +301,7 @@ public sealed class AskWindow : Window
                 Content = "×",
                 Padding = new Thickness(6, 0, 6, 0),
                 Margin = new Thickness(6, 0, 0, 0),
-                ToolTip = Language.T("Quitar", "Remove")
+                ToolTip = Presentation.Language.T("Quitar", "Remove")
             };
             remove.Click += (_, _) =>
             {
@@ -330,12 +330,12 @@ public sealed class AskWindow : Window
         var text = _input.Text.Trim();
         if (text.Length == 0 && _attachments.Count == 0)
         {
-            Status(Language.T("Escribe una pregunta o adjunta una foto o un PDF.", "Type a question or attach a photo or a PDF."));
+            Status(Presentation.Language.T("Escribe una pregunta o adjunta una foto o un PDF.", "Type a question or attach a photo or a PDF."));
             return;
         }
         _sending = true;
         _send.IsEnabled = false;
-        Status(Language.T("Preparando…", "Preparing…"));
+        Status(Presentation.Language.T("Preparando…", "Preparing…"));
         // Snapshot taken before any await, so the list being sent cannot change if the user adds
         // or removes chips while the send is in progress.
         var attachments = _attachments.ToArray();
@@ -361,15 +361,15 @@ public sealed class AskWindow : Window
                 await _main.UsePhotoAsync(caseId, lastPhoto.Id, false);
                 // The case keeps showing the LAST photo; more than one arrives here as text, never dropped silently.
                 notes.Add(photoNames.Count == 1
-                    ? Language.T("(Adjunté la foto «" + photoNames[0] + "»: va con este mensaje.)", "(I attached the photo “" + photoNames[0] + "”: it comes with this message.)")
-                    : Language.T($"(Adjunté {photoNames.Count} fotos al caso: {string.Join(", ", photoNames)}. La última va con este mensaje; las demás están en las fotos del caso.)",
+                    ? Presentation.Language.T("(Adjunté la foto «" + photoNames[0] + "»: va con este mensaje.)", "(I attached the photo “" + photoNames[0] + "”: it comes with this message.)")
+                    : Presentation.Language.T($"(Adjunté {photoNames.Count} fotos al caso: {string.Join(", ", photoNames)}. La última va con este mensaje; las demás están en las fotos del caso.)",
                                  $"(I attached {photoNames.Count} photos to the case: {string.Join(", ", photoNames)}. The last one comes with this message; the others are in the case photos.)"));
             }
 
             var pdf = attachments.FirstOrDefault(a => a.Pdf);
             if (pdf != null)
             {
-                Status(Language.T("Abriendo el PDF en el panel técnico…", "Opening the PDF in the technical panel…"));
+                Status(Presentation.Language.T("Abriendo el PDF en el panel técnico…", "Opening the PDF in the technical panel…"));
                 // The PDF is opened on the technical panel.
                 var (state, pages) = await _main.ShowTechnicalPanel().OpenLocalPdfAsync(pdf.Path!);
                 // On a failed PDF open the method returns before sending anything, yet the photos
@@ -378,22 +378,22 @@ public sealed class AskWindow : Window
                 if (state != "ok")
                 {
                     Status(state == "too-large"
-                        ? Language.T("El PDF pesa más de 100 MB; no se adjuntó.", "The PDF is larger than 100 MB; it was not attached.")
-                        : Language.T("Windows no pudo abrir ese PDF; no se adjuntó.", "Windows could not open that PDF; it was not attached."));
+                        ? Presentation.Language.T("El PDF pesa más de 100 MB; no se adjuntó.", "The PDF is larger than 100 MB; it was not attached.")
+                        : Presentation.Language.T("Windows no pudo abrir ese PDF; no se adjuntó.", "Windows could not open that PDF; it was not attached."));
                     // The attachments and text are left in place so the user can remove the PDF
                     // and retry; finally still re-enables the button.
                     return;
                 }
-                notes.Add(Language.T($"(Adjunté el PDF «{pdf.Name}», {pages} páginas. Está abierto en el panel técnico, página 1: míralo en el panel para responder.)", $"(I attached the PDF “{pdf.Name}”, {pages} pages. It is open in the technical panel, page 1: look at it on the panel to answer.)"));
+                notes.Add(Presentation.Language.T($"(Adjunté el PDF «{pdf.Name}», {pages} páginas. Está abierto en el panel técnico, página 1: míralo en el panel para responder.)", $"(I attached the PDF “{pdf.Name}”, {pages} pages. It is open in the technical panel, page 1: look at it on the panel to answer.)"));
             }
 
             // With attachments but no text, a default request is sent so the message is never
             // empty; the empty-and-nothing-attached case was already rejected above.
-            var question = text.Length > 0 ? text : Language.T("Analiza lo que adjunté.", "Analyze what I attached.");
+            var question = text.Length > 0 ? text : Presentation.Language.T("Analiza lo que adjunté.", "Analyze what I attached.");
             // Notes follow the question on their own lines. For example, the question "¿Qué es?"
             // with two photos becomes the question, then one note line.
             var message = notes.Count == 0 ? question : question + "\n" + string.Join("\n", notes);
-            Status(Language.T("Enviando a Jalmera…", "Sending to Jalmera…"));
+            Status(Presentation.Language.T("Enviando a Jalmera…", "Sending to Jalmera…"));
             var outcome = await _main.Voice.SendTypedAsync(message, CancellationToken.None);
             // Any outcome other than "ok" leaves input and attachments untouched, so a resend
             // needs no re-attaching. Unknown outcomes fall through to the generic connection
@@ -402,25 +402,25 @@ public sealed class AskWindow : Window
             {
                 Status(outcome switch
                 {
-                    "paused" => Language.T("La conversación está en pausa. Reanúdala en la barra y vuelve a enviar.", "The conversation is paused. Resume it on the bar and send again."),
-                    "not-realtime" => Language.T("Esta conexión de voz no admite preguntas escritas.", "This voice connection does not accept typed questions."),
-                    _ => Language.T("Jalmera no pudo abrir la conversación. Revisa la conexión y vuelve a enviar.", "Jalmera could not open the conversation. Check the connection and send again.")
+                    "paused" => Presentation.Language.T("La conversación está en pausa. Reanúdala en la barra y vuelve a enviar.", "The conversation is paused. Resume it on the bar and send again."),
+                    "not-realtime" => Presentation.Language.T("Esta conexión de voz no admite preguntas escritas.", "This voice connection does not accept typed questions."),
+                    _ => Presentation.Language.T("Jalmera no pudo abrir la conversación. Revisa la conexión y vuelve a enviar.", "Jalmera could not open the conversation. Check the connection and send again.")
                 });
                 return;
             }
 
             // The log shows the user's own text, or the default question when none was typed,
             // never the appended notes.
-            AddLine(Language.T("Tú", "You"), text.Length > 0 ? text : question, attachments.Select(a => a.Name).ToArray(), Brushes.LightSkyBlue);
+            AddLine(Presentation.Language.T("Tú", "You"), text.Length > 0 ? text : question, attachments.Select(a => a.Name).ToArray(), Brushes.LightSkyBlue);
             _input.Clear();
             _attachments.Clear();
             RefreshChips();
-            Status(Language.T("Enviado. Jalmera está respondiendo…", "Sent. Jalmera is answering…"));
+            Status(Presentation.Language.T("Enviado. Jalmera está respondiendo…", "Sent. Jalmera is answering…"));
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or InvalidOperationException or UnauthorizedAccessException
                                         or NotSupportedException or HttpRequestException)
         {
-            Status(Language.Error(ex));
+            Status(Presentation.Language.Error(ex));
         }
         finally
         {

@@ -43,13 +43,68 @@ public sealed class WorkspacePanel : Window
     private DateTimeOffset _lastRequestCheck;
     private string _legalNote = "";
 
+    /// <summary>
+    /// The page frame: Home and Close above the page title and the case label, then the page body,
+    /// which scrolls. Reload fills the texts of each page.
+    /// </summary>
+    public WorkspacePanel(MainWindow main)
+    {
+        _main = main;
+        Width = 660;
+        Height = 580;
+        Background = Backdrop.Brush;
+        Foreground = Brushes.WhiteSmoke;
+        FontFamily = new FontFamily("Segoe UI");
+        FontSize = 14;
+
+        var root = new DockPanel { Margin = new Thickness(12) };
+        var header = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
+        _back = new Button { Padding = new Thickness(10, 4, 10, 4) };
+        _back.Click += OnBackClick;
+        DockPanel.SetDock(_back, Dock.Left);
+        header.Children.Add(_back);
+        _close = new Button { Padding = new Thickness(10, 4, 10, 4) };
+        _close.Click += OnCloseClick;
+        DockPanel.SetDock(_close, Dock.Right);
+        header.Children.Add(_close);
+        _title = new TextBlock
+        {
+            FontSize = 18,
+            FontWeight = FontWeights.SemiBold,
+            Foreground = Brushes.WhiteSmoke,
+            VerticalAlignment = VerticalAlignment.Center,
+            TextTrimming = TextTrimming.CharacterEllipsis,
+            Margin = new Thickness(10, 0, 10, 0)
+        };
+        header.Children.Add(_title);
+        DockPanel.SetDock(header, Dock.Top);
+        root.Children.Add(header);
+        _case = new TextBlock { FontSize = 12, Foreground = Brushes.Aquamarine, Margin = new Thickness(0, 0, 0, 10) };
+        DockPanel.SetDock(_case, Dock.Top);
+        root.Children.Add(_case);
+        _scroll = new ScrollViewer
+        {
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
+            Content = _body = new StackPanel { Margin = new Thickness(0, 0, 8, 0) }
+        };
+        root.Children.Add(_scroll);
+        Content = root;
+
+        // The panel is placed beside the bar once it has its handle, and again when its DPI changes.
+        SourceInitialized += OnPlacementChanged;
+        DpiChanged += OnPlacementChanged;
+        KeyDown += OnKeyDown;
+        Closing += OnClosing;
+    }
+
     // Every visible time of the billing pages spells out the machine this workshop uses.
     private static string When(DateTimeOffset? at) =>
         at is { } a
             ? a.ToLocalTime().ToString(
-                  Language.Code == "en" ? "dddd, MMMM d, yyyy 'at' h:mm tt" : "dddd d 'de' MMMM 'de' yyyy, HH:mm",
-                  CultureInfo.GetCultureInfo(Language.Code == "en" ? "en-US" : "es-MX")) +
-              Language.T(" (hora de este equipo)", " (this computer's time)")
+                  Presentation.Language.Code == "en" ? "dddd, MMMM d, yyyy 'at' h:mm tt" : "dddd d 'de' MMMM 'de' yyyy, HH:mm",
+                  CultureInfo.GetCultureInfo(Presentation.Language.Code == "en" ? "en-US" : "es-MX")) +
+              Presentation.Language.T(" (hora de este equipo)", " (this computer's time)")
             : "—";
 
     // ── subscription -----------------------------------------------------------
@@ -60,15 +115,15 @@ public sealed class WorkspacePanel : Window
         if (!KiraConfiguration()) return;
         if (!kira.SignedIn)
         {
-            Text(Language.T("Crea tu cuenta o entra con tu correo para ver tu suscripción.",
+            Text(Presentation.Language.T("Crea tu cuenta o entra con tu correo para ver tu suscripción.",
                 "Create your account or sign in with your email to see your subscription."));
-            Nav(Row(), Language.T("Crear cuenta o entrar", "Create account or sign in"), "login");
+            Nav(Row(), Presentation.Language.T("Crear cuenta o entrar", "Create account or sign in"), "login");
             return;
         }
-        Text(Language.T("Plan mensual KIRA · USD $39.99 al mes · renovación automática",
+        Text(Presentation.Language.T("Plan mensual KIRA · USD $39.99 al mes · renovación automática",
             "KIRA monthly plan · USD $39.99 per month · automatic renewal"), true);
         if (_billingNote.Length > 0) Text(_billingNote);
-        var status = Text(Language.T("Comprobando con KIRA…", "Checking with KIRA…"));
+        var status = Text(Presentation.Language.T("Comprobando con KIRA…", "Checking with KIRA…"));
         var box = new StackPanel();
         _body.Children.Add(box);
         // The check runs after this method returns so the page appears at once with "Checking with
@@ -80,14 +135,14 @@ public sealed class WorkspacePanel : Window
             try { subscription = await kira.SubscriptionAsync(); }
             catch (KiraException error)
             {
-                status.Text = Language.T("No se pudo comprobar el estado de tu suscripción ahora mismo",
+                status.Text = Presentation.Language.T("No se pudo comprobar el estado de tu suscripción ahora mismo",
                                   "Your subscription status could not be checked right now") +
                               " (" + KiraError(error) +
-                              Language.T("). Esto no significa que no tengas suscripción.",
+                              Presentation.Language.T("). Esto no significa que no tengas suscripción.",
                                   "). This does not mean you have no subscription.");
                 // The retry button goes into the async box, not the body, so it sits under the
                 // status line where the failure is reported.
-                AsyncButton(Row(box), Language.T("Volver a comprobar", "Check again"),
+                AsyncButton(Row(box), Presentation.Language.T("Volver a comprobar", "Check again"),
                     () => { Reload(); return Task.CompletedTask; });
                 return;
             }
@@ -95,10 +150,10 @@ public sealed class WorkspacePanel : Window
             // must not draw subscription details into whatever page now owns the body.
             if (Page != "subscription") return;
             status.Text = (subscription.Environment == "test"
-                              ? Language.T("[Modo de prueba de Stripe: no hay cobros reales] ", "[Stripe test mode: no real charges] ")
+                              ? Presentation.Language.T("[Modo de prueba de Stripe: no hay cobros reales] ", "[Stripe test mode: no real charges] ")
                               : "") +
-                          Language.T("Cuenta: ", "Account: ") + (subscription.Email ?? "—") + " · " +
-                          Language.T("Taller: ", "Workshop: ") + (subscription.Workshop ?? "—");
+                          Presentation.Language.T("Cuenta: ", "Account: ") + (subscription.Email ?? "—") + " · " +
+                          Presentation.Language.T("Taller: ", "Workshop: ") + (subscription.Workshop ?? "—");
             SubscriptionDetails(box, subscription);
             // A subscription that already grants access makes any running payment watch pointless,
             // so it is stopped here too and not only by the timer.
@@ -133,27 +188,27 @@ public sealed class WorkspacePanel : Window
         // The access line is shared by several branches: exempt accounts never depend on billing,
         // and a known AccessUntil adds the end date, e.g. "Service: active until Friday…".
         var access = s.Exempt
-            ? Language.T("Cuenta de administración: el servicio no depende de una suscripción.",
+            ? Presentation.Language.T("Cuenta de administración: el servicio no depende de una suscripción.",
                 "Administration account: the service does not depend on a subscription.")
-            : !s.AccessOpen ? Language.T("Servicio: detenido", "Service: stopped")
-            : Language.T("Servicio: activo", "Service: active") +
-              (s.AccessUntil is { } until ? Language.T(" hasta el ", " until ") + When(until) : "");
+            : !s.AccessOpen ? Presentation.Language.T("Servicio: detenido", "Service: stopped")
+            : Presentation.Language.T("Servicio: activo", "Service: active") +
+              (s.AccessUntil is { } until ? Presentation.Language.T(" hasta el ", " until ") + When(until) : "");
         switch (s.State)
         {
             case "active":
-                Line(box, Language.T("Estado: activa", "Status: active"), true);
-                Line(box, Language.T("Próximo cobro: ", "Next charge: ") + When(s.PeriodEnd) + " · USD $39.99");
+                Line(box, Presentation.Language.T("Estado: activa", "Status: active"), true);
+                Line(box, Presentation.Language.T("Próximo cobro: ", "Next charge: ") + When(s.PeriodEnd) + " · USD $39.99");
                 Line(box, access);
                 Manage(box, s, allowCancel: true);
                 break;
             case "canceling":
-                Line(box, Language.T("Estado: cancelada · no se volverá a cobrar",
+                Line(box, Presentation.Language.T("Estado: cancelada · no se volverá a cobrar",
                     "Status: cancelled · you will not be charged again"), true);
-                Line(box, Language.T("Mantienes el servicio hasta el ", "You keep the service until ") +
-                          When(s.EndsAt) + Language.T(". Ese día termina.", ". It ends that day."));
+                Line(box, Presentation.Language.T("Mantienes el servicio hasta el ", "You keep the service until ") +
+                          When(s.EndsAt) + Presentation.Language.T(". Ese día termina.", ". It ends that day."));
                 Line(box, access);
                 Manage(box, s, allowCancel: false);
-                Line(box, Language.T("Si cambias de opinión, puedes renovarla desde «Gestionar " +
+                Line(box, Presentation.Language.T("Si cambias de opinión, puedes renovarla desde «Gestionar " +
                                      "método de pago y recibos» antes de esa fecha.",
                     "If you change your mind, you can renew it from «Manage payment method and " +
                     "receipts» before that date."));
@@ -162,8 +217,8 @@ public sealed class WorkspacePanel : Window
             // charge succeeds, so both offer retry and payment-method update.
             case "past_due":
             case "unpaid":
-                Line(box, Language.T("Estado: pago rechazado", "Status: payment declined"), true);
-                Line(box, Language.T("El último cobro no se pudo hacer y el servicio está detenido " +
+                Line(box, Presentation.Language.T("Estado: pago rechazado", "Status: payment declined"), true);
+                Line(box, Presentation.Language.T("El último cobro no se pudo hacer y el servicio está detenido " +
                                      "hasta que se pague. Actualiza el método de pago o reintenta el pago.",
                     "The last charge could not be made and the service is stopped until it is paid. " +
                     "Update the payment method or retry the payment."));
@@ -172,9 +227,9 @@ public sealed class WorkspacePanel : Window
                     var buttons = Row(box);
                     // Retrying a payment arms the watch because success is only known when KIRA
                     // reports open access, not when the browser page opens.
-                    Open(buttons, Language.T("Reintentar el pago", "Retry the payment"),
+                    Open(buttons, Presentation.Language.T("Reintentar el pago", "Retry the payment"),
                         t => _main.Kira.RetryPaymentAsync(t), watch: true);
-                    Open(buttons, Language.T("Actualizar método de pago", "Update payment method"),
+                    Open(buttons, Presentation.Language.T("Actualizar método de pago", "Update payment method"),
                         t => _main.Kira.PortalAsync(updatePayment: true, t));
                 }
                 Manage(box, s, allowCancel: true);
@@ -182,16 +237,16 @@ public sealed class WorkspacePanel : Window
             // An incomplete payment gets only the complete-payment action; there is no management
             // row because nothing is running yet.
             case "incomplete":
-                Line(box, Language.T("Estado: pago sin completar", "Status: payment not completed"), true);
-                Line(box, Language.T("El pago necesita confirmarse. Hasta que Stripe lo confirme a KIRA, " +
+                Line(box, Presentation.Language.T("Estado: pago sin completar", "Status: payment not completed"), true);
+                Line(box, Presentation.Language.T("El pago necesita confirmarse. Hasta que Stripe lo confirme a KIRA, " +
                                      "el servicio no se activa.",
                     "The payment needs to be confirmed. Until Stripe confirms it to KIRA, the service " +
                     "is not active."));
-                Open(Row(box), Language.T("Completar el pago", "Complete the payment"),
+                Open(Row(box), Presentation.Language.T("Completar el pago", "Complete the payment"),
                     t => _main.Kira.RetryPaymentAsync(t), watch: true);
                 break;
             case "paused":
-                Line(box, Language.T("Estado: en pausa", "Status: paused"), true);
+                Line(box, Presentation.Language.T("Estado: en pausa", "Status: paused"), true);
                 Line(box, access);
                 Manage(box, s, allowCancel: false);
                 break;
@@ -202,17 +257,17 @@ public sealed class WorkspacePanel : Window
                 else
                 {
                     Line(box, s.State == "none"
-                        ? Language.T("Estado: sin suscripción", "Status: no subscription")
-                        : Language.T("Estado: terminada", "Status: ended") +
+                        ? Presentation.Language.T("Estado: sin suscripción", "Status: no subscription")
+                        : Presentation.Language.T("Estado: terminada", "Status: ended") +
                           (s.EndedAt is { } e ? " · " + When(e) : ""), true);
                     // Open access with an end date but no subscription means access granted
                     // outside billing; the text tells the user that subscribing now starts billing
                     // today rather than after that date.
                     if (s.AccessOpen && s.AccessUntil is { } revocable)
-                        Line(box, Language.T("Tu acceso actual fue aprobado por el administrador hasta el ",
+                        Line(box, Presentation.Language.T("Tu acceso actual fue aprobado por el administrador hasta el ",
                                       "Your current access was approved by the administrator until ") +
                                   When(revocable) +
-                                  Language.T(". Puedes suscribirte ya; el cobro mensual empieza hoy.",
+                                  Presentation.Language.T(". Puedes suscribirte ya; el cobro mensual empieza hoy.",
                                       ". You can subscribe now; monthly billing starts today."));
                     else Line(box, access);
                     // A suspended or cancelled workshop cannot pay, so the sign-up form is
@@ -235,8 +290,8 @@ public sealed class WorkspacePanel : Window
     /// </summary>
     private void BeforeSubscribing(StackPanel box)
     {
-        Line(box, Language.T("Antes de contratar", "Before subscribing"), true);
-        Line(box, Language.T(
+        Line(box, Presentation.Language.T("Antes de contratar", "Before subscribing"), true);
+        Line(box, Presentation.Language.T(
             "• Importe: USD $39.99 al mes. Stripe muestra el total exacto antes de pagar; " +
             "KIRA no calcula impuestos adicionales en este momento.\n" +
             "• Periodicidad: mensual, con renovación automática el mismo día de cada mes " +
@@ -254,16 +309,16 @@ public sealed class WorkspacePanel : Window
             "you confirm.\n" +
             "• Refunds: no refund policy has been published yet.\n" +
             "• Uninstalling Jalmera does not cancel the subscription."));
-        Nav(Row(box), Language.T("Leer los términos completos", "Read the full terms"), "legal");
+        Nav(Row(box), Presentation.Language.T("Leer los términos completos", "Read the full terms"), "legal");
         // Both boxes start unticked; consent must be an explicit action each time this page is
         // drawn.
-        var terms = Consent(box, Language.T(
+        var terms = Consent(box, Presentation.Language.T(
             "He leído y acepto los Términos del servicio KIRA (versión 2026-11-05.3, 5 de noviembre de 2026).",
             "I have read and accept the KIRA Terms of Service (version 2026-11-05.3, 5 de noviembre de 2026; Spanish text)."));
-        var renewal = Consent(box, Language.T(
+        var renewal = Consent(box, Presentation.Language.T(
             "Acepto que la suscripción se renueve automáticamente cada mes por USD $39.99 hasta que la cancele.",
             "I agree that the subscription renews automatically every month for USD $39.99 until I cancel it."));
-        var pay = Open(Row(box), Language.T("Suscribirme · USD $39.99 al mes", "Subscribe · USD $39.99 per month"),
+        var pay = Open(Row(box), Presentation.Language.T("Suscribirme · USD $39.99 al mes", "Subscribe · USD $39.99 per month"),
             t => _main.Kira.CheckoutAsync(terms.IsChecked == true, renewal.IsChecked == true, t), watch: true);
         // The button also depends on _busy, so it is not re-enabled by a tick while another action
         // is running.
@@ -277,7 +332,7 @@ public sealed class WorkspacePanel : Window
         }
         // Applies the initial state once, so the button starts disabled with both boxes unticked.
         refresh();
-        Line(box, Language.T(
+        Line(box, Presentation.Language.T(
             "Para pagar tienes que marcar las dos casillas. Se abre la página de pago " +
             "segura de Stripe; Jalmera no ve ni guarda los datos de tu tarjeta. KIRA guarda " +
             "la versión de los términos que aceptaste y la fecha. El servicio se activa " +
@@ -311,10 +366,10 @@ public sealed class WorkspacePanel : Window
         // Accounts that KIRA says cannot manage billing get no management row at all.
         if (!s.CanManage) return;
         var row = Row(box);
-        Open(row, Language.T("Gestionar método de pago y recibos", "Manage payment method and receipts"),
+        Open(row, Presentation.Language.T("Gestionar método de pago y recibos", "Manage payment method and receipts"),
             t => _main.Kira.PortalAsync(updatePayment: false, t));
         if (allowCancel)
-            Button(row, Language.T("Cancelar suscripción", "Cancel subscription"), () => CancelForm(box, s), help: null);
+            Button(row, Presentation.Language.T("Cancelar suscripción", "Cancel subscription"), () => CancelForm(box, s), help: null);
     }
 
     /// <summary>Opens a Stripe page in the browser. Opening a page never counts as payment — only
@@ -329,35 +384,35 @@ public sealed class WorkspacePanel : Window
             var (state, url) = await get(CancellationToken.None);
             switch (state)
             {
-                case "terms-required": _billingNote = Language.T("Para contratar tienes que aceptar los términos y la renovación automática marcando las dos casillas. No se abrió ningún pago.", "To subscribe you must accept the terms and automatic renewal by ticking both boxes. No payment was opened."); Reload(); return;
-                case "terms-outdated": _billingNote = Language.T("Los términos de KIRA cambiaron y este Jalmera muestra una versión anterior. Actualiza Jalmera antes de contratar. No se abrió ningún pago.", "KIRA's terms changed and this Jalmera shows an older version. Update Jalmera before subscribing. No payment was opened."); Reload(); return;
-                case "already-active": _billingNote = Language.T("Ya tienes una suscripción activa: no se creó otra.", "You already have an active subscription: no new one was created."); Reload(); return;
+                case "terms-required": _billingNote = Presentation.Language.T("Para contratar tienes que aceptar los términos y la renovación automática marcando las dos casillas. No se abrió ningún pago.", "To subscribe you must accept the terms and automatic renewal by ticking both boxes. No payment was opened."); Reload(); return;
+                case "terms-outdated": _billingNote = Presentation.Language.T("Los términos de KIRA cambiaron y este Jalmera muestra una versión anterior. Actualiza Jalmera antes de contratar. No se abrió ningún pago.", "KIRA's terms changed and this Jalmera shows an older version. Update Jalmera before subscribing. No payment was opened."); Reload(); return;
+                case "already-active": _billingNote = Presentation.Language.T("Ya tienes una suscripción activa: no se creó otra.", "You already have an active subscription: no new one was created."); Reload(); return;
                 // payment-pending with no page to open is reported the same as nothing-to-pay;
                 // with a URL it falls through and opens that page.
                 case "payment-pending" when url is null:
-                case "nothing-to-pay": _billingNote = Language.T("No hay ningún pago pendiente que abrir ahora mismo.", "There is no pending payment to open right now."); Reload(); return;
-                case "access-blocked": _billingNote = Language.T("El administrador suspendió o canceló este taller: no se puede pagar hasta que lo reactive.", "The administrator suspended or cancelled this workshop: payment is not possible until it is reactivated."); Reload(); return;
-                case "exempt": _billingNote = Language.T("Esta cuenta no necesita suscripción.", "This account does not need a subscription."); Reload(); return;
-                case "no-customer": _billingNote = Language.T("Todavía no hay datos de pago que gestionar.", "There are no payment details to manage yet."); Reload(); return;
+                case "nothing-to-pay": _billingNote = Presentation.Language.T("No hay ningún pago pendiente que abrir ahora mismo.", "There is no pending payment to open right now."); Reload(); return;
+                case "access-blocked": _billingNote = Presentation.Language.T("El administrador suspendió o canceló este taller: no se puede pagar hasta que lo reactive.", "The administrator suspended or cancelled this workshop: payment is not possible until it is reactivated."); Reload(); return;
+                case "exempt": _billingNote = Presentation.Language.T("Esta cuenta no necesita suscripción.", "This account does not need a subscription."); Reload(); return;
+                case "no-customer": _billingNote = Presentation.Language.T("Todavía no hay datos de pago que gestionar.", "There are no payment details to manage yet."); Reload(); return;
             }
             // Any state not handled above that still has no URL is reported as an invalid answer
             // rather than opening an empty address.
-            if (url is null) { _billingNote = Language.T("KIRA no devolvió una página de Stripe válida. Inténtalo de nuevo.", "KIRA did not return a valid Stripe page. Try again."); Reload(); return; }
+            if (url is null) { _billingNote = Presentation.Language.T("KIRA no devolvió una página de Stripe válida. Inténtalo de nuevo.", "KIRA did not return a valid Stripe page. Try again."); Reload(); return; }
             // UseShellExecute hands the URL to the system's default browser; without it the URL
             // would be treated as a program name.
             try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
             catch (Exception error) when (error is InvalidOperationException or System.ComponentModel.Win32Exception)
-            { _billingNote = Language.T("No se pudo abrir el navegador.", "The browser could not be opened."); Reload(); return; }
+            { _billingNote = Presentation.Language.T("No se pudo abrir el navegador.", "The browser could not be opened."); Reload(); return; }
             // The note is set before Reload or StartPaymentWatch redraws the page, so the redrawn
             // page shows it.
             _billingNote = watch
-                ? Language.T("Se abrió la página de Stripe en tu navegador. Cuando termines, vuelve " +
+                ? Presentation.Language.T("Se abrió la página de Stripe en tu navegador. Cuando termines, vuelve " +
                              "aquí: Jalmera comprueba solo con KIRA si el pago quedó confirmado. Si " +
                              "cancelas allí, puedes retomarlo con el mismo botón; no se duplica nada.",
                     "Stripe's page opened in your browser. When you finish, come back here: Jalmera " +
                     "checks with KIRA by itself whether the payment was confirmed. If you cancel " +
                     "there, you can resume with the same button; nothing is duplicated.")
-                : Language.T("Se abrió el portal de Stripe en tu navegador. Al volver, este estado se actualiza.",
+                : Presentation.Language.T("Se abrió el portal de Stripe en tu navegador. Al volver, este estado se actualiza.",
                     "Stripe's portal opened in your browser. When you come back, this status updates.");
             // Only payment pages start the watch; the portal just reloads, since its changes show
             // on the next check.
@@ -431,7 +486,7 @@ public sealed class WorkspacePanel : Window
             // confirmed payment.
             if (!subscription.AccessOpen) return;
             StopPaymentWatch();
-            _billingNote = Language.T("Pago confirmado por Stripe a KIRA. El servicio está activo.",
+            _billingNote = Presentation.Language.T("Pago confirmado por Stripe a KIRA. El servicio está activo.",
                 "Payment confirmed by Stripe to KIRA. The service is active.");
             // The main window is told to resync so the rest of the app sees the new access state
             // too.
@@ -453,12 +508,12 @@ public sealed class WorkspacePanel : Window
         // The box is cleared so the confirmation form replaces the subscription details instead of
         // being added below them.
         box.Children.Clear();
-        Line(box, Language.T("Cancelar la suscripción", "Cancel the subscription"), true);
+        Line(box, Presentation.Language.T("Cancelar la suscripción", "Cancel the subscription"), true);
         // The period end shown here comes from the subscription read when the page was drawn.
-        Line(box, Language.T("No se volverá a cobrar. Mantienes el servicio hasta el ",
+        Line(box, Presentation.Language.T("No se volverá a cobrar. Mantienes el servicio hasta el ",
                       "You will not be charged again. You keep the service until ") + When(s.PeriodEnd) +
-                  Language.T(". Para confirmar, escribe el correo de tu cuenta.", ". To confirm, type your account email."));
-        var label = Line(box, Language.T("Correo de la cuenta", "Account email"));
+                  Presentation.Language.T(". Para confirmar, escribe el correo de tu cuenta.", ". To confirm, type your account email."));
+        var label = Line(box, Presentation.Language.T("Correo de la cuenta", "Account email"));
         var email = new TextBox { MinHeight = 34, Margin = new Thickness(0, -5, 0, 12), MaxLength = 254 };
         AutomationProperties.SetName(email, label.Text);
         box.Children.Add(email);
@@ -466,23 +521,23 @@ public sealed class WorkspacePanel : Window
         // rebuilding the form.
         var result = Line(box, "");
         var row = Row(box);
-        AsyncButton(row, Language.T("Confirmar la cancelación", "Confirm cancellation"), async () =>
+        AsyncButton(row, Presentation.Language.T("Confirmar la cancelación", "Confirm cancellation"), async () =>
         {
             var (state, end) = await _main.Kira.CancelAsync(email.Text);
             switch (state)
             {
                 // Only success leaves the form; the end date returned by KIRA is stored in the
                 // note for the redrawn page.
-                case "ok": _billingNote = Language.T("Cancelación confirmada. No se volverá a cobrar. Mantienes el servicio hasta el ", "Cancellation confirmed. You will not be charged again. You keep the service until ") + When(end) + "."; Reload(); return;
+                case "ok": _billingNote = Presentation.Language.T("Cancelación confirmada. No se volverá a cobrar. Mantienes el servicio hasta el ", "Cancellation confirmed. You will not be charged again. You keep the service until ") + When(end) + "."; Reload(); return;
                 // A mismatch keeps the form and the typed email so the user can correct it.
-                case "email-mismatch": result.Text = Language.T("Ese no es el correo de esta cuenta. No se canceló nada.", "That is not this account's email. Nothing was cancelled."); return;
-                case "no-subscription": result.Text = Language.T("No hay una suscripción que cancelar.", "There is no subscription to cancel."); return;
+                case "email-mismatch": result.Text = Presentation.Language.T("Ese no es el correo de esta cuenta. No se canceló nada.", "That is not this account's email. Nothing was cancelled."); return;
+                case "no-subscription": result.Text = Presentation.Language.T("No hay una suscripción que cancelar.", "There is no subscription to cancel."); return;
                 // Unknown states show the raw code, so nothing KIRA answers is dropped silently.
-                default: result.Text = Language.T("No se pudo cancelar: ", "Could not cancel: ") + state; return;
+                default: result.Text = Presentation.Language.T("No se pudo cancelar: ", "Could not cancel: ") + state; return;
             }
         });
         // "Do not cancel" only redraws; nothing was sent.
-        Button(row, Language.T("No cancelar", "Do not cancel"), Reload);
+        Button(row, Presentation.Language.T("No cancelar", "Do not cancel"), Reload);
     }
 
     public string Page { get; private set; } = "home";
@@ -546,10 +601,10 @@ public sealed class WorkspacePanel : Window
         // Clearing the handler here pairs with the page builders: only the case details page sets
         // it again while drawing.
         _saveEdits = null;
-        _back.Content = Language.T("Inicio", "Home");
-        _close.Content = Language.T("Recoger panel", "Close panel");
-        _back.ToolTip = Language.T("Volver a Inicio", "Back to Home");
-        _close.ToolTip = Language.T("Conservar la barra y recoger este panel", "Keep the bar and close this panel");
+        _back.Content = Presentation.Language.T("Inicio", "Home");
+        _close.Content = Presentation.Language.T("Recoger panel", "Close panel");
+        _back.ToolTip = Presentation.Language.T("Volver a Inicio", "Back to Home");
+        _close.ToolTip = Presentation.Language.T("Conservar la barra y recoger este panel", "Keep the bar and close this panel");
         _case.Text = _main.CaseLabel;
         _case.TextTrimming = TextTrimming.CharacterEllipsis;
         _case.TextWrapping = TextWrapping.NoWrap;
@@ -588,27 +643,27 @@ public sealed class WorkspacePanel : Window
                 default: PendingPage(); break; // knowledge-update stays the only service that may honestly be pending
             }
         }
-        catch (Exception error) { Text(Language.Error(error)); }
+        catch (Exception error) { Text(Presentation.Language.Error(error)); }
     }
 
     private string PageTitle() => Page switch
     {
-        "cases" => Language.T("Casos", "Cases"),
-        "case" => Language.T("Datos del caso", "Case details"),
-        "photos" => Language.T("Fotos e imágenes", "Photos and images"),
-        "phone" => Language.T("Celular · LocalSend", "Phone · LocalSend"),
+        "cases" => Presentation.Language.T("Casos", "Cases"),
+        "case" => Presentation.Language.T("Datos del caso", "Case details"),
+        "photos" => Presentation.Language.T("Fotos e imágenes", "Photos and images"),
+        "phone" => Presentation.Language.T("Celular · LocalSend", "Phone · LocalSend"),
         "capture" => "Screenshot",
-        "voice" => Language.T("Voz y sonido", "Voice and sound"),
-        "connection" => Language.T("Conexión", "Connection"),
-        "settings" => Language.T("Ajustes", "Settings"),
-        "account" or "profile" => Language.T("Mi cuenta", "My account"),
-        "login" or "register" or "access-request" => Language.T("Cuenta de KIRA", "KIRA account"),
-        "payments" or "invoices" or "subscription" => Language.T("Mi suscripción", "My subscription"),
-        "app-update" => Language.T("Actualizar aplicación", "Update application"),
-        "knowledge-update" => Language.T("Actualizar conocimiento", "Update knowledge"),
-        "legal" => Language.T("Legal y privacidad", "Legal and privacy"),
-        "memory" => Language.T("Memoria de KIRA", "KIRA memory"),
-        _ => Language.T("Asistencia Jalmera", "Jalmera assistance")
+        "voice" => Presentation.Language.T("Voz y sonido", "Voice and sound"),
+        "connection" => Presentation.Language.T("Conexión", "Connection"),
+        "settings" => Presentation.Language.T("Ajustes", "Settings"),
+        "account" or "profile" => Presentation.Language.T("Mi cuenta", "My account"),
+        "login" or "register" or "access-request" => Presentation.Language.T("Cuenta de KIRA", "KIRA account"),
+        "payments" or "invoices" or "subscription" => Presentation.Language.T("Mi suscripción", "My subscription"),
+        "app-update" => Presentation.Language.T("Actualizar aplicación", "Update application"),
+        "knowledge-update" => Presentation.Language.T("Actualizar conocimiento", "Update knowledge"),
+        "legal" => Presentation.Language.T("Legal y privacidad", "Legal and privacy"),
+        "memory" => Presentation.Language.T("Memoria de KIRA", "KIRA memory"),
+        _ => Presentation.Language.T("Asistencia Jalmera", "Jalmera assistance")
     };
 
     /// <summary>
@@ -714,47 +769,47 @@ public sealed class WorkspacePanel : Window
     private bool NeedsCase()
     {
         if (_main.CurrentCase is not null) return false;
-        Text(Language.T("Elige o crea un caso para mantener las imágenes y los datos en el camión correcto.",
+        Text(Presentation.Language.T("Elige o crea un caso para mantener las imágenes y los datos en el camión correcto.",
             "Choose or create a case to keep images and data with the correct truck."));
-        Nav(Row(), Language.T("Ir a Casos", "Go to Cases"), "cases");
+        Nav(Row(), Presentation.Language.T("Ir a Casos", "Go to Cases"), "cases");
         return true;
     }
 
     private void Home()
     {
-        Text(Language.T("Para talleres, técnicos independientes y camioneros. No necesitas tener un taller.",
+        Text(Presentation.Language.T("Para talleres, técnicos independientes y camioneros. No necesitas tener un taller.",
             "For workshops, independent technicians and truck drivers. Owning a workshop is not required."));
         var row = Row();
-        Nav(row, Language.T("Casos", "Cases"), "cases");
-        Nav(row, Language.T("Fotos", "Photos"), "photos");
+        Nav(row, Presentation.Language.T("Casos", "Cases"), "cases");
+        Nav(row, Presentation.Language.T("Fotos", "Photos"), "photos");
         Nav(row, "Screenshot", "capture");
-        Nav(row, Language.T("Voz y sonido", "Voice and sound"), "voice");
+        Nav(row, Presentation.Language.T("Voz y sonido", "Voice and sound"), "voice");
         row = Row();
-        Nav(row, Language.T("Mi cuenta", "My account"), "account");
+        Nav(row, Presentation.Language.T("Mi cuenta", "My account"), "account");
         // Workshop editions do not show Connection on Home; they reach it from Settings.
-        if (!Deployment.Current.Workshop) Nav(row, Language.T("Conexión", "Connection"), "connection");
-        Nav(row, Language.T("Ajustes", "Settings"), "settings");
-        Nav(row, Language.T("Legal y privacidad", "Legal and privacy"), "legal");
-        Text(Language.T("Tus casos se guardan en esta computadora. KIRA será el servicio privado que administrará Jalmera; todavía no está conectado.",
+        if (!Deployment.Current.Workshop) Nav(row, Presentation.Language.T("Conexión", "Connection"), "connection");
+        Nav(row, Presentation.Language.T("Ajustes", "Settings"), "settings");
+        Nav(row, Presentation.Language.T("Legal y privacidad", "Legal and privacy"), "legal");
+        Text(Presentation.Language.T("Tus casos se guardan en esta computadora. KIRA será el servicio privado que administrará Jalmera; todavía no está conectado.",
             "Cases are saved on this computer. KIRA will be the private service that manages Jalmera; it is not connected yet."));
-        Text(Language.T("Jalmera observa y orienta. No pulsa botones, escribe en otros programas ni cambia parámetros del camión.",
+        Text(Presentation.Language.T("Jalmera observa y orienta. No pulsa botones, escribe en otros programas ni cambia parámetros del camión.",
             "Jalmera observes and guides. It does not click buttons, type in other programs or change truck parameters."));
-        Text(Language.T("Datos locales: ", "Local data: ") + _main.SettingsStore.Root);
+        Text(Presentation.Language.T("Datos locales: ", "Local data: ") + _main.SettingsStore.Root);
     }
 
     private void Cases()
     {
         // Case creation uses an async button so creating and selecting happen as one action
         // guarded by _busy.
-        Text(Language.T("Un caso por asistencia y camión. Al cambiar de caso se detienen voz, captura automática y recepción del celular.",
+        Text(Presentation.Language.T("Un caso por asistencia y camión. Al cambiar de caso se detienen voz, captura automática y recepción del celular.",
             "One case per assistance session and truck. Switching cases stops voice, automatic capture and phone reception."));
-        var description = Field(Language.T("Descripción del caso nuevo · obligatoria", "New case description · required"), multiline: true);
-        AsyncButton(Row(), Language.T("Crear y seleccionar caso", "Create and select case"), async () =>
+        var description = Field(Presentation.Language.T("Descripción del caso nuevo · obligatoria", "New case description · required"), multiline: true);
+        AsyncButton(Row(), Presentation.Language.T("Crear y seleccionar caso", "Create and select case"), async () =>
         {
             var created = _main.Cases.Create(description.Text);
             await _main.SelectCaseAsync(created.Id);
         });
-        var search = Field(Language.T("Buscar por descripción, notas, matrícula o VIN", "Search description, notes, plate or VIN"));
+        var search = Field(Presentation.Language.T("Buscar por descripción, notas, matrícula o VIN", "Search description, notes, plate or VIN"));
         var list = new StackPanel();
         _body.Children.Add(list);
         void refresh()
@@ -773,13 +828,13 @@ public sealed class WorkspacePanel : Window
             if (matches.Count == 0)
                 list.Children.Add(new TextBlock
                 {
-                    Text = Language.T("No hay casos coincidentes.", "No matching cases."),
+                    Text = Presentation.Language.T("No hay casos coincidentes.", "No matching cases."),
                     Margin = new Thickness(0, 5, 0, 10)
                 });
             if (matches.Count > 100)
-                list.Children.Add(new TextBlock { Text = Language.T("Mostrando 100 casos. Afina la búsqueda.", "Showing 100 cases. Refine your search.") });
+                list.Children.Add(new TextBlock { Text = Presentation.Language.T("Mostrando 100 casos. Afina la búsqueda.", "Showing 100 cases. Refine your search.") });
             if (_main.Cases.ReadErrors.Count > 0)
-                list.Children.Add(new TextBlock { Text = Language.T("No se pudieron leer algunos casos. Sus archivos se conservaron.", "Some cases could not be read. Their files were preserved.") });
+                list.Children.Add(new TextBlock { Text = Presentation.Language.T("No se pudieron leer algunos casos. Sus archivos se conservaron.", "Some cases could not be read. Their files were preserved.") });
         }
         // Each keystroke redraws only the list, not the page, so the search field keeps focus.
         search.TextChanged += (_, _) => refresh();
@@ -799,29 +854,29 @@ public sealed class WorkspacePanel : Window
         // fresh, clean form.
         var dirty = false;
         var row = Row();
-        Nav(row, Language.T("Fotos", "Photos"), "photos");
+        Nav(row, Presentation.Language.T("Fotos", "Photos"), "photos");
         Nav(row, "Screenshot", "capture");
-        Nav(row, Language.T("Otros casos", "Other cases"), "cases");
-        if (_main.Kira.Configured) Nav(row, Language.T("Memoria de KIRA", "KIRA memory"), "memory");
-        AsyncButton(row, Language.T("Cerrar caso", "Close case"), () => _main.CloseCaseAsync());
+        Nav(row, Presentation.Language.T("Otros casos", "Other cases"), "cases");
+        if (_main.Kira.Configured) Nav(row, Presentation.Language.T("Memoria de KIRA", "KIRA memory"), "memory");
+        AsyncButton(row, Presentation.Language.T("Cerrar caso", "Close case"), () => _main.CloseCaseAsync());
 
-        var description = Field(Language.T("Descripción · obligatoria", "Description · required"), c.Description, multiline: true);
-        Text(Language.T("Datos del camión · todos opcionales", "Truck details · all optional"), true);
+        var description = Field(Presentation.Language.T("Descripción · obligatoria", "Description · required"), c.Description, multiline: true);
+        Text(Presentation.Language.T("Datos del camión · todos opcionales", "Truck details · all optional"), true);
         var vin = Field("VIN", c.Truck.Vin);
-        var plate = Field(Language.T("Matrícula · opcional", "License plate · optional"), c.Truck.Plate);
-        var model = Field(Language.T("Marca y modelo · opcionales", "Make and model · optional"), c.Truck.MakeModel);
-        var year = Field(Language.T("Año · opcional", "Year · optional"), c.Truck.Year);
-        var engine = Field(Language.T("Motor · opcional", "Engine · optional"), c.Truck.Engine);
-        var mileage = Field(Language.T("Kilometraje / millas · opcional", "Mileage · optional"), c.Truck.Mileage);
-        var notes = Field(Language.T("Notas", "Notes"), c.Notes, multiline: true);
-        var status = Text(Language.T("Guardado localmente", "Saved locally"));
+        var plate = Field(Presentation.Language.T("Matrícula · opcional", "License plate · optional"), c.Truck.Plate);
+        var model = Field(Presentation.Language.T("Marca y modelo · opcionales", "Make and model · optional"), c.Truck.MakeModel);
+        var year = Field(Presentation.Language.T("Año · opcional", "Year · optional"), c.Truck.Year);
+        var engine = Field(Presentation.Language.T("Motor · opcional", "Engine · optional"), c.Truck.Engine);
+        var mileage = Field(Presentation.Language.T("Kilometraje / millas · opcional", "Mileage · optional"), c.Truck.Mileage);
+        var notes = Field(Presentation.Language.T("Notas", "Notes"), c.Notes, multiline: true);
+        var status = Text(Presentation.Language.T("Guardado localmente", "Saved locally"));
 
         // Any change in any field marks the form dirty; the text is not checked until save.
         foreach (var box in new[] { description, vin, plate, model, year, engine, mileage, notes })
             box.TextChanged += (_, _) =>
             {
                 dirty = true;
-                status.Text = Language.T("Cambios pendientes. Se guardarán al salir de este panel.",
+                status.Text = Presentation.Language.T("Cambios pendientes. Se guardarán al salir de este panel.",
                     "Unsaved changes. They will be saved when you leave this panel.");
             };
         // Returns false when saving throws, which FlushEdits passes on to stop navigation or
@@ -845,32 +900,32 @@ public sealed class WorkspacePanel : Window
                     },
                     notes.Text);
                 dirty = false;
-                status.Text = Language.T("Guardado localmente", "Saved locally");
+                status.Text = Presentation.Language.T("Guardado localmente", "Saved locally");
                 // The header label is refreshed because the saved description or truck data may
                 // change how the case is labelled.
                 _case.Text = _main.CaseLabel;
                 return true;
             }
-            catch (Exception error) { status.Text = Language.Error(error); return false; }
+            catch (Exception error) { status.Text = Presentation.Language.Error(error); return false; }
         };
         var actions = Row();
-        Button(actions, Language.T("Guardar caso", "Save case"), () => _saveEdits());
-        Button(actions, Language.T("Exportar caso (.zip)", "Export case (.zip)"), () =>
+        Button(actions, Presentation.Language.T("Guardar caso", "Save case"), () => _saveEdits());
+        Button(actions, Presentation.Language.T("Exportar caso (.zip)", "Export case (.zip)"), () =>
         {
             // Exporting first saves, so the zip holds the values on screen; a failed save stops
             // the export.
             if (!_saveEdits()) return;
             var dialog = new SaveFileDialog
             {
-                Title = Language.T("Exportar este caso", "Export this case"),
+                Title = Presentation.Language.T("Exportar este caso", "Export this case"),
                 FileName = $"Jalmera-{id.ToString("N").Substring(0, 8)}.zip",
                 Filter = "ZIP|*.zip",
                 DefaultExt = ".zip"
             };
             if (dialog.ShowDialog(this) == true)
             {
-                _main.Cases.Export(id, dialog.FileName, Language.T("Caso Jalmera", "Jalmera case"));
-                status.Text = Language.T("Caso exportado con sus imágenes originales y metadatos de rotación.",
+                _main.Cases.Export(id, dialog.FileName, Presentation.Language.T("Caso Jalmera", "Jalmera case"));
+                status.Text = Presentation.Language.T("Caso exportado con sus imágenes originales y metadatos de rotación.",
                     "Case exported with original images and rotation metadata.");
             }
         });
@@ -894,12 +949,12 @@ public sealed class WorkspacePanel : Window
         }
         else if (_photo is not null) _photo = null;
         var row = Row();
-        Button(row, Language.T("Subir foto", "Upload photo"), () =>
+        Button(row, Presentation.Language.T("Subir foto", "Upload photo"), () =>
         {
             var dialog = new OpenFileDialog
             {
-                Title = Language.T("Seleccionar fotos para este caso", "Select photos for this case"),
-                Filter = Language.T("Imágenes", "Images") + "|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff",
+                Title = Presentation.Language.T("Seleccionar fotos para este caso", "Select photos for this case"),
+                Filter = Presentation.Language.T("Imágenes", "Images") + "|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff",
                 Multiselect = true
             };
             if (dialog.ShowDialog(this) != true) return;
@@ -912,33 +967,33 @@ public sealed class WorkspacePanel : Window
             foreach (var file in dialog.FileNames)
             {
                 try { _main.Cases.Import(caseId, file, "photo", null); imported++; }
-                catch (Exception error) { rejected.Add(Path.GetFileName(file) + ": " + Language.Error(error)); }
+                catch (Exception error) { rejected.Add(Path.GetFileName(file) + ": " + Presentation.Language.Error(error)); }
             }
             // Reload first, then the result lines, so the messages appear below the refreshed grid
             // instead of being cleared.
             Reload();
-            Text(Language.T("Importadas: ", "Imported: ") + imported);
+            Text(Presentation.Language.T("Importadas: ", "Imported: ") + imported);
             foreach (var reason in rejected) Text(reason);
         });
-        Button(row, Language.T("Pegar imagen", "Paste image"), () =>
+        Button(row, Presentation.Language.T("Pegar imagen", "Paste image"), () =>
         {
             var image = Clipboard.ContainsImage() ? Clipboard.GetImage() : null;
             if (image is null)
             {
-                Text(Language.T("El portapapeles no contiene una imagen.", "The clipboard does not contain an image."));
+                Text(Presentation.Language.T("El portapapeles no contiene una imagen.", "The clipboard does not contain an image."));
                 return;
             }
             _main.SaveCapture(image, caseId, "clipboard");
             Reload();
         });
-        Nav(row, Language.T("Conectar celular", "Connect phone"), "phone");
-        Nav(row, Language.T("Datos del caso", "Case details"), "case");
-        Text(Language.T("Selecciona una miniatura para ampliar, girar, guardar una copia o quitarla del caso. El archivo original se conserva.",
+        Nav(row, Presentation.Language.T("Conectar celular", "Connect phone"), "phone");
+        Nav(row, Presentation.Language.T("Datos del caso", "Case details"), "case");
+        Text(Presentation.Language.T("Selecciona una miniatura para ampliar, girar, guardar una copia o quitarla del caso. El archivo original se conserva.",
             "Select a thumbnail to zoom, rotate, save a copy or remove it from the case. The original file is preserved."));
         var items = c.Assets.Where(a => !a.Removed).OrderByDescending(a => a.ReceivedAt).ToArray();
         if (items.Length == 0)
         {
-            Text(Language.T("Este caso aún no tiene imágenes.", "This case has no images yet."));
+            Text(Presentation.Language.T("Este caso aún no tiene imágenes.", "This case has no images yet."));
             return;
         }
         // The page index is clamped after removals; with 25 items the last page is (25 - 1) / 24 =
@@ -962,7 +1017,7 @@ public sealed class WorkspacePanel : Window
             }
             catch (Exception error)
             {
-                panel.Children.Add(new TextBlock { Text = Language.Error(error), TextWrapping = TextWrapping.Wrap });
+                panel.Children.Add(new TextBlock { Text = Presentation.Language.Error(error), TextWrapping = TextWrapping.Wrap });
             }
             panel.Children.Add(new TextBlock
             {
@@ -984,12 +1039,12 @@ public sealed class WorkspacePanel : Window
             }).Content = panel;
         }
         var paging = Row();
-        Button(paging, Language.T("Anterior", "Previous"), () =>
+        Button(paging, Presentation.Language.T("Anterior", "Previous"), () =>
         {
             _photoPage--;
             Reload();
         }, _photoPage > 0);
-        Button(paging, Language.T("Siguiente", "Next"), () =>
+        Button(paging, Presentation.Language.T("Siguiente", "Next"), () =>
         {
             _photoPage++;
             Reload();
@@ -1003,36 +1058,36 @@ public sealed class WorkspacePanel : Window
     /// </summary>
     private static string Kind(string kind) => kind switch
     {
-        "phone" => Language.T("Celular", "Phone"),
-        "capture" => Language.T("Captura", "Screenshot"),
-        "visual" => Language.T("Asistencia visual", "Visual assistance"),
-        "clipboard" => Language.T("Portapapeles", "Clipboard"),
-        _ => Language.T("Foto", "Photo")
+        "phone" => Presentation.Language.T("Celular", "Phone"),
+        "capture" => Presentation.Language.T("Captura", "Screenshot"),
+        "visual" => Presentation.Language.T("Asistencia visual", "Visual assistance"),
+        "clipboard" => Presentation.Language.T("Portapapeles", "Clipboard"),
+        _ => Presentation.Language.T("Foto", "Photo")
     };
 
     private void PhotoPreview(CaseAsset asset)
     {
         var row = Row();
-        Button(row, Language.T("← Miniaturas", "← Thumbnails"), () =>
+        Button(row, Presentation.Language.T("← Miniaturas", "← Thumbnails"), () =>
         {
             _photo = null;
             Reload();
         });
         // The photo is attached to the next voice turns; selecting it does not send it yet.
-        AsyncButton(row, Language.T("Usar esta foto en conversación", "Use this photo in conversation"),
+        AsyncButton(row, Presentation.Language.T("Usar esta foto en conversación", "Use this photo in conversation"),
             () => _main.UsePhotoAsync(asset.CaseId, asset.Id, true));
-        Button(row, Language.T("Girar 90°", "Rotate 90°"), () =>
+        Button(row, Presentation.Language.T("Girar 90°", "Rotate 90°"), () =>
         {
             // Rotation is stored with the asset; the file on disk is loaded with that rotation
             // applied.
             _main.Cases.Rotate(asset.CaseId, asset.Id, 90);
             Reload();
         });
-        Button(row, Language.T("Guardar como", "Save as"), () =>
+        Button(row, Presentation.Language.T("Guardar como", "Save as"), () =>
         {
             var dialog = new SaveFileDialog
             {
-                Title = Language.T("Guardar una copia", "Save a copy"),
+                Title = Presentation.Language.T("Guardar una copia", "Save a copy"),
                 FileName = Path.GetFileNameWithoutExtension(asset.OriginalName) + "-Jalmera.png",
                 DefaultExt = ".png",
                 Filter = "PNG|*.png"
@@ -1040,15 +1095,15 @@ public sealed class WorkspacePanel : Window
             if (dialog.ShowDialog(this) == true)
             {
                 _main.Cases.SaveAs(asset, dialog.FileName);
-                Text(Language.T("Copia guardada. Original conservado.", "Copy saved. Original preserved."));
+                Text(Presentation.Language.T("Copia guardada. Original conservado.", "Copy saved. Original preserved."));
             }
         });
-        AsyncButton(row, Language.T("Quitar del caso", "Remove from case"), async () =>
+        AsyncButton(row, Presentation.Language.T("Quitar del caso", "Remove from case"), async () =>
         {
             // Removal asks first because it cannot be undone from this page, even though the
             // original file stays in local data.
             if (MessageBox.Show(this,
-                    Language.T("¿Quitar esta imagen del caso? El original se conservará en los datos locales.",
+                    Presentation.Language.T("¿Quitar esta imagen del caso? El original se conservará en los datos locales.",
                         "Remove this image from the case? The original will remain in local data."),
                     "Jalmera", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
             // A photo prepared for voice is released before removal so the conversation never
@@ -1061,7 +1116,7 @@ public sealed class WorkspacePanel : Window
         Text(asset.OriginalName);
         // Width 0 loads the image without reducing it, unlike the 140-pixel thumbnails.
         Zoom(ImageFiles.Load(_main.Cases.OriginalPath(asset), 0, asset.Rotation));
-        Text(Language.T("Recibida: ", "Received: ") + asset.ReceivedAt.ToLocalTime().ToString("g") + " · " + Kind(asset.Kind));
+        Text(Presentation.Language.T("Recibida: ", "Received: ") + asset.ReceivedAt.ToLocalTime().ToString("g") + " · " + Kind(asset.Kind));
     }
 
     /// <summary>
@@ -1078,7 +1133,7 @@ public sealed class WorkspacePanel : Window
             HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
             VerticalAlignment = System.Windows.VerticalAlignment.Top
         };
-        AutomationProperties.SetName(image, Language.T("Vista ampliada", "Image preview"));
+        AutomationProperties.SetName(image, Presentation.Language.T("Vista ampliada", "Image preview"));
         var scroll = new ScrollViewer
         {
             Content = image,
@@ -1126,25 +1181,25 @@ public sealed class WorkspacePanel : Window
         if (!KiraConfiguration()) return;
         if (kira.SignedIn)
         {
-            Text(Language.T("Sesión iniciada: ", "Signed in: ") + (kira.StoredEmail() ?? "—"), true);
+            Text(Presentation.Language.T("Sesión iniciada: ", "Signed in: ") + (kira.StoredEmail() ?? "—"), true);
             if (kira.AccessState is { } accessState) Text(AccessText(accessState), true);
-            Nav(Row(), Language.T("Mi suscripción", "My subscription"), "subscription");
-            Text(Language.T("Taller: ", "Workshop: ") + (kira.State.WorkshopName ??
-                 Language.T("se asigna al activar el servicio", "assigned when the service is active")));
+            Nav(Row(), Presentation.Language.T("Mi suscripción", "My subscription"), "subscription");
+            Text(Presentation.Language.T("Taller: ", "Workshop: ") + (kira.State.WorkshopName ??
+                 Presentation.Language.T("se asigna al activar el servicio", "assigned when the service is active")));
             // Workshop editions show the sync state and sign-out only; the workshop switch, memory
             // and owner mode are for other editions.
             if (Deployment.Current.Workshop)
             {
-                Text(Language.T("Estado: ", "Status: ") + kira.Connection().Item2 +
-                     Language.T(". Jalmera sincroniza solo al abrirse, cada pocos minutos y al volver la conexión.",
+                Text(Presentation.Language.T("Estado: ", "Status: ") + kira.Connection().Item2 +
+                     Presentation.Language.T(". Jalmera sincroniza solo al abrirse, cada pocos minutos y al volver la conexión.",
                          ". Jalmera synchronizes by itself on start, every few minutes and when the connection returns."));
                 KiraNotices();
-                AsyncButton(Row(), Language.T("Cerrar sesión", "Sign out"), async () =>
+                AsyncButton(Row(), Presentation.Language.T("Cerrar sesión", "Sign out"), async () =>
                 {
                     await kira.SignOutAsync();
                     Reload();
                 });
-                Text(Language.T("Para volver a entrar se usa la misma cuenta: tu correo y el código que te " +
+                Text(Presentation.Language.T("Para volver a entrar se usa la misma cuenta: tu correo y el código que te " +
                                 "envía KIRA. Cerrar sesión no borra casos ni fotos de este equipo.",
                     "To come back in you use the same account: your email and the code KIRA sends you. " +
                     "Signing out does not delete cases or photos on this computer."));
@@ -1152,14 +1207,14 @@ public sealed class WorkspacePanel : Window
             else
             {
                 var row = Row();
-                AsyncButton(row, Language.T("Cambiar de taller", "Change workshop"), async () =>
+                AsyncButton(row, Presentation.Language.T("Cambiar de taller", "Change workshop"), async () =>
                 {
                     // The workshop list is fetched when the button is pressed, and the picker row
                     // is appended below the current page.
                     var workshops = await kira.WorkshopsAsync();
                     var picker = Row();
                     foreach (var workshop in workshops)
-                        Button(picker, (workshop.Kind == "personal" ? Language.T("Personal", "Personal") : workshop.Name) +
+                        Button(picker, (workshop.Kind == "personal" ? Presentation.Language.T("Personal", "Personal") : workshop.Name) +
                              (kira.State.WorkshopId == workshop.Id ? " ✓" : ""), () =>
                              {
                                  // After switching workshops the main window resyncs so cases and
@@ -1169,16 +1224,16 @@ public sealed class WorkspacePanel : Window
                                  Reload();
                              });
                 });
-                AsyncButton(row, Language.T("Cerrar sesión", "Sign out"), async () =>
+                AsyncButton(row, Presentation.Language.T("Cerrar sesión", "Sign out"), async () =>
                 {
                     await kira.SignOutAsync();
                     Reload();
                 });
                 // The memory link shows the count of proposals awaiting review, e.g. "KIRA memory
                 // (3)".
-                Nav(row, Language.T("Memoria de KIRA", "KIRA memory") + (kira.PendingReview().Count > 0
+                Nav(row, Presentation.Language.T("Memoria de KIRA", "KIRA memory") + (kira.PendingReview().Count > 0
                     ? $" ({kira.PendingReview().Count})" : ""), "memory");
-                Text(Language.T("Cerrar sesión no borra casos, fotos ni pendientes de este equipo; " +
+                Text(Presentation.Language.T("Cerrar sesión no borra casos, fotos ni pendientes de este equipo; " +
                                 "se enviarán al volver a iniciar sesión.",
                     "Signing out does not delete cases, photos or pending items on this computer; " +
                     "they are sent after signing in again."));
@@ -1202,18 +1257,18 @@ public sealed class WorkspacePanel : Window
         // While a code is awaited for an email, this page shows the code step instead of the form,
         // and stays there across reloads.
         if (_codeEmail is { } awaiting) { KiraCode(awaiting); return; }
-        Text(Language.T("Crea tu cuenta de KIRA", "Create your KIRA account"), true);
-        Text(Language.T("Escribe tu correo y el nombre de tu taller. Después pasarás al pago del " +
+        Text(Presentation.Language.T("Crea tu cuenta de KIRA", "Create your KIRA account"), true);
+        Text(Presentation.Language.T("Escribe tu correo y el nombre de tu taller. Después pasarás al pago del " +
                         "plan mensual (USD $39.99). Si ya tienes cuenta, escribe solo tu correo.",
             "Enter your email and your workshop name. Then you go to the monthly plan payment " +
             "(USD $39.99). If you already have an account, enter only your email."));
-        var email = Field(Language.T("Correo electrónico", "Email"));
-        var workshop = Field(Language.T("Nombre del taller (solo la primera vez)", "Workshop name (first time only)"));
+        var email = Field(Presentation.Language.T("Correo electrónico", "Email"));
+        var workshop = Field(Presentation.Language.T("Nombre del taller (solo la primera vez)", "Workshop name (first time only)"));
         var status = Text("");
-        AsyncButton(Row(), Language.T("Continuar", "Continue"), async () =>
+        AsyncButton(Row(), Presentation.Language.T("Continuar", "Continue"), async () =>
         {
             string result;
-            try { result = await kira.RegisterAsync(email.Text, workshop.Text, Language.Code); }
+            try { result = await kira.RegisterAsync(email.Text, workshop.Text, Presentation.Language.Code); }
             catch (KiraException error) { status.Text = KiraError(error); return; }
             switch (result)
             {
@@ -1233,16 +1288,16 @@ public sealed class WorkspacePanel : Window
                     // A workshop-name error with an empty name means the email is new and a name
                     // is needed to create the account.
                     status.Text = string.IsNullOrWhiteSpace(workshop.Text)
-                        ? Language.T("No hay ninguna cuenta con ese correo. Escribe también el nombre del taller para crearla.",
+                        ? Presentation.Language.T("No hay ninguna cuenta con ese correo. Escribe también el nombre del taller para crearla.",
                             "There is no account with that email. Also enter the workshop name to create it.")
-                        : Language.T("Revisa el nombre del taller (2 a 120 caracteres).",
+                        : Presentation.Language.T("Revisa el nombre del taller (2 a 120 caracteres).",
                             "Check the workshop name (2 to 120 characters).");
                     break;
-                case "invalid:email": status.Text = Language.T("Revisa el correo.", "Check the email."); return;
+                case "invalid:email": status.Text = Presentation.Language.T("Revisa el correo.", "Check the email."); return;
                 case "busy":
-                    status.Text = Language.T("Hay demasiados registros en este momento. Inténtalo en una hora.",
+                    status.Text = Presentation.Language.T("Hay demasiados registros en este momento. Inténtalo en una hora.",
                         "Too many sign-ups right now. Try again in an hour."); break;
-                default: status.Text = Language.T("No se pudo crear la cuenta: ", "The account could not be created: ") + result; break;
+                default: status.Text = Presentation.Language.T("No se pudo crear la cuenta: ", "The account could not be created: ") + result; break;
             }
         });
     }
@@ -1252,17 +1307,17 @@ public sealed class WorkspacePanel : Window
     private void KiraCode(string email)
     {
         var kira = _main.Kira;
-        Text(Language.T("Entra en tu cuenta", "Sign in to your account"), true);
-        Text(Language.T("Ya existe una cuenta con ", "An account already exists for ") + email +
-             Language.T(". Te enviamos un código a ese correo: escríbelo aquí. Es la misma cuenta y el " +
+        Text(Presentation.Language.T("Entra en tu cuenta", "Sign in to your account"), true);
+        Text(Presentation.Language.T("Ya existe una cuenta con ", "An account already exists for ") + email +
+             Presentation.Language.T(". Te enviamos un código a ese correo: escríbelo aquí. Es la misma cuenta y el " +
                         "mismo taller; no hay que pagar otra vez si tu suscripción está vigente.",
                  ". We sent a code to that email: type it here. It is the same account and the same " +
                  "workshop; you do not pay again if your subscription is current."));
         if (_codeNote.Length > 0) Text(_codeNote);
-        var code = Field(Language.T("Código del correo", "Code from the email"));
+        var code = Field(Presentation.Language.T("Código del correo", "Code from the email"));
         var status = Text("");
         var row = Row();
-        AsyncButton(row, Language.T("Entrar", "Sign in"), async () =>
+        AsyncButton(row, Presentation.Language.T("Entrar", "Sign in"), async () =>
         {
             // Only a successful verify clears the code state; a failure keeps the user on this
             // page.
@@ -1272,7 +1327,7 @@ public sealed class WorkspacePanel : Window
                 // These three codes are all shown as a wrong or expired code, which is the likely
                 // cause when a code is typed.
                 status.Text = error.Code is "otp_expired" or "invalid_credentials" or "http-403"
-                    ? Language.T("Código incorrecto o vencido. Pide otro.", "Wrong or expired code. Ask for another one.")
+                    ? Presentation.Language.T("Código incorrecto o vencido. Pide otro.", "Wrong or expired code. Ask for another one.")
                     : KiraError(error);
                 return;
             }
@@ -1280,19 +1335,19 @@ public sealed class WorkspacePanel : Window
             Navigate("subscription");
             _main.SyncKira();
         });
-        AsyncButton(row, Language.T("Enviar otro código", "Send another code"), async () =>
+        AsyncButton(row, Presentation.Language.T("Enviar otro código", "Send another code"), async () =>
         {
-            try { await kira.SendCodeAsync(email); status.Text = Language.T("Código enviado.", "Code sent."); }
+            try { await kira.SendCodeAsync(email); status.Text = Presentation.Language.T("Código enviado.", "Code sent."); }
             catch (KiraException error) { status.Text = CodeError(error); }
         });
         // Clearing the awaited email returns to the first sign-up step.
-        Button(row, Language.T("Usar otro correo", "Use another email"), () => { _codeEmail = null; _codeNote = ""; Reload(); });
-        Text(Language.T("¿Tu cuenta es anterior y tiene contraseña? Puedes entrar con ella:",
+        Button(row, Presentation.Language.T("Usar otro correo", "Use another email"), () => { _codeEmail = null; _codeNote = ""; Reload(); });
+        Text(Presentation.Language.T("¿Tu cuenta es anterior y tiene contraseña? Puedes entrar con ella:",
             "Is your account older and has a password? You can sign in with it:"));
         var password = new PasswordBox { MinHeight = 34, Margin = new Thickness(0, -5, 0, 12), MaxLength = 128 };
-        AutomationProperties.SetName(password, Language.T("Contraseña", "Password"));
+        AutomationProperties.SetName(password, Presentation.Language.T("Contraseña", "Password"));
         _body.Children.Add(password);
-        AsyncButton(Row(), Language.T("Entrar con contraseña", "Sign in with password"), async () =>
+        AsyncButton(Row(), Presentation.Language.T("Entrar con contraseña", "Sign in with password"), async () =>
         {
             try { await kira.SignInAsync(email, password.Password); }
             catch (KiraException error) { status.Text = KiraError(error); return; }
@@ -1309,14 +1364,14 @@ public sealed class WorkspacePanel : Window
     private static string CodeError(KiraException e) => e.Code switch
     {
         "over_email_send_rate_limit" or "email_address_not_authorized" =>
-            Language.T("KIRA todavía no puede enviar el código a este correo (el envío de correos " +
+            Presentation.Language.T("KIRA todavía no puede enviar el código a este correo (el envío de correos " +
                        "del servicio está pendiente de configurar). Si tu cuenta tiene contraseña, " +
                        "entra con ella.",
                 "KIRA cannot send the code to this email yet (the service's email sending is pending " +
                 "setup). If your account has a password, sign in with it."),
-        "over_request_rate_limit" => Language.T("Demasiadas peticiones seguidas. Espera un minuto y pide otro código.",
+        "over_request_rate_limit" => Presentation.Language.T("Demasiadas peticiones seguidas. Espera un minuto y pide otro código.",
             "Too many requests. Wait a minute and ask for another code."),
-        _ => Language.T("No se pudo enviar el código: ", "The code could not be sent: ") + e.Code
+        _ => Presentation.Language.T("No se pudo enviar el código: ", "The code could not be sent: ") + e.Code
     };
 
     /// <summary>A request waiting for the administrator, shown where the sign-up form was, with a manual
@@ -1324,9 +1379,9 @@ public sealed class WorkspacePanel : Window
     private void AccessRequestPending(KiraAccessRequest pending)
     {
         var kira = _main.Kira;
-        Text(Language.T("Solicitud de acceso enviada", "Access request sent"), true);
-        Text(Language.T("Taller: ", "Workshop: ") + pending.Workshop + " · " + pending.Email);
-        Text(Language.T("Esperando la aprobación del administrador. Jalmera lo comprueba cada vez que " +
+        Text(Presentation.Language.T("Solicitud de acceso enviada", "Access request sent"), true);
+        Text(Presentation.Language.T("Taller: ", "Workshop: ") + pending.Workshop + " · " + pending.Email);
+        Text(Presentation.Language.T("Esperando la aprobación del administrador. Jalmera lo comprueba cada vez que " +
                         "abres esta página; al aprobarse, la sesión se inicia sola.",
             "Waiting for the administrator's approval. Jalmera checks each time you open this page; " +
             "once approved, it signs in by itself."));
@@ -1343,17 +1398,17 @@ public sealed class WorkspacePanel : Window
             if (result == "approved") { Reload(); _main.SyncKira(); return; }    // reload keeps the case/voice pause
             status.Text = result switch
             {
-                "pending" => Language.T("Todavía pendiente. Comprobado a las ", "Still pending. Checked at ") + DateTime.Now.ToString("t") + ".",
-                "rejected" => Language.T("El administrador rechazó la solicitud. Puedes enviar otra.", "The administrator rejected the request. You can send another one."),
-                _ => Language.T("La solicitud ya no existe. Puedes enviar otra.", "The request no longer exists. You can send another one.")
+                "pending" => Presentation.Language.T("Todavía pendiente. Comprobado a las ", "Still pending. Checked at ") + DateTime.Now.ToString("t") + ".",
+                "rejected" => Presentation.Language.T("El administrador rechazó la solicitud. Puedes enviar otra.", "The administrator rejected the request. You can send another one."),
+                _ => Presentation.Language.T("La solicitud ya no existe. Puedes enviar otra.", "The request no longer exists. You can send another one.")
             };
             // Rejected or unknown requests reload so the sign-up form comes back; pending keeps
             // the page and its status line.
             if (result is "rejected" or "unknown") Reload();                     // sign-up form back
         }
         var row = Row();
-        AsyncButton(row, Language.T("Comprobar ahora", "Check now"), check);
-        Button(row, Language.T("Retirar solicitud de este equipo", "Remove request from this computer"), () => { kira.ForgetRequest(); Reload(); });
+        AsyncButton(row, Presentation.Language.T("Comprobar ahora", "Check now"), check);
+        Button(row, Presentation.Language.T("Retirar solicitud de este equipo", "Remove request from this computer"), () => { kira.ForgetRequest(); Reload(); });
         // Entering the page asks once by itself — openings in a row never go around the limit.
         if (DateTimeOffset.UtcNow - _lastRequestCheck > TimeSpan.FromSeconds(60))
             _ = Dispatcher.InvokeAsync(() => check());
@@ -1382,7 +1437,7 @@ public sealed class WorkspacePanel : Window
                 };
                 var seen = new Button
                 {
-                    Content = Language.T("Entendido", "Got it"),
+                    Content = Presentation.Language.T("Entendido", "Got it"),
                     HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                     Margin = new Thickness(0, 0, 0, 8)
                 };
@@ -1409,14 +1464,14 @@ public sealed class WorkspacePanel : Window
     /// </summary>
     private static string AccessText(string state) => state switch
     {
-        "suspended" => Language.T("El acceso de este taller está suspendido por el administrador. Los casos de este equipo se conservan; consulta con el administrador.",
+        "suspended" => Presentation.Language.T("El acceso de este taller está suspendido por el administrador. Los casos de este equipo se conservan; consulta con el administrador.",
             "This workshop's access is suspended by the administrator. Cases on this computer are kept; contact the administrator."),
-        "expired" => Language.T("El servicio no está activo: la suscripción no está al día (pago rechazado, cancelada o terminada). Revisa «Mi suscripción»; no hace falta volver a iniciar sesión.",
+        "expired" => Presentation.Language.T("El servicio no está activo: la suscripción no está al día (pago rechazado, cancelada o terminada). Revisa «Mi suscripción»; no hace falta volver a iniciar sesión.",
             "The service is not active: the subscription is not up to date (declined payment, cancelled or ended). Check «My subscription»; you do not need to sign in again."),
-        "pending" => Language.T("Tu cuenta está creada. El servicio se activa cuando KIRA recibe la confirmación del pago: ve a «Mi suscripción».",
+        "pending" => Presentation.Language.T("Tu cuenta está creada. El servicio se activa cuando KIRA recibe la confirmación del pago: ve a «Mi suscripción».",
             "Your account is created. The service activates once KIRA receives the payment confirmation: go to «My subscription»."),
-        "cancelled" => Language.T("El acceso de este taller fue cancelado.", "This workshop's access was cancelled."),
-        _ => Language.T("Esta cuenta no tiene un taller con acceso vigente.", "This account has no workshop with current access.")
+        "cancelled" => Presentation.Language.T("El acceso de este taller fue cancelado.", "This workshop's access was cancelled."),
+        _ => Presentation.Language.T("Esta cuenta no tiene un taller con acceso vigente.", "This account has no workshop with current access.")
     };
 
     /// <summary>Owner mode: the password is created in the Control Center and never stored here;
@@ -1426,28 +1481,28 @@ public sealed class WorkspacePanel : Window
         // With a known expiry the session is open and only logout is shown; otherwise the password
         // form.
         var kira = _main.Kira;
-        Text(Language.T("Modo propietario", "Owner mode"), true);
+        Text(Presentation.Language.T("Modo propietario", "Owner mode"), true);
         if (kira.OwnerExpires is { } until)
         {
-            Text(Language.T("Activo hasta ", "Active until ") + until.ToLocalTime().ToString("t") +
-                 Language.T(". Por voz puedes aprobar o rechazar pendientes, dar órdenes al investigador y al " +
+            Text(Presentation.Language.T("Activo hasta ", "Active until ") + until.ToLocalTime().ToString("t") +
+                 Presentation.Language.T(". Por voz puedes aprobar o rechazar pendientes, dar órdenes al investigador y al " +
                             "laboratorio, y consultar o cancelar tus órdenes.",
                      ". By voice you can approve or reject pending items, give orders to the researcher " +
                      "and the lab, and check or cancel your orders."));
-            AsyncButton(Row(), Language.T("Cerrar modo propietario", "Close owner mode"), async () =>
+            AsyncButton(Row(), Presentation.Language.T("Cerrar modo propietario", "Close owner mode"), async () =>
             {
                 await kira.OwnerLogoutAsync();
                 Reload();
             });
             return;
         }
-        Text(Language.T("Contraseña de propietario (se crea en el Centro de Control; no se guarda en este equipo)",
+        Text(Presentation.Language.T("Contraseña de propietario (se crea en el Centro de Control; no se guarda en este equipo)",
             "Owner password (created in the Control Center; not stored on this computer)"));
         var password = new PasswordBox { MinHeight = 34, Margin = new Thickness(0, -5, 0, 12), MaxLength = 128 };
-        AutomationProperties.SetName(password, Language.T("Contraseña de propietario", "Owner password"));
+        AutomationProperties.SetName(password, Presentation.Language.T("Contraseña de propietario", "Owner password"));
         _body.Children.Add(password);
         var status = Text("");
-        AsyncButton(Row(), Language.T("Entrar como propietario", "Enter owner mode"), async () =>
+        AsyncButton(Row(), Presentation.Language.T("Entrar como propietario", "Enter owner mode"), async () =>
         {
             string result;
             try { result = await kira.OwnerLoginAsync(password.Password); }
@@ -1457,15 +1512,15 @@ public sealed class WorkspacePanel : Window
             status.Text = result switch
             {
                 "ok" => "",
-                "no-password" => Language.T("Todavía no hay contraseña de propietario: créala en el " +
+                "no-password" => Presentation.Language.T("Todavía no hay contraseña de propietario: créala en el " +
                                             "Centro de Control (botón «Propietario: Jalmera»).",
                     "There is no owner password yet: create it in the Control Center («Propietario: Jalmera»)."),
                 _ when result.StartsWith("wrong-password") =>
-                    Language.T("Contraseña incorrecta. Intentos antes del bloqueo de 15 min: ",
+                    Presentation.Language.T("Contraseña incorrecta. Intentos antes del bloqueo de 15 min: ",
                         "Wrong password. Attempts before a 15 min lock: ") + result.Split(':')[1],
                 _ when result.StartsWith("locked") =>
-                    Language.T("Bloqueado por intentos fallidos durante 15 minutos.", "Locked for 15 minutes after failed attempts."),
-                _ => Language.T("No se pudo abrir el modo propietario: ", "Owner mode could not be opened: ") + result
+                    Presentation.Language.T("Bloqueado por intentos fallidos durante 15 minutos.", "Locked for 15 minutes after failed attempts."),
+                _ => Presentation.Language.T("No se pudo abrir el modo propietario: ", "Owner mode could not be opened: ") + result
             };
             // Only success redraws; any other answer keeps the form with its message.
             if (result == "ok") Reload();
@@ -1481,16 +1536,16 @@ public sealed class WorkspacePanel : Window
         var kira = _main.Kira;
         if (!kira.Configured)
         {
-            Text(Language.T("Sin configurar. Tener Wi-Fi, cable o Internet no confirma una conexión con KIRA.",
+            Text(Presentation.Language.T("Sin configurar. Tener Wi-Fi, cable o Internet no confirma una conexión con KIRA.",
                 "Not configured. Wi-Fi, cable or Internet access does not confirm a KIRA connection."));
-            Nav(Row(), Language.T("Configurar KIRA", "Set up KIRA"), "login");
+            Nav(Row(), Presentation.Language.T("Configurar KIRA", "Set up KIRA"), "login");
             return;
         }
         Text(kira.SignedIn
-            ? Language.T("Sesión iniciada · ", "Signed in · ") + kira.StoredEmail()
-            : Language.T("Configurado · sin sesión iniciada", "Configured · not signed in"));
+            ? Presentation.Language.T("Sesión iniciada · ", "Signed in · ") + kira.StoredEmail()
+            : Presentation.Language.T("Configurado · sin sesión iniciada", "Configured · not signed in"));
         if (kira.SignedIn) KiraSyncSummary();
-        else Nav(Row(), Language.T("Iniciar sesión en KIRA", "Sign in to KIRA"), "login");
+        else Nav(Row(), Presentation.Language.T("Iniciar sesión en KIRA", "Sign in to KIRA"), "login");
     }
 
     /// <summary>KIRA's connection state, colored by what it is, with the next automatic retry or the
@@ -1502,11 +1557,11 @@ public sealed class WorkspacePanel : Window
         var (state, label) = kira.Connection();
         // Shows syncing while a run is active, the next retry time when waiting, or the last sync
         // when the state is ok.
-        var moment = auto.Running ? Language.T("sincronizando…", "synchronizing…")
+        var moment = auto.Running ? Presentation.Language.T("sincronizando…", "synchronizing…")
             : state is "offline" or "pending" or "waiting" && auto.NextRun is { } next
-                ? Language.T("reintento automático a las ", "automatic retry at ") + next.ToLocalTime().ToString("T")
+                ? Presentation.Language.T("reintento automático a las ", "automatic retry at ") + next.ToLocalTime().ToString("T")
             : state == "ok" && kira.State.LastSync is { } finished
-                ? Language.T("última sincronización ", "last sync ") + finished.ToLocalTime().ToString("t")
+                ? Presentation.Language.T("última sincronización ", "last sync ") + finished.ToLocalTime().ToString("t")
             : "";
         var head = Text("● " + label + (moment.Length > 0 ? " · " + moment : ""), true);
         // Green for ok, orange for offline or access problems, gray for everything else.
@@ -1516,7 +1571,7 @@ public sealed class WorkspacePanel : Window
         AutomationProperties.SetAutomationId(head, "KiraConnectionState");
         // Pending items travel on their own; there is nothing to press.
         if (state is "offline" or "pending")
-            Text(Language.T("Lo pendiente se guarda en este equipo y se envía solo; no hace falta pulsar nada.",
+            Text(Presentation.Language.T("Lo pendiente se guarda en este equipo y se envía solo; no hace falta pulsar nada.",
                 "Pending items stay on this computer and are sent by themselves; nothing needs to be pressed."));
     }
 
@@ -1526,23 +1581,23 @@ public sealed class WorkspacePanel : Window
         var kira = _main.Kira;
         var state = kira.State;
         var pending = kira.Pending();
-        Text(Language.T("Pendientes de enviar: ", "Pending upload: ") + pending +
+        Text(Presentation.Language.T("Pendientes de enviar: ", "Pending upload: ") + pending +
              (state.Retries.Count > 0
-                 ? Language.T(" · con reintento programado: ", " · scheduled retries: ") + state.Retries.Count
+                 ? Presentation.Language.T(" · con reintento programado: ", " · scheduled retries: ") + state.Retries.Count
                  : ""));
         // Results starting with "errors:" are grouped as retried errors; other unknown results are
         // shown raw.
         var last = state.LastSync is { } at
             ? at.ToLocalTime().ToString("g") + " · " + (state.LastResult switch
             {
-                "ok" => Language.T("correcta", "succeeded"),
-                "offline" => Language.T("sin conexión; se reintentará", "offline; will retry"),
+                "ok" => Presentation.Language.T("correcta", "succeeded"),
+                "offline" => Presentation.Language.T("sin conexión; se reintentará", "offline; will retry"),
                 null => "",
-                { } result when result.StartsWith("errors:") => Language.T("con errores; se reintentarán", "with errors; they will be retried"),
-                { } result => Language.T("error: ", "error: ") + result
+                { } result when result.StartsWith("errors:") => Presentation.Language.T("con errores; se reintentarán", "with errors; they will be retried"),
+                { } result => Presentation.Language.T("error: ", "error: ") + result
             })
-            : Language.T("nunca", "never");
-        Text(Language.T("Última sincronización: ", "Last sync: ") + last);
+            : Presentation.Language.T("nunca", "never");
+        Text(Presentation.Language.T("Última sincronización: ", "Last sync: ") + last);
     }
 
     /// <summary>
@@ -1553,24 +1608,24 @@ public sealed class WorkspacePanel : Window
     {
         var kira = _main.Kira;
         if (kira.Configured) return true;
-        Text(Language.T("KIRA todavía no está configurado en este equipo.", "KIRA is not set up on this computer yet."), true);
+        Text(Presentation.Language.T("KIRA todavía no está configurado en este equipo.", "KIRA is not set up on this computer yet."), true);
         // Workshop editions get their settings from the installer, so they are told to repair
         // instead of typing a key.
         if (Deployment.Current.Workshop)
         {
-            Text(Language.T("Falta la configuración de KIRA de la instalación. Vuelve a ejecutar el instalador " +
+            Text(Presentation.Language.T("Falta la configuración de KIRA de la instalación. Vuelve a ejecutar el instalador " +
                             "de Jalmera (Reparar); tus casos se conservan.",
                 "The installation's KIRA settings are missing. Run the Jalmera installer again (Repair); " +
                 "your cases are kept."));
             return false;
         }
-        Text(Language.T("Introduce la clave publicable del proyecto (Supabase › Project Settings › " +
+        Text(Presentation.Language.T("Introduce la clave publicable del proyecto (Supabase › Project Settings › " +
                         "API Keys › Publishable key). Es pública; nunca uses la clave secreta.",
             "Enter the project's publishable key (Supabase › Project Settings › API Keys › " +
             "Publishable key). It is public; never use the secret key."));
-        var key = Field(Language.T("Clave publicable", "Publishable key"));
+        var key = Field(Presentation.Language.T("Clave publicable", "Publishable key"));
         var status = Text("");
-        Button(Row(), Language.T("Guardar", "Save"), () =>
+        Button(Row(), Presentation.Language.T("Guardar", "Save"), () =>
         {
             try
             {
@@ -1582,9 +1637,9 @@ public sealed class WorkspacePanel : Window
                 // An administrative key is refused with its own message; any other format error
                 // gets a generic one.
                 status.Text = error.Message == "kira-admin-key"
-                    ? Language.T("Esa es una clave administrativa. Jalmera solo acepta la clave publicable.",
+                    ? Presentation.Language.T("Esa es una clave administrativa. Jalmera solo acepta la clave publicable.",
                         "That is an administrative key. Jalmera only accepts the publishable key.")
-                    : Language.T("La clave no tiene el formato esperado.", "The key does not have the expected format.");
+                    : Presentation.Language.T("La clave no tiene el formato esperado.", "The key does not have the expected format.");
             }
         });
         // Returns false even after drawing the key form, since KIRA is not yet configured while
@@ -1594,23 +1649,23 @@ public sealed class WorkspacePanel : Window
 
     private static string KiraError(KiraException e) => e.Code switch
     {
-        "offline" or "timeout" => Language.T("Sin conexión con KIRA. Inténtalo de nuevo más tarde.", "No connection to KIRA. Try again later."),
-        "invalid_credentials" => Language.T("Correo o contraseña incorrectos.", "Incorrect email or password."),
-        "email_not_confirmed" => Language.T("Confirma tu correo antes de iniciar sesión.", "Confirm your email before signing in."),
-        "user_already_exists" or "email_exists" => Language.T("Ya existe una cuenta con ese correo. Inicia sesión.", "An account with that email already exists. Sign in."),
-        "weak_password" => Language.T("La contraseña es demasiado débil.", "The password is too weak."),
-        "over_email_send_rate_limit" => Language.T("KIRA no pudo enviar el correo de confirmación: se alcanzó el límite de envíos por hora. La cuenta no se creó; inténtalo más tarde o pide una cuenta de prueba ya confirmada.",
+        "offline" or "timeout" => Presentation.Language.T("Sin conexión con KIRA. Inténtalo de nuevo más tarde.", "No connection to KIRA. Try again later."),
+        "invalid_credentials" => Presentation.Language.T("Correo o contraseña incorrectos.", "Incorrect email or password."),
+        "email_not_confirmed" => Presentation.Language.T("Confirma tu correo antes de iniciar sesión.", "Confirm your email before signing in."),
+        "user_already_exists" or "email_exists" => Presentation.Language.T("Ya existe una cuenta con ese correo. Inicia sesión.", "An account with that email already exists. Sign in."),
+        "weak_password" => Presentation.Language.T("La contraseña es demasiado débil.", "The password is too weak."),
+        "over_email_send_rate_limit" => Presentation.Language.T("KIRA no pudo enviar el correo de confirmación: se alcanzó el límite de envíos por hora. La cuenta no se creó; inténtalo más tarde o pide una cuenta de prueba ya confirmada.",
             "KIRA could not send the confirmation email: the hourly sending limit was reached. The account was not created; try later or ask for a pre-confirmed test account."),
-        "email_address_not_authorized" => Language.T("Este proyecto de pruebas solo puede enviar correos a miembros del equipo. La cuenta no se creó.",
+        "email_address_not_authorized" => Presentation.Language.T("Este proyecto de pruebas solo puede enviar correos a miembros del equipo. La cuenta no se creó.",
             "This test project can only send emails to team members. The account was not created."),
-        "over_request_rate_limit" => Language.T("Demasiados intentos seguidos. Espera unos minutos.", "Too many attempts. Wait a few minutes."),
-        "signup_disabled" => Language.T("El registro de cuentas está desactivado en KIRA.", "Account sign-up is disabled in KIRA."),
-        "email_address_invalid" or "validation_failed" => Language.T("Revisa el correo y la contraseña.", "Check the email and password."),
-        "billing-not-configured" or "billing-env-mismatch" => Language.T("Los pagos de KIRA todavía no están configurados. Inténtalo más tarde.", "KIRA payments are not set up yet. Try again later."),
-        "stripe-unavailable" or "register-failed" => Language.T("KIRA no pudo comunicarse con el servicio de pagos. Inténtalo de nuevo en unos minutos.", "KIRA could not reach the payment service. Try again in a few minutes."),
-        "signed-out" => Language.T("La sesión terminó. Vuelve a entrar con tu correo.", "The session ended. Sign in again with your email."),
+        "over_request_rate_limit" => Presentation.Language.T("Demasiados intentos seguidos. Espera unos minutos.", "Too many attempts. Wait a few minutes."),
+        "signup_disabled" => Presentation.Language.T("El registro de cuentas está desactivado en KIRA.", "Account sign-up is disabled in KIRA."),
+        "email_address_invalid" or "validation_failed" => Presentation.Language.T("Revisa el correo y la contraseña.", "Check the email and password."),
+        "billing-not-configured" or "billing-env-mismatch" => Presentation.Language.T("Los pagos de KIRA todavía no están configurados. Inténtalo más tarde.", "KIRA payments are not set up yet. Try again later."),
+        "stripe-unavailable" or "register-failed" => Presentation.Language.T("KIRA no pudo comunicarse con el servicio de pagos. Inténtalo de nuevo en unos minutos.", "KIRA could not reach the payment service. Try again in a few minutes."),
+        "signed-out" => Presentation.Language.T("La sesión terminó. Vuelve a entrar con tu correo.", "The session ended. Sign in again with your email."),
         _ when e.Code?.StartsWith("kira-access-") == true => AccessText(e.Code["kira-access-".Length..]),
-        _ => Language.T("KIRA respondió con un error: ", "KIRA returned an error: ") + e.Code
+        _ => Presentation.Language.T("KIRA respondió con un error: ", "KIRA returned an error: ") + e.Code
     };
 
     private void AccountPage()
@@ -1618,18 +1673,18 @@ public sealed class WorkspacePanel : Window
         var kira = _main.Kira;
         if (!kira.Configured || !kira.SignedIn)
         {
-            Text(Language.T("Tu cuenta de KIRA es tu correo y el nombre de tu taller. Se crea una sola vez; después pagas el plan mensual y entras directamente.",
+            Text(Presentation.Language.T("Tu cuenta de KIRA es tu correo y el nombre de tu taller. Se crea una sola vez; después pagas el plan mensual y entras directamente.",
                 "Your KIRA account is your email and your workshop name. It is created once; then you pay the monthly plan and go straight in."));
-            Nav(Row(), Language.T("Crear cuenta o entrar", "Create account or sign in"), "login");
+            Nav(Row(), Presentation.Language.T("Crear cuenta o entrar", "Create account or sign in"), "login");
             return;
         }
-        Text(Language.T("Cuenta: ", "Account: ") + (kira.StoredEmail() ?? "—"), true);
-        Text(Language.T("Taller: ", "Workshop: ") + (kira.State.WorkshopName ??
-             Language.T("se asigna al activar el servicio", "assigned when the service is active")));
+        Text(Presentation.Language.T("Cuenta: ", "Account: ") + (kira.StoredEmail() ?? "—"), true);
+        Text(Presentation.Language.T("Taller: ", "Workshop: ") + (kira.State.WorkshopName ??
+             Presentation.Language.T("se asigna al activar el servicio", "assigned when the service is active")));
         var row = Row();
-        Nav(row, Language.T("Mi suscripción", "My subscription"), "subscription");
-        Nav(row, Language.T("Sesión y sincronización", "Session and sync"), "login");
-        Text(Language.T("Pagos, recibos, método de pago y cancelación están en «Mi suscripción». " +
+        Nav(row, Presentation.Language.T("Mi suscripción", "My subscription"), "subscription");
+        Nav(row, Presentation.Language.T("Sesión y sincronización", "Session and sync"), "login");
+        Text(Presentation.Language.T("Pagos, recibos, método de pago y cancelación están en «Mi suscripción». " +
                         "Jalmera no recoge ni guarda números de tarjeta ni códigos de seguridad.",
             "Payments, receipts, payment method and cancellation are in «My subscription». " +
             "Jalmera does not collect or store card numbers or security codes."));
@@ -1637,17 +1692,17 @@ public sealed class WorkspacePanel : Window
 
     private void PendingPage()
     {
-        Text(Language.T("Pendiente · servicio sin configurar", "Pending · service not configured"), true);
+        Text(Presentation.Language.T("Pendiente · servicio sin configurar", "Pending · service not configured"), true);
         switch (Page)
         {
             case "app-update" or "knowledge-update":
-                Text(Language.T("Sin comprobar. No existe un servicio de actualizaciones conectado.",
+                Text(Presentation.Language.T("Sin comprobar. No existe un servicio de actualizaciones conectado.",
                     "Not checked. No update service is connected."));
-                Text(Language.T("Estados preparados: actualización pendiente, esperando el fin de la asistencia y error. Las futuras actualizaciones no interrumpirán una asistencia ni reiniciarán la computadora.",
+                Text(Presentation.Language.T("Estados preparados: actualización pendiente, esperando el fin de la asistencia y error. Las futuras actualizaciones no interrumpirán una asistencia ni reiniciarán la computadora.",
                     "Prepared states: update available, waiting for assistance to finish and error. Future updates will not interrupt assistance or restart the computer."));
                 var row = Row();
-                PendingButton(row, Language.T("Buscar actualizaciones", "Check for updates"));
-                PendingButton(row, Language.T("Aplicar al finalizar la asistencia", "Apply after assistance ends"));
+                PendingButton(row, Presentation.Language.T("Buscar actualizaciones", "Check for updates"));
+                PendingButton(row, Presentation.Language.T("Aplicar al finalizar la asistencia", "Apply after assistance ends"));
                 break;
         }
     }
@@ -1658,52 +1713,52 @@ public sealed class WorkspacePanel : Window
         // The name the phone sends to includes the first 8 hex digits of the case id, so the
         // transfer is matched to this case.
         var id = _main.CurrentCase!.Value;
-        Text(Language.T("Usa LocalSend en el celular y la misma red local que esta computadora. No requiere QR, cuenta ni nube adicional.",
+        Text(Presentation.Language.T("Usa LocalSend en el celular y la misma red local que esta computadora. No requiere QR, cuenta ni nube adicional.",
             "Use LocalSend on your phone on the same local network as this computer. No QR, account or additional cloud is required."));
-        Text(Language.T("En LocalSend, toma o elige las fotos, revísalas y envíalas a: ",
+        Text(Presentation.Language.T("En LocalSend, toma o elige las fotos, revísalas y envíalas a: ",
             "In LocalSend, take or choose photos, review them and send them to: ") + "Jalmera · " + id.ToString("N").Substring(0, 8));
-        Text(Language.T("Acepta cada envío aquí. La recepción seguirá habilitada para este caso hasta que la detengas, cambies de caso o cierres Jalmera.",
+        Text(Presentation.Language.T("Acepta cada envío aquí. La recepción seguirá habilitada para este caso hasta que la detengas, cambies de caso o cierres Jalmera.",
             "Accept each transfer here. Reception stays enabled for this case until you stop it, switch cases or close Jalmera."));
         var controls = Row();
         // Enable is offered only when no receiver exists and Stop only when one does.
-        AsyncButton(controls, Language.T("Habilitar recepción", "Enable reception"), async () =>
+        AsyncButton(controls, Presentation.Language.T("Habilitar recepción", "Enable reception"), async () =>
         {
             await _main.StartReceiverAsync();
             Reload();
         }, _main.Receiver is null);
-        AsyncButton(controls, Language.T("Detener recepción", "Stop reception"), async () =>
+        AsyncButton(controls, Presentation.Language.T("Detener recepción", "Stop reception"), async () =>
         {
             await _main.StopReceiverAsync();
             Reload();
         }, _main.Receiver is not null);
-        Nav(controls, Language.T("Ver fotos", "View photos"), "photos");
+        Nav(controls, Presentation.Language.T("Ver fotos", "View photos"), "photos");
         // A running receiver only means it is listening; the text avoids claiming a phone is
         // connected.
         Text(_main.Receiver?.Running == true
-            ? Language.T("Receptor habilitado. No implica que haya un teléfono conectado.", "Receiver enabled. This does not mean a phone is connected.")
-            : Language.T("Recepción detenida", "Reception stopped"), true);
-        Text(Language.T("Carpeta dedicada: ", "Dedicated folder: ") + _main.Cases.Inbox(id));
+            ? Presentation.Language.T("Receptor habilitado. No implica que haya un teléfono conectado.", "Receiver enabled. This does not mean a phone is connected.")
+            : Presentation.Language.T("Recepción detenida", "Reception stopped"), true);
+        Text(Presentation.Language.T("Carpeta dedicada: ", "Dedicated folder: ") + _main.Cases.Inbox(id));
         if (_main.Receiver is not null)
         {
-            Text(Language.T("IPv4 local: ", "Local IPv4: ") + string.Join(", ", NetworkCheck.LocalLinks().Select(l => l.Address))
+            Text(Presentation.Language.T("IPv4 local: ", "Local IPv4: ") + string.Join(", ", NetworkCheck.LocalLinks().Select(l => l.Address))
                 + " · HTTPS 53317");
-            Text(Language.T("Si no aparece Jalmera, añade esta IP manualmente en LocalSend. Windows puede pedir acceso a la red privada. Redes de invitados, aislamiento o un puerto ocupado pueden impedir la recepción.",
+            Text(Presentation.Language.T("Si no aparece Jalmera, añade esta IP manualmente en LocalSend. Windows puede pedir acceso a la red privada. Redes de invitados, aislamiento o un puerto ocupado pueden impedir la recepción.",
                 "If Jalmera is not listed, add this IP manually in LocalSend. Windows may ask for private network access. Guest networks, isolation or a busy port may prevent reception."));
         }
         if (_main.ReceiverError is { } error)
-            Text(Language.T("Descubrimiento no disponible: ", "Discovery unavailable: ") + error);
+            Text(Presentation.Language.T("Descubrimiento no disponible: ", "Discovery unavailable: ") + error);
         if (_main.PendingOffer is { } o)
         {
-            Text(Language.T("Envío pendiente de aceptar", "Transfer awaiting acceptance"), true);
+            Text(Presentation.Language.T("Envío pendiente de aceptar", "Transfer awaiting acceptance"), true);
             Text(o.Sender + " · " + o.CaseId.ToString("N").Substring(0, 8));
             // Sizes are shown in whole kilobytes, e.g. 2,560,000 bytes shows as 2,500 KB.
             foreach (var file in o.Files) Text(file.FileName + " · " + (file.Size / 1024.0).ToString("N0") + " KB");
             var decision = Row();
-            Button(decision, Language.T("Aceptar en este caso", "Accept into this case"), () => _main.AnswerOffer(true));
-            Button(decision, Language.T("Rechazar", "Decline"), () => _main.AnswerOffer(false));
+            Button(decision, Presentation.Language.T("Aceptar en este caso", "Accept into this case"), () => _main.AnswerOffer(true));
+            Button(decision, Presentation.Language.T("Rechazar", "Decline"), () => _main.AnswerOffer(false));
         }
-        if (_main.Receipt is { } receipt) Text(Language.T("Recibida y guardada: ", "Received and saved: ") + receipt);
-        Text(Language.T("Formatos: PNG, JPEG, BMP, GIF y TIFF; hasta 25 MB por imagen. Si el celular usa HEIC, elige JPEG antes de enviar. El celular muestra el resultado del envío en LocalSend.",
+        if (_main.Receipt is { } receipt) Text(Presentation.Language.T("Recibida y guardada: ", "Received and saved: ") + receipt);
+        Text(Presentation.Language.T("Formatos: PNG, JPEG, BMP, GIF y TIFF; hasta 25 MB por imagen. Si el celular usa HEIC, elige JPEG antes de enviar. El celular muestra el resultado del envío en LocalSend.",
             "Formats: PNG, JPEG, BMP, GIF and TIFF; up to 25 MB per image. If the phone uses HEIC, choose JPEG before sending. LocalSend shows the transfer result on the phone."));
     }
 
@@ -1716,19 +1771,19 @@ public sealed class WorkspacePanel : Window
         var requestCase = _main.CurrentCase;
         if (_main.VisualRequested)
         {
-            Text(Language.T("Jalmera necesita ver la pantalla para continuar con tu pregunta.",
+            Text(Presentation.Language.T("Jalmera necesita ver la pantalla para continuar con tu pregunta.",
                 "Jalmera needs to see the screen to continue with your question."), true);
             // Declining passes the request id so only that request is answered.
-            Button(Row(), Language.T("Continuar sin captura", "Continue without screenshot"), () => _main.DeclineVisual(requestId, "page"));
+            Button(Row(), Presentation.Language.T("Continuar sin captura", "Continue without screenshot"), () => _main.DeclineVisual(requestId, "page"));
         }
         if (_capturePreview is not null)
         {
-            Text(Language.T("Vista previa · todavía no guardada", "Preview · not saved yet"), true);
+            Text(Presentation.Language.T("Vista previa · todavía no guardada", "Preview · not saved yet"), true);
             Zoom(_capturePreview);
             var row = Row();
             // A preview may be saved only to the case it was taken in; if the case changed it is
             // refused.
-            Button(row, Language.T("Guardar en este caso", "Save to this case"), () =>
+            Button(row, Presentation.Language.T("Guardar en este caso", "Save to this case"), () =>
             {
                 var captureCase = _captureCase;
                 if (captureCase != _main.CurrentCase || captureCase is null)
@@ -1738,16 +1793,16 @@ public sealed class WorkspacePanel : Window
                 _main.SaveCapture(_capturePreview!, captureCase.Value, "capture");
                 _capturePreview = null;
                 Reload();
-                Text(Language.T("Captura guardada en el caso.", "Screenshot saved to the case."));
+                Text(Presentation.Language.T("Captura guardada en el caso.", "Screenshot saved to the case."));
             });
-            Button(row, Language.T("Descartar", "Discard"), () =>
+            Button(row, Presentation.Language.T("Descartar", "Discard"), () =>
             {
                 _capturePreview = null;
                 Reload();
             });
             return;
         }
-        Text(Language.T("Elige la pantalla. Se capturará su contenido visible y podrás revisarlo antes de guardarlo. Las ventanas de Jalmera se excluyen cuando Windows lo permite.",
+        Text(Presentation.Language.T("Elige la pantalla. Se capturará su contenido visible y podrás revisarlo antes de guardarlo. Las ventanas de Jalmera se excluyen cuando Windows lo permite.",
             "Choose a screen. Its visible content will be captured for review before saving. Jalmera windows are excluded when Windows supports it."));
         var screens = new ComboBox
         {
@@ -1756,9 +1811,9 @@ public sealed class WorkspacePanel : Window
             MinHeight = 34,
             Margin = new Thickness(0, 0, 0, 12)
         };
-        AutomationProperties.SetName(screens, Language.T("Pantalla a capturar", "Screen to capture"));
+        AutomationProperties.SetName(screens, Presentation.Language.T("Pantalla a capturar", "Screen to capture"));
         _body.Children.Add(screens);
-        Button(Row(), Language.T("Capturar y revisar", "Capture and review"), () =>
+        Button(Row(), Presentation.Language.T("Capturar y revisar", "Capture and review"), () =>
         {
             if (screens.SelectedItem is not DesktopScreen screen) return;
             _captureCase = _main.CurrentCase;
@@ -1766,30 +1821,30 @@ public sealed class WorkspacePanel : Window
             _capturePreview = DesktopScreens.CaptureForJalmera(screen);
             Reload();
         }, enabled: !_main.Visual.Active);
-        Text(Language.T("Asistencia visual automática", "Automatic visual assistance"), true);
+        Text(Presentation.Language.T("Asistencia visual automática", "Automatic visual assistance"), true);
         if (_main.Visual.Active)
         {
-            Text((_main.Visual.Paused ? Language.T("Pausada", "Paused")
-                     : Language.T("Pantalla autorizada para este caso", "Screen authorized for this case")) +
-                 " · " + _main.Visual.Count + Language.T(" capturas", " screenshots"));
-            Text(Language.T("Se toma una captura nueva al preparar una pregunta de voz que usa la pantalla. " +
+            Text((_main.Visual.Paused ? Presentation.Language.T("Pausada", "Paused")
+                     : Presentation.Language.T("Pantalla autorizada para este caso", "Screen authorized for this case")) +
+                 " · " + _main.Visual.Count + Presentation.Language.T(" capturas", " screenshots"));
+            Text(Presentation.Language.T("Se toma una captura nueva al preparar una pregunta de voz que usa la pantalla. " +
                             "El permiso termina al retirarlo, cambiar o cerrar el caso, o cerrar Jalmera.",
                 "A fresh screenshot is taken when preparing a voice question that uses the screen. " +
                 "Permission ends when revoked, when switching or closing the case, or when closing Jalmera."));
             var visual = Row();
-            Button(visual, _main.Visual.Paused ? Language.T("Reanudar", "Resume") : Language.T("Pausar", "Pause"), () =>
+            Button(visual, _main.Visual.Paused ? Presentation.Language.T("Reanudar", "Resume") : Presentation.Language.T("Pausar", "Pause"), () =>
             {
                 if (_main.Visual.Paused) _main.ResumeVisual(); else _main.PauseVisual();
                 Reload();
             });
-            Button(visual, Language.T("Retirar permiso", "Revoke permission"), () =>
+            Button(visual, Presentation.Language.T("Retirar permiso", "Revoke permission"), () =>
             {
                 _main.StopVisual();
                 Reload();
             });
             return;
         }
-        Text(Language.T("Una autorización para este caso y esta pantalla. Las capturas se guardan en " +
+        Text(Presentation.Language.T("Una autorización para este caso y esta pantalla. Las capturas se guardan en " +
                         "el caso y se envían al proveedor de voz para orientar la respuesta. Pausar o " +
                         "retirar el permiso impide nuevas capturas y envíos, pero no retira imágenes ya " +
                         "enviadas. No se recupera el permiso al reabrir Jalmera o el caso.",
@@ -1801,7 +1856,7 @@ public sealed class WorkspacePanel : Window
         {
             Content = new TextBlock
             {
-                Text = Language.T("Autorizo capturar esta pantalla y enviar sus imágenes al modelo durante este caso.",
+                Text = Presentation.Language.T("Autorizo capturar esta pantalla y enviar sus imágenes al modelo durante este caso.",
                     "I authorize capturing this screen and sending its images to the model during this case."),
                 TextWrapping = TextWrapping.Wrap
             },
@@ -1809,7 +1864,7 @@ public sealed class WorkspacePanel : Window
         };
         _body.Children.Add(consent);
         // The authorize button starts disabled and follows the consent box both ways.
-        var start = Button(Row(), Language.T("Autorizar pantalla para este caso", "Authorize screen for this case"), () =>
+        var start = Button(Row(), Presentation.Language.T("Autorizar pantalla para este caso", "Authorize screen for this case"), () =>
         {
             // Both the tick and a chosen screen are checked again when pressed.
             if (consent.IsChecked == true && screens.SelectedItem is DesktopScreen screen)
@@ -1825,30 +1880,30 @@ public sealed class WorkspacePanel : Window
     private void Connection()
     {
         KiraIndicator();
-        Text(Language.T("Comprobaciones separadas: red local, acceso a Internet y servicios de Jalmera. Se repiten solas al abrir Jalmera, al cambiar la red y mientras KIRA no responde.",
+        Text(Presentation.Language.T("Comprobaciones separadas: red local, acceso a Internet y servicios de Jalmera. Se repiten solas al abrir Jalmera, al cambiar la red y mientras KIRA no responde.",
             "Separate checks: local network, Internet access and Jalmera services. They repeat by themselves when Jalmera opens, when the network changes and while KIRA does not answer."));
         // This page only draws the snapshot kept by the background checks.
         var network = _main.Network;
-        Text(Language.T("Red local y tipo de enlace", "Local network and link type"), true);
-        if (network is null) Text(Language.T("Sin comprobar", "Not checked"));
-        else if (network.Links.Count == 0) Text(Language.T("Sin enlace local activo", "No active local link"));
+        Text(Presentation.Language.T("Red local y tipo de enlace", "Local network and link type"), true);
+        if (network is null) Text(Presentation.Language.T("Sin comprobar", "Not checked"));
+        else if (network.Links.Count == 0) Text(Presentation.Language.T("Sin enlace local activo", "No active local link"));
         else
             foreach (var link in network.Links)
                 Text($"{link.Name} · {LinkType(link.Type)} · {link.Address}" +
-                     (link.Gateway ? Language.T(" · con puerta de enlace", " · with gateway")
-                         : Language.T(" · sin puerta de enlace", " · no gateway")));
+                     (link.Gateway ? Presentation.Language.T(" · con puerta de enlace", " · with gateway")
+                         : Presentation.Language.T(" · sin puerta de enlace", " · no gateway")));
         Text("Internet", true);
-        Text(network is null ? Language.T("Sin comprobar", "Not checked")
-            : network.InternetVerified ? Language.T("Acceso comprobado con Microsoft Connect Test", "Access verified with Microsoft Connect Test")
-            : Language.T("No se pudo confirmar el acceso a Internet", "Internet access could not be confirmed"));
+        Text(network is null ? Presentation.Language.T("Sin comprobar", "Not checked")
+            : network.InternetVerified ? Presentation.Language.T("Acceso comprobado con Microsoft Connect Test", "Access verified with Microsoft Connect Test")
+            : Presentation.Language.T("No se pudo confirmar el acceso a Internet", "Internet access could not be confirmed"));
         if (network is not null)
-            Text(Language.T("Última comprobación: ", "Last check: ") + network.CheckedAt.ToLocalTime().ToString("g") +
+            Text(Presentation.Language.T("Última comprobación: ", "Last check: ") + network.CheckedAt.ToLocalTime().ToString("g") +
                  (network.Error is null ? "" : " · " + NetworkError(network.Error)));
         Text("KIRA", true);
         KiraStatus();
-        Text(Language.T("Backend de voz de Jalmera", "Jalmera voice backend"), true);
+        Text(Presentation.Language.T("Backend de voz de Jalmera", "Jalmera voice backend"), true);
         Text(_main.VoiceStatus);
-        Nav(Row(), Language.T("Voz y sonido", "Voice and sound"), "voice");
+        Nav(Row(), Presentation.Language.T("Voz y sonido", "Voice and sound"), "voice");
     }
 
     private static string LinkType(System.Net.NetworkInformation.NetworkInterfaceType type) => type switch
@@ -1857,114 +1912,114 @@ public sealed class WorkspacePanel : Window
         System.Net.NetworkInformation.NetworkInterfaceType.Ethernet or
         System.Net.NetworkInformation.NetworkInterfaceType.FastEthernetT or
         System.Net.NetworkInformation.NetworkInterfaceType.FastEthernetFx or
-        System.Net.NetworkInformation.NetworkInterfaceType.GigabitEthernet => Language.T("Cable Ethernet", "Ethernet cable"),
-        System.Net.NetworkInformation.NetworkInterfaceType.Tunnel => Language.T("Túnel / VPN", "Tunnel / VPN"),
-        _ => Language.T("Otro enlace", "Other link")
+        System.Net.NetworkInformation.NetworkInterfaceType.GigabitEthernet => Presentation.Language.T("Cable Ethernet", "Ethernet cable"),
+        System.Net.NetworkInformation.NetworkInterfaceType.Tunnel => Presentation.Language.T("Túnel / VPN", "Tunnel / VPN"),
+        _ => Presentation.Language.T("Otro enlace", "Other link")
     };
 
     /// <summary>Translates the internal error codes only at the display edge.</summary>
     private static string NetworkError(string error) => error switch
     {
-        "timeout" => Language.T("Tiempo de espera agotado", "Request timed out"),
-        _ when error.Contains("unexpected-content") => Language.T("Respuesta inesperada; posible portal cautivo o filtro",
+        "timeout" => Presentation.Language.T("Tiempo de espera agotado", "Request timed out"),
+        _ when error.Contains("unexpected-content") => Presentation.Language.T("Respuesta inesperada; posible portal cautivo o filtro",
             "Unexpected response; possible captive portal or filter"),
-        _ => Language.T("Error de red: ", "Network error: ") + error
+        _ => Presentation.Language.T("Error de red: ", "Network error: ") + error
     };
 
     private void Voice()
     {
         Text(_main.VoiceStatus, true);
-        Text(Language.T("Una voz sintética masculina en español e inglés. La barra solo muestra la onda cuando se reproduce audio real.",
+        Text(Presentation.Language.T("Una voz sintética masculina en español e inglés. La barra solo muestra la onda cuando se reproduce audio real.",
             "One synthetic male voice in Spanish and English. The bar only animates the wave during real audio playback."));
         if (Deployment.Current.Workshop)
             Text(_main.Voice.IsConfigured
-                ? Language.T("Voz lista. Pulsa Hablar; si no hay caso abierto, Jalmera abre uno.",
+                ? Presentation.Language.T("Voz lista. Pulsa Hablar; si no hay caso abierto, Jalmera abre uno.",
                     "Voice ready. Press Talk; if no case is open, Jalmera opens one.")
-                : Language.T("La voz se prepara sola al abrir Jalmera.", "The voice gets ready by itself when Jalmera opens."));
+                : Presentation.Language.T("La voz se prepara sola al abrir Jalmera.", "The voice gets ready by itself when Jalmera opens."));
         else
             Text(_main.Voice.IsConfigured
-                ? Language.T("Conexión local lista con la clave protegida. La aceptación de la clave por el proveedor se comprueba al conversar. Hablar enviará audio y datos del caso al proveedor.",
+                ? Presentation.Language.T("Conexión local lista con la clave protegida. La aceptación de la clave por el proveedor se comprueba al conversar. Hablar enviará audio y datos del caso al proveedor.",
                     "Local connection ready with the protected key. Provider acceptance is checked when you converse. Talk sends audio and case data to the provider.")
-                : Language.T("La conexión se prepara automáticamente al abrir Jalmera, sin abrir el micrófono ni consumir API. Los detalles de cualquier error aparecen aquí.",
+                : Presentation.Language.T("La conexión se prepara automáticamente al abrir Jalmera, sin abrir el micrófono ni consumir API. Los detalles de cualquier error aparecen aquí.",
                     "The connection is prepared automatically when Jalmera opens, without opening the microphone or using the API. Error details appear here."));
         if (!Deployment.Current.Workshop) Text(_main.Settings.BackendUrl);
         if (_main.Voice.LastFirstAudioMilliseconds is { } measured)
-            Text(Language.T("Último turno: ", "Last turn: ") + (measured / 1000.0).ToString("0.0") +
-                 Language.T(" s desde el envío hasta el primer audio. No incluye el tiempo que hablas ni la pausa de fin de frase.",
+            Text(Presentation.Language.T("Último turno: ", "Last turn: ") + (measured / 1000.0).ToString("0.0") +
+                 Presentation.Language.T(" s desde el envío hasta el primer audio. No incluye el tiempo que hablas ni la pausa de fin de frase.",
                      " s from sending the question to first audio. Excludes speaking time and the end-of-phrase pause."));
         if (_main.Voice.LastInterruption is { } interruption)
-            Text(Language.T("Último corte: ", "Last interruption: ") + interruption switch
+            Text(Presentation.Language.T("Último corte: ", "Last interruption: ") + interruption switch
             {
-                "speech-start" => Language.T("el detector del micrófono detectó actividad; esto no confirma quién habló.",
+                "speech-start" => Presentation.Language.T("el detector del micrófono detectó actividad; esto no confirma quién habló.",
                     "the microphone detector detected activity; this does not confirm who spoke."),
-                "new-question" => Language.T("llegó un nuevo fragmento de voz.", "a new voice fragment arrived."),
-                "pause" => Language.T("se pausó la conversación.", "the conversation was paused."),
-                "continued" => Language.T("seguiste hablando antes de que sonara la respuesta; se responderá a todo lo que dijiste.",
+                "new-question" => Presentation.Language.T("llegó un nuevo fragmento de voz.", "a new voice fragment arrived."),
+                "pause" => Presentation.Language.T("se pausó la conversación.", "the conversation was paused."),
+                "continued" => Presentation.Language.T("seguiste hablando antes de que sonara la respuesta; se responderá a todo lo que dijiste.",
                     "you kept talking before the answer played; Jalmera will answer everything you said."),
-                "cancelled" => Language.T("OpenAI canceló la respuesta; no se reanuda.", "OpenAI cancelled the answer; it is not resumed."),
-                _ => Language.T("se pulsó Parar de hablar.", "Stop speaking was pressed.")
+                "cancelled" => Presentation.Language.T("OpenAI canceló la respuesta; no se reanuda.", "OpenAI cancelled the answer; it is not resumed."),
+                _ => Presentation.Language.T("se pulsó Parar de hablar.", "Stop speaking was pressed.")
             });
         if (_main.SelectedVoicePhoto is { } selected && _main.CurrentCase is { } selectedCase)
         {
             var asset = selected.Resolve(_main.Cases, selectedCase);
-            Text(Language.T("Foto preparada para los próximos turnos: ", "Photo prepared for upcoming turns: ") + asset.OriginalName, true);
+            Text(Presentation.Language.T("Foto preparada para los próximos turnos: ", "Photo prepared for upcoming turns: ") + asset.OriginalName, true);
             var image = new System.Windows.Controls.Image
             {
                 Source = ImageFiles.Load(_main.Cases.OriginalPath(asset), 180, asset.Rotation),
                 Height = 100,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left
             };
-            AutomationProperties.SetName(image, Language.T("Foto seleccionada para voz", "Photo selected for voice"));
+            AutomationProperties.SetName(image, Presentation.Language.T("Foto seleccionada para voz", "Photo selected for voice"));
             _body.Children.Add(image);
-            Text(Language.T("Al pulsar Hablar se enviará esta imagen al modelo con tu pregunta. Tendrá prioridad sobre la captura de pantalla. Todavía no se ha analizado por seleccionarla.",
+            Text(Presentation.Language.T("Al pulsar Hablar se enviará esta imagen al modelo con tu pregunta. Tendrá prioridad sobre la captura de pantalla. Todavía no se ha analizado por seleccionarla.",
                 "Pressing Talk sends this image to the model with your question. It takes priority over the screenshot. Selecting it alone has not analyzed it."));
-            AsyncButton(Row(), Language.T("Quitar foto de la conversación", "Remove photo from conversation"), () => _main.ClearVoicePhotoAsync());
+            AsyncButton(Row(), Presentation.Language.T("Quitar foto de la conversación", "Remove photo from conversation"), () => _main.ClearVoicePhotoAsync());
         }
         if (_main.LastAnsweredPhoto is { } lastPhoto)
-            Text(Language.T("Foto adjunta al turno respondido: ", "Photo attached to the answered turn: ") + lastPhoto.Name + " · " +
+            Text(Presentation.Language.T("Foto adjunta al turno respondido: ", "Photo attached to the answered turn: ") + lastPhoto.Name + " · " +
                  lastPhoto.AssetId.ToString("N").Substring(0, 8));
         if (_main.LastAnsweredScreenshot)
-            Text(Language.T("Captura de este caso incluida en el turno respondido.",
+            Text(Presentation.Language.T("Captura de este caso incluida en el turno respondido.",
                 "A screenshot from this case was included in the answered turn."));
         var buttons = Row();
         if (!_main.Voice.IsConfigured)
-            AsyncButton(buttons, Language.T("Reintentar conexión", "Retry connection"), async () =>
+            AsyncButton(buttons, Presentation.Language.T("Reintentar conexión", "Retry connection"), async () =>
             {
                 // The probe updates the voice state; UpdateStatus then refreshes the bar before
                 // the page is redrawn.
-                await _main.Voice.ProbeAsync();
+                await _main.Voice.ProbeAsync(_main.Lifetime);
                 _main.UpdateStatus();
                 Reload();
             }, !_main.Voice.IsRunning && _main.Voice.State != VoiceState.Checking);
-        AsyncButton(buttons, _main.Voice.IsAnswering ? Language.T("Parar de hablar", "Stop speaking") : Language.T("Hablar", "Talk"), () =>
+        AsyncButton(buttons, _main.Voice.IsAnswering ? Presentation.Language.T("Parar de hablar", "Stop speaking") : Presentation.Language.T("Hablar", "Talk"), () =>
         {
             // A case is ensured before talking, since voice turns belong to a case.
             _main.EnsureVoiceCase();
-            return _main.Voice.TalkAsync();
+            return _main.Voice.TalkAsync(_main.Lifetime);
         }, _main.Voice.IsConfigured && !_main.Voice.Paused && _main.Voice.State != VoiceState.Checking);
-        AsyncButton(buttons, _main.Voice.Paused ? Language.T("Reanudar", "Resume") : Language.T("Pausar conversación", "Pause conversation"),
+        AsyncButton(buttons, _main.Voice.Paused ? Presentation.Language.T("Reanudar", "Resume") : Presentation.Language.T("Pausar conversación", "Pause conversation"),
             () => _main.Voice.Paused ? _main.Voice.ResumeConversationAsync() : _main.Voice.PauseConversationAsync(),
             _main.Voice.IsRunning);
-        Text(Language.T("Parar corta la respuesta y permite una pregunta nueva al pulsar Hablar. Pausar corta respuesta y escucha; Reanudar conserva el contexto durante la sesión vigente y escucha una pregunta nueva. Nunca continúa el audio descartado.",
+        Text(Presentation.Language.T("Parar corta la respuesta y permite una pregunta nueva al pulsar Hablar. Pausar corta respuesta y escucha; Reanudar conserva el contexto durante la sesión vigente y escucha una pregunta nueva. Nunca continúa el audio descartado.",
             "Stop cuts the response; press Talk for a new question. Pause stops response and listening; Resume keeps context within the current session and listens for a new question. Discarded audio never resumes."));
-        AsyncButton(buttons, _main.Voice.IsRunning ? Language.T("Apagar voz", "Turn voice off") : Language.T("Encender voz", "Turn voice on"), () =>
+        AsyncButton(buttons, _main.Voice.IsRunning ? Presentation.Language.T("Apagar voz", "Turn voice off") : Presentation.Language.T("Encender voz", "Turn voice on"), () =>
         {
             if (_main.Voice.IsRunning) return VoiceLifecycle.TurnOffAsync(_main.Voice);
             // Never opens a second case on top of one already open.
             _main.EnsureVoiceCase();      // never open a second case on top of one already open
-            return _main.Voice.StartAsync();
+            return _main.Voice.StartAsync(_main.Lifetime);
         }, _main.Voice.IsRunning || _main.Voice.IsConfigured);
-        AsyncButton(buttons, _main.Voice.Muted ? Language.T("Reactivar micrófono", "Unmute microphone") : Language.T("Silenciar micrófono", "Mute microphone"),
-            () => _main.Voice.SetMicrophoneMutedAsync(!_main.Voice.Muted), _main.Voice.IsRunning);
-        if (_main.Voice.LastError is { } error) Text(Language.Error(error));
-        Text(Language.T("Hablar inicia el ciclo escuchar → responder → escuchar; durante la escucha " +
+        AsyncButton(buttons, _main.Voice.Muted ? Presentation.Language.T("Reactivar micrófono", "Unmute microphone") : Presentation.Language.T("Silenciar micrófono", "Mute microphone"),
+            () => _main.Voice.SetMicrophoneMutedAsync(!_main.Voice.Muted, _main.Lifetime), _main.Voice.IsRunning);
+        if (_main.Voice.LastError is { } error) Text(Presentation.Language.Error(error));
+        Text(Presentation.Language.T("Hablar inicia el ciclo escuchar → responder → escuchar; durante la escucha " +
                         "permite terminar tu turno. Silenciar detiene la captura del micrófono sin cerrar " +
                         "la sesión. Apagar detiene captura y reproducción, cierra la sesión y libera los " +
                         "dispositivos.",
             "Talk starts the listen → respond → listen cycle; while listening it ends your turn. " +
             "Mute stops microphone capture without closing the session. Off stops capture and " +
             "playback, closes the session and releases devices."));
-        Text(Language.T("Modo de voz", "Voice mode"), true);
+        Text(Presentation.Language.T("Modo de voz", "Voice mode"), true);
         // Mode, barge-in, devices and pause are disabled while voice runs; changes apply from the
         // next start.
         var mode = new ComboBox
@@ -1976,12 +2031,12 @@ public sealed class WorkspacePanel : Window
             SelectedValuePath = "Key",
             ItemsSource = new[]
             {
-                new System.Collections.Generic.KeyValuePair<string, string>("direct", Language.T("Voz directa (OpenAI Realtime)", "Direct voice (OpenAI Realtime)")),
-                new System.Collections.Generic.KeyValuePair<string, string>("transcription", Language.T("Modo anterior: transcripción → respuesta → voz", "Previous mode: transcription → reply → speech"))
+                new System.Collections.Generic.KeyValuePair<string, string>("direct", Presentation.Language.T("Voz directa (OpenAI Realtime)", "Direct voice (OpenAI Realtime)")),
+                new System.Collections.Generic.KeyValuePair<string, string>("transcription", Presentation.Language.T("Modo anterior: transcripción → respuesta → voz", "Previous mode: transcription → reply → speech"))
             },
             SelectedValue = _main.Settings.VoiceMode == "transcription" ? "transcription" : "direct"
         };
-        AutomationProperties.SetName(mode, Language.T("Modo de voz", "Voice mode"));
+        AutomationProperties.SetName(mode, Presentation.Language.T("Modo de voz", "Voice mode"));
         _body.Children.Add(mode);
         mode.SelectionChanged += (_, _) =>
         {
@@ -1994,13 +2049,13 @@ public sealed class WorkspacePanel : Window
             }
         };
         Text(_main.Voice.DirectVoice
-            ? Language.T("Voz directa: OpenAI detecta cuándo terminas, respetando pausas y correcciones. La espera entre frases y la finalización manual no se aplican en este modo. Se cambia con la voz apagada.",
+            ? Presentation.Language.T("Voz directa: OpenAI detecta cuándo terminas, respetando pausas y correcciones. La espera entre frases y la finalización manual no se aplican en este modo. Se cambia con la voz apagada.",
                 "Direct voice: OpenAI detects when you finish, allowing pauses and corrections. The phrase pause and manual finish do not apply in this mode. Change it with voice off.")
-            : Language.T("Modo anterior seleccionado manualmente. Se cambia con la voz apagada.",
+            : Presentation.Language.T("Modo anterior seleccionado manualmente. Se cambia con la voz apagada.",
                 "Previous mode selected manually. Change it with voice off."));
         var bargeIn = new CheckBox
         {
-            Content = Language.T("Interrumpir a Jalmera con la voz (solo con auricular o altavoz con cancelación de eco)",
+            Content = Presentation.Language.T("Interrumpir a Jalmera con la voz (solo con auricular o altavoz con cancelación de eco)",
                 "Interrupt Jalmera by voice (only with a headset or an echo-cancelling speakerphone)"),
             IsChecked = _main.Settings.VoiceBargeIn,
             IsEnabled = !_main.Voice.IsRunning,
@@ -2015,7 +2070,7 @@ public sealed class WorkspacePanel : Window
         };
         var speakerBarge = new CheckBox
         {
-            Content = Language.T("Con altavoz: detenerme cuando hables encima (Jalmera no se escucha a sí mismo)",
+            Content = Presentation.Language.T("Con altavoz: detenerme cuando hables encima (Jalmera no se escucha a sí mismo)",
                 "With speakers: stop when you speak over Jalmera (Jalmera never hears himself)"),
             IsChecked = _main.Settings.SpeakerBargeIn,
             IsEnabled = !_main.Voice.IsRunning,
@@ -2027,16 +2082,16 @@ public sealed class WorkspacePanel : Window
             _main.Settings.SpeakerBargeIn = _main.Voice.LocalBargeIn = speakerBarge.IsChecked == true;
             _main.SaveSettings();
         };
-        Text(Language.T("Desactivado: mientras Jalmera habla no escucha el micrófono, así nunca se oye a " +
+        Text(Presentation.Language.T("Desactivado: mientras Jalmera habla no escucha el micrófono, así nunca se oye a " +
                         "sí mismo; para cortarlo pulsa Parar de hablar. Actívalo solo si su voz no llega al micrófono.",
             "Off: while Jalmera speaks the microphone is not heard, so he never hears himself; press " +
             "Stop talking to cut him. Turn it on only if his voice does not reach the microphone."));
 
-        AudioDeviceSelector(Language.T("Micrófono", "Microphone"), WindowsAudio.Inputs(), _main.Settings.InputDevice, input: true);
-        AudioDeviceSelector(Language.T("Salida de sonido", "Audio output"), WindowsAudio.Outputs(), _main.Settings.OutputDevice, input: false);
-        Button(Row(), Language.T("Actualizar dispositivos", "Refresh devices"), Reload, enabled: !_main.Voice.IsRunning);
+        AudioDeviceSelector(Presentation.Language.T("Micrófono", "Microphone"), WindowsAudio.Inputs(), _main.Settings.InputDevice, input: true);
+        AudioDeviceSelector(Presentation.Language.T("Salida de sonido", "Audio output"), WindowsAudio.Outputs(), _main.Settings.OutputDevice, input: false);
+        Button(Row(), Presentation.Language.T("Actualizar dispositivos", "Refresh devices"), Reload, enabled: !_main.Voice.IsRunning);
 
-        Text(Language.T("Pausa entre frases antes de responder (milisegundos)", "Pause between phrases before responding (milliseconds)"));
+        Text(Presentation.Language.T("Pausa entre frases antes de responder (milisegundos)", "Pause between phrases before responding (milliseconds)"));
         // Only these three pauses are offered; a saved value not in the list leaves the box
         // without a selection.
         var silence = new ComboBox
@@ -2046,7 +2101,7 @@ public sealed class WorkspacePanel : Window
             MinHeight = 34,
             IsEnabled = !_main.Voice.IsRunning
         };
-        AutomationProperties.SetName(silence, Language.T("Espera al terminar una frase", "Wait after a phrase"));
+        AutomationProperties.SetName(silence, Presentation.Language.T("Espera al terminar una frase", "Wait after a phrase"));
         _body.Children.Add(silence);
         silence.SelectionChanged += (_, _) =>
         {
@@ -2058,7 +2113,7 @@ public sealed class WorkspacePanel : Window
         };
         var manual = new CheckBox
         {
-            Content = Language.T("Finalizar la pregunta manualmente con Hablar", "Finish the question manually with Talk"),
+            Content = Presentation.Language.T("Finalizar la pregunta manualmente con Hablar", "Finish the question manually with Talk"),
             IsChecked = _main.Settings.ManualFinish,
             IsEnabled = !_main.Voice.IsRunning,
             Margin = new Thickness(0, 10, 0, 10)
@@ -2069,13 +2124,13 @@ public sealed class WorkspacePanel : Window
             _main.Settings.ManualFinish = _main.Voice.ManualFinish = manual.IsChecked == true;
             _main.SaveSettings();
         };
-        Text(Language.T("La escucha continúa durante las respuestas con cancelación de eco de Windows. Una nueva intervención corta la respuesta y conserva tu pregunta. La eficacia depende del micrófono, altavoz y ambiente; no se identifican personas por su voz. Hablar también permite terminar la pregunta manualmente (máximo 45 segundos).",
+        Text(Presentation.Language.T("La escucha continúa durante las respuestas con cancelación de eco de Windows. Una nueva intervención corta la respuesta y conserva tu pregunta. La eficacia depende del micrófono, altavoz y ambiente; no se identifican personas por su voz. Hablar también permite terminar la pregunta manualmente (máximo 45 segundos).",
             "Listening continues during replies with Windows echo cancellation. A new intervention stops the reply and preserves your question. Effectiveness depends on the microphone, speaker and room; people are not identified by voice. Talk also finishes a question manually (45-second maximum)."));
-        Text(Language.T("Elige un caso y los dispositivos; pulsa Hablar para comenzar. Los errores detienen la sesión y no repiten automáticamente solicitudes de pago.",
+        Text(Presentation.Language.T("Elige un caso y los dispositivos; pulsa Hablar para comenzar. Los errores detienen la sesión y no repiten automáticamente solicitudes de pago.",
             "Choose a case and devices; press Talk to start. Errors stop the session and do not automatically repeat paid requests."));
         if (_main.LastTranscript is { } heard)
         {
-            Text(Language.T("Tu último turno", "Your last turn"), true);
+            Text(Presentation.Language.T("Tu último turno", "Your last turn"), true);
             Text(heard);
         }
         if (_main.LastReply is { } answered)
@@ -2090,7 +2145,7 @@ public sealed class WorkspacePanel : Window
     {
         Text(label);
         // Id -1 stands for the Windows default device and is always first in the list.
-        var all = new[] { new AudioDevice(-1, Language.T("Dispositivo predeterminado de Windows", "Windows default device")) }
+        var all = new[] { new AudioDevice(-1, Presentation.Language.T("Dispositivo predeterminado de Windows", "Windows default device")) }
             .Concat(devices)
             .ToArray();
         var combo = new ComboBox
@@ -2124,17 +2179,17 @@ public sealed class WorkspacePanel : Window
         // A saved device that no longer exists leaves no item selected; the user is told to pick
         // another.
         if (combo.SelectedIndex < 0)
-            Text(Language.T("El dispositivo guardado ya no está disponible. Selecciona otro.",
+            Text(Presentation.Language.T("El dispositivo guardado ya no está disponible. Selecciona otro.",
                 "The saved device is no longer available. Select another device."));
     }
 
     private void Settings()
     {
-        Text(Language.T("Idioma", "Language"), true);
+        Text(Presentation.Language.T("Idioma", "Language"), true);
         var language = new ComboBox
         {
             ItemsSource = new[] { "Español", "English" },
-            SelectedIndex = Language.Code == "en" ? 1 : 0,
+            SelectedIndex = Presentation.Language.Code == "en" ? 1 : 0,
             MinHeight = 34,
             Margin = new Thickness(0, 0, 0, 12)
         };
@@ -2143,28 +2198,28 @@ public sealed class WorkspacePanel : Window
         // The language change runs through RunAsync so errors are handled like any other action.
         language.SelectionChanged += async (_, _) =>
             await _main.RunAsync(() => _main.ChangeLanguageAsync(language.SelectedIndex == 1 ? "en" : "es"));
-        Text(Language.T("Se recuerda para la próxima apertura. Cambiarlo apaga cualquier sesión de voz activa.",
+        Text(Presentation.Language.T("Se recuerda para la próxima apertura. Cambiarlo apaga cualquier sesión de voz activa.",
             "Remembered for the next launch. Changing it turns off any active voice session."));
         var orientation = Row();
-        Button(orientation, _main.Vertical ? Language.T("Barra horizontal", "Horizontal bar") : Language.T("Barra vertical", "Vertical bar"), () =>
+        Button(orientation, _main.Vertical ? Presentation.Language.T("Barra horizontal", "Horizontal bar") : Presentation.Language.T("Barra vertical", "Vertical bar"), () =>
         {
             _main.ToggleOrientation();
             Reload();
         });
-        Button(orientation, _main.Expanded ? Language.T("Recoger", "Collapse") : Language.T("Ampliar", "Expand"), _main.ToggleExpanded);
-        Text(Language.T("Arrastra el asa de la barra para moverla. El botón de altavoz ajusta el volumen " +
+        Button(orientation, _main.Expanded ? Presentation.Language.T("Recoger", "Collapse") : Presentation.Language.T("Ampliar", "Expand"), _main.ToggleExpanded);
+        Text(Presentation.Language.T("Arrastra el asa de la barra para moverla. El botón de altavoz ajusta el volumen " +
                         "de Jalmera sin cambiar el micrófono. Los iconos permanecen derechos y los paneles " +
                         "buscan espacio libre.",
             "Drag the bar handle to move it. The speaker button adjusts Jalmera's volume without " +
             "changing the microphone. Icons remain upright and panels use available space."));
         // Workshop editions reach the connection diagnostics only from here.
         if (Deployment.Current.Workshop)
-            Nav(Row(), Language.T("Diagnóstico técnico (soporte)", "Technical diagnostics (support)"), "connection");
+            Nav(Row(), Presentation.Language.T("Diagnóstico técnico (soporte)", "Technical diagnostics (support)"), "connection");
         var row = Row();
-        Nav(row, Language.T("Voz y sonido", "Voice and sound"), "voice");
-        Nav(row, Language.T("Actualizar aplicación", "Update application"), "app-update");
-        Nav(row, Language.T("Actualizar conocimiento", "Update knowledge"), "knowledge-update");
-        Nav(row, Language.T("Legal y privacidad", "Legal and privacy"), "legal");
+        Nav(row, Presentation.Language.T("Voz y sonido", "Voice and sound"), "voice");
+        Nav(row, Presentation.Language.T("Actualizar aplicación", "Update application"), "app-update");
+        Nav(row, Presentation.Language.T("Actualizar conocimiento", "Update knowledge"), "knowledge-update");
+        Nav(row, Presentation.Language.T("Legal y privacidad", "Legal and privacy"), "legal");
     }
 
     /// <summary>Update screen of the workshop edition. Jalmera downloads and verifies on his own; the button
@@ -2172,52 +2227,52 @@ public sealed class WorkspacePanel : Window
     private void AppUpdate()
     {
         var updater = _main.Updates;
-        Text(Language.T("Versión instalada: ", "Installed version: ") + updater.Installed, true);
+        Text(Presentation.Language.T("Versión instalada: ", "Installed version: ") + updater.Installed, true);
         if (updater.Stage == UpdateStage.Unavailable)
         {
-            Text(Language.T("Esta instalación no usa el canal de actualizaciones de los talleres.",
+            Text(Presentation.Language.T("Esta instalación no usa el canal de actualizaciones de los talleres.",
                 "This installation does not use the workshop update channel."));
             return;
         }
         if (updater.LastResult == "ok")
-            Text(Language.T("Jalmera se actualizó a la versión ", "Jalmera was updated to version ") + updater.LastResultVersion + ".");
+            Text(Presentation.Language.T("Jalmera se actualizó a la versión ", "Jalmera was updated to version ") + updater.LastResultVersion + ".");
         if (updater.LastResult == "fallida")
-            Text(Language.T("La versión ", "Version ") + updater.LastResultVersion +
-                 Language.T(" no arrancó bien y Jalmera volvió a la anterior. Tus datos no se tocaron.",
+            Text(Presentation.Language.T("La versión ", "Version ") + updater.LastResultVersion +
+                 Presentation.Language.T(" no arrancó bien y Jalmera volvió a la anterior. Tus datos no se tocaron.",
                      " did not start correctly and Jalmera went back to the previous one. Your data was not touched."));
         string detail = updater.Stage switch
         {
-            UpdateStage.Checking => Language.T("Buscando actualizaciones…", "Checking for updates…"),
-            UpdateStage.UpToDate => Language.T("Jalmera está al día.", "Jalmera is up to date."),
-            UpdateStage.Downloading => Language.T("Descargando la versión ", "Downloading version ") + updater.Available + "…",
-            UpdateStage.Ready => Language.T("La versión ", "Version ") + updater.Available +
-                Language.T(" está descargada y comprobada. Pulsa Update en la barra para instalarla ahora, o se instalará sola cuando Jalmera esté inactivo.",
+            UpdateStage.Checking => Presentation.Language.T("Buscando actualizaciones…", "Checking for updates…"),
+            UpdateStage.UpToDate => Presentation.Language.T("Jalmera está al día.", "Jalmera is up to date."),
+            UpdateStage.Downloading => Presentation.Language.T("Descargando la versión ", "Downloading version ") + updater.Available + "…",
+            UpdateStage.Ready => Presentation.Language.T("La versión ", "Version ") + updater.Available +
+                Presentation.Language.T(" está descargada y comprobada. Pulsa Update en la barra para instalarla ahora, o se instalará sola cuando Jalmera esté inactivo.",
                     " is downloaded and verified. Press Update on the bar to install it now, or it installs by itself when Jalmera is idle."),
-            UpdateStage.Installing => Language.T("Instalando; Jalmera se abrirá de nuevo.", "Installing; Jalmera will open again."),
+            UpdateStage.Installing => Presentation.Language.T("Instalando; Jalmera se abrirá de nuevo.", "Installing; Jalmera will open again."),
             UpdateStage.Failed => updater.ErrorCode switch
             {
                 // The channel could not be reached: what was downloaded is kept and the next check reuses it.
-                "update-offline" => Language.T(
+                "update-offline" => Presentation.Language.T(
                     "Sin conexión con el canal de actualizaciones. Lo descargado se conserva y se reintentará solo.",
                     "No connection to the update channel. What was downloaded is kept and it will retry by itself."),
-                "update-signature" => Language.T(
+                "update-signature" => Presentation.Language.T(
                     "Se rechazó la actualización: su firma no es válida. No se instaló nada.",
                     "The update was rejected: its signature is not valid. Nothing was installed."),
                 // Downloaded but damaged or mismatched — the package is never installed.
-                "update-integrity" => Language.T(
+                "update-integrity" => Presentation.Language.T(
                     "Se rechazó el paquete descargado: está dañado o no coincide. No se instaló nada.",
                     "The downloaded package was rejected: it is damaged or does not match. Nothing was installed."),
-                "update-disk" => Language.T("No hay espacio suficiente en el disco para descargar la actualización.",
+                "update-disk" => Presentation.Language.T("No hay espacio suficiente en el disco para descargar la actualización.",
                     "There is not enough disk space to download the update."),
                 // A rolled-back version is said plainly and is not retried by itself.
                 "update-rolled-back" =>
-                    Language.T("La versión ", "Version ") + updater.Available +
-                    Language.T(" falló antes y no se reintenta sola. Pulsa Buscar para intentarlo otra vez.",
+                    Presentation.Language.T("La versión ", "Version ") + updater.Available +
+                    Presentation.Language.T(" falló antes y no se reintenta sola. Pulsa Buscar para intentarlo otra vez.",
                         " failed before and does not retry by itself. Press Check to try again."),
-                _ => Language.T("No se pudo instalar la actualización. No se cambió nada.",
+                _ => Presentation.Language.T("No se pudo instalar la actualización. No se cambió nada.",
                     "The update could not be installed. Nothing was changed.")
             },
-            _ => Language.T("Jalmera busca actualizaciones solo al abrirse y cada pocas horas.",
+            _ => Presentation.Language.T("Jalmera busca actualizaciones solo al abrirse y cada pocas horas.",
                 "Jalmera checks for updates by itself on start and every few hours.")
         };
         Text(detail);
@@ -2229,7 +2284,7 @@ public sealed class WorkspacePanel : Window
             {
                 Minimum = 0, Maximum = 100, Value = percent, Height = 16, Margin = new Thickness(0, 0, 0, 6)
             };
-            AutomationProperties.SetName(bar, Language.T("Progreso de la descarga", "Download progress"));
+            AutomationProperties.SetName(bar, Presentation.Language.T("Progreso de la descarga", "Download progress"));
             _body.Children.Add(bar);
             // Sizes are shown in MB of 1,048,576 bytes, e.g. 52,428,800 bytes is 50.0 MB.
             Text($"{percent:0} % · {updater.Received / 1048576.0:0.0} / {updater.Total / 1048576.0:0.0} MB");
@@ -2237,22 +2292,22 @@ public sealed class WorkspacePanel : Window
         var row = Row();
         // Check is disabled while checking, downloading or installing.
         var busy = updater.Stage is UpdateStage.Checking or UpdateStage.Downloading or UpdateStage.Installing;
-        Button(row, Language.T("Buscar actualizaciones", "Check for updates"), _main.CheckForUpdates, enabled: !busy);
+        Button(row, Presentation.Language.T("Buscar actualizaciones", "Check for updates"), _main.CheckForUpdates, enabled: !busy);
         if (updater.Stage == UpdateStage.Ready)
         {
             var reason = _main.UpdateBlockedReason;
             // Install now is disabled while the main window reports a reason to wait, and the
             // reason is shown.
-            Button(row, Language.T("Instalar ahora", "Install now"), _main.InstallUpdateNow, enabled: reason is null);
+            Button(row, Presentation.Language.T("Instalar ahora", "Install now"), _main.InstallUpdateNow, enabled: reason is null);
             if (reason is not null) Text(reason);
         }
         else if (updater.Stage == UpdateStage.Failed && _main.UpdateOffered)
-            Text(Language.T("Sigues con la versión ", "You keep version ") + updater.Installed +
-                 Language.T(", que funciona. Pulsa Update en la barra o Buscar actualizaciones para reintentar; " +
+            Text(Presentation.Language.T("Sigues con la versión ", "You keep version ") + updater.Installed +
+                 Presentation.Language.T(", que funciona. Pulsa Update en la barra o Buscar actualizaciones para reintentar; " +
                             "lo ya descargado se aprovecha.",
                      ", which works. Press Update on the bar or Check for updates to retry; what was " +
                      "already downloaded is reused."));
-        Text(Language.T("Solo se instalan versiones con la firma de KIRA. Tu cuenta, tu sesión, tu taller, " +
+        Text(Presentation.Language.T("Solo se instalan versiones con la firma de KIRA. Tu cuenta, tu sesión, tu taller, " +
                         "tus casos y tus ajustes no se tocan, y si la versión nueva no arranca, Jalmera vuelve " +
                         "solo a la anterior.",
             "Only versions signed by KIRA are installed. Your account, session, workshop, cases and " +
@@ -2262,32 +2317,32 @@ public sealed class WorkspacePanel : Window
 
     private void LegalPage()
     {
-        Text(Language.T("Términos del servicio KIRA para talleres", "KIRA Terms of Service for workshops"), true);
-        Text(Language.T(
+        Text(Presentation.Language.T("Términos del servicio KIRA para talleres", "KIRA Terms of Service for workshops"), true);
+        Text(Presentation.Language.T(
             "Versión 2026-11-05.3 · 5 de noviembre de 2026 · borrador. Operador: Contoso Truck Care LLC · 123 Example Avenue, Springfield, FL 00000, Estados Unidos.",
             "Version 2026-11-05.3 · 5 de noviembre de 2026 · draft (Spanish text). Operator: Contoso Truck Care LLC · 123 Example Avenue, Springfield, FL 00000, United States."));
-        Text(Language.T(
+        Text(Presentation.Language.T(
             "Soporte, cuenta, cobros y privacidad: soporte@contoso.example. Si alguien usa tu cuenta sin permiso, escríbenos desde el correo de tu cuenta.",
             "Support, account, billing and privacy: soporte@contoso.example. If someone uses your account without permission, write to us from your account email."), true);
         // The note is shown once and then cleared, so it is gone on the next redraw.
         if (_legalNote.Length > 0) { Text(_legalNote); _legalNote = ""; }
-        LegalBox(LegalTerms.Text, Language.T("Términos del servicio", "Terms of Service"));
+        LegalBox(LegalTerms.Text, Presentation.Language.T("Términos del servicio", "Terms of Service"));
         var row = Row();
-        Button(row, Language.T("Copiar los términos", "Copy the terms"), () => CopyLegal(LegalTerms.Text));
-        Nav(row, Language.T("Ir a Mi suscripción", "Go to My subscription"), "subscription");
-        Text(Language.T("Los términos se aceptan en «Mi suscripción» antes de contratar, con dos casillas " +
+        Button(row, Presentation.Language.T("Copiar los términos", "Copy the terms"), () => CopyLegal(LegalTerms.Text));
+        Nav(row, Presentation.Language.T("Ir a Mi suscripción", "Go to My subscription"), "subscription");
+        Text(Presentation.Language.T("Los términos se aceptan en «Mi suscripción» antes de contratar, con dos casillas " +
                         "separadas (términos y renovación automática) que nunca vienen marcadas. KIRA guarda " +
                         "la versión aceptada y la fecha.",
             "The terms are accepted in «My subscription» before subscribing, with two separate boxes " +
             "(terms and automatic renewal) that are never pre-ticked. KIRA records the accepted " +
             "version and the date."));
-        Text(Language.T("Política de Privacidad · borrador", "Privacy Policy · draft"), true);
-        Text(Language.T("Describe lo que Jalmera y KIRA hacen hoy con los datos. Los plazos de conservación, " +
+        Text(Presentation.Language.T("Política de Privacidad · borrador", "Privacy Policy · draft"), true);
+        Text(Presentation.Language.T("Describe lo que Jalmera y KIRA hacen hoy con los datos. Los plazos de conservación, " +
                         "la eliminación de la cuenta y el contacto están pendientes.",
             "Describes what Jalmera and KIRA do with data today (Spanish text). Retention periods, " +
             "account deletion and contact are pending."));
-        LegalBox(LegalTerms.PrivacyDraft, Language.T("Política de Privacidad", "Privacy Policy"));
-        Button(Row(), Language.T("Copiar la política de privacidad", "Copy the privacy policy"), () => CopyLegal(LegalTerms.PrivacyDraft));
+        LegalBox(LegalTerms.PrivacyDraft, Presentation.Language.T("Política de Privacidad", "Privacy Policy"));
+        Button(Row(), Presentation.Language.T("Copiar la política de privacidad", "Copy the privacy policy"), () => CopyLegal(LegalTerms.PrivacyDraft));
     }
 
     private void LegalBox(string text, string name)
@@ -2313,11 +2368,11 @@ public sealed class WorkspacePanel : Window
         try
         {
             Clipboard.SetText(text.Replace("\n", Environment.NewLine));
-            _legalNote = Language.T("Texto copiado al portapapeles.", "Text copied to the clipboard.");
+            _legalNote = Presentation.Language.T("Texto copiado al portapapeles.", "Text copied to the clipboard.");
         }
         catch (ExternalException)
         {
-            _legalNote = Language.T("No se pudo copiar: el portapapeles está ocupado. Inténtalo de nuevo.",
+            _legalNote = Presentation.Language.T("No se pudo copiar: el portapapeles está ocupado. Inténtalo de nuevo.",
                 "Could not copy: the clipboard is busy. Try again.");
         }
         // Reload shows the note set above.
@@ -2329,13 +2384,13 @@ public sealed class WorkspacePanel : Window
         var kira = _main.Kira;
         if (!kira.Configured || !kira.SignedIn)
         {
-            Text(Language.T("Inicia sesión en KIRA para usar la memoria.", "Sign in to KIRA to use memory."));
-            Nav(Row(), Language.T("Iniciar sesión", "Sign in"), "login");
+            Text(Presentation.Language.T("Inicia sesión en KIRA para usar la memoria.", "Sign in to KIRA to use memory."));
+            Nav(Row(), Presentation.Language.T("Iniciar sesión", "Sign in"), "login");
             return;
         }
         // With no case selected, only workshop and private memories are listed.
         var caseFile = _main.CurrentCase is { } id ? _main.Cases.Read(id) : null;
-        Text(Language.T("KIRA usa al responder solo las memorias aprobadas de este caso, este camión, el " +
+        Text(Presentation.Language.T("KIRA usa al responder solo las memorias aprobadas de este caso, este camión, el " +
                         "taller y las tuyas privadas. Las hipótesis se le indican como no confirmadas.",
             "KIRA only uses approved memories for this case, this truck, the workshop and your " +
             "private ones. Hypotheses are marked as unconfirmed."));
@@ -2345,24 +2400,24 @@ public sealed class WorkspacePanel : Window
         // Proposals are listed first; they are not used until approved.
         if (pending.Count > 0)
         {
-            Text(Language.T("Propuestas pendientes de revisión", "Proposals awaiting review"), true);
-            Text(Language.T("Jalmera las propone a partir de la conversación. No se usan hasta que las apruebes.",
+            Text(Presentation.Language.T("Propuestas pendientes de revisión", "Proposals awaiting review"), true);
+            Text(Presentation.Language.T("Jalmera las propone a partir de la conversación. No se usan hasta que las apruebes.",
                 "Jalmera proposes them from the conversation. They are not used until you approve them."));
             foreach (var p in pending)
             {
                 Text($"{Certainty(p.Certainty)} · {Scope(p)}\n{p.Content}");
                 var row = Row();
-                Button(row, Language.T("Aprobar como hecho", "Approve as fact"), () =>
+                Button(row, Presentation.Language.T("Aprobar como hecho", "Approve as fact"), () =>
                 {
                     kira.ReviewMemory(p.Id, approved: true, certainty: "fact");
                     Reload();
                 });
-                Button(row, Language.T("Aprobar como hipótesis", "Approve as hypothesis"), () =>
+                Button(row, Presentation.Language.T("Aprobar como hipótesis", "Approve as hypothesis"), () =>
                 {
                     kira.ReviewMemory(p.Id, approved: true, certainty: "hypothesis");
                     Reload();
                 });
-                Button(row, Language.T("Descartar", "Discard"), () =>
+                Button(row, Presentation.Language.T("Descartar", "Discard"), () =>
                 {
                     kira.ReviewMemory(p.Id, approved: false);
                     Reload();
@@ -2371,39 +2426,39 @@ public sealed class WorkspacePanel : Window
         }
 
         Text(caseFile is null
-            ? Language.T("Memorias del taller y tuyas", "Workshop and personal memories")
-            : Language.T("Memorias que KIRA usa en este caso", "Memories KIRA uses for this case"), true);
+            ? Presentation.Language.T("Memorias del taller y tuyas", "Workshop and personal memories")
+            : Presentation.Language.T("Memorias que KIRA usa en este caso", "Memories KIRA uses for this case"), true);
         // With a case, memories come from the case, truck and workshop, leaving out user memories.
         var approved = caseFile is not null
             ? kira.Relevant(caseFile).Where(m => m.Scope != "user").ToArray()
             : kira.Memories().Where(m => m.Review == "approved"
                 && m.Scope is "workshop" or "user").ToArray();
-        if (approved.Length == 0) Text(Language.T("Todavía no hay memorias aprobadas.", "No approved memories yet."));
+        if (approved.Length == 0) Text(Presentation.Language.T("Todavía no hay memorias aprobadas.", "No approved memories yet."));
         foreach (var m in approved)
         {
-            Text($"{Certainty(m.Certainty)} · {Scope(m)}{(m.Dirty ? Language.T(" · pendiente de enviar", " · not yet uploaded") : "")}\n{m.Content}");
+            Text($"{Certainty(m.Certainty)} · {Scope(m)}{(m.Dirty ? Presentation.Language.T(" · pendiente de enviar", " · not yet uploaded") : "")}\n{m.Content}");
             var row = Row();
-            Button(row, Language.T("Editar", "Edit"), () => EditMemory(m));
-            Button(row, Language.T("Archivar", "Archive"), () =>
+            Button(row, Presentation.Language.T("Editar", "Edit"), () => EditMemory(m));
+            Button(row, Presentation.Language.T("Archivar", "Archive"), () =>
             {
                 kira.ArchiveMemory(m.Id);
                 Reload();
             });
         }
 
-        Text(Language.T("Añadir memoria", "Add memory"), true);
-        var content = Field(Language.T("Qué debe recordar KIRA", "What KIRA should remember"), multiline: true);
+        Text(Presentation.Language.T("Añadir memoria", "Add memory"), true);
+        var content = Field(Presentation.Language.T("Qué debe recordar KIRA", "What KIRA should remember"), multiline: true);
         var scopes = new List<(string Key, string Label)>();
-        if (caseFile is not null) scopes.Add(("diagnostic", Language.T("Este caso", "This case")));
+        if (caseFile is not null) scopes.Add(("diagnostic", Presentation.Language.T("Este caso", "This case")));
         // The truck scope is offered only when the case has a VIN after normalization.
         if (caseFile is not null && KiraSync.NormalizeVin(caseFile.Truck.Vin).Length > 0)
-            scopes.Add(("vehicle", Language.T("Este camión (VIN)", "This truck (VIN)")));
-        scopes.Add(("workshop", Language.T("Todo el taller", "Whole workshop")));
-        scopes.Add(("user", Language.T("Solo para mí (privada)", "Only me (private)")));
-        var scope = Combo(Language.T("Alcance", "Scope"), scopes.Select(s => s.Label));
-        var certainty = Combo(Language.T("Tipo", "Type"), new[] { Language.T("Hecho confirmado", "Confirmed fact"), Language.T("Hipótesis", "Hypothesis") });
+            scopes.Add(("vehicle", Presentation.Language.T("Este camión (VIN)", "This truck (VIN)")));
+        scopes.Add(("workshop", Presentation.Language.T("Todo el taller", "Whole workshop")));
+        scopes.Add(("user", Presentation.Language.T("Solo para mí (privada)", "Only me (private)")));
+        var scope = Combo(Presentation.Language.T("Alcance", "Scope"), scopes.Select(s => s.Label));
+        var certainty = Combo(Presentation.Language.T("Tipo", "Type"), new[] { Presentation.Language.T("Hecho confirmado", "Confirmed fact"), Presentation.Language.T("Hipótesis", "Hypothesis") });
         var status = Text("");
-        Button(Row(), Language.T("Guardar memoria", "Save memory"), () =>
+        Button(Row(), Presentation.Language.T("Guardar memoria", "Save memory"), () =>
         {
             try
             {
@@ -2422,15 +2477,15 @@ public sealed class WorkspacePanel : Window
     {
         // Editing replaces the page contents in place; Cancel and Save reload the memory page.
         _body.Children.Clear();
-        Text(Language.T("Editar memoria", "Edit memory"), true);
+        Text(Presentation.Language.T("Editar memoria", "Edit memory"), true);
         Text(Scope(memory));
-        var content = Field(Language.T("Texto", "Text"), memory.Content, multiline: true);
-        var certainty = Combo(Language.T("Tipo", "Type"), new[] { Language.T("Hecho confirmado", "Confirmed fact"), Language.T("Hipótesis", "Hypothesis") });
+        var content = Field(Presentation.Language.T("Texto", "Text"), memory.Content, multiline: true);
+        var certainty = Combo(Presentation.Language.T("Tipo", "Type"), new[] { Presentation.Language.T("Hecho confirmado", "Confirmed fact"), Presentation.Language.T("Hipótesis", "Hypothesis") });
         // Any certainty other than "fact" is shown as a hypothesis.
         certainty.SelectedIndex = memory.Certainty == "fact" ? 0 : 1;
         var status = Text("");
         var row = Row();
-        Button(row, Language.T("Guardar", "Save"), () =>
+        Button(row, Presentation.Language.T("Guardar", "Save"), () =>
         {
             try
             {
@@ -2440,7 +2495,7 @@ public sealed class WorkspacePanel : Window
             }
             catch (InvalidDataException error) { status.Text = MemoryError(error.Message); }
         });
-        Button(row, Language.T("Cancelar", "Cancel"), Reload);
+        Button(row, Presentation.Language.T("Cancelar", "Cancel"), Reload);
     }
 
     /// <summary>
@@ -2462,28 +2517,28 @@ public sealed class WorkspacePanel : Window
     }
 
     private static string Certainty(string certainty) =>
-        certainty == "fact" ? Language.T("Hecho", "Fact") : Language.T("Hipótesis", "Hypothesis");
+        certainty == "fact" ? Presentation.Language.T("Hecho", "Fact") : Presentation.Language.T("Hipótesis", "Hypothesis");
 
     private static string Scope(KiraMemory m) => m.Scope switch
     {
-        "diagnostic" => Language.T("este caso", "this case"),
-        "vehicle" => Language.T("camión ", "truck ") + m.Vin,
-        "user" => Language.T("privada", "private"),
-        _ => Language.T("taller", "workshop")
+        "diagnostic" => Presentation.Language.T("este caso", "this case"),
+        "vehicle" => Presentation.Language.T("camión ", "truck ") + m.Vin,
+        "user" => Presentation.Language.T("privada", "private"),
+        _ => Presentation.Language.T("taller", "workshop")
     };
 
     private static string MemoryError(string code) => code switch
     {
-        "memory-duplicate" => Language.T("KIRA ya recuerda eso mismo.", "KIRA already remembers exactly that."),
-        "memory-content" => Language.T("Escribe un texto de hasta 4000 caracteres.", "Write a text of up to 4000 characters."),
-        "memory-vin" => Language.T("El caso no tiene VIN; elige otro alcance.", "The case has no VIN; choose another scope."),
-        "memory-case" => Language.T("Elige primero un caso.", "Choose a case first."),
-        _ => Language.T("No se pudo guardar la memoria: ", "The memory could not be saved: ") + code
+        "memory-duplicate" => Presentation.Language.T("KIRA ya recuerda eso mismo.", "KIRA already remembers exactly that."),
+        "memory-content" => Presentation.Language.T("Escribe un texto de hasta 4000 caracteres.", "Write a text of up to 4000 characters."),
+        "memory-vin" => Presentation.Language.T("El caso no tiene VIN; elige otro alcance.", "The case has no VIN; choose another scope."),
+        "memory-case" => Presentation.Language.T("Elige primero un caso.", "Choose a case first."),
+        _ => Presentation.Language.T("No se pudo guardar la memoria: ", "The memory could not be saved: ") + code
     };
 
     private void PendingButton(Panel parent, string label) =>
         Button(parent, label, () => { }, enabled: false,
-            help: Language.T("Pendiente de un servicio real; no disponible todavía.", "A real service is pending; not available yet."));
+            help: Presentation.Language.T("Pendiente de un servicio real; no disponible todavía.", "A real service is pending; not available yet."));
 
     private void OnBackClick(object sender, RoutedEventArgs e)
     {
