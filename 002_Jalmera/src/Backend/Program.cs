@@ -64,10 +64,11 @@ public static class Program
         string key;
         try
         {
-            if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("DPAPI");
+            // DPAPI exists only on Windows; elsewhere the file can't be read.
+            if (!OperatingSystem.IsWindows()) { options.ConfigurationError = "key-unreadable"; return; }
             key = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(path), null, DataProtectionScope.CurrentUser)).Trim();
         }
-        catch (Exception e) when (e is CryptographicException or IOException or UnauthorizedAccessException or PlatformNotSupportedException or DecoderFallbackException)
+        catch (Exception e) when (e is CryptographicException or IOException or UnauthorizedAccessException)
         {
             options.ConfigurationError = "key-unreadable";
             return;

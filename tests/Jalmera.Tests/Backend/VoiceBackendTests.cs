@@ -130,23 +130,29 @@ public sealed class VoiceBackendTests : IAsyncLifetime
         Assert.Equal(events[^1].Turn!.Reply.Length * 2880, events.Where(e => e.Type == "audio").Sum(e => e.Pcm!.Length));
     }
 
+    private const string AsksForScreen = "The technician may request a screenshot of the scanner.";
+
     [Fact]
-    public async Task ContinuesATurnThatAskedForAScreenshotAndCancelsOne()
+    public async Task ContinuesATurnThatAskedForAScreenshot()
     {
         var session = await SessionAsync("en");
-        const string context = "The technician may request a screenshot of the scanner.";
-        var first = new VoiceTurnRequest(_case, Guid.NewGuid(), Wav(), context);
+        var first = new VoiceTurnRequest(_case, Guid.NewGuid(), Wav(), AsksForScreen);
         var asked = (await (await TurnAsync(session, first)).Content.ReadFromJsonAsync<VoiceTurnResponse>())!;
         Assert.True(asked.NeedsScreenshot);
         Assert.StartsWith("May I view the selected screen", asked.Reply);
-        var next = await TurnAsync(session, new VoiceTurnRequest(_case, Guid.NewGuid(), [], context, [1, 2, 3], ContinueTurn: first.TurnId));
+        var next = await TurnAsync(session, new VoiceTurnRequest(_case, Guid.NewGuid(), [], AsksForScreen, [1, 2, 3], ContinueTurn: first.TurnId));
         var answer = (await next.Content.ReadFromJsonAsync<VoiceTurnResponse>())!;
         Assert.Equal(("Re: I spoke for 0.5 seconds. (with 1 image)", true), (answer.Reply, answer.UsedScreenshot));
-        // A cancelled turn can no longer be continued or sent again.
-        var cancelled = new VoiceTurnRequest(_case, Guid.NewGuid(), Wav(), context);
+    }
+
+    [Fact]
+    public async Task ACancelledTurnCanNoLongerBeContinuedOrSentAgain()
+    {
+        var session = await SessionAsync("en");
+        var cancelled = new VoiceTurnRequest(_case, Guid.NewGuid(), Wav(), AsksForScreen);
         Assert.True((await (await TurnAsync(session, cancelled)).Content.ReadFromJsonAsync<VoiceTurnResponse>())!.NeedsScreenshot);
         Assert.Equal(HttpStatusCode.NoContent, (await _http.PostAsync($"sessions/{session}/turns/{cancelled.TurnId}/cancel", null)).StatusCode);
-        Assert.Equal(HttpStatusCode.Conflict, (await TurnAsync(session, new VoiceTurnRequest(_case, Guid.NewGuid(), [], context, [1], ContinueTurn: cancelled.TurnId))).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await TurnAsync(session, new VoiceTurnRequest(_case, Guid.NewGuid(), [], AsksForScreen, [1], ContinueTurn: cancelled.TurnId))).StatusCode);
         Assert.Equal(HttpStatusCode.Conflict, (await TurnAsync(session, cancelled)).StatusCode);
     }
 
@@ -210,6 +216,21 @@ public sealed class VoiceBackendTests : IAsyncLifetime
         Assert.Equal(HttpStatusCode.BadRequest, (await _http.PostAsJsonAsync($"sessions/{session}/usage", new { items = Array.Empty<object>() })).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await _http.DeleteAsync($"sessions/{session}")).StatusCode);
         Assert.Equal(HttpStatusCode.Gone, (await _http.PostAsJsonAsync($"sessions/{session}/usage", usage)).StatusCode);
+    }
+
+    [Fact]
+    public void TheStartReportsAStoredKeyItCannotUse()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "provider-key.dpapi");
+        var missing = new BackendOptions();
+        Program.ReadStoredKey(missing, path);
+        Assert.Equal(("key-missing", 0L), (missing.ConfigurationError, missing.CredentialVersion));
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllBytes(path, [1, 2, 3]);
+        var unreadable = new BackendOptions();
+        Program.ReadStoredKey(unreadable, path);
+        Assert.Equal(("key-unreadable", File.GetLastWriteTimeUtc(path).Ticks, ""), (unreadable.ConfigurationError, unreadable.CredentialVersion, unreadable.ProviderKey));
+        Directory.Delete(Path.GetDirectoryName(path)!, true);
     }
 
     [Theory]
