@@ -1,6 +1,7 @@
 // Stand-in for KIRA's model relay (/functions/v1/relay/<provider path>), which meters the voice
 // backend's model use: it forwards the request to the provider base URL given at start only for
-// a signed-in user whose workshop's access is open, and otherwise refuses with kira-access-none.
+// a signed-in user whose workshop's access is open, and otherwise refuses with kira-access-none;
+// realtime usage reports (usage/realtime) are metered here.
 using System.Text.Json.Nodes;
 
 namespace Jalmera.Stubs.Kira;
@@ -16,6 +17,15 @@ public static class Relay
             if (store.User(request) is not { } user) return Error(401, "kira-session-required");
             lock (store.Gate)
                 if (!user.Workshops.Any(store.OpenAccess.Contains)) return Error(403, "kira-access-none");
+            // Usage of the realtime conversation is metered here, not at the provider.
+            if (path == "usage/realtime")
+            {
+                var usage = await request.ReadFromJsonAsync<JsonObject>(token);
+                lock (store.Gate)
+                    foreach (var item in usage?["items"] as JsonArray ?? [])
+                        store.Usage.Add((user.Id, item?.DeepClone()));
+                return Results.NoContent();
+            }
             if (provider is null) return Error(503, "relay-not-configured");
             using var outgoing = new HttpRequestMessage(new HttpMethod(request.Method),
                 new Uri(new Uri(provider.ToString().TrimEnd('/') + "/"), path + request.QueryString));
@@ -26,6 +36,8 @@ public static class Relay
                 outgoing.Content = new ByteArrayContent(body.ToArray());
                 if (request.ContentType is { } type) outgoing.Content.Headers.TryAddWithoutValidation("Content-Type", type);
             }
+            // The relay calls the provider with KIRA's own credential, never the user's token.
+            outgoing.Headers.Authorization = new("Bearer", "kira-relay");
             foreach (var name in forwarded)
                 if (request.Headers.TryGetValue(name, out var value)) outgoing.Headers.TryAddWithoutValidation(name, value.ToString());
             using var answer = await http.SendAsync(outgoing, token);

@@ -29,6 +29,8 @@ public sealed class Store
     public Dictionary<string, List<JsonObject>> Tables { get; } = TableNames.ToDictionary(t => t, _ => new List<JsonObject>());
     public Dictionary<string, (byte[] Bytes, string ContentType)> Objects { get; } = [];
     public HashSet<(Guid User, long Notice)> Seen { get; } = [];
+    /// <summary>The usage items the relay metered, with the user they were metered for.</summary>
+    public List<(Guid User, JsonNode? Item)> Usage { get; } = [];
 
     /// <summary>The account behind the request's bearer token, while the token lives.</summary>
     public Account? User(HttpRequest request)

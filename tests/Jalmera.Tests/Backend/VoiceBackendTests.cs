@@ -246,12 +246,29 @@ public sealed class VoiceBackendTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task RelayModeNeedsKiraAccessForSessions()
+    public async Task RelayModeGoesThroughKirasRelayOnlyWhileAccessIsOpen()
     {
-        var relay = await BackendAsync(new BackendOptions { ProviderEnabled = true, RelayBase = new Uri(_provider, "/functions/v1/relay/"), CredentialVersion = 1 });
+        var port = FreePort();
+        var kira = Jalmera.Stubs.Kira.Program.Create(port, _provider, testRoutes: true);
+        await kira.StartAsync();
+        _apps.Add(kira);
+        var kiraHttp = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };
+        var account = await (await kiraHttp.PostAsJsonAsync("test/accounts", new { email = "relay@taller.test", password = "secreto-1" })).Content.ReadFromJsonAsync<JsonObject>();
+        var session = await (await kiraHttp.PostAsJsonAsync("auth/v1/token?grant_type=password", new { email = "relay@taller.test", password = "secreto-1" })).Content.ReadFromJsonAsync<JsonObject>();
+        var relay = await BackendAsync(new BackendOptions { ProviderEnabled = true, RelayBase = new Uri(kiraHttp.BaseAddress!, "functions/v1/relay/"), CredentialVersion = 1 });
+
         var refused = await relay.PostAsJsonAsync("sessions", new StartVoiceRequest(_case, "es"));
         Assert.Equal((HttpStatusCode.Unauthorized, "kira-session-required"), (refused.StatusCode, (await refused.Content.ReadFromJsonAsync<VoiceFailure>())!.Error));
-        relay.DefaultRequestHeaders.Add("X-Kira-Access", "kira-access-token-of-the-workshop");
-        Assert.Equal(HttpStatusCode.OK, (await relay.PostAsJsonAsync("sessions", new StartVoiceRequest(_case, "es"))).StatusCode);
+        relay.DefaultRequestHeaders.Add("X-Kira-Access", session!["access_token"]!.GetValue<string>());
+        var id = (await (await relay.PostAsJsonAsync("sessions", new StartVoiceRequest(_case, "es"))).Content.ReadFromJsonAsync<StartVoiceResponse>())!.SessionId;
+        // Unpaid: KIRA refuses the model call, so no realtime secret comes back.
+        var closed = await relay.PostAsJsonAsync($"sessions/{id}/realtime", new RealtimeStartRequest(_case, "Mack Anthem"));
+        Assert.Equal((HttpStatusCode.BadGateway, 403), (closed.StatusCode, (await closed.Content.ReadFromJsonAsync<JsonObject>())!["providerStatus"]!.GetValue<int>()));
+
+        await kiraHttp.PostAsJsonAsync($"test/access/{account!["workshop_id"]}", new { open = true });
+        var granted = await relay.PostAsJsonAsync($"sessions/{id}/realtime", new RealtimeStartRequest(_case, "Mack Anthem"));
+        Assert.True(granted.IsSuccessStatusCode, await granted.Content.ReadAsStringAsync());
+        var usage = new JsonObject { ["items"] = new JsonArray(new JsonObject { ["kind"] = "response", ["id"] = "resp_1", ["model"] = "gpt-realtime", ["usage"] = new JsonObject() }) };
+        Assert.Equal(HttpStatusCode.NoContent, (await relay.PostAsJsonAsync($"sessions/{id}/usage", usage)).StatusCode);
     }
 }
