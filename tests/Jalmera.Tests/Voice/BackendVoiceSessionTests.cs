@@ -79,6 +79,69 @@ public sealed class BackendVoiceSessionTests : IAsyncLifetime
         Assert.Equal(VoiceState.Off, session.State);
     }
 
+    [Fact]
+    public async Task StoppingTheReplyKeepsOnlyWhatWasHeard()
+    {
+        var audio = new TestAudio(Speech(1.0));
+        using var session = Session(audio);
+        var completed = new TaskCompletionSource<VoiceTurnResponse>();
+        session.TurnCompleted += (turn, _) => completed.TrySetResult(turn);
+        await session.StartAsync(CancellationToken.None);
+        await audio.Spoken.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        await session.TalkAsync(CancellationToken.None);
+        await audio.Playing.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        await Task.Delay(600);
+        // Talk while Jalmera speaks is "stop speaking".
+        await session.TalkAsync(CancellationToken.None);
+
+        var turn = await Within(completed.Task);
+        Assert.Equal(VoiceState.Listening, session.State);
+        Assert.NotEmpty(turn.Reply);
+        Assert.StartsWith(turn.Reply, "Re: " + turn.Transcript);
+        Assert.NotEqual("Re: " + turn.Transcript, turn.Reply);
+        Assert.Equal(HttpStatusCode.NoContent, await Within(_calls.Status("/exchanges")));
+        await session.CloseSessionAsync();
+    }
+
+    [Fact]
+    public async Task TranscriptionTurnGoesThroughTheTurnsRoute()
+    {
+        var audio = new TestAudio(Speech(1.0));
+        using var session = Session(audio, realtime: false);
+        var completed = new TaskCompletionSource<VoiceTurnResponse>();
+        session.TurnCompleted += (turn, _) => completed.TrySetResult(turn);
+        await session.StartAsync(CancellationToken.None);
+
+        var turn = await Within(completed.Task);
+        Assert.Equal("Hablé durante 1.0 segundos.", turn.Transcript);
+        Assert.NotEmpty(turn.Reply);
+        Assert.Equal(HttpStatusCode.OK, await Within(_calls.Status("/turns")));
+        // The reply's speech is played as the backend streams it.
+        Assert.True(audio.PlayedBytes > 0);
+        await session.CloseSessionAsync();
+        Assert.Equal(VoiceState.Off, session.State);
+    }
+
+    [Fact]
+    public async Task MutePauseAndStopHoldTheMicrophone()
+    {
+        var audio = new TestAudio(Speech(0.2));
+        using var session = Session(audio);
+        await session.StartAsync(CancellationToken.None);
+        await audio.Spoken.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        await session.SetMicrophoneMutedAsync(true, CancellationToken.None);
+        Assert.Equal(VoiceState.Muted, session.State);
+        await session.SetMicrophoneMutedAsync(false, CancellationToken.None);
+        Assert.Equal(VoiceState.Listening, session.State);
+        await session.PauseConversationAsync();
+        Assert.Equal(VoiceState.Paused, session.State);
+        await session.ResumeConversationAsync();
+        Assert.Equal(VoiceState.Listening, session.State);
+        await session.StopCaptureAsync();
+        Assert.False(session.IsRunning);
+        Assert.Equal(HttpStatusCode.NoContent, await Within(_calls.Status("DELETE")));
+    }
+
     /// <summary>16 kHz PCM16 of a tone, the microphone's speech.</summary>
     private static byte[] Speech(double seconds)
     {
@@ -88,7 +151,7 @@ public sealed class BackendVoiceSessionTests : IAsyncLifetime
         return pcm;
     }
 
-    /// <summary>The backend calls the session makes, with the status each got.</summary>
+    /// <summary>The backend calls the session makes (by last path segment, or DELETE), with the status each got.</summary>
     private sealed class Calls() : DelegatingHandler(new HttpClientHandler())
     {
         private readonly ConcurrentDictionary<string, TaskCompletionSource<HttpStatusCode>> _seen = new();
@@ -99,7 +162,8 @@ public sealed class BackendVoiceSessionTests : IAsyncLifetime
         {
             var response = await base.SendAsync(request, token);
             var path = request.RequestUri!.AbsolutePath;
-            _seen.GetOrAdd(path[path.LastIndexOf('/')..], _ => new()).TrySetResult(response.StatusCode);
+            var call = request.Method == HttpMethod.Delete ? "DELETE" : path[path.LastIndexOf('/')..];
+            _seen.GetOrAdd(call, _ => new()).TrySetResult(response.StatusCode);
             return response;
         }
     }
@@ -112,6 +176,7 @@ public sealed class BackendVoiceSessionTests : IAsyncLifetime
     {
         private int _played;
         public TaskCompletionSource Spoken { get; } = new();
+        public TaskCompletionSource Playing { get; } = new();
         public int PlayedBytes => _played;
 
         public async IAsyncEnumerable<EchoAudioFrame> CaptureFramesAsync(int device, [EnumeratorCancellation] CancellationToken token)
@@ -130,6 +195,9 @@ public sealed class BackendVoiceSessionTests : IAsyncLifetime
             var position = 0L;
             await foreach (var chunk in chunks.WithCancellation(token))
             {
+                // Played in real time: 48 bytes a millisecond at 24 kHz.
+                Playing.TrySetResult();
+                await Task.Delay(chunk.Length / 48, token);
                 Interlocked.Add(ref _played, chunk.Length);
                 position += chunk.Length / 48;
                 frame?.Invoke(new PlaybackFrame(true, [], 0, null, position));
