@@ -57,18 +57,25 @@ public sealed class BackendVoiceSessionTests : IAsyncLifetime
 
     private static async Task<T> Within<T>(Task<T> task) => await task.WaitAsync(TimeSpan.FromSeconds(20));
 
-    [Fact]
-    public async Task RealtimeTurnPlaysTheReplyAndRecordsTheExchange()
+    /// <summary>Starts the session, lets the microphone speak and ends the turn with Talk.</summary>
+    private static async Task<Task<VoiceTurnResponse>> SpeakAsync(BackendVoiceSession session, TestAudio audio)
     {
-        var audio = new TestAudio(Speech(1.0));
-        using var session = Session(audio);
         var completed = new TaskCompletionSource<VoiceTurnResponse>();
         session.TurnCompleted += (turn, _) => completed.TrySetResult(turn);
         await session.StartAsync(CancellationToken.None);
         await audio.Spoken.Task.WaitAsync(TimeSpan.FromSeconds(20));
         await session.TalkAsync(CancellationToken.None);
+        return completed.Task;
+    }
 
-        var turn = await Within(completed.Task);
+    [Fact]
+    public async Task RealtimeTurnPlaysTheReplyAndRecordsTheExchange()
+    {
+        var audio = new TestAudio(Speech(1.0));
+        using var session = Session(audio);
+        var completed = await SpeakAsync(session, audio);
+
+        var turn = await Within(completed);
         // The stand-in transcribes how much audio was appended; it replies to the transcript.
         Assert.StartsWith("Hablé durante", turn.Transcript);
         Assert.Equal("Re: " + turn.Transcript, turn.Reply);
@@ -84,17 +91,13 @@ public sealed class BackendVoiceSessionTests : IAsyncLifetime
     {
         var audio = new TestAudio(Speech(1.0));
         using var session = Session(audio);
-        var completed = new TaskCompletionSource<VoiceTurnResponse>();
-        session.TurnCompleted += (turn, _) => completed.TrySetResult(turn);
-        await session.StartAsync(CancellationToken.None);
-        await audio.Spoken.Task.WaitAsync(TimeSpan.FromSeconds(20));
-        await session.TalkAsync(CancellationToken.None);
+        var completed = await SpeakAsync(session, audio);
         await audio.Playing.Task.WaitAsync(TimeSpan.FromSeconds(20));
         await Task.Delay(600);
         // Talk while Jalmera speaks is "stop speaking".
         await session.TalkAsync(CancellationToken.None);
 
-        var turn = await Within(completed.Task);
+        var turn = await Within(completed);
         Assert.Equal(VoiceState.Listening, session.State);
         Assert.NotEmpty(turn.Reply);
         Assert.StartsWith(turn.Reply, "Re: " + turn.Transcript);
