@@ -432,7 +432,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
                     evidence = new { type = "array", items = new { type = "string" }, description = "Entry ids of this case that support the change" },
                     entry_id = new { type = "string", description = "Existing entry to update (only status and its evidence change)" },
                 },
-                required = new[] { "kind", "status", "summary" },
+                required = new[] { "kind", "status" },
                 additionalProperties = false,
             },
         },
