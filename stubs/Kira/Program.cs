@@ -1,6 +1,7 @@
 // Stand-in for the KIRA server (a Supabase project) on loopback, for running and testing the
 // client without it: sign-in (/auth/v1), rows and RPCs (/rest/v1), photo storage (/storage/v1),
-// billing and access requests (/functions/v1) and the model relay (/functions/v1/relay).
+// billing and access requests (/functions/v1), the model relay (/functions/v1/relay) and the
+// workshop API (/functions/v1/kira: library, consult, knowledge, teachings, traces).
 using System.Net;
 
 namespace Jalmera.Stubs.Kira;
@@ -28,7 +29,8 @@ public static class Program
         Objects.Map(app, store);
         Billing.Map(app, store);
         Relay.Map(app, store, provider);
-        if (testRoutes) Auth.MapTest(app, store);
+        Workshop.Map(app, store);
+        if (testRoutes) { Auth.MapTest(app, store); Workshop.MapTest(app, store); }
         return app;
     }
 }

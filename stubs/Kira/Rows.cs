@@ -38,7 +38,10 @@ public static class Rows
                     if (Refusal(store, user, row["workshop_id"]) is { } refused) return refused;
                     // Without ignore-duplicates, an existing id is a duplicate too.
                     if (!ignore && Visible(store, user, table).Any(r => Same(r["id"], row["id"]))) return Duplicate("id");
-                    if (store.Upsert(table, (JsonObject)row.DeepClone(), false) is { } key) return Duplicate(key);
+                    var stored = (JsonObject)row.DeepClone();
+                    // The table's own default, as KIRA's database sets it.
+                    if (table == "memories") stored["updated_at"] ??= DateTimeOffset.UtcNow;
+                    if (store.Upsert(table, stored, false) is { } key) return Duplicate(key);
                 }
             }
             return Results.StatusCode(201);
@@ -117,7 +120,7 @@ public static class Rows
             case "my_workshop_access":
                 return Results.Json(new JsonObject { ["state"] = user.Workshops.Any(store.OpenAccess.Contains) ? "active" : "none" });
             default:
-                return Error(404, "PGRST202", $"Could not find the function public.{name}");
+                return Owner.Rpc(store, user, name, body) ?? Error(404, "PGRST202", $"Could not find the function public.{name}");
         }
     }
 

@@ -29,6 +29,11 @@ public sealed class Store
     public Dictionary<string, List<JsonObject>> Tables { get; } = TableNames.ToDictionary(t => t, _ => new List<JsonObject>());
     public Dictionary<string, (byte[] Bytes, string ContentType)> Objects { get; } = [];
     public HashSet<(Guid User, long Notice)> Seen { get; } = [];
+    // The workshop API's data (Workshop.cs) and owner mode (Owner.cs).
+    public Dictionary<Guid, JsonObject> Library { get; } = [];
+    public Dictionary<Guid, string> OwnerPasswords { get; } = [];
+    public Dictionary<string, (Guid Workshop, DateTimeOffset Expires)> OwnerTokens { get; } = [];
+    public List<JsonObject> Orders { get; } = [];
 
     /// <summary>The account behind the request's bearer token, while the token lives.</summary>
     public Account? User(HttpRequest request)

@@ -1,0 +1,201 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Jalmera.Services;
+using Jalmera.Services.Kira;
+using Xunit;
+
+namespace Jalmera.Tests.Kira;
+
+/// <summary>A computer running Jalmera against the KIRA stand-in: its data folder, cases and KiraSync.</summary>
+public sealed class KiraDesk : IDisposable
+{
+    public string Root { get; } = Directory.CreateTempSubdirectory("kira-sync-").FullName;
+    public CaseStore Cases { get; }
+    public KiraSync Kira { get; }
+    public DateTimeOffset Now { get; set; } = DateTimeOffset.UtcNow;
+
+    public KiraDesk(KiraStandIn standIn)
+    {
+        KiraConfig.Save(Root, standIn.Config);
+        Cases = new CaseStore(Root);
+        Kira = new KiraSync(Root, Cases, null, () => Now);
+    }
+
+    /// <summary>Signs in as the window does. DPAPI keeps the session file only on Windows; elsewhere
+    /// the session stays in memory, a placeholder marks it stored and the workshop is chosen as the
+    /// workshop page does.</summary>
+    public async Task SignInAsync(string email, string password)
+    {
+        try { await Kira.SignInAsync(email, password); return; }
+        catch (PlatformNotSupportedException) when (!OperatingSystem.IsWindows()) { }
+        File.WriteAllText(Path.Combine(Root, "Secrets", "kira-session.dpapi"), "");
+        try { Kira.SelectWorkshop(Assert.Single(await Kira.WorkshopsAsync())); }
+        catch (KiraException e) when (e.Code.StartsWith("kira-access-")) { }
+    }
+
+    public CaseFile Case(string description, string vin = "")
+    {
+        var file = Cases.Create(description);
+        return Cases.SaveDetails(file.Id, description, new TruckData { Vin = vin, MakeModel = "Freightliner Cascadia", Year = "2019" }, "");
+    }
+
+    public void Dispose()
+    {
+        Kira.Dispose();
+        Directory.Delete(Root, true);
+    }
+}
+
+public sealed class KiraSyncTests(KiraStandIn kira) : IClassFixture<KiraStandIn>
+{
+    private async Task<JsonArray> RowsAsync(string email, string password, string query)
+    {
+        using var client = new KiraClient(kira.Config, null);
+        var session = await client.SignInAsync(email, password, CancellationToken.None);
+        return (await client.SelectAsync(query, session.AccessToken, CancellationToken.None)).AsArray();
+    }
+
+    [Fact]
+    public async Task SyncSendsCasesPhotosAndTurnsAndAnotherComputerPullsTheCase()
+    {
+        var (email, password, workshop) = await kira.AccountAsync(open: true);
+        using var desk = new KiraDesk(kira);
+        await desk.SignInAsync(email, password);
+        var file = desk.Case("No arranca en frío", "1FUJA6CK47LY12345");
+        desk.Kira.EnqueueTurn(file.Id, "es", "¿Qué reviso primero?", "Revisa la batería.", null, false);
+
+        var result = await desk.Kira.SyncAsync(CancellationToken.None);
+
+        Assert.Equal((1, 1, 0), (result.Cases, result.Messages, result.Errors));
+        Assert.Equal("ok", desk.Kira.State.LastResult);
+        Assert.Equal(("ok", 0), (desk.Kira.Connection().Item1, desk.Kira.Pending()));
+        var messages = await RowsAsync(email, password, $"messages?workshop_id=eq.{workshop}&select=role,content");
+        Assert.Equal(["user", "assistant"], messages.Select(m => m!["role"]!.GetValue<string>()));
+        Assert.Single(await RowsAsync(email, password, $"vehicles?workshop_id=eq.{workshop}&select=id"));
+
+        using var other = new KiraDesk(kira);
+        await other.SignInAsync(email, password);
+        var pulled = await other.Kira.SyncAsync(CancellationToken.None);
+        Assert.Equal((1, 0), (pulled.PulledCases, pulled.Cases));
+        Assert.Equal("No arranca en frío", other.Cases.Read(file.Id).Description);
+        Assert.Equal(0, other.Kira.Pending());
+    }
+
+    [Fact]
+    public async Task AFailingPhotoIsCountedAndBacksOffWhileTheRestSyncs()
+    {
+        var (email, password, _) = await kira.AccountAsync(open: true);
+        using var desk = new KiraDesk(kira);
+        await desk.SignInAsync(email, password);
+        var file = desk.Case("Luz de motor");
+        // The original no longer matches its recorded hash: the photo must not be published.
+        var asset = new CaseAsset { CaseId = file.Id, FileName = "a.png", OriginalName = "a.png", Sha256 = "00" };
+        Directory.CreateDirectory(Path.Combine(desk.Cases.CaseDirectory(file.Id), "originals"));
+        File.WriteAllBytes(desk.Cases.OriginalPath(asset), [1, 2, 3]);
+        file.Assets.Add(asset);
+        LocalJson.Save(Path.Combine(desk.Cases.CaseDirectory(file.Id), "case.json"), file);
+        desk.Kira.EnqueueTurn(file.Id, "es", "La luz sigue encendida.", "", null, false);
+
+        var first = await desk.Kira.SyncAsync(CancellationToken.None);
+        Assert.Equal((1, 1, 1), (first.Cases, first.Messages, first.Errors));
+        Assert.Equal("errors:1", desk.Kira.State.LastResult);
+        var retry = desk.Kira.State.Retries["photo:" + asset.Id];
+        Assert.Equal(1, retry.Attempts);
+        Assert.Contains("local-hash", retry.Error);
+
+        // Still backing off: skipped, neither tried nor counted.
+        Assert.Equal(0, (await desk.Kira.SyncAsync(CancellationToken.None)).Errors);
+        Assert.Equal(1, desk.Kira.State.Retries["photo:" + asset.Id].Attempts);
+        desk.Now = retry.Next.AddSeconds(1);
+        Assert.Equal(1, (await desk.Kira.SyncAsync(CancellationToken.None)).Errors);
+        Assert.Equal(2, desk.Kira.State.Retries["photo:" + asset.Id].Attempts);
+    }
+
+    [Fact]
+    public async Task ATurnWaitsUntilItsCaseIsOnKira()
+    {
+        var (email, password, workshop) = await kira.AccountAsync(open: true);
+        using var desk = new KiraDesk(kira);
+        await desk.SignInAsync(email, password);
+        // A turn for a case this computer does not have: its case never reaches KIRA.
+        desk.Kira.EnqueueTurn(Guid.NewGuid(), "es", "Hola", "Hola", null, false);
+
+        var result = await desk.Kira.SyncAsync(CancellationToken.None);
+
+        Assert.Equal((0, 0), (result.Messages, result.Errors));
+        Assert.Single(desk.Kira.State.Outbox);
+        Assert.Empty(await RowsAsync(email, password, $"messages?workshop_id=eq.{workshop}&select=id"));
+    }
+
+    [Fact]
+    public async Task AccessOpensAndClosesOnlyWhenKiraSaysSo()
+    {
+        var (email, password, workshop) = await kira.AccountAsync(open: false);
+        using var desk = new KiraDesk(kira);
+        await desk.SignInAsync(email, password);
+
+        await desk.Kira.SyncAsync(CancellationToken.None);
+        Assert.Equal("none", desk.Kira.AccessState);
+        Assert.Equal("access", desk.Kira.Connection().Item1);
+        var unpaid = await desk.Kira.SubscriptionAsync();
+        Assert.False(unpaid.AccessOpen || unpaid.Exempt);
+        Assert.Equal("none", desk.Kira.AccessState);
+
+        // Only the test's own call opens it; KIRA's status then says so.
+        await kira.Test.PostAsJsonAsync($"test/access/{workshop}", new { open = true });
+        Assert.Equal("none", desk.Kira.AccessState);
+        Assert.True((await desk.Kira.SubscriptionAsync()).AccessOpen);
+        Assert.Null(desk.Kira.AccessState);
+        Assert.Equal("ok", (await desk.Kira.SyncAsync(CancellationToken.None)).Error ?? desk.Kira.State.LastResult);
+        Assert.Equal(workshop, desk.Kira.State.WorkshopId);
+
+        await kira.Test.PostAsJsonAsync($"test/access/{workshop}", new { open = false });
+        Assert.False((await desk.Kira.SubscriptionAsync()).AccessOpen);
+        Assert.Equal("none", desk.Kira.AccessState);
+    }
+
+    [Fact]
+    public async Task BillingAnswersAreTheServersOwn()
+    {
+        var (email, password, _) = await kira.AccountAsync(open: false);
+        using var desk = new KiraDesk(kira);
+        await desk.SignInAsync(email, password);
+
+        Assert.Equal<(string, string?)>(("terms-required", null), await desk.Kira.CheckoutAsync(true, false, CancellationToken.None));
+        Assert.Equal("billing-not-configured", (await Assert.ThrowsAsync<KiraException>(
+            () => desk.Kira.PortalAsync(updatePayment: true, CancellationToken.None))).Code);
+        Assert.Equal<(string, DateTimeOffset?)>(("no-subscription", null), await desk.Kira.CancelAsync(email));
+    }
+
+    [Fact]
+    public async Task MemoriesAreRememberedReviewedAndUsedOnceApproved()
+    {
+        var (email, password, workshop) = await kira.AccountAsync(open: true);
+        using var desk = new KiraDesk(kira);
+        await desk.SignInAsync(email, password);
+        var file = desk.Case("Pierde potencia");
+        desk.Kira.Remember("workshop", null, "El banco de pruebas está en la bahía 3", "fact");
+        var proposed = Assert.Single(desk.Kira.ProposeFromTurn(file,
+            "Cambié el filtro de combustible y sigue igual.", "Revisa la presión de riel."));
+        Assert.Equal(("pending", "fact"), (proposed.Review, proposed.Certainty));
+        Assert.DoesNotContain("filtro", desk.Kira.VoiceCaseContext(file));
+
+        await desk.Kira.SyncAsync(CancellationToken.None);
+        desk.Kira.ReviewMemory(proposed.Id, approved: true, certainty: "hypothesis");
+        var note = desk.Kira.Memories().Single(m => m.Scope == "workshop");
+        desk.Kira.EditMemory(note.Id, "El banco de pruebas está en la bahía 4", "fact");
+        await desk.Kira.SyncAsync(CancellationToken.None);
+
+        var rows = await RowsAsync(email, password, $"memories?workshop_id=eq.{workshop}&select=id,content,review_status,certainty");
+        Assert.Contains(rows, r => r!["content"]!.GetValue<string>().Contains("bahía 4"));
+        Assert.Contains(rows, r => r!["id"]!.GetValue<Guid>() == proposed.Id && r["review_status"]!.GetValue<string>() == "approved"
+            && r["certainty"]!.GetValue<string>() == "hypothesis");
+        Assert.Contains("filtro", desk.Kira.VoiceCaseContext(file));
+        Assert.Empty(desk.Kira.PendingReview());
+
+        desk.Kira.ArchiveMemory(proposed.Id);
+        await desk.Kira.SyncAsync(CancellationToken.None);
+        Assert.DoesNotContain("filtro", desk.Kira.VoiceCaseContext(file));
+        Assert.NotNull((await RowsAsync(email, password, $"memories?id=eq.{proposed.Id}&select=archived_at")).Single()!["archived_at"]);
+    }
+}
