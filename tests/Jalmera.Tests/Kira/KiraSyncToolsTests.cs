@@ -1,0 +1,165 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Jalmera.Services.Kira;
+using Xunit;
+
+namespace Jalmera.Tests.Kira;
+
+/// <summary>The voice tools and panels that read KIRA: library, knowledge, consult and owner mode.</summary>
+public sealed class KiraSyncToolsTests(KiraStandIn kira) : IClassFixture<KiraStandIn>
+{
+    private static readonly CancellationToken None = CancellationToken.None;
+    private static readonly Guid Manual = Guid.NewGuid(), Licensed = Guid.NewGuid();
+
+    private static readonly JsonObject Library = JsonNode.Parse($$$"""
+    {
+      "hosts": [{"status":"detected","role":"searchable_reference","slug":"detroit","provider":"epatech","gated":true,"gated_rank":1,"documents":2}],
+      "catalogue": [{"slug":"cummins","provider":"epatech"}],
+      "profile": {"plans":["basic"],"brands":["freightliner"]},
+      "documents": [
+        {"id":"{{{Manual}}}","title":"DDEC VI Troubleshooting","host":"detroit","pages":["Intro","Fuel pressure sensor: supply 5 V, signal to MCM pin 12"],
+         "traces":{"A1":{"status":"ok","routes":[],"tables":[{"connector":"MCM","pos":"12","color":"BL","evidence":"confirmed"}]} }},
+        {"id":"{{{Licensed}}}","title":"OEM wiring","host":"detroit","ai_restricted":true,"pages":["Licensed harness page"]},
+        {"id":"{{{Guid.NewGuid()}}}","title":"ISX manual","host":"cummins","pages":["Turbo actuator calibration"]}
+      ],
+      "connectors": [{"name":"MCM INJ 5","cavities":[{"cavity":"3","circuit":"INJ5 high","status":"confirmed"}]}],
+      "procedures": {"84-02": {"document":"DDEC VI Troubleshooting, p. 2","steps":[
+        {"number":1,"quote":"Measure the sensor supply.","expected":"4.5 to 5.5 V","options":[{"label":"OK","next":2},{"label":"Not OK","end":"Repair the 5 V supply"}]},
+        {"number":2,"quote":"Check the sensor connector.","options":[{"label":"OK","end":"Replace the sensor"},{"label":"Not OK","end":"Repair the connector"}]}]}}
+    }
+    """)!.AsObject();
+
+    private async Task<(KiraDesk Desk, Guid Workshop)> DeskAsync(JsonObject? library = null)
+    {
+        var (email, password, workshop) = await kira.AccountAsync(open: true);
+        await kira.Test.PostAsJsonAsync($"test/library/{workshop}", library ?? Library);
+        var desk = new KiraDesk(kira);
+        await desk.SignInAsync(email, password);
+        return (desk, workshop);
+    }
+
+    private static JsonObject Json(string text) => JsonNode.Parse(text)!.AsObject();
+
+    [Fact]
+    public async Task VoiceSearchReadsPagesWithholdsLicensedTextAndReportsGaps()
+    {
+        var (desk, workshop) = await DeskAsync();
+        using var _ = desk;
+
+        var found = Json(await desk.Kira.SearchLibraryAsync("fuel pressure", None));
+        Assert.Equal("ok", found["status"]!.GetValue<string>());
+        Assert.Equal("DDEC VI Troubleshooting", found["results"]![0]!["document"]!.GetValue<string>());
+        Assert.True(found["jalmera_next"]!["allowed"]!.GetValue<bool>());
+        Assert.Contains("MCM pin 12", Json(await desk.Kira.ReadLibraryPageAsync(1, null, None))["text"]!.GetValue<string>());
+        Assert.Equal("invalid-result", Json(await desk.Kira.ReadLibraryPageAsync(2, null, None))["status"]!.GetValue<string>());
+
+        await desk.Kira.SearchLibraryAsync("licensed harness", None);
+        Assert.Equal("restricted", Json(await desk.Kira.ReadLibraryPageAsync(1, null, None))["status"]!.GetValue<string>());
+
+        // Nothing in the workshop's hosts: the other library that has it is offered and, with the
+        // voice side's own evidence, the gap reaches KIRA.
+        var missing = Json(await desk.Kira.SearchLibraryAsync("turbo actuator", None));
+        Assert.Equal("no_results", missing["status"]!.GetValue<string>());
+        Assert.Equal("cummins", missing["jalmera_next"]!["offered_libraries"]![0]!.GetValue<string>());
+        await desk.Kira.ReportLibraryGapAsync("turbo actuator", new JsonObject { ["status"] = "no_results", ["results"] = 0, ["opened"] = false }, null, None);
+        var stored = await kira.Test.GetFromJsonAsync<JsonObject>($"test/library/{workshop}");
+        Assert.Equal("turbo actuator", stored!["gaps"]![0]!["detail"]!["query"]!.GetValue<string>());
+    }
+
+    [Theory]
+    [InlineData("[]", "library_not_bought")]
+    [InlineData("""[{"status":"detected","role":"searchable_reference","slug":"detroit","provider":"epatech","gated":false}]""", "library_not_ready")]
+    [InlineData("""[{"status":"pending","role":"searchable_reference","slug":"detroit","provider":"epatech","gated":true}]""", "library_not_bought")]
+    public async Task OnlyReadyGatedLibrariesAreSearched(string hosts, string status)
+    {
+        var library = (JsonObject)Library.DeepClone();
+        library["hosts"] = JsonNode.Parse(hosts);
+        var (desk, _) = await DeskAsync(library);
+        using var _d = desk;
+        Assert.Equal(status, Json(await desk.Kira.SearchLibraryAsync("fuel pressure", None))["status"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task PanelSearchPublishesHitsAndReadsPageText()
+    {
+        var (desk, _) = await DeskAsync();
+        using var _d = desk;
+        LibrarySearchOutcome? published = null;
+        desk.Kira.LibrarySearched += outcome => published = outcome;
+
+        var outcome = await desk.Kira.SearchLibraryHitsAsync("sensor", 8);
+
+        var hit = Assert.Single(outcome.Hits);
+        Assert.Same(outcome, published);
+        Assert.Equal((Manual, 2), (hit.DocumentId, hit.Page));
+        Assert.Contains("MCM pin 12", await desk.Kira.LibraryPageTextAsync(hit.DocumentId, hit.Page));
+        Assert.Equal("ok", (await desk.Kira.DiagramTraceAsync(Manual, 2, "A1"))["status"]!.GetValue<string>());
+        Assert.Equal("not_found", (await desk.Kira.DiagramTraceAsync(Manual, 2, "B7"))["status"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task KnowledgeToolsAnswerFromReviewedKnowledge()
+    {
+        var (desk, _) = await DeskAsync();
+        using var _d = desk;
+
+        var connector = Json(await desk.Kira.KnowledgeAsync("kira_connector", """{"query":"MCM INJ"}""", None));
+        Assert.Equal("3", connector["connectors"]![0]!["cavities"]![0]!["cavity"]!.GetValue<string>());
+        var step = Json(await desk.Kira.KnowledgeAsync("kira_procedure_next", """{"code":"84-02","answers":["OK"]}""", None));
+        Assert.Equal(("step", 2), (step["status"]!.GetValue<string>(), step["step"]!["number"]!.GetValue<int>()));
+    }
+
+    [Fact]
+    public async Task ConsultGuidesAProcedureThatRecordedAnswersAdvance()
+    {
+        var (desk, _) = await DeskAsync();
+        using var _d = desk;
+        var file = desk.Case("Código 84-02 activo");
+        string Status(string outcome) => Json(outcome)["status"]!.GetValue<string>();
+        Assert.Equal("recorded", Status(await desk.Kira.RecordAndAdvanceAsync(file.Id,
+            """{"kind":"code","status":"recorded","detail":"Código 84-02 activo","fields":{"code":"84-02"}}""", "tiene el código 84-02", null, None)));
+        await desk.Kira.SyncAsync(None);
+        await desk.Kira.RefreshConversationAsync(file.Id, None);
+        Assert.Equal(file.Description, Assert.Single(desk.Kira.State.CaseFiles).Description);
+
+        const string answer = """{"kind":"test","status":"done","detail":"Paso 1 bien","fields":{"procedure":"84-02","step":1,"answer":"ok"}}""";
+        Assert.Equal("consult-first", Status(await desk.Kira.RecordAndAdvanceAsync(file.Id, answer, "salió OK", null, None)));
+        var brief = Json(await desk.Kira.ConsultAsync("Estado del caso", file.Id, null, None));
+        Assert.Equal(1, brief["procedures"]![0]!["result"]!["step"]!["number"]!.GetValue<int>());
+
+        // A reading inside the printed range points at the step's OK option.
+        var reading = Json(await desk.Kira.RecordAndAdvanceAsync(file.Id,
+            """{"kind":"measurement","status":"recorded","detail":"5 V en el sensor","fields":{"value":"5","unit":"V","at":"sensor"}}""", "tengo 5 voltios", null, None));
+        Assert.Equal("OK", reading["step_check"]!["matching_option"]!.GetValue<string>());
+
+        await desk.Kira.ConsultAsync("Estado del caso", file.Id, null, None);
+        var recorded = Json(await desk.Kira.RecordAndAdvanceAsync(file.Id, answer, "salió OK", null, None));
+        Assert.Equal(2, recorded["next"]!["step"]!["number"]!.GetValue<int>());
+        Assert.Contains(desk.Kira.CaseWork(file.Id), w => w.Kind == "test" && w.DetailObject()["answer"]!.GetValue<string>() == "OK");
+    }
+
+    [Fact]
+    public async Task OwnerModeCarriesOwnerToolsAndClosesOnSignOut()
+    {
+        var (desk, workshop) = await DeskAsync();
+        using var _d = desk;
+        await kira.Test.PostAsJsonAsync($"test/owner/{workshop}", new { password = "dueño-1" });
+        Assert.StartsWith("wrong-password", await desk.Kira.OwnerLoginAsync("otra"));
+        Assert.Equal("ok", await desk.Kira.OwnerLoginAsync("dueño-1"));
+
+        var order = Json(await desk.Kira.OwnerAsync("owner_order", """{"kind":"lab","args":{"goal":"probar"}}""", "pruébalo", None));
+        Assert.Equal("received", order["state"]!.GetValue<string>());
+        Assert.Single(Json(await desk.Kira.OwnerAsync("owner_orders", "{}", null, None))["orders"]!.AsArray());
+        Assert.Equal("cancelled", Json(await desk.Kira.OwnerAsync("owner_order_cancel",
+            $$"""{"task":"{{order["task"]}}"}""", null, None))["state"]!.GetValue<string>());
+        Assert.Equal("no-owner-words", Json(await desk.Kira.OwnerAsync("owner_spend_grant", """{"goal":"x"}""", " ", None))["status"]!.GetValue<string>());
+        Assert.Equal("open", Json(await desk.Kira.OwnerStatusAsync(None))["jalmera_owner_mode"]!.GetValue<string>());
+        Assert.Equal("ok", (await desk.Kira.TeachingProposeAsync("rule", "El pin 12 es la señal del sensor", "apúntalo", Manual, 2,
+            null, false, null, new JsonObject(), None))["status"]!.GetValue<string>());
+        Assert.Single((await desk.Kira.TeachingsForAsync(Manual, 2, null, None))!.AsArray());
+
+        await desk.Kira.SignOutAsync();
+        Assert.False(desk.Kira.OwnerActive || desk.Kira.SignedIn);
+        Assert.Equal("owner-session-closed", Json(await desk.Kira.OwnerAsync("owner_orders", "{}", null, None))["status"]!.GetValue<string>());
+    }
+}
