@@ -31,6 +31,11 @@ public sealed class Store
     public HashSet<(Guid User, long Notice)> Seen { get; } = [];
     /// <summary>The usage items the relay metered, with the user they were metered for.</summary>
     public List<(Guid User, JsonNode? Item)> Usage { get; } = [];
+    // The workshop API's data (Workshop.cs) and owner mode (Owner.cs).
+    public Dictionary<Guid, JsonObject> Library { get; } = [];
+    public Dictionary<Guid, string> OwnerPasswords { get; } = [];
+    public Dictionary<string, (Guid Workshop, DateTimeOffset Expires)> OwnerTokens { get; } = [];
+    public List<JsonObject> Orders { get; } = [];
 
     /// <summary>The account behind the request's bearer token, while the token lives.</summary>
     public Account? User(HttpRequest request)
