@@ -130,23 +130,29 @@ public sealed class VoiceBackendTests : IAsyncLifetime
         Assert.Equal(events[^1].Turn!.Reply.Length * 2880, events.Where(e => e.Type == "audio").Sum(e => e.Pcm!.Length));
     }
 
+    private const string AsksForScreen = "The technician may request a screenshot of the scanner.";
+
     [Fact]
-    public async Task ContinuesATurnThatAskedForAScreenshotAndCancelsOne()
+    public async Task ContinuesATurnThatAskedForAScreenshot()
     {
         var session = await SessionAsync("en");
-        const string context = "The technician may request a screenshot of the scanner.";
-        var first = new VoiceTurnRequest(_case, Guid.NewGuid(), Wav(), context);
+        var first = new VoiceTurnRequest(_case, Guid.NewGuid(), Wav(), AsksForScreen);
         var asked = (await (await TurnAsync(session, first)).Content.ReadFromJsonAsync<VoiceTurnResponse>())!;
         Assert.True(asked.NeedsScreenshot);
         Assert.StartsWith("May I view the selected screen", asked.Reply);
-        var next = await TurnAsync(session, new VoiceTurnRequest(_case, Guid.NewGuid(), [], context, [1, 2, 3], ContinueTurn: first.TurnId));
+        var next = await TurnAsync(session, new VoiceTurnRequest(_case, Guid.NewGuid(), [], AsksForScreen, [1, 2, 3], ContinueTurn: first.TurnId));
         var answer = (await next.Content.ReadFromJsonAsync<VoiceTurnResponse>())!;
         Assert.Equal(("Re: I spoke for 0.5 seconds. (with 1 image)", true), (answer.Reply, answer.UsedScreenshot));
-        // A cancelled turn can no longer be continued or sent again.
-        var cancelled = new VoiceTurnRequest(_case, Guid.NewGuid(), Wav(), context);
+    }
+
+    [Fact]
+    public async Task ACancelledTurnCanNoLongerBeContinuedOrSentAgain()
+    {
+        var session = await SessionAsync("en");
+        var cancelled = new VoiceTurnRequest(_case, Guid.NewGuid(), Wav(), AsksForScreen);
         Assert.True((await (await TurnAsync(session, cancelled)).Content.ReadFromJsonAsync<VoiceTurnResponse>())!.NeedsScreenshot);
         Assert.Equal(HttpStatusCode.NoContent, (await _http.PostAsync($"sessions/{session}/turns/{cancelled.TurnId}/cancel", null)).StatusCode);
-        Assert.Equal(HttpStatusCode.Conflict, (await TurnAsync(session, new VoiceTurnRequest(_case, Guid.NewGuid(), [], context, [1], ContinueTurn: cancelled.TurnId))).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await TurnAsync(session, new VoiceTurnRequest(_case, Guid.NewGuid(), [], AsksForScreen, [1], ContinueTurn: cancelled.TurnId))).StatusCode);
         Assert.Equal(HttpStatusCode.Conflict, (await TurnAsync(session, cancelled)).StatusCode);
     }
 
@@ -212,6 +218,21 @@ public sealed class VoiceBackendTests : IAsyncLifetime
         Assert.Equal(HttpStatusCode.Gone, (await _http.PostAsJsonAsync($"sessions/{session}/usage", usage)).StatusCode);
     }
 
+    [Fact]
+    public void TheStartReportsAStoredKeyItCannotUse()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "provider-key.dpapi");
+        var missing = new BackendOptions();
+        Program.ReadStoredKey(missing, path);
+        Assert.Equal(("key-missing", 0L), (missing.ConfigurationError, missing.CredentialVersion));
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllBytes(path, [1, 2, 3]);
+        var unreadable = new BackendOptions();
+        Program.ReadStoredKey(unreadable, path);
+        Assert.Equal(("key-unreadable", File.GetLastWriteTimeUtc(path).Ticks, ""), (unreadable.ConfigurationError, unreadable.CredentialVersion, unreadable.ProviderKey));
+        Directory.Delete(Path.GetDirectoryName(path)!, true);
+    }
+
     [Theory]
     [InlineData(Token, "https://example.com", HttpStatusCode.Forbidden)]
     [InlineData("", null, HttpStatusCode.Unauthorized)]
@@ -225,12 +246,29 @@ public sealed class VoiceBackendTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task RelayModeNeedsKiraAccessForSessions()
+    public async Task RelayModeGoesThroughKirasRelayOnlyWhileAccessIsOpen()
     {
-        var relay = await BackendAsync(new BackendOptions { ProviderEnabled = true, RelayBase = new Uri(_provider, "/functions/v1/relay/"), CredentialVersion = 1 });
+        var port = FreePort();
+        var kira = Jalmera.Stubs.Kira.Program.Create(port, _provider, testRoutes: true);
+        await kira.StartAsync();
+        _apps.Add(kira);
+        var kiraHttp = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };
+        var account = await (await kiraHttp.PostAsJsonAsync("test/accounts", new { email = "relay@taller.test", password = "secreto-1" })).Content.ReadFromJsonAsync<JsonObject>();
+        var session = await (await kiraHttp.PostAsJsonAsync("auth/v1/token?grant_type=password", new { email = "relay@taller.test", password = "secreto-1" })).Content.ReadFromJsonAsync<JsonObject>();
+        var relay = await BackendAsync(new BackendOptions { ProviderEnabled = true, RelayBase = new Uri(kiraHttp.BaseAddress!, "functions/v1/relay/"), CredentialVersion = 1 });
+
         var refused = await relay.PostAsJsonAsync("sessions", new StartVoiceRequest(_case, "es"));
         Assert.Equal((HttpStatusCode.Unauthorized, "kira-session-required"), (refused.StatusCode, (await refused.Content.ReadFromJsonAsync<VoiceFailure>())!.Error));
-        relay.DefaultRequestHeaders.Add("X-Kira-Access", "kira-access-token-of-the-workshop");
-        Assert.Equal(HttpStatusCode.OK, (await relay.PostAsJsonAsync("sessions", new StartVoiceRequest(_case, "es"))).StatusCode);
+        relay.DefaultRequestHeaders.Add("X-Kira-Access", session!["access_token"]!.GetValue<string>());
+        var id = (await (await relay.PostAsJsonAsync("sessions", new StartVoiceRequest(_case, "es"))).Content.ReadFromJsonAsync<StartVoiceResponse>())!.SessionId;
+        // Unpaid: KIRA refuses the model call, so no realtime secret comes back.
+        var closed = await relay.PostAsJsonAsync($"sessions/{id}/realtime", new RealtimeStartRequest(_case, "Mack Anthem"));
+        Assert.Equal((HttpStatusCode.BadGateway, 403), (closed.StatusCode, (await closed.Content.ReadFromJsonAsync<JsonObject>())!["providerStatus"]!.GetValue<int>()));
+
+        await kiraHttp.PostAsJsonAsync($"test/access/{account!["workshop_id"]}", new { open = true });
+        var granted = await relay.PostAsJsonAsync($"sessions/{id}/realtime", new RealtimeStartRequest(_case, "Mack Anthem"));
+        Assert.True(granted.IsSuccessStatusCode, await granted.Content.ReadAsStringAsync());
+        var usage = new JsonObject { ["items"] = new JsonArray(new JsonObject { ["kind"] = "response", ["id"] = "resp_1", ["model"] = "gpt-realtime", ["usage"] = new JsonObject() }) };
+        Assert.Equal(HttpStatusCode.NoContent, (await relay.PostAsJsonAsync($"sessions/{id}/usage", usage)).StatusCode);
     }
 }
