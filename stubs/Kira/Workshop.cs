@@ -50,8 +50,9 @@ public static class Workshop
         });
     }
 
-    /// <summary>A test's own route: what a workshop's library holds (hosts, documents, profile,
-    /// procedures, connectors), merged into what is stored; reading it back shows gap reports and teachings.</summary>
+    /// <summary>A test's own routes: what a workshop's library holds (hosts, documents, profile,
+    /// procedures, connectors), merged into what is stored, and read back with its gap reports and
+    /// teachings; a workshop's notices; its owner password.</summary>
     public static void MapTest(WebApplication app, Store store)
     {
         app.MapPost("/test/library/{workshop:guid}", (Guid workshop, JsonObject body) =>
@@ -66,6 +67,12 @@ public static class Workshop
         app.MapGet("/test/library/{workshop:guid}", (Guid workshop) =>
         {
             lock (store.Gate) return Results.Json(store.Library.TryGetValue(workshop, out var library) ? library.DeepClone() : new JsonObject());
+        });
+        app.MapPost("/test/notices/{workshop:guid}", (Guid workshop, JsonObject body) =>
+        {
+            lock (store.Gate)
+                store.Tables["notices"].Add(new JsonObject { ["id"] = body["id"]?.DeepClone(), ["workshop_id"] = workshop, ["text"] = body["text"]?.DeepClone(), ["created_at"] = DateTimeOffset.UtcNow });
+            return Results.NoContent();
         });
         app.MapPost("/test/owner/{workshop:guid}", (Guid workshop, JsonObject body) =>
         {

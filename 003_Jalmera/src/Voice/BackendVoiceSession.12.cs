@@ -367,7 +367,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
             + (codes.Length > 0 ? ": " + string.Join(", ", codes) : "");
         // The activity is set only when no other activity is already shown.
         a.Activity ??= "kira_consult";
-        var brief = (await RunToolAsync("kira_consult", JsonSerializer.Serialize(new { query = prompt }),
+        var brief = (await RunToolAsync("kira_consult", JsonSerializer.Serialize(new { question = prompt }),
             a.Turn, stop)).Item1;
         var status = Status(brief);
         var metrics = new VoiceTraceMetrics(

@@ -21,14 +21,20 @@ public sealed class KiraDesk : IDisposable
         Kira = new KiraSync(Root, Cases, null, () => Now);
     }
 
-    /// <summary>Signs in as the window does. DPAPI keeps the session file only on Windows; elsewhere
-    /// the session stays in memory, a placeholder marks it stored and the workshop is chosen as the
-    /// workshop page does.</summary>
-    public async Task SignInAsync(string email, string password)
+    /// <summary>DPAPI keeps the session file only on Windows; elsewhere the session stays in memory
+    /// and a placeholder marks it stored. False when the sign-in stopped there.</summary>
+    public async Task<bool> StoredAsync(Func<Task> signIn)
     {
-        try { await Kira.SignInAsync(email, password); return; }
+        try { await signIn(); return true; }
         catch (PlatformNotSupportedException) when (!OperatingSystem.IsWindows()) { }
         File.WriteAllText(Path.Combine(Root, "Secrets", "kira-session.dpapi"), "");
+        return false;
+    }
+
+    /// <summary>Signs in as the window does; where DPAPI stopped it, the workshop is chosen as the workshop page does.</summary>
+    public async Task SignInAsync(string email, string password)
+    {
+        if (await StoredAsync(() => Kira.SignInAsync(email, password))) return;
         try { Kira.SelectWorkshop(Assert.Single(await Kira.WorkshopsAsync())); }
         catch (KiraException e) when (e.Code.StartsWith("kira-access-")) { }
     }
@@ -79,6 +85,37 @@ public sealed class KiraSyncTests(KiraStandIn kira) : IClassFixture<KiraStandIn>
         Assert.Equal((1, 0), (pulled.PulledCases, pulled.Cases));
         Assert.Equal("No arranca en frío", other.Cases.Read(file.Id).Description);
         Assert.Equal(0, other.Kira.Pending());
+    }
+
+    [Fact]
+    public async Task RegistersAndSignsInWithAnEmailedCode()
+    {
+        using var desk = new KiraDesk(kira);
+        var email = $"r{Guid.NewGuid():N}@taller.test";
+        Assert.Equal("invalid:workshop", await desk.Kira.RegisterAsync(email, " ", "es"));
+        await desk.StoredAsync(() => desk.Kira.RegisterAsync(email, "Taller Norte", "es"));
+        Assert.Equal((email, true), (desk.Kira.StoredEmail(), desk.Kira.SignedIn));
+        Assert.Equal("exists", await desk.Kira.RegisterAsync(email, "Taller Norte", "es"));
+
+        using var other = new KiraDesk(kira);
+        await other.Kira.SendCodeAsync(email);
+        var code = (await kira.Test.GetFromJsonAsync<JsonObject>($"test/codes/{email}"))!["code"]!.GetValue<string>();
+        await other.StoredAsync(() => other.Kira.VerifyCodeAsync(email, code));
+        Assert.Equal((email, true), (other.Kira.StoredEmail(), other.Kira.SignedIn));
+    }
+
+    [Fact]
+    public async Task NoticesAreReadAndMarkedSeen()
+    {
+        var (email, password, workshop) = await kira.AccountAsync(open: false);
+        await kira.Test.PostAsJsonAsync($"test/notices/{workshop}", new { id = 7, text = "Mantenimiento el sábado" });
+        using var desk = new KiraDesk(kira);
+        await desk.SignInAsync(email, password);
+
+        var (id, text, _) = Assert.Single(await desk.Kira.NoticesAsync());
+        Assert.Equal((7L, "Mantenimiento el sábado"), (id, text));
+        await desk.Kira.NoticeSeenAsync(id);
+        Assert.Empty(await desk.Kira.NoticesAsync());
     }
 
     [Fact]

@@ -233,6 +233,8 @@ public sealed partial class KiraSync : IDisposable
             error = offline ? null : "timeout";
         }
         catch (KiraException e) { error = $"{e.Status}:{e.Code}"; }
+        // Any other failure still reaches the caller, but the stored state never reads "ok" after it.
+        catch (Exception e) when (e is not OperationCanceledException) { error = e.GetType().Name; throw; }
         finally
         {
             // LastSync and LastResult are written even when the sync throws, so the stored state

@@ -92,7 +92,7 @@ public sealed partial class KiraSync
         {
             var id = row["id"]!.GetValue<Guid>();
             if (_cases.Exists(id)) continue;
-            var file = _cases.Adopt(new CaseFile
+            var remote = new CaseFile
             {
                 Id = id,
                 Description = row["description"]?.GetValue<string>() ?? "",
@@ -101,7 +101,11 @@ public sealed partial class KiraSync
                 ClosedAt = Dat(row["closed_at"]),
                 CreatedAt = Dat(row["created_at"]) ?? _clock(),
                 ModifiedAt = Dat(row["modified_at"]) ?? _clock(),
-            });
+            };
+            CaseFile file;
+            // A case this computer cannot keep (no description) stays on the server.
+            try { file = _cases.Adopt(remote); }
+            catch (InvalidDataException e) { Log("pull-case", id.ToString(), e.Message); continue; }
             lock (_stateGate) { State.Cases[id] = file.ModifiedAt; SaveState(); }
             cases++;
             Log("pull-case", id.ToString(), "ok");
