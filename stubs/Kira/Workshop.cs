@@ -29,6 +29,10 @@ public static class Workshop
                     "core/cases/fetch" => Results.Json(new JsonObject { ["cases"] = Cases(store, workshop, body) }),
                     "consult" => Consult(store, library, workshop, body),
                     "lana/consult" => Results.Json(Knowledge(library, body)),
+                    // The techdata colleague's entry for the vehicle's make: whether it is catalogued
+                    // for redistribution, and its own prose procedures.
+                    "techdata/claim" => Results.Json(new JsonObject { ["claimed"] = Colleague(library, body)?["claimed"]?.DeepClone() ?? false }),
+                    "techdata/procedures" => Results.Json(new JsonObject { ["procedures"] = Colleague(library, body)?["procedures"]?.DeepClone() ?? new JsonArray() }),
                     "teachings/for" => Results.Json(new JsonObject { ["teachings"] = new JsonArray(Items(library, "teachings")
                         .Where(t => Same(t["document_id"], body["document_id"]) && Same(t["page"], body["page"])).Select(t => (JsonNode?)t.DeepClone()).ToArray()) }),
                     "teachings/propose" => store.OwnerTokens.TryGetValue(Store.Text(body["owner_token"]) ?? "", out var owner) && owner.Workshop == workshop && owner.Expires > DateTimeOffset.UtcNow
@@ -170,6 +174,9 @@ public static class Workshop
             ["unknown"] = codes.Length == 0 ? "KIRA has no reviewed procedure for what this case names." : null,
         });
     }
+
+    private static JsonObject? Colleague(JsonObject library, JsonObject body)
+        => Items(library, "techdata").FirstOrDefault(t => Same(t["make"], body["vehicle"]?["make"]));
 
     private static JsonObject? Procedure(JsonObject library, string code)
         => library["procedures"]?[code] as JsonObject;

@@ -80,6 +80,26 @@ public sealed class KiraSyncToolsTests(KiraStandIn kira) : IClassFixture<KiraSta
     }
 
     [Fact]
+    public async Task TheTechdataColleaguesProseIsGivenOnlyAsDerivedText()
+    {
+        var library = (JsonObject)Library.DeepClone();
+        library["hosts"] = JsonNode.Parse("""[{"status":"detected","role":"searchable_reference","slug":"trucks","provider":"techdata","gated":true,"documents":40}]""");
+        library["techdata"] = JsonNode.Parse("""[{"make":"freightliner","claimed":false,"procedures":[{"system":"Fuel system","text":"Check the filter restriction first."}]}]""");
+        var (desk, _) = await DeskAsync(library);
+        using var _d = desk;
+
+        var outcome = Json(await desk.Kira.SearchLibraryAsync("fuel system",
+            KiraSync.Vehicle(new Jalmera.Services.TruckData { MakeModel = "Freightliner Cascadia" }), None));
+
+        Assert.Equal("routed", outcome["status"]!.GetValue<string>());
+        Assert.Equal("Check the filter restriction first.", outcome["results"]![0]!["text"]!.GetValue<string>());
+        Assert.Equal(("techdata_derived", "techdata_exclusion"), (outcome["licences"]![0]!["reason"]!.GetValue<string>(),
+            outcome["jalmera_next"]!["reason"]!.GetValue<string>()));
+        // Without a vehicle of a brand the workshop has, the colleague covers nothing.
+        Assert.Equal("no_results", Json(await desk.Kira.SearchLibraryAsync("fuel system", None))["status"]!.GetValue<string>());
+    }
+
+    [Fact]
     public async Task PanelSearchPublishesHitsAndReadsPageText()
     {
         var (desk, _) = await DeskAsync();
@@ -146,6 +166,14 @@ public sealed class KiraSyncToolsTests(KiraStandIn kira) : IClassFixture<KiraSta
         await kira.Test.PostAsJsonAsync($"test/owner/{workshop}", new { password = "dueño-1" });
         Assert.StartsWith("wrong-password", await desk.Kira.OwnerLoginAsync("otra"));
         Assert.Equal("ok", await desk.Kira.OwnerLoginAsync("dueño-1"));
+
+        // Proposals from a turn wait for the owner's decision at KIRA.
+        desk.Kira.ProposeFromTurn(desk.Case("Frenos"), "Cambié las balatas delanteras. Ajusté el freno de estacionamiento.", "");
+        await desk.Kira.SyncAsync(None);
+        var pending = Json(await desk.Kira.OwnerAsync("owner_pending", """{"kind":"memory","limit":1}""", null, None));
+        var item = Assert.Single(pending["items"]!.AsArray())!["id"]!.GetValue<string>();
+        Assert.Equal("approved", Json(await desk.Kira.OwnerAsync("owner_decide",
+            $$"""{"kind":"memory","item":"{{item}}","decision":"approved"}""", null, None))["review_status"]!.GetValue<string>());
 
         var order = Json(await desk.Kira.OwnerAsync("owner_order", """{"kind":"lab","args":{"goal":"probar"}}""", "pruébalo", None));
         Assert.Equal("received", order["state"]!.GetValue<string>());

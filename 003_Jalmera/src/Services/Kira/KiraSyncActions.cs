@@ -34,7 +34,7 @@ public sealed partial class KiraSync : IDisposable
             {
                 ["token"] = ownerToken,
                 ["kind"] = Str(body, "kind") is { Length: > 0 } kind ? kind : null,
-                ["max_items"] = body["max_items"]?.DeepClone() ?? 8,
+                ["max_items"] = body["max_items"]?.DeepClone() ?? body["limit"]?.DeepClone() ?? 8, // the voice tool says "limit"
             }),
             "owner_decide" => ("owner_decide", new JsonObject
             {
