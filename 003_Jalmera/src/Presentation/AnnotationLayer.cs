@@ -181,7 +181,9 @@ public sealed class AnnotationLayer : FrameworkElement
 
 			// The leader runs from the nearest point of the box to the tip and ends in
 			// an arrowhead; nothing is drawn when the tip lies inside or at the box.
-			if ((m.Tip ?? (m.LabelBox is null ? LabelPlacer.Touch(m.Region, new Point(lb.X + lb.Width / 2, lb.Y + lb.Height / 2)) : null)) is { } tip)
+			// A halo box right beside its mark needs no leader; one further out points at it.
+			var beside = m.Region; beside.Inflate(0.01, 0.01);
+			if ((m.Tip ?? (m.LabelBox is null && !beside.IntersectsWith(lb) ? LabelPlacer.Touch(m.Region, new Point(lb.X + lb.Width / 2, lb.Y + lb.Height / 2)) : null)) is { } tip)
 			{
 				var end = new Point(tip.X * w, tip.Y * h);
 				// Clamping the tip into the box gives the box's nearest point; a tip inside the
