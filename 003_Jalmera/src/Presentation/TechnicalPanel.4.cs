@@ -142,7 +142,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
     }
 
     private Task<List<OcrWord>> PageWordsAsync(ViewSource source, BitmapSource render) =>
-        OcrCache.GetOrReadAsync(source.Document!.Id, source.Page, async () =>
+        OcrCache.GetOrReadAsync(source.Document?.Id ?? source.Photo!.Id, source.Page, async () =>
         {
             if (source.Png is not null) return await Services.AgentTools.ReadPageAsync(source.Png);
             var pixels = await RenderHighAsync(System.IO.Path.Combine(_d.Documents.Root,

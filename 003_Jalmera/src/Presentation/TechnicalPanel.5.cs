@@ -284,7 +284,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
             // Only photos wider than 1600 pixels are shrunk. Smaller ones keep their own size.
             var bitmap = full.PixelWidth > 1600 ? Scale(full, 1600d / full.PixelWidth) : full;
             var (data, mime) = Encode(bitmap);
-            var id = Remember(new ViewSource(null, 0, photo, bitmap.PixelWidth, bitmap.PixelHeight, null));
+            var id = Remember(new ViewSource(null, 0, photo, bitmap.PixelWidth, bitmap.PixelHeight, null) { Png = data });
             var kind = photo.Kind == "capture" ? "screenshot" : "photo";
             var region = Region(_photo.VisibleFraction(), bitmap.PixelWidth, bitmap.PixelHeight);
             var json = JsonSerializer.Serialize(new
