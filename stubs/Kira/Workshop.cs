@@ -29,6 +29,10 @@ public static class Workshop
                     "core/cases/fetch" => Results.Json(new JsonObject { ["cases"] = Cases(store, workshop, body) }),
                     "consult" => Consult(store, library, workshop, body),
                     "lana/consult" => Results.Json(Knowledge(library, body)),
+                    // The techdata colleague's entry for the vehicle's make: whether it is catalogued
+                    // for redistribution, and its own prose procedures.
+                    "techdata/claim" => Results.Json(new JsonObject { ["claimed"] = Colleague(library, body)?["claimed"]?.DeepClone() ?? false }),
+                    "techdata/procedures" => Results.Json(new JsonObject { ["procedures"] = Colleague(library, body)?["procedures"]?.DeepClone() ?? new JsonArray() }),
                     "teachings/for" => Results.Json(new JsonObject { ["teachings"] = new JsonArray(Items(library, "teachings")
                         .Where(t => Same(t["document_id"], body["document_id"]) && Same(t["page"], body["page"])).Select(t => (JsonNode?)t.DeepClone()).ToArray()) }),
                     "teachings/propose" => store.OwnerTokens.TryGetValue(Store.Text(body["owner_token"]) ?? "", out var owner) && owner.Workshop == workshop && owner.Expires > DateTimeOffset.UtcNow
@@ -50,8 +54,9 @@ public static class Workshop
         });
     }
 
-    /// <summary>A test's own route: what a workshop's library holds (hosts, documents, profile,
-    /// procedures, connectors), merged into what is stored; reading it back shows gap reports and teachings.</summary>
+    /// <summary>A test's own routes: what a workshop's library holds (hosts, documents, profile,
+    /// procedures, connectors), merged into what is stored, and read back with its gap reports and
+    /// teachings; a workshop's notices; its owner password.</summary>
     public static void MapTest(WebApplication app, Store store)
     {
         app.MapPost("/test/library/{workshop:guid}", (Guid workshop, JsonObject body) =>
@@ -66,6 +71,12 @@ public static class Workshop
         app.MapGet("/test/library/{workshop:guid}", (Guid workshop) =>
         {
             lock (store.Gate) return Results.Json(store.Library.TryGetValue(workshop, out var library) ? library.DeepClone() : new JsonObject());
+        });
+        app.MapPost("/test/notices/{workshop:guid}", (Guid workshop, JsonObject body) =>
+        {
+            lock (store.Gate)
+                store.Tables["notices"].Add(new JsonObject { ["id"] = body["id"]?.DeepClone(), ["workshop_id"] = workshop, ["text"] = body["text"]?.DeepClone(), ["created_at"] = DateTimeOffset.UtcNow });
+            return Results.NoContent();
         });
         app.MapPost("/test/owner/{workshop:guid}", (Guid workshop, JsonObject body) =>
         {
@@ -163,6 +174,9 @@ public static class Workshop
             ["unknown"] = codes.Length == 0 ? "KIRA has no reviewed procedure for what this case names." : null,
         });
     }
+
+    private static JsonObject? Colleague(JsonObject library, JsonObject body)
+        => Items(library, "techdata").FirstOrDefault(t => Same(t["make"], body["vehicle"]?["make"]));
 
     private static JsonObject? Procedure(JsonObject library, string code)
         => library["procedures"]?[code] as JsonObject;

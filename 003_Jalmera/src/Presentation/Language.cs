@@ -1,4 +1,3 @@
-using System.Windows.Automation;
 using Jalmera.Voice;
 
 namespace Jalmera.Presentation;

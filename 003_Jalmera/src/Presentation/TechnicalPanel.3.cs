@@ -23,6 +23,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         // failed and why from this list.
         var results = new List<object>();
         var placed = new List<PanelMark>();
+        void Place(PanelMark mark) => placed.Add(mark);
         var render = await HighResolutionAsync(source, 4);
         foreach (var n in a.GetProperty("marks").EnumerateArray())
         {
@@ -30,9 +31,9 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
             if (kind is not ("box" or "arrow" or "highlight" or "note")) kind = "box";
             var label = n.TryGetProperty("label", out var l) ? l.GetString() ?? "" : "";
             var evidence = n.TryGetProperty("evidence", out var e) ? e.GetString() ?? "" : "";
-            var tag = n.TryGetProperty("tag", out var t) && t.GetString() is { Length: > 0 } s ? s
+            var tag = n.TryGetProperty("note", out var t) && t.GetString() is { Length: > 0 } s ? s
                 : label.Length is > 0 and <= 28 ? label : label.Length > 28 ? label[..26] + "…" : null;
-            var note = n.TryGetProperty("note", out var w) ? w.GetString() : null;
+            var note = n.TryGetProperty("description", out var w) ? w.GetString() : null;
             var region = Region(n, source);
             if (region == null) { results.Add(new { label, drawn = false, status = "rejected", reason = "region outside the view image" }); continue; }
             if (MarkVerifier.Tokens(evidence).Length == 0)
@@ -155,7 +156,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
                         ? "unchanged" : drawnFrame.Contains(target) ? "reduced"
                         : target.Contains(drawnFrame) ? "expanded" : "adjusted";
                     Place(new PanelMark(kind, Fraction(target, source), null, label, evidence,
-                        Segments: drawn.Parts.Select(p => Fraction(p, source)).ToArray()));
+                        Parts: drawn.Parts.Select(p => Fraction(p, source)).ToArray(), Tag: tag, Note: note));
                     results.Add(new { label, drawn = true, status = "verified and drawn", read = match.Text, box = Box(target),
                         drawn_frame = Box(drawnFrame), method = "complete component confirmed on the original", frame = id,
                         own_cavities = drawn.OwnCavities,
@@ -165,7 +166,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
                 else
                 {
                     target = match.Box; target.Inflate(3, 2);
-                    Place(new PanelMark("highlight", Fraction(target, source), null, label, evidence));
+                    Place(new PanelMark("highlight", Fraction(target, source), null, label, evidence, Tag: tag, Note: note));
                     results.Add(new { label, drawn = true, status = "label verified; component outline NOT confirmed", method = "printed label only",
                         read = match.Text, box = Box(target),
                         basis = "not confirmed: " + drawn.Reason + ". Only the printed label is highlighted: say that its label is marked, never that the whole component is marked." });
@@ -202,14 +203,14 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
                         target = safe.Value;
                     }
                 }
-                Place(new PanelMark(kind, Fraction(target, source), null, label, evidence));
+                Place(new PanelMark(kind, Fraction(target, source), null, label, evidence, Tag: tag, Note: note));
                 results.Add(new { label, drawn = true, status = "verified and drawn", read = match.Text, box = Box(target),
                     snapped, excluded = excluded.Length > 0 ? excluded : null });
             }
         }
         // With replace, the page's earlier marks are dropped both when placing labels and when
         // storing.
-        var replace = a.TryGetProperty("replace", out var r) && r.GetBoolean();
+        var replace = a.TryGetProperty("clear_previous", out var r) && r.GetBoolean();
         // The marks get their labels where the page leaves room for them.
         var labelled = await WithLabelsAsync(source, placed, replace);
         placed = labelled;
