@@ -125,16 +125,22 @@ public sealed class KiraSyncTests(KiraStandIn kira) : IClassFixture<KiraStandIn>
         using var desk = new KiraDesk(kira);
         await desk.SignInAsync(email, password);
         var file = desk.Case("Luz de motor");
-        // The original no longer matches its recorded hash: the photo must not be published.
-        var asset = new CaseAsset { CaseId = file.Id, FileName = "a.png", OriginalName = "a.png", Sha256 = "00" };
         Directory.CreateDirectory(Path.Combine(desk.Cases.CaseDirectory(file.Id), "originals"));
-        File.WriteAllBytes(desk.Cases.OriginalPath(asset), [1, 2, 3]);
-        file.Assets.Add(asset);
+        CaseAsset Photo(string name, byte[] bytes, string sha256)
+        {
+            var photo = new CaseAsset { CaseId = file.Id, FileName = name, OriginalName = name, Sha256 = sha256 };
+            File.WriteAllBytes(desk.Cases.OriginalPath(photo), bytes);
+            file.Assets.Add(photo);
+            return photo;
+        }
+        Photo("b.png", [4, 5, 6], Convert.ToHexString(System.Security.Cryptography.SHA256.HashData([4, 5, 6])));
+        // The original no longer matches its recorded hash: the photo must not be published.
+        var asset = Photo("a.png", [1, 2, 3], "00");
         LocalJson.Save(Path.Combine(desk.Cases.CaseDirectory(file.Id), "case.json"), file);
         desk.Kira.EnqueueTurn(file.Id, "es", "La luz sigue encendida.", "", null, false);
 
         var first = await desk.Kira.SyncAsync(CancellationToken.None);
-        Assert.Equal((1, 1, 1), (first.Cases, first.Messages, first.Errors));
+        Assert.Equal((1, 1, 1, 1), (first.Cases, first.Photos, first.Messages, first.Errors));
         Assert.Equal("errors:1", desk.Kira.State.LastResult);
         var retry = desk.Kira.State.Retries["photo:" + asset.Id];
         Assert.Equal(1, retry.Attempts);
