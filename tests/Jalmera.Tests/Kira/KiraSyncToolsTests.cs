@@ -46,8 +46,11 @@ public sealed class KiraSyncToolsTests(KiraStandIn kira) : IClassFixture<KiraSta
         var (desk, workshop) = await DeskAsync();
         using var _ = desk;
 
+        LibrarySearchOutcome? shown = null;
+        desk.Kira.LibrarySearched += outcome => shown = outcome;
         var found = Json(await desk.Kira.SearchLibraryAsync("fuel pressure", None));
         Assert.Equal("ok", found["status"]!.GetValue<string>());
+        Assert.Equal(Manual, Assert.Single(shown!.Hits).DocumentId);
         Assert.Equal("DDEC VI Troubleshooting", found["results"]![0]!["document"]!.GetValue<string>());
         Assert.True(found["jalmera_next"]!["allowed"]!.GetValue<bool>());
         Assert.Contains("MCM pin 12", Json(await desk.Kira.ReadLibraryPageAsync(1, null, None))["text"]!.GetValue<string>());

@@ -449,7 +449,7 @@ public sealed partial class KiraSync : IDisposable
     {
         if (!SignedIn || State.WorkshopId is null) return;
         // The voice side hands only what it counted; the outcome this search returned carries the verdict.
-        lock (_stateGate) if (evidence["jalmera_next"] is null && _searched.TryGetValue(query, out var searched)) evidence = searched;
+        lock (_stateGate) if (evidence["jalmera_next"] is null && _searched.TryGetValue(query.Trim(), out var searched)) evidence = searched;
         // A report is sent only when jalmera_next says "allowed" is exactly false. A missing or
         // true value sends nothing.
         if (evidence["jalmera_next"] is not JsonNode next || next["allowed"]?.GetValue<bool>() != false) return;
@@ -561,7 +561,7 @@ public sealed partial class KiraSync : IDisposable
             // The outcome's own fields (status, results) stay at the top, where the voice side reads them.
             var report = parsed as JsonObject ?? new JsonObject { ["results"] = parsed };
             report["query"] = query;
-            lock (_stateGate) { if (_searched.Count >= 50) _searched.Clear(); _searched[query ?? ""] = (JsonObject)report.DeepClone(); }
+            lock (_stateGate) { if (_searched.Count >= 50) _searched.Clear(); _searched[(query ?? "").Trim()] = (JsonObject)report.DeepClone(); }
             return report.ToJsonString();
         }
         // A query that is not a code is routed only to libraries that cover it. A code goes to

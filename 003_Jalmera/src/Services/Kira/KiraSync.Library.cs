@@ -15,7 +15,7 @@ public sealed partial class KiraSync
     private readonly HttpClient _http;
     private readonly TechDataClient _techdata;
     private readonly SemaphoreSlim _consultGate = new(1, 1);
-    private readonly Dictionary<string, JsonObject> _searched = [];
+    private readonly Dictionary<string, JsonObject> _searched = new(StringComparer.OrdinalIgnoreCase);
     private IReadOnlyList<JsonObject> _lastResults = [];
 
     public IReadOnlyList<int> LastSearchPages { get; private set; } = [];
@@ -84,6 +84,8 @@ public sealed partial class KiraSync
             .Select(r => (JsonObject)r.DeepClone()).ToArray() ?? [];
         lock (_stateGate) _lastResults = results;
         SetSearchPages(results.Select(r => r["page"]?.GetValue<int>() ?? 0).ToArray());
+        // An open technical panel shows them too, numbered as the voice reads them.
+        if (results.Length > 0) Publish(new LibrarySearchOutcome("ok", query, results.Select(Hit).ToArray()));
         JsonArray Slugs() => new(hosts.Select(h => (JsonNode?)h.Slug).ToArray());
         return new JsonObject
         {
