@@ -299,6 +299,8 @@ public partial class MainWindow : Window
             _panel?.RefreshLive("connection", "login", "account");
             UpdateKiraState();
         });
+        // Owner mode opening or closing, also when KIRA ends it, redraws the page that shows it.
+        Kira.OwnerChanged += () => Dispatch(() => _panel?.RefreshLive("login"));
         KiraAuto = new KiraAutoSync(SyncKiraOnceAsync);
         KiraAuto.Changed += () => Dispatch(() =>
         {
