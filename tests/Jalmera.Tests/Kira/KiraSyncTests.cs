@@ -195,6 +195,8 @@ public sealed class KiraSyncTests(KiraStandIn kira) : IClassFixture<KiraStandIn>
         await kira.Test.PostAsJsonAsync($"test/access/{workshop}", new { open = false });
         Assert.False((await desk.Kira.SubscriptionAsync()).AccessOpen);
         Assert.Equal("none", desk.Kira.AccessState);
+        // A refused library search is incomplete retrieval, not an empty library.
+        Assert.False(JsonNode.Parse(await desk.Kira.SearchLibraryAsync("fuel", CancellationToken.None))!["found"]!.GetValue<bool>());
     }
 
     [Fact]

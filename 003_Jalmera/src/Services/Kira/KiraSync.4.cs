@@ -503,7 +503,10 @@ public sealed partial class KiraSync : IDisposable
     public async Task<string> SearchLibraryAsync(string query, JsonObject? vehicle, CancellationToken token)
     {
         if (!SignedIn || State.WorkshopId is null) return Status("sign_in_required", "Sign in to Jalmera first.");
-        var current = (await PostJsonAsync(Endpoint("libraries"), new { workshop_id = State.WorkshopId }, token)).Hosts();
+        // A failed request is said as incomplete retrieval, never as a library without documents.
+        IReadOnlyList<LibraryCandidate> current;
+        try { current = (await PostJsonAsync(Endpoint("libraries"), new { workshop_id = State.WorkshopId }, token)).Hosts(); }
+        catch (HttpRequestException error) { return RetrievalFailure(error); }
         var licensed = current.Where(h => h.Status == "detected" && h.Role == "searchable_reference")
             .GroupBy(h => h.Slug).Select(g => g.First()).ToArray();
         // At most five gated libraries are searched, taken in GatedRank order.
@@ -662,7 +665,8 @@ public sealed partial class KiraSync : IDisposable
             }
         }
         // A code is searched across every active library of the catalog.
-        return Report(await SearchedAsync(active));
+        try { return Report(await SearchedAsync(active)); }
+        catch (HttpRequestException error) { return RetrievalFailure(error); }
     }
 
     private static string Status(string status, string message) => new JsonObject

@@ -57,6 +57,9 @@ public sealed partial class KiraSync
         return (outcome ?? new JsonObject { ["status"] = "error", ["message"] = text }, response.StatusCode);
     }
 
+    private static string RetrievalFailure(HttpRequestException error)
+        => KiraToolFailure.Json(error.StatusCode is null ? "offline" : error.StatusCode == HttpStatusCode.TooManyRequests ? "rate_limited" : "error");
+
     private static string StringField(JsonObject node, string name)
         => node[name] is JsonValue v && v.TryGetValue<string>(out var text) ? text : "";
 
