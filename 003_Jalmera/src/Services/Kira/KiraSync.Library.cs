@@ -131,7 +131,7 @@ public sealed partial class KiraSync
     private static bool Covers(LibraryCandidate host, string query, JsonObject? vehicle)
         => vehicle?["make"]?.ToString() is { Length: > 0 } make
             ? host.Provider == TechDataClient.ExcludedProvider || host.Slug.Equals(make, StringComparison.OrdinalIgnoreCase)
-            : host.Provider != TechDataClient.ExcludedProvider && query.Trim().Length > 0;
+            : host.Provider != TechDataClient.ExcludedProvider;
 
     /// <summary>The panel's own search of the workshop's library.</summary>
     private async Task<LibrarySearchOutcome> RemoteLibrary(string query, int max, CancellationToken token)
