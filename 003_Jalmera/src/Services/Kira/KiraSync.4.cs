@@ -449,7 +449,7 @@ public sealed partial class KiraSync : IDisposable
     {
         if (!SignedIn || State.WorkshopId is null) return;
         // The voice side hands only what it counted; the outcome this search returned carries the verdict.
-        lock (_stateGate) if (evidence["jalmera_next"] is null && _searched.TryGetValue(query, out var searched)) evidence = searched;
+        lock (_stateGate) if (evidence["jalmera_next"] is null && _searched.TryGetValue(query.Trim(), out var searched)) evidence = searched;
         // A report is sent only when jalmera_next says "allowed" is exactly false. A missing or
         // true value sends nothing.
         if (evidence["jalmera_next"] is not JsonNode next || next["allowed"]?.GetValue<bool>() != false) return;
@@ -503,7 +503,10 @@ public sealed partial class KiraSync : IDisposable
     public async Task<string> SearchLibraryAsync(string query, JsonObject? vehicle, CancellationToken token)
     {
         if (!SignedIn || State.WorkshopId is null) return Status("sign_in_required", "Sign in to Jalmera first.");
-        var current = (await PostJsonAsync(Endpoint("libraries"), new { workshop_id = State.WorkshopId }, token)).Hosts();
+        // A failed request is said as incomplete retrieval, never as a library without documents.
+        IReadOnlyList<LibraryCandidate> current;
+        try { current = (await PostJsonAsync(Endpoint("libraries"), new { workshop_id = State.WorkshopId }, token)).Hosts(); }
+        catch (HttpRequestException error) { return RetrievalFailure(error); }
         var licensed = current.Where(h => h.Status == "detected" && h.Role == "searchable_reference")
             .GroupBy(h => h.Slug).Select(g => g.First()).ToArray();
         // At most five gated libraries are searched, taken in GatedRank order.
@@ -561,7 +564,7 @@ public sealed partial class KiraSync : IDisposable
             // The outcome's own fields (status, results) stay at the top, where the voice side reads them.
             var report = parsed as JsonObject ?? new JsonObject { ["results"] = parsed };
             report["query"] = query;
-            lock (_stateGate) { if (_searched.Count >= 50) _searched.Clear(); _searched[query ?? ""] = (JsonObject)report.DeepClone(); }
+            lock (_stateGate) { if (_searched.Count >= 50) _searched.Clear(); _searched[(query ?? "").Trim()] = (JsonObject)report.DeepClone(); }
             return report.ToJsonString();
         }
         // A query that is not a code is routed only to libraries that cover it. A code goes to
@@ -662,7 +665,8 @@ public sealed partial class KiraSync : IDisposable
             }
         }
         // A code is searched across every active library of the catalog.
-        return Report(await SearchedAsync(active));
+        try { return Report(await SearchedAsync(active)); }
+        catch (HttpRequestException error) { return RetrievalFailure(error); }
     }
 
     private static string Status(string status, string message) => new JsonObject
