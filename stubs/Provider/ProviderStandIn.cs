@@ -2,8 +2,8 @@
 // backend and client call (below /v1/: responses, audio/transcriptions, audio/speech,
 // realtime/client_secrets and the realtime WebSocket), so both can run on a machine without the
 // provider. Nothing is canned: a transcript says how much audio came, a reply is built from the
-// input text, a tool is called when the input names it, speech is a tone sequence as long as its
-// text.
+// input text (or the tool outputs), a tool is called when the input names it, speech is a tone
+// sequence as long as its text.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net;
@@ -144,15 +144,31 @@ public static class ProviderStandIn
             output.Add(Message("One page was found for " + query + ".", new JsonObject { ["type"] = "url_citation", ["url"] = url + "?utm_source=openai", ["title"] = query }));
         }
         // A function tool is called once, when every word of its name is in the input.
-        else if (results.Count == 0 && tools.Select(t => t?["name"]?.GetValue<string>()).FirstOrDefault(name =>
-                     name is not null && name.Split('_').All(words.Contains)) is { } called)
-            output.Add(new JsonObject { ["type"] = "function_call", ["id"] = Id("fc"), ["call_id"] = Id("call"), ["name"] = called, ["arguments"] = "{}", ["status"] = "completed" });
+        else if (results.Count == 0 && Call(tools, words, Question(texts)) is { } called) output.Add(called);
         else output.Add(Message(Reply(Question(texts), images, results), null));
         return Results.Json(new JsonObject
         {
             ["id"] = Id("resp"), ["object"] = "response", ["model"] = model, ["status"] = "completed", ["output"] = output,
             ["usage"] = Usage(body["input"]?.ToJsonString().Length ?? 0, output.ToJsonString().Length),
         });
+    }
+
+    /// <summary>
+    /// A call of the first function tool every word of whose name is in the words (search_library for
+    /// "search the library for…"), each string parameter its schema declares given the question; null
+    /// when the words name none.
+    /// </summary>
+    internal static JsonObject? Call(JsonArray tools, string words, string question)
+    {
+        if (tools.FirstOrDefault(t => t?["name"]?.GetValue<string>() is { } name && name.Split('_').All(words.Contains)) is not { } tool) return null;
+        var arguments = new JsonObject();
+        foreach (var (name, schema) in tool["parameters"]?["properties"] as JsonObject ?? [])
+            if (schema?["type"]?.ToString() == "string") arguments[name] = question;
+        return new JsonObject
+        {
+            ["type"] = "function_call", ["id"] = Id("fc"), ["call_id"] = Id("call"), ["name"] = tool["name"]!.DeepClone(),
+            ["arguments"] = arguments.ToJsonString(), ["status"] = "completed",
+        };
     }
 
     internal static JsonObject Usage(int inputChars, int outputChars) => new()

@@ -1,9 +1,10 @@
 // STAND-IN, not a model: one Realtime WebSocket conversation of the provider stand-in
 // (ProviderStandIn.cs). It keeps the conversation's items and answers the client's events in the
 // order the client needs them: commit -> committed -> transcription; response.create ->
-// response.created -> transcript and audio deltas -> done; response.cancel -> done(cancelled);
-// truncate and retrieve. Transcripts say how much audio came, replies are built from the newest
-// user words, and their audio is as long as their text.
+// response.created -> transcript and audio deltas -> done, or a function call -> arguments -> done;
+// response.cancel -> done(cancelled); truncate and retrieve. Transcripts say how much audio came,
+// replies are built from the newest user words (or the tool outputs given since), a tool of the
+// response is called when those words name it, and audio is as long as its text.
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -115,13 +116,33 @@ internal sealed class RealtimeConversation(WebSocket socket, string language)
 
     private async Task RespondAsync(string responseId, JsonObject options, CancellationToken stop)
     {
-        // An out-of-band response answers its own input; otherwise the conversation's newest user words.
-        var (texts, images) = ProviderStandIn.Read(options["input"] ?? new JsonArray(_items.Select(i => i.DeepClone()).ToArray()));
-        var reply = ProviderStandIn.Reply(ProviderStandIn.Question(texts), images, []);
-        var audio = options["output_modalities"] is not JsonArray modes || modes.Any(m => m?.GetValue<string>() == "audio");
-        var item = new JsonObject { ["id"] = ProviderStandIn.Id("item"), ["type"] = "message", ["role"] = "assistant" };
+        // An out-of-band response answers its own input; otherwise the conversation's newest user
+        // words, or the tool outputs given since them.
+        var input = options["input"] ?? new JsonArray(_items.Select(i => i.DeepClone()).ToArray());
+        var (texts, images) = ProviderStandIn.Read(input);
+        var items = input as JsonArray ?? [];
+        var results = items.Skip(items.Select(i => i?["role"]?.GetValue<string>()).ToList().LastIndexOf("user") + 1)
+            .Where(i => i?["type"]?.GetValue<string>() == "function_call_output").Select(i => i!["output"]!.ToString()).ToList();
+        var question = ProviderStandIn.Question(texts);
+        // As on the responses path, a function tool the newest words name is called once: the
+        // response carries the call, and the client's output for it is answered by the next one.
+        var call = results.Count > 0 || options["tool_choice"]?.ToString() == "none" ? null
+            : ProviderStandIn.Call(options["tools"] as JsonArray ?? [], question.ToLowerInvariant(), question);
+        var reply = ProviderStandIn.Reply(question, images, results);
+        var audio = call is null && (options["output_modalities"] is not JsonArray modes || modes.Any(m => m?.GetValue<string>() == "audio"));
+        var item = call ?? new JsonObject { ["id"] = ProviderStandIn.Id("item"), ["type"] = "message", ["role"] = "assistant" };
         if (options["conversation"]?.GetValue<string>() != "none") _items.Add(item);
         await SendAsync(new JsonObject { ["type"] = "response.output_item.added", ["response_id"] = responseId, ["output_index"] = 0, ["item"] = item.DeepClone() });
+        if (call is not null)
+        {
+            await SendAsync(new JsonObject
+            {
+                ["type"] = "response.function_call_arguments.done", ["response_id"] = responseId, ["item_id"] = call["id"]!.DeepClone(), ["output_index"] = 0,
+                ["call_id"] = call["call_id"]!.DeepClone(), ["name"] = call["name"]!.DeepClone(), ["arguments"] = call["arguments"]!.DeepClone(),
+            });
+            await DoneAsync(responseId, "completed", call, string.Join(" ", texts).Length, call["arguments"]!.ToString().Length);
+            return;
+        }
         var sent = new StringBuilder();
         var status = "completed";
         try
@@ -143,12 +164,14 @@ internal sealed class RealtimeConversation(WebSocket socket, string language)
         }
         catch (OperationCanceledException) { status = "cancelled"; }
         item["content"] = new JsonArray(new JsonObject { ["type"] = audio ? "output_audio" : "output_text", [audio ? "transcript" : "text"] = sent.ToString() });
-        await SendAsync(new JsonObject
-        {
-            ["type"] = "response.done",
-            ["response"] = new JsonObject { ["id"] = responseId, ["status"] = status, ["output"] = new JsonArray(item.DeepClone()), ["usage"] = ProviderStandIn.Usage(string.Join(" ", texts).Length, sent.Length) },
-        });
+        await DoneAsync(responseId, status, item, string.Join(" ", texts).Length, sent.Length);
     }
+
+    private Task DoneAsync(string responseId, string status, JsonObject item, int inputChars, int outputChars) => SendAsync(new JsonObject
+    {
+        ["type"] = "response.done",
+        ["response"] = new JsonObject { ["id"] = responseId, ["status"] = status, ["output"] = new JsonArray(item.DeepClone()), ["usage"] = ProviderStandIn.Usage(inputChars, outputChars) },
+    });
 
     private Task ErrorAsync(string code) =>
         SendAsync(new JsonObject { ["type"] = "error", ["error"] = new JsonObject { ["type"] = "invalid_request_error", ["code"] = code, ["message"] = code } });

@@ -126,6 +126,47 @@ public sealed class BackendVoiceSessionTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task RealtimeToolCallIsAnsweredThroughTheLibraryDelegate()
+    {
+        using var session = Session(new TestAudio([]));
+        var (asked, spoken) = (new TaskCompletionSource<string>(), new TaskCompletionSource<string>());
+        // The library search as MainWindow wires it behind search_library.
+        session.SearchLibrary = (query, _) =>
+        {
+            asked.TrySetResult(query);
+            return Task.FromResult("""{"status":"ok","results":[{"document":"Bendix AD-9","page":4}]}""");
+        };
+        session.ReplySpoken += said => spoken.TrySetResult(said);
+
+        // The stand-in calls the tool the words name, with the words as its query.
+        await session.SendTypedAsync("search library air dryer purge valve", CancellationToken.None);
+        Assert.Equal("search library air dryer purge valve", await Within(asked.Task));
+        Assert.Equal("""Tool results: {"status":"ok","results":[{"document":"Bendix AD-9","page":4}]}""", await Within(spoken.Task));
+        await session.CloseSessionAsync();
+    }
+
+    [Fact]
+    public async Task DiagnoseTechnicalReasonsThroughTheBackendAndSpeaksTheAnswer()
+    {
+        var audio = new TestAudio([]);
+        using var session = Session(audio);
+        session.TechnicalReasoning = true;
+        session.SearchLibrary = (_, _) => Task.FromResult("""{"status":"no_results","results":[]}""");
+        var (answer, spoken) = (new TaskCompletionSource<string>(), new TaskCompletionSource<string>());
+        session.VerifiedBeforeSpeaking += (_, said) => answer.TrySetResult(said);
+        session.ReplySpoken += said => spoken.TrySetResult(said);
+
+        await session.SendTypedAsync("diagnose technical: no crank", CancellationToken.None);
+        Assert.Equal(HttpStatusCode.OK, await Within(_calls.Status("/reason")));
+        // The reasoning stand-in's answer is what the next realtime response speaks.
+        var said = await Within(answer.Task);
+        Assert.StartsWith("Re: ", said);
+        Assert.Contains(said, await Within(spoken.Task));
+        Assert.True(audio.PlayedBytes > 0);
+        await session.CloseSessionAsync();
+    }
+
+    [Fact]
     public async Task MutePauseAndStopHoldTheMicrophone()
     {
         var audio = new TestAudio(Speech(0.2));
