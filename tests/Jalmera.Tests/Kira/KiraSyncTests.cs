@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Jalmera.Services;
 using Jalmera.Services.Kira;
+using Jalmera.Tests.Services;
 using Xunit;
 
 namespace Jalmera.Tests.Kira;
@@ -59,6 +60,28 @@ public sealed class KiraSyncTests(KiraStandIn kira) : IClassFixture<KiraStandIn>
         using var client = new KiraClient(kira.Config, null);
         var session = await client.SignInAsync(email, password, CancellationToken.None);
         return (await client.SelectAsync(query, session.AccessToken, CancellationToken.None)).AsArray();
+    }
+
+    [Fact]
+    public async Task RelayAccessHandlerCarriesTheKiraAccessTokenToTheBackend()
+    {
+        var (email, password, _) = await kira.AccountAsync(open: true);
+        using var desk = new KiraDesk(kira);
+        using var backend = Loopback.Listen(out var address);
+        using var http = new HttpClient(new RelayAccessHandler(desk.Kira));
+        async Task<string?> SentAsync()
+        {
+            var sending = http.GetAsync(address);
+            var context = await backend.GetContextAsync();
+            var header = context.Request.Headers["X-Kira-Access"];
+            context.Response.Close();
+            (await sending).Dispose();
+            return header;
+        }
+
+        Assert.Null(await SentAsync());
+        await desk.SignInAsync(email, password);
+        Assert.Equal(await desk.Kira.AccessTokenAsync(CancellationToken.None), await SentAsync());
     }
 
     [Fact]
