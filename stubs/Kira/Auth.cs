@@ -71,8 +71,9 @@ public static class Auth
     }
 
     /// <summary>
-    /// Routes only a test's own stand-in has: make an account with its workshop, read the last
-    /// e-mailed code, and open or close a workshop's access (billing never opens it).
+    /// Routes only a test's own stand-in has: make an account with its workshop, give it one
+    /// more, read the last e-mailed code, and open or close a workshop's access (billing never
+    /// opens it).
     /// </summary>
     public static void MapTest(WebApplication app, Store store)
     {
@@ -82,6 +83,15 @@ public static class Auth
             {
                 var account = store.AddAccount(Store.Text(body["email"])!, Store.Text(body["password"]), Store.Text(body["workshop"]) ?? "Taller", "personal");
                 return Results.Json(new JsonObject { ["user_id"] = account.Id, ["workshop_id"] = account.Workshops[0] });
+            }
+        });
+        app.MapPost("/test/accounts/{email}/workshops", (string email, JsonObject body) =>
+        {
+            lock (store.Gate)
+            {
+                if (!store.Accounts.TryGetValue(email, out var account)) return Results.NotFound();
+                account.Workshops.Add(store.AddWorkshop(Store.Text(body["name"]) ?? "Taller", Store.Text(body["kind"]) ?? "workshop"));
+                return Results.Json(new JsonObject { ["workshop_id"] = account.Workshops[^1] });
             }
         });
         app.MapGet("/test/codes/{email}", (string email) =>

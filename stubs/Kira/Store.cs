@@ -48,11 +48,16 @@ public sealed class Store
 
     public Account AddAccount(string email, string? password, string workshop, string kind)
     {
-        var id = Guid.NewGuid();
-        Tables["workshops"].Add(new JsonObject { ["id"] = id, ["name"] = workshop, ["kind"] = kind });
-        var account = new Account(Guid.NewGuid(), email.Trim(), password, [id]);
+        var account = new Account(Guid.NewGuid(), email.Trim(), password, [AddWorkshop(workshop, kind)]);
         Accounts[account.Email] = account;
         return account;
+    }
+
+    public Guid AddWorkshop(string name, string kind)
+    {
+        var id = Guid.NewGuid();
+        Tables["workshops"].Add(new JsonObject { ["id"] = id, ["name"] = name, ["kind"] = kind });
+        return id;
     }
 
     /// <summary>A string column's text, or the JSON of any other value.</summary>

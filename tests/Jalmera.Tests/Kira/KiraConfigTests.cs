@@ -1,12 +1,28 @@
 using System.Text.Json;
+using Jalmera.Services;
 using Jalmera.Services.Kira;
 using Xunit;
 
 namespace Jalmera.Tests.Kira;
 
-public sealed class KiraConfigTests : IDisposable
+public sealed class KiraConfigTests(KiraStandIn kira) : IClassFixture<KiraStandIn>, IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("kira-config").FullName;
+
+    [Fact]
+    public async Task TheKiraPageConfiguresKiraAndTheNextCallGoesThere()
+    {
+        using var sync = new KiraSync(_root, new CaseStore(_root));
+        Assert.Equal("none", sync.Connection().Item1);
+        sync.Configure(KiraConfig.Create($"http://127.0.0.1:{KiraStandIn.FreePort()}", kira.Config.PublishableKey));
+        Assert.Equal("offline", (await Assert.ThrowsAsync<KiraException>(() => sync.SendCodeAsync("ana@taller.test"))).Code);
+
+        // Saved again, the next call goes to the new address.
+        var (email, _, _) = await kira.AccountAsync(open: false);
+        sync.Configure(KiraConfig.Create(kira.Config.Url.ToString(), kira.Config.PublishableKey));
+        Assert.Equal(kira.Config.Url, KiraConfig.Load(_root)!.Url);
+        await sync.SendCodeAsync(email);
+    }
 
     [Fact]
     public void SavedConfigurationLoadsBack()

@@ -92,6 +92,9 @@ public sealed class KiraSyncTests(KiraStandIn kira) : IClassFixture<KiraStandIn>
         await desk.SignInAsync(email, password);
         var file = desk.Case("No arranca en frío", "1FUJA6CK47LY12345");
         desk.Kira.EnqueueTurn(file.Id, "es", "¿Qué reviso primero?", "Revisa la batería.", null, false);
+        desk.Kira.Remember("workshop", null, "El scanner vive en la oficina", "fact");
+        await desk.Kira.RecordAndAdvanceAsync(file.Id, """{"kind":"symptom","status":"recorded","detail":"No arranca en frío"}""",
+            "no arranca en frío", null, CancellationToken.None);
 
         var result = await desk.Kira.SyncAsync(CancellationToken.None);
 
@@ -108,6 +111,72 @@ public sealed class KiraSyncTests(KiraStandIn kira) : IClassFixture<KiraStandIn>
         Assert.Equal((1, 0), (pulled.PulledCases, pulled.Cases));
         Assert.Equal("No arranca en frío", other.Cases.Read(file.Id).Description);
         Assert.Equal(0, other.Kira.Pending());
+        Assert.Equal("symptom", Assert.Single(other.Kira.CaseWork(file.Id)).Kind);
+        Assert.Contains(other.Kira.Memories(), m => m.Content == "El scanner vive en la oficina");
+    }
+
+    [Fact]
+    public async Task ChangingWorkshopSendsTheCasesThereAndWebSearchesHideItsName()
+    {
+        var (email, password, first) = await kira.AccountAsync(open: true);
+        using var desk = new KiraDesk(kira);
+        await desk.SignInAsync(email, password);
+        desk.Case("Frena de un lado");
+        desk.Kira.EnqueueTurn(Guid.NewGuid(), "es", "Hola", "Hola", null, false);
+        await desk.Kira.SyncAsync(CancellationToken.None);
+        var added = await kira.Test.PostAsJsonAsync($"test/accounts/{email}/workshops", new { name = "Taller Sur" });
+        var second = (await added.Content.ReadFromJsonAsync<JsonObject>())!["workshop_id"]!.GetValue<Guid>();
+        await kira.Test.PostAsJsonAsync($"test/access/{second}", new { open = true });
+
+        // As the account page does: the list, then the one picked.
+        var workshops = await desk.Kira.WorkshopsAsync();
+        Assert.Equal([first, second], workshops.Select(w => w.Id));
+        desk.Kira.SelectWorkshop(workshops[1]);
+        Assert.Equal((second, "Taller Sur", 1), (desk.Kira.State.WorkshopId, desk.Kira.State.WorkshopName, desk.Kira.State.Outbox.Count));
+        Assert.Equal(2, desk.Kira.Pending()); // the case again, and the turn still unsent
+        Assert.Equal(1, (await desk.Kira.SyncAsync(CancellationToken.None)).Cases);
+        Assert.Single(await RowsAsync(email, password, $"diagnostics?workshop_id=eq.{second}&select=id"));
+
+        // The window hands the workshop name and e-mail to web searches as private terms.
+        var clean = Jalmera.Voice.WebQueryFilter.Clean($"Taller Sur {email} fuel pressure sensor", [desk.Kira.State.WorkshopName!, desk.Kira.Email!]);
+        Assert.Equal("fuel pressure sensor", clean.Query);
+        Assert.Equal(["email", "private"], clean.Removed);
+    }
+
+    [Fact]
+    public async Task AnAccessRequestGoesToKiraAndWaitsForApproval()
+    {
+        using var desk = new KiraDesk(kira);
+        Assert.Equal("invalid:email", await desk.Kira.RequestAccessAsync("ana", "secreto-1", "Taller Sur", "", CancellationToken.None));
+        Assert.Equal("none", await desk.Kira.CheckRequestAsync());
+        Assert.Null(desk.Kira.PendingRequest());
+        // KIRA took the request; only DPAPI (Windows) keeps its token and password on this computer.
+        try { Assert.Equal("pending", await desk.Kira.RequestAccessAsync("ana@taller.test", "secreto-1", "Taller Sur", "555 0100", CancellationToken.None)); }
+        catch (PlatformNotSupportedException) when (!OperatingSystem.IsWindows()) { return; }
+        Assert.Equal(("waiting", "Taller Sur"), (desk.Kira.Connection().Item1, desk.Kira.PendingRequest()!.Workshop));
+        Assert.Equal("pending", await desk.Kira.CheckRequestAsync());
+        desk.Kira.ForgetRequest();
+        Assert.Equal("none", desk.Kira.Connection().Item1);
+    }
+
+    [Fact]
+    public async Task AutoSyncGoesIdleWhileKiraRefusesAccess()
+    {
+        var (email, password, _) = await kira.AccountAsync(open: false);
+        using var desk = new KiraDesk(kira);
+        await desk.SignInAsync(email, password);
+        var waiting = new TaskCompletionSource();
+        using var auto = new KiraAutoSync(async token =>
+        {
+            await desk.Kira.SyncAsync(token);
+            // As the window maps it: refused access waits for a new request, anything unfinished retries.
+            return desk.Kira.Connection().Item1 == "access" ? KiraAutoSync.Outcome.Idle : KiraAutoSync.Outcome.Retry;
+        }, idle: TimeSpan.FromHours(1));
+        auto.Changed += () => { if (auto is { Runs: 1, Running: false, NextRun: not null }) waiting.TrySetResult(); };
+        auto.Start();
+        await waiting.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal(0, auto.Failures);
+        Assert.True(auto.NextRun > DateTimeOffset.UtcNow.AddMinutes(30));
     }
 
     [Fact]
@@ -230,8 +299,10 @@ public sealed class KiraSyncTests(KiraStandIn kira) : IClassFixture<KiraStandIn>
         await desk.SignInAsync(email, password);
 
         Assert.Equal<(string, string?)>(("terms-required", null), await desk.Kira.CheckoutAsync(true, false, CancellationToken.None));
-        Assert.Equal("billing-not-configured", (await Assert.ThrowsAsync<KiraException>(
-            () => desk.Kira.PortalAsync(updatePayment: true, CancellationToken.None))).Code);
+        // The stand-in answers unpaid: no payment page from any route.
+        foreach (var billed in new Func<Task>[] { () => desk.Kira.CheckoutAsync(true, true, CancellationToken.None),
+                     () => desk.Kira.PortalAsync(updatePayment: true, CancellationToken.None), () => desk.Kira.RetryPaymentAsync(CancellationToken.None) })
+            Assert.Equal("billing-not-configured", (await Assert.ThrowsAsync<KiraException>(billed)).Code);
         Assert.Equal<(string, DateTimeOffset?)>(("no-subscription", null), await desk.Kira.CancelAsync(email));
     }
 
