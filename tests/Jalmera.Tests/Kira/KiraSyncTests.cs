@@ -46,6 +46,18 @@ public sealed class KiraDesk : IDisposable
         return Cases.SaveDetails(file.Id, description, new TruckData { Vin = vin, MakeModel = "Freightliner Cascadia", Year = "2019" }, "");
     }
 
+    /// <summary>A photo received into the case, its original on disk; the hash recorded is the bytes' own unless given.</summary>
+    public CaseAsset Photo(CaseFile file, string name, byte[] bytes, string? sha256 = null)
+    {
+        Directory.CreateDirectory(Path.Combine(Cases.CaseDirectory(file.Id), "originals"));
+        var photo = new CaseAsset { CaseId = file.Id, FileName = name, OriginalName = name,
+            Sha256 = sha256 ?? Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)) };
+        File.WriteAllBytes(Cases.OriginalPath(photo), bytes);
+        file.Assets.Add(photo);
+        LocalJson.Save(Path.Combine(Cases.CaseDirectory(file.Id), "case.json"), file);
+        return photo;
+    }
+
     public void Dispose()
     {
         Kira.Dispose();
@@ -217,18 +229,9 @@ public sealed class KiraSyncTests(KiraStandIn kira) : IClassFixture<KiraStandIn>
         using var desk = new KiraDesk(kira);
         await desk.SignInAsync(email, password);
         var file = desk.Case("Luz de motor");
-        Directory.CreateDirectory(Path.Combine(desk.Cases.CaseDirectory(file.Id), "originals"));
-        CaseAsset Photo(string name, byte[] bytes, string sha256)
-        {
-            var photo = new CaseAsset { CaseId = file.Id, FileName = name, OriginalName = name, Sha256 = sha256 };
-            File.WriteAllBytes(desk.Cases.OriginalPath(photo), bytes);
-            file.Assets.Add(photo);
-            return photo;
-        }
-        Photo("b.png", [4, 5, 6], Convert.ToHexString(System.Security.Cryptography.SHA256.HashData([4, 5, 6])));
+        desk.Photo(file, "b.png", [4, 5, 6]);
         // The original no longer matches its recorded hash: the photo must not be published.
-        var asset = Photo("a.png", [1, 2, 3], "00");
-        LocalJson.Save(Path.Combine(desk.Cases.CaseDirectory(file.Id), "case.json"), file);
+        var asset = desk.Photo(file, "a.png", [1, 2, 3], "00");
         desk.Kira.EnqueueTurn(file.Id, "es", "La luz sigue encendida.", "", null, false);
 
         var first = await desk.Kira.SyncAsync(CancellationToken.None);
