@@ -13,7 +13,7 @@ public sealed class KiraConfigTests(KiraStandIn kira) : IClassFixture<KiraStandI
     public async Task TheKiraPageConfiguresKiraAndTheNextCallGoesThere()
     {
         using var sync = new KiraSync(_root, new CaseStore(_root));
-        Assert.Equal("none", sync.Connection().Item1);
+        Assert.False(sync.Configured);
         sync.Configure(KiraConfig.Create($"http://127.0.0.1:{KiraStandIn.FreePort()}", kira.Config.PublishableKey));
         Assert.Equal("offline", (await Assert.ThrowsAsync<KiraException>(() => sync.SendCodeAsync("ana@taller.test"))).Code);
 
