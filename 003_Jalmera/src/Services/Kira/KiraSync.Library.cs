@@ -15,7 +15,7 @@ public sealed partial class KiraSync
     private readonly HttpClient _http;
     private readonly TechDataClient _techdata;
     private readonly SemaphoreSlim _consultGate = new(1, 1);
-    private readonly Dictionary<string, JsonObject> _searched = [];
+    private readonly Dictionary<string, JsonObject> _searched = new(StringComparer.OrdinalIgnoreCase);
     private IReadOnlyList<JsonObject> _lastResults = [];
 
     public IReadOnlyList<int> LastSearchPages { get; private set; } = [];
@@ -57,6 +57,9 @@ public sealed partial class KiraSync
         return (outcome ?? new JsonObject { ["status"] = "error", ["message"] = text }, response.StatusCode);
     }
 
+    private static string RetrievalFailure(HttpRequestException error)
+        => KiraToolFailure.Json(error.StatusCode is null ? "offline" : error.StatusCode == HttpStatusCode.TooManyRequests ? "rate_limited" : "error");
+
     private static string StringField(JsonObject node, string name)
         => node[name] is JsonValue v && v.TryGetValue<string>(out var text) ? text : "";
 
@@ -84,6 +87,8 @@ public sealed partial class KiraSync
             .Select(r => (JsonObject)r.DeepClone()).ToArray() ?? [];
         lock (_stateGate) _lastResults = results;
         SetSearchPages(results.Select(r => r["page"]?.GetValue<int>() ?? 0).ToArray());
+        // An open technical panel shows them too, numbered as the voice reads them.
+        if (results.Length > 0) Publish(new LibrarySearchOutcome("ok", query, results.Select(Hit).ToArray()));
         JsonArray Slugs() => new(hosts.Select(h => (JsonNode?)h.Slug).ToArray());
         return new JsonObject
         {
@@ -126,7 +131,7 @@ public sealed partial class KiraSync
     private static bool Covers(LibraryCandidate host, string query, JsonObject? vehicle)
         => vehicle?["make"]?.ToString() is { Length: > 0 } make
             ? host.Provider == TechDataClient.ExcludedProvider || host.Slug.Equals(make, StringComparison.OrdinalIgnoreCase)
-            : host.Provider != TechDataClient.ExcludedProvider && query.Trim().Length > 0;
+            : host.Provider != TechDataClient.ExcludedProvider;
 
     /// <summary>The panel's own search of the workshop's library.</summary>
     private async Task<LibrarySearchOutcome> RemoteLibrary(string query, int max, CancellationToken token)
