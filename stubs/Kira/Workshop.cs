@@ -1,8 +1,9 @@
 // Stand-in for KIRA's workshop API (/functions/v1/kira/...): the library a test stores for a
-// workshop (hosts, documents with their pages, profile), searched by the words of the query;
-// page text; gap reports; case fetch from the synced diagnostics; the case consult and the
-// knowledge readings, each built from the request and the stored case and procedures; owner
-// teachings and diagram traces kept per document page. A plain stand-in: no canned answers.
+// workshop (hosts, documents with their pages and PDF, profile), searched by the words of the
+// query; a document with its PDF; page text; gap reports; case fetch from the synced
+// diagnostics; the case consult and the knowledge readings, each built from the request and the
+// stored case and procedures; owner teachings and diagram traces kept per document page. A plain
+// stand-in: no canned answers.
 using System.Text.Json.Nodes;
 
 namespace Jalmera.Stubs.Kira;
@@ -24,6 +25,7 @@ public static class Workshop
                 {
                     "libraries" => Results.Json(new JsonObject { ["hosts"] = library["hosts"]?.DeepClone() ?? new JsonArray() }),
                     "library/search" => Results.Json(Search(library, body)),
+                    "library/document" => Document(library, body),
                     "library/page-text" => Page(library, body) is { } text ? Results.Json(new JsonObject { ["text"] = text }) : Error(404, "page-not-found"),
                     "library/gaps/report" => Add(library, "gaps", body),
                     "core/cases/fetch" => Results.Json(new JsonObject { ["cases"] = Cases(store, workshop, body) }),
@@ -54,9 +56,9 @@ public static class Workshop
         });
     }
 
-    /// <summary>A test's own routes: what a workshop's library holds (hosts, documents, profile,
-    /// procedures, connectors), merged into what is stored, and read back with its gap reports and
-    /// teachings; a workshop's notices; its owner password.</summary>
+    /// <summary>A test's own routes: what a workshop's library holds (hosts, documents with their
+    /// pages and a PDF as base64, profile, procedures, connectors), merged into what is stored, and
+    /// read back with its gap reports and teachings; a workshop's notices; its owner password.</summary>
     public static void MapTest(WebApplication app, Store store)
     {
         app.MapPost("/test/library/{workshop:guid}", (Guid workshop, JsonObject body) =>
@@ -104,7 +106,7 @@ public static class Workshop
     private static JsonObject Search(JsonObject library, JsonObject body)
     {
         var words = Words(Store.Text(body["query"]));
-        var hosts = (body["hosts"] as JsonArray)?.Select(h => Store.Text(h)).ToHashSet();
+        var hosts = Hosts(body);
         var max = body["max"]?.GetValue<int>() ?? 12;
         IEnumerable<(JsonObject Document, int Page, string Text, string[] Matched)> Pages(IEnumerable<JsonObject> documents)
             => documents.SelectMany(d => (d["pages"] as JsonArray ?? []).Select((p, i) => (d, i + 1, Store.Text(p) ?? "")))
@@ -127,6 +129,22 @@ public static class Workshop
             ["remedy"] = new JsonArray(offered.Select(h => (JsonNode?)h.DeepClone()).ToArray()),
             ["parts_available"] = found.Any(p => Same(p.Document["doc_type"], "parts")),
         };
+    }
+
+    private static HashSet<string?>? Hosts(JsonObject body) => (body["hosts"] as JsonArray)?.Select(h => Store.Text(h)).ToHashSet();
+
+    // A document of the hosts asked for (all of the workshop's when none are named): its fields
+    // but its pages, with the PDF (base64) the test stored, or only its source's address.
+    private static IResult Document(JsonObject library, JsonObject body)
+    {
+        var hosts = Hosts(body);
+        var document = Documents(library).FirstOrDefault(d => Same(d["id"], body["document_id"]) && (hosts is null || hosts.Contains(Store.Text(d["host"]))));
+        if (document is null) return Error(404, "document-not-found");
+        var shown = new JsonObject(document.Where(p => p.Key is not ("pages" or "traces")).Select(p => KeyValuePair.Create(p.Key, p.Value?.DeepClone())))
+        {
+            ["page_count"] = (document["pages"] as JsonArray)?.Count ?? 0,
+        };
+        return Results.Json(new JsonObject { ["document"] = shown, ["source_url"] = document["source_url"]?.DeepClone() });
     }
 
     private static string? Page(JsonObject library, JsonObject body)

@@ -9,7 +9,7 @@ namespace Jalmera.Tests.Kira;
 public sealed class KiraSyncToolsTests(KiraStandIn kira) : IClassFixture<KiraStandIn>
 {
     private static readonly CancellationToken None = CancellationToken.None;
-    private static readonly Guid Manual = Guid.NewGuid(), Licensed = Guid.NewGuid();
+    private static readonly Guid Manual = Guid.NewGuid(), Licensed = Guid.NewGuid(), Isx = Guid.NewGuid();
 
     private static readonly JsonObject Library = JsonNode.Parse($$$"""
     {
@@ -17,10 +17,10 @@ public sealed class KiraSyncToolsTests(KiraStandIn kira) : IClassFixture<KiraSta
       "catalogue": [{"slug":"cummins","provider":"epatech"}],
       "profile": {"plans":["basic"],"brands":["freightliner"]},
       "documents": [
-        {"id":"{{{Manual}}}","title":"DDEC VI Troubleshooting","host":"detroit","pages":["Intro","Fuel pressure sensor: supply 5 V, signal to MCM pin 12"],
+        {"id":"{{{Manual}}}","title":"DDEC VI Troubleshooting","host":"detroit","pages":["Intro","Fuel pressure sensor: supply 5 V, signal to MCM pin 12"],"pdf":"JVBERi0xLjQK",
          "traces":{"A1":{"status":"ok","routes":[],"tables":[{"connector":"MCM","pos":"12","color":"BL","evidence":"confirmed"}]} }},
-        {"id":"{{{Licensed}}}","title":"OEM wiring","host":"detroit","ai_restricted":true,"pages":["Licensed harness page"]},
-        {"id":"{{{Guid.NewGuid()}}}","title":"ISX manual","host":"cummins","pages":["Turbo actuator calibration"]}
+        {"id":"{{{Licensed}}}","title":"OEM wiring","host":"detroit","ai_restricted":true,"pages":["Licensed harness page"],"source_url":"https://oem.example/wiring"},
+        {"id":"{{{Isx}}}","title":"ISX manual","host":"cummins","pages":["Turbo actuator calibration"]}
       ],
       "connectors": [{"name":"MCM INJ 5","cavities":[{"cavity":"3","circuit":"INJ5 high","status":"confirmed"}]}],
       "procedures": {"84-02": {"document":"DDEC VI Troubleshooting, p. 2","steps":[
@@ -80,6 +80,7 @@ public sealed class KiraSyncToolsTests(KiraStandIn kira) : IClassFixture<KiraSta
         var (desk, _) = await DeskAsync(library);
         using var _d = desk;
         Assert.Equal(status, Json(await desk.Kira.SearchLibraryAsync("fuel pressure", None))["status"]!.GetValue<string>());
+        Assert.Equal(status, (await desk.Kira.LibraryDocumentAsync(Manual, None)).Status);
     }
 
     [Fact]
@@ -118,6 +119,22 @@ public sealed class KiraSyncToolsTests(KiraStandIn kira) : IClassFixture<KiraSta
         Assert.Contains("MCM pin 12", await desk.Kira.LibraryPageTextAsync(hit.DocumentId, hit.Page));
         Assert.Equal("ok", (await desk.Kira.DiagramTraceAsync(Manual, 2, "A1"))["status"]!.GetValue<string>());
         Assert.Equal("not_found", (await desk.Kira.DiagramTraceAsync(Manual, 2, "B7"))["status"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task PanelOpensALibraryDocumentsPdfOrItsSource()
+    {
+        var (desk, workshop) = await DeskAsync();
+        using var _d = desk;
+
+        var manual = await desk.Kira.LibraryDocumentAsync(Manual, None);
+        Assert.Equal(("ok", "%PDF-1.4\n", 2), (manual.Status, System.Text.Encoding.ASCII.GetString(manual.Document!.Pdf!), manual.Document.PageCount));
+        var licensed = await desk.Kira.LibraryDocumentAsync(Licensed, None);
+        Assert.Equal((null, true, "https://oem.example/wiring"), (licensed.Document!.Pdf, licensed.Document.AiRestricted, licensed.SourceUrl));
+        // A document of a library the workshop has not bought, and any document once access closes, stays shut.
+        Assert.Equal("error", (await desk.Kira.LibraryDocumentAsync(Isx, None)).Status);
+        await kira.Test.PostAsJsonAsync($"test/access/{workshop}", new { open = false });
+        Assert.Equal("error", (await desk.Kira.LibraryDocumentAsync(Manual, None)).Status);
     }
 
     [Fact]

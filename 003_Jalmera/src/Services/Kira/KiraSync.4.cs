@@ -507,10 +507,7 @@ public sealed partial class KiraSync : IDisposable
         IReadOnlyList<LibraryCandidate> current;
         try { current = (await PostJsonAsync(Endpoint("libraries"), new { workshop_id = State.WorkshopId }, token)).Hosts(); }
         catch (HttpRequestException error) { return RetrievalFailure(error); }
-        var licensed = current.Where(h => h.Status == "detected" && h.Role == "searchable_reference")
-            .GroupBy(h => h.Slug).Select(g => g.First()).ToArray();
-        // At most five gated libraries are searched, taken in GatedRank order.
-        var active = licensed.Where(h => h.Gated).OrderBy(h => h.GatedRank).Take(5).ToArray();
+        var (active, refusal) = Licensed(current);
         // A code is searched in its normalized form when that differs from what was typed.
         var normalized = NormalizeCode(query);
         // A code that normalizes to exactly what was typed (ignoring case) counts as not
@@ -522,14 +519,8 @@ public sealed partial class KiraSync : IDisposable
         // from the typed query. This also turns a bare "12345" into "123-45".
         if (candidates.FirstOrDefault() is { } printed && !printed.Equals((query ?? "").Trim(), StringComparison.OrdinalIgnoreCase))
             normalized = printed;
-        // Future providers keep working by default; techdata is excluded until its authored permission changes.
-        var catalog = active
-            .Where(h => h.Provider != TechDataClient.ExcludedProvider || h.Gated)
-            .GroupBy(h => $"{h.Provider}\u001f{h.Slug}", StringComparer.Ordinal)
-            .Select(g => g.First()).ToArray();
-        if (catalog.Length == 0)
+        if (refusal is { } reason)
         {
-            var reason = licensed.Length > 0 ? "library_not_ready" : "library_not_bought";
             return Status(reason, reason == "library_not_ready"
                 ? "A colleague library is bought but not available yet."
                 : "No ready colleague library.");

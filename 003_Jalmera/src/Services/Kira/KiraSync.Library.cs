@@ -57,8 +57,35 @@ public sealed partial class KiraSync
         return (outcome ?? new JsonObject { ["status"] = "error", ["message"] = text }, response.StatusCode);
     }
 
-    private static string RetrievalFailure(HttpRequestException error)
-        => KiraToolFailure.Json(error.StatusCode is null ? "offline" : error.StatusCode == HttpStatusCode.TooManyRequests ? "rate_limited" : "error");
+    private static string RetrievalFailure(HttpRequestException error) => KiraToolFailure.Json(RetrievalStatus(error));
+
+    private static string RetrievalStatus(HttpRequestException error)
+        => error.StatusCode is null ? "offline" : error.StatusCode == HttpStatusCode.TooManyRequests ? "rate_limited" : "error";
+
+    /// <summary>A failed read of the panel's as the word the panel shows.</summary>
+    private static string PanelStatus(Exception error) => error switch
+    {
+        KiraException { Code: "signed-out" } => "signed-out",
+        KiraException k => k.ToolStatus,
+        HttpRequestException h => RetrievalStatus(h),
+        _ => "error",
+    };
+
+    /// <summary>The libraries the workshop may read: the ready reference hosts, of them the gated
+    /// ones, at most five in GatedRank order. With none, why: library_not_ready or library_not_bought.</summary>
+    private static (LibraryCandidate[] Active, string? Refusal) Licensed(IReadOnlyList<LibraryCandidate> current)
+    {
+        var licensed = current.Where(h => h.Status == "detected" && h.Role == "searchable_reference")
+            .GroupBy(h => h.Slug).Select(g => g.First()).ToArray();
+        // At most five gated libraries are searched, taken in GatedRank order.
+        var active = licensed.Where(h => h.Gated).OrderBy(h => h.GatedRank).Take(5).ToArray();
+        // Future providers keep working by default; techdata is excluded until its authored permission changes.
+        var catalog = active
+            .Where(h => h.Provider != TechDataClient.ExcludedProvider || h.Gated)
+            .GroupBy(h => $"{h.Provider}\u001f{h.Slug}", StringComparer.Ordinal)
+            .Select(g => g.First()).ToArray();
+        return (active, catalog.Length > 0 ? null : licensed.Length > 0 ? "library_not_ready" : "library_not_bought");
+    }
 
     private static string StringField(JsonObject node, string name)
         => node[name] is JsonValue v && v.TryGetValue<string>(out var text) ? text : "";
@@ -136,7 +163,7 @@ public sealed partial class KiraSync
     /// <summary>The panel's own search of the workshop's library.</summary>
     private async Task<LibrarySearchOutcome> RemoteLibrary(string query, int max, CancellationToken token)
     {
-        if (!SignedIn || State.WorkshopId is null) return new("sign_in_required", query, []);
+        if (!SignedIn || State.WorkshopId is null) return new("signed-out", query, []);
         try
         {
             var reply = JsonNode.Parse(await PostJsonAsync(Endpoint("library/search"),
@@ -144,7 +171,7 @@ public sealed partial class KiraSync
             var hits = (reply?["results"] as JsonArray)?.OfType<JsonObject>().Take(max).Select(Hit).ToArray() ?? [];
             return new(hits.Length > 0 ? "ok" : "no_results", query, hits);
         }
-        catch (Exception e) when (e is HttpRequestException or KiraException) { return new("unavailable", query, []); }
+        catch (Exception e) when (e is HttpRequestException or KiraException) { return new(PanelStatus(e), query, []); }
     }
 
     private static LibraryHit Hit(JsonObject r)
@@ -186,6 +213,31 @@ public sealed partial class KiraSync
                 new { workshop_id = State.WorkshopId, document_id = documentId, page }, token))?["text"]?.GetValue<string>();
         }
         catch (Exception e) when (e is HttpRequestException or KiraException) { return null; }
+    }
+
+    /// <summary>A library document for the panel: its PDF, or, where KIRA keeps none, the address
+    /// of its source (the page's indexed text is read apart). Only the libraries the workshop may
+    /// read are asked; the techdata colleague's printed pages are not in KIRA.</summary>
+    public async Task<LibraryDocumentOutcome> LibraryDocumentAsync(Guid documentId, CancellationToken token)
+    {
+        if (!SignedIn || State.WorkshopId is null) return new("signed-out", null);
+        try
+        {
+            var (active, refusal) = Licensed((await PostJsonAsync(Endpoint("libraries"), new { workshop_id = State.WorkshopId }, token)).Hosts());
+            if (refusal is not null) return new(refusal, null);
+            var reply = JsonNode.Parse(await PostJsonAsync(Endpoint("library/document"), new
+            {
+                workshop_id = State.WorkshopId, document_id = documentId,
+                hosts = active.Where(h => h.Provider != TechDataClient.ExcludedProvider).Select(h => h.Slug).ToArray(),
+            }, token));
+            if (reply?["document"] is not JsonObject d) return new("error", null);
+            return new("ok", new LibraryDocument(d["id"]!.GetValue<Guid>(), StringField(d, "title"), StringField(d, "manufacturer"),
+                StringField(d, "doc_type"), StringField(d, "document_number"), StringField(d, "revision"), d["source_reference"]?.ToString(),
+                StringField(d, "model_years"), d["extraction_note"]?.ToString(), d["page_count"]?.GetValue<int>() ?? 0,
+                d["shared"]?.GetValue<bool>() == true, StringField(d, "pdf") is { Length: > 0 } pdf ? Convert.FromBase64String(pdf) : null,
+                d["ai_restricted"]?.GetValue<bool>() == true), reply["source_url"]?.ToString());
+        }
+        catch (Exception e) when (e is HttpRequestException or KiraException) { return new(PanelStatus(e), null); }
     }
 
     /// <summary>The teachings KIRA keeps for a document page (owner corrections and rules).</summary>
