@@ -57,6 +57,10 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
                     return (await photos(stop).WaitAsync(LibraryTimeout, stop), null);
                 case "view_case_photo" when ViewCasePhoto is { } photo:
                     return Seen(await photo(Text("photo_id"), stop).WaitAsync(LibraryTimeout, stop));
+                case "record_teaching" when PanelAction is { } teach:
+                    // The panel records a teaching only from what the owner said: the turn's own words go with it.
+                    args["_owner_words"] = await TurnWordsAsync(turn, stop);
+                    return (await teach(tool, args.ToJsonString(), stop).WaitAsync(LibraryTimeout, stop), null);
                 case var action when PanelVision.ActionNames.Contains(action) && PanelAction is { } act:
                     return (await act(tool, arguments, stop).WaitAsync(LibraryTimeout, stop), null);
                 case var owner when OwnerToolNames.Contains(owner):

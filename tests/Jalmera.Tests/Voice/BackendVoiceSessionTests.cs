@@ -146,6 +146,26 @@ public sealed class BackendVoiceSessionTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task RecordTeachingReachesThePanelWithTheOwnersOwnWords()
+    {
+        using var session = Session(new TestAudio([]));
+        var acted = new TaskCompletionSource<(string, string)>();
+        session.ViewTechnicalPanel = _ => Task.FromResult(PanelVision.Failure("nothing-shown", "No page."));
+        session.CropTechnicalPanel = (_, _, _, _, _, _) => Task.FromResult(PanelVision.Failure("view-not-current", "No view."));
+        session.PanelAction = (tool, arguments, _) =>
+        {
+            acted.TrySetResult((tool, arguments));
+            return Task.FromResult("""{"status":"proposed"}""");
+        };
+
+        await session.SendTypedAsync("record teaching pin 12 carries the signal", CancellationToken.None);
+        var (tool, arguments) = await Within(acted.Task);
+        Assert.Equal("record_teaching", tool);
+        Assert.Equal("record teaching pin 12 carries the signal", System.Text.Json.Nodes.JsonNode.Parse(arguments)!["_owner_words"]!.GetValue<string>());
+        await session.CloseSessionAsync();
+    }
+
+    [Fact]
     public async Task DiagnoseTechnicalReasonsThroughTheBackendAndSpeaksTheAnswer()
     {
         var audio = new TestAudio([]);
