@@ -62,7 +62,7 @@ public sealed partial class KiraSync
     private static string RetrievalStatus(HttpRequestException error)
         => error.StatusCode is null ? "offline" : error.StatusCode == HttpStatusCode.TooManyRequests ? "rate_limited" : "error";
 
-    /// <summary>A failed read of the panel's as the word the panel shows.</summary>
+    /// <summary>A failed panel read as the word the panel shows: signed-out, offline, timeout, rate_limited or error.</summary>
     private static string PanelStatus(Exception error) => error switch
     {
         KiraException { Code: "signed-out" } => "signed-out",
@@ -233,7 +233,7 @@ public sealed partial class KiraSync
             if (reply?["document"] is not JsonObject d) return new("error", null);
             return new("ok", new LibraryDocument(d["id"]!.GetValue<Guid>(), StringField(d, "title"), StringField(d, "manufacturer"),
                 StringField(d, "doc_type"), StringField(d, "document_number"), StringField(d, "revision"), d["source_reference"]?.ToString(),
-                StringField(d, "model_years"), d["extraction_note"]?.ToString(), d["page_count"]?.GetValue<int>() ?? 0,
+                StringField(d, "model_years"), StringField(d, "extraction_note"), d["page_count"]?.GetValue<int>() ?? 0,
                 d["shared"]?.GetValue<bool>() == true, StringField(d, "pdf") is { Length: > 0 } pdf ? Convert.FromBase64String(pdf) : null,
                 d["ai_restricted"]?.GetValue<bool>() == true), reply["source_url"]?.ToString());
         }
