@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Jalmera.Backend;
@@ -25,7 +24,7 @@ public sealed class VoiceBackendTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var port = FreePort();
+        var port = Loopback.FreePort();
         var provider = ProviderStandIn.Create(port);
         await provider.StartAsync();
         _apps.Add(provider);
@@ -38,17 +37,11 @@ public sealed class VoiceBackendTests : IAsyncLifetime
         foreach (var app in _apps) await app.DisposeAsync();
     }
 
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
 
     private async Task<HttpClient> BackendAsync(BackendOptions options)
     {
         options.ClientToken = Token;
-        options.Port = FreePort();
+        options.Port = Loopback.FreePort();
         options.ProviderBase = _provider;
         var app = VoiceBackend.Create(options);
         await app.StartAsync();
@@ -248,7 +241,7 @@ public sealed class VoiceBackendTests : IAsyncLifetime
     [Fact]
     public async Task RelayModeGoesThroughKirasRelayOnlyWhileAccessIsOpen()
     {
-        var port = FreePort();
+        var port = Loopback.FreePort();
         var kira = Jalmera.Stubs.Kira.Program.Create(port, _provider, testRoutes: true);
         await kira.StartAsync();
         _apps.Add(kira);

@@ -1,6 +1,4 @@
-using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Jalmera.Services.Kira;
 using Microsoft.AspNetCore.Builder;
@@ -17,21 +15,13 @@ public sealed class KiraStandIn : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var port = FreePort();
+        var port = Loopback.FreePort();
         _app = Jalmera.Stubs.Kira.Program.Create(port, testRoutes: true);
         await _app.StartAsync();
         Config = KiraConfig.Create($"http://127.0.0.1:{port}", "sb_publishable_TestKey0123456789abc");
         Test = new HttpClient { BaseAddress = Config.Url };
     }
 
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     /// <summary>A new account with its own workshop; returns its e-mail, password and workshop id.</summary>
     public async Task<(string Email, string Password, Guid Workshop)> AccountAsync(bool open)
@@ -173,7 +163,7 @@ public sealed class KiraClientTests(KiraStandIn kira) : IClassFixture<KiraStandI
     [Fact]
     public async Task NoServerIsOffline()
     {
-        var config = KiraConfig.Create($"http://127.0.0.1:{KiraStandIn.FreePort()}", "sb_publishable_TestKey0123456789abc");
+        var config = KiraConfig.Create($"http://127.0.0.1:{Loopback.FreePort()}", "sb_publishable_TestKey0123456789abc");
         using var client = new KiraClient(config, null);
         var error = await Assert.ThrowsAsync<KiraException>(() => client.SignInAsync("a@b.c", "x", None));
         Assert.Equal(("offline", 0), (error.Code, error.Status));

@@ -14,7 +14,7 @@ public sealed class KiraConfigTests(KiraStandIn kira) : IClassFixture<KiraStandI
     {
         using var sync = new KiraSync(_root, new CaseStore(_root));
         Assert.False(sync.Configured);
-        sync.Configure(KiraConfig.Create($"http://127.0.0.1:{KiraStandIn.FreePort()}", kira.Config.PublishableKey));
+        sync.Configure(KiraConfig.Create($"http://127.0.0.1:{Loopback.FreePort()}", kira.Config.PublishableKey));
         Assert.Equal("offline", (await Assert.ThrowsAsync<KiraException>(() => sync.SendCodeAsync("ana@taller.test"))).Code);
 
         // Saved again, the next call goes to the new address.

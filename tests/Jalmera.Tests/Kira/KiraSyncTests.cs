@@ -2,7 +2,6 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Jalmera.Services;
 using Jalmera.Services.Kira;
-using Jalmera.Tests.Services;
 using Xunit;
 
 namespace Jalmera.Tests.Kira;

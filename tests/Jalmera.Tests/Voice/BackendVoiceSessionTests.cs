@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using Jalmera.Backend;
 using Jalmera.Services;
@@ -25,9 +24,9 @@ public sealed class BackendVoiceSessionTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _providerPort = FreePort();
+        _providerPort = Loopback.FreePort();
         _apps.Add(ProviderStandIn.Create(_providerPort));
-        _backendPort = FreePort();
+        _backendPort = Loopback.FreePort();
         _apps.Add(VoiceBackend.Create(new BackendOptions
         {
             ClientToken = Token, Port = _backendPort, ProviderEnabled = true, ProviderKey = "sk-test",
@@ -41,12 +40,6 @@ public sealed class BackendVoiceSessionTests : IAsyncLifetime
         foreach (var app in _apps) await app.DisposeAsync();
     }
 
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
 
     private BackendVoiceSession Session(TestAudio audio, bool realtime = true) => new(
         new Uri($"http://127.0.0.1:{_backendPort}/"), () => Token, audio, _calls)

@@ -1,7 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 
-namespace Jalmera.Tests.Services;
+namespace Jalmera.Tests;
 
 /// <summary>Free ports and HTTP listeners on 127.0.0.1 for the tests.</summary>
 internal static class Loopback
