@@ -53,11 +53,12 @@ public static class Billing
     // A new account with its own workshop, signed in at once; an e-mail already known is "exists".
     private static IResult Register(Store store, JsonObject body)
     {
-        if (Invalid(body) is { } field) return Results.Json(new JsonObject { ["status"] = "invalid", ["field"] = field });
         lock (store.Gate)
         {
-            var email = Store.Text(body["email"])!;
-            if (store.Accounts.ContainsKey(email)) return Results.Json(new JsonObject { ["status"] = "exists" });
+            // A known e-mail answers exists whatever the workshop field holds: the page sends it alone.
+            var email = Store.Text(body["email"]) ?? "";
+            if (email.Contains('@') && store.Accounts.ContainsKey(email)) return Results.Json(new JsonObject { ["status"] = "exists" });
+            if (Invalid(body) is { } field) return Results.Json(new JsonObject { ["status"] = "invalid", ["field"] = field });
             var account = store.AddAccount(email, null, Store.Text(body["workshop"])!.Trim(), "workshop");
             return Results.Json(new JsonObject { ["status"] = "ok", ["session"] = Auth.Issue(store, account) });
         }

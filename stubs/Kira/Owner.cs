@@ -1,7 +1,8 @@
 // Stand-in for KIRA's owner-mode RPCs (/rest/v1/rpc/owner_*, approve_diagnostic_repair,
 // review_memory): the owner password a test sets for a workshop opens an owner session whose
-// token every owner call carries; pending items are the workshop's pending memories; orders
-// and spend grants are kept as the owner gave them. An unknown or expired token is 42501.
+// token every owner call carries, and five wrong ones in a row lock the login for 15 minutes;
+// pending items are the workshop's pending memories; orders and spend grants are kept as the
+// owner gave them. An unknown or expired token is 42501.
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 
@@ -10,6 +11,11 @@ namespace Jalmera.Stubs.Kira;
 public static class Owner
 {
     private static readonly TimeSpan Lifetime = TimeSpan.FromMinutes(30);
+    private const int Attempts = 5;
+    private static readonly TimeSpan Lock = TimeSpan.FromMinutes(15);
+
+    private static DateTimeOffset? LockedUntil(Store store, Guid workshop)
+        => store.OwnerLocks.TryGetValue(workshop, out var until) && until > DateTimeOffset.UtcNow ? until : null;
 
     /// <summary>The RPC's answer, or null when the name is not an owner RPC (called under the store's gate).</summary>
     public static IResult? Rpc(Store store, Account user, string name, JsonObject body)
@@ -18,7 +24,16 @@ public static class Owner
         if (name == "owner_login")
         {
             if (!store.OwnerPasswords.TryGetValue(workshop, out var password)) return Results.Json(new JsonObject { ["status"] = "no-password" });
-            if (password != Store.Text(body["password"])) return Results.Json(new JsonObject { ["status"] = "wrong-password", ["attempts_left"] = 4 });
+            if (LockedUntil(store, workshop) is { } until) return Results.Json(new JsonObject { ["status"] = "locked", ["until"] = until.ToString("o") });
+            if (password != Store.Text(body["password"]))
+            {
+                var failures = store.OwnerFailures[workshop] = store.OwnerFailures.GetValueOrDefault(workshop) + 1;
+                if (failures < Attempts) return Results.Json(new JsonObject { ["status"] = "wrong-password", ["attempts_left"] = Attempts - failures });
+                store.OwnerFailures.Remove(workshop);
+                store.OwnerLocks[workshop] = DateTimeOffset.UtcNow.Add(Lock);
+                return Results.Json(new JsonObject { ["status"] = "locked", ["until"] = store.OwnerLocks[workshop].ToString("o") });
+            }
+            store.OwnerFailures.Remove(workshop);
             var token = "kot_" + Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
             var expires = DateTimeOffset.UtcNow.Add(Lifetime);
             store.OwnerTokens[token] = (workshop, expires);
@@ -29,7 +44,7 @@ public static class Owner
             {
                 ["password_set"] = store.OwnerPasswords.ContainsKey(workshop),
                 ["sessions_active"] = store.OwnerTokens.Count(t => t.Value.Workshop == workshop && t.Value.Expires > DateTimeOffset.UtcNow),
-                ["locked_until"] = null, ["sms_recovery"] = new JsonObject { ["available"] = false },
+                ["locked_until"] = LockedUntil(store, workshop)?.ToString("o"), ["sms_recovery"] = new JsonObject { ["available"] = false },
             });
         if (!name.StartsWith("owner_") && name is not ("approve_diagnostic_repair" or "review_memory")) return null;
         var key = Store.Text(body["token"] ?? body["owner_token"]) ?? "";

@@ -16,7 +16,6 @@ public sealed class Store
     private static readonly Dictionary<string, string[]> NaturalKeys = new()
     {
         ["vehicles"] = ["workshop_id", "vin"],
-        ["conversations"] = ["diagnostic_id"],
         ["memories"] = ["workshop_id", "scope", "user_id", "vehicle_id", "diagnostic_id", "content"],
     };
 
@@ -35,6 +34,8 @@ public sealed class Store
     public Dictionary<Guid, JsonObject> Library { get; } = [];
     public Dictionary<Guid, string> OwnerPasswords { get; } = [];
     public Dictionary<string, (Guid Workshop, DateTimeOffset Expires)> OwnerTokens { get; } = [];
+    public Dictionary<Guid, int> OwnerFailures { get; } = [];
+    public Dictionary<Guid, DateTimeOffset> OwnerLocks { get; } = [];
     public List<JsonObject> Orders { get; } = [];
 
     /// <summary>The account behind the request's bearer token, while the token lives.</summary>

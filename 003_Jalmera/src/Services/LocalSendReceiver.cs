@@ -227,7 +227,7 @@ public sealed class LocalSendReceiver : IAsyncDisposable
             if (file.Sha256.Length > 0 && !string.Equals(Convert.ToHexString(SHA256.HashData(await File.ReadAllBytesAsync(path, stop))),
                     file.Sha256, StringComparison.OrdinalIgnoreCase))
                 return 500;
-            var asset = _cases.Import(_caseId, path, "photo", file.FileName);
+            var asset = _cases.Import(_caseId, path, "phone", file.FileName);
             lock (_gate)
                 if (_session is { } current && current.Id == sessionId && current.Files.Remove(fileId) && current.Files.Count == 0)
                     _session = null;

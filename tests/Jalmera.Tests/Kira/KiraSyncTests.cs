@@ -124,6 +124,8 @@ public sealed class KiraSyncTests(KiraStandIn kira) : IClassFixture<KiraStandIn>
         Assert.Equal(0, other.Kira.Pending());
         Assert.Equal("symptom", Assert.Single(other.Kira.CaseWork(file.Id)).Kind);
         Assert.Contains(other.Kira.Memories(), m => m.Content == "El scanner vive en la oficina");
+        other.Kira.EnqueueTurn(file.Id, "es", "¿Y el relevador?", "Revisa el relevador de arranque.", null, false);
+        Assert.Equal((1, 0), ((await other.Kira.SyncAsync(CancellationToken.None)).Messages, other.Kira.Pending()));
     }
 
     [Fact]
@@ -198,7 +200,7 @@ public sealed class KiraSyncTests(KiraStandIn kira) : IClassFixture<KiraStandIn>
         Assert.Equal("invalid:workshop", await desk.Kira.RegisterAsync(email, " ", "es"));
         await desk.StoredAsync(() => desk.Kira.RegisterAsync(email, "Taller Norte", "es"));
         Assert.Equal((email, true), (desk.Kira.StoredEmail(), desk.Kira.SignedIn));
-        Assert.Equal("exists", await desk.Kira.RegisterAsync(email, "Taller Norte", "es"));
+        Assert.Equal("exists", await desk.Kira.RegisterAsync(email, "", "es"));
 
         using var other = new KiraDesk(kira);
         await other.Kira.SendCodeAsync(email);

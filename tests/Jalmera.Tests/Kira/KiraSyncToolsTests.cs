@@ -184,7 +184,7 @@ public sealed class KiraSyncToolsTests(KiraStandIn kira) : IClassFixture<KiraSta
         var (desk, workshop) = await DeskAsync();
         using var _d = desk;
         await kira.Test.PostAsJsonAsync($"test/owner/{workshop}", new { password = "dueño-1" });
-        Assert.StartsWith("wrong-password", await desk.Kira.OwnerLoginAsync("otra"));
+        Assert.Equal("wrong-password:4", await desk.Kira.OwnerLoginAsync("otra"));
         Assert.Equal("ok", await desk.Kira.OwnerLoginAsync("dueño-1"));
 
         // Proposals from a turn wait for the owner's decision at KIRA.
@@ -205,6 +205,13 @@ public sealed class KiraSyncToolsTests(KiraStandIn kira) : IClassFixture<KiraSta
         Assert.Equal("ok", (await desk.Kira.TeachingProposeAsync("rule", "El pin 12 es la señal del sensor", "apúntalo", Manual, 2,
             null, false, null, new JsonObject(), None))["status"]!.GetValue<string>());
         Assert.Single((await desk.Kira.TeachingsForAsync(Manual, 2, null, None))!.AsArray());
+
+        // The right password reset the count; five wrong ones in a row lock even the right one out.
+        foreach (var left in new[] { 4, 3, 2, 1 })
+            Assert.Equal($"wrong-password:{left}", await desk.Kira.OwnerLoginAsync("otra"));
+        Assert.StartsWith("locked:", await desk.Kira.OwnerLoginAsync("otra"));
+        Assert.StartsWith("locked:", await desk.Kira.OwnerLoginAsync("dueño-1"));
+        Assert.NotNull(Json(await desk.Kira.OwnerStatusAsync(None))["kira_account"]!["locked_until"]);
 
         await desk.Kira.SignOutAsync();
         Assert.False(desk.Kira.OwnerActive || desk.Kira.SignedIn);
