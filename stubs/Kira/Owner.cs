@@ -17,6 +17,8 @@ public static class Owner
     private static DateTimeOffset? LockedUntil(Store store, Guid workshop)
         => store.OwnerLocks.TryGetValue(workshop, out var until) && until > DateTimeOffset.UtcNow ? until : null;
 
+    private static IResult Locked(DateTimeOffset until) => Results.Json(new JsonObject { ["status"] = "locked", ["until"] = until.ToString("o") });
+
     /// <summary>The RPC's answer, or null when the name is not an owner RPC (called under the store's gate).</summary>
     public static IResult? Rpc(Store store, Account user, string name, JsonObject body)
     {
@@ -24,14 +26,13 @@ public static class Owner
         if (name == "owner_login")
         {
             if (!store.OwnerPasswords.TryGetValue(workshop, out var password)) return Results.Json(new JsonObject { ["status"] = "no-password" });
-            if (LockedUntil(store, workshop) is { } until) return Results.Json(new JsonObject { ["status"] = "locked", ["until"] = until.ToString("o") });
+            if (LockedUntil(store, workshop) is { } until) return Locked(until);
             if (password != Store.Text(body["password"]))
             {
                 var failures = store.OwnerFailures[workshop] = store.OwnerFailures.GetValueOrDefault(workshop) + 1;
                 if (failures < Attempts) return Results.Json(new JsonObject { ["status"] = "wrong-password", ["attempts_left"] = Attempts - failures });
                 store.OwnerFailures.Remove(workshop);
-                store.OwnerLocks[workshop] = DateTimeOffset.UtcNow.Add(Lock);
-                return Results.Json(new JsonObject { ["status"] = "locked", ["until"] = store.OwnerLocks[workshop].ToString("o") });
+                return Locked(store.OwnerLocks[workshop] = DateTimeOffset.UtcNow.Add(Lock));
             }
             store.OwnerFailures.Remove(workshop);
             var token = "kot_" + Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
