@@ -38,7 +38,7 @@ internal static class Setup
             ChannelFile channel = ChannelFile.Apply(tempDir);
             string comspec = Environment.GetEnvironmentVariable("ComSpec") ?? "cmd.exe";
             ProcessStartInfo si = new ProcessStartInfo(
-                comspec, "/c \"\"" + launcher + "\" " + String.Join(" ", args) + "\"");
+                comspec, "/c \"\"" + launcher + "\"" + QuoteArgs(args) + "\"");
             si.WorkingDirectory = tempDir;
             si.UseShellExecute = false;
             ProcessStartInfo psi = si;
@@ -69,6 +69,16 @@ internal static class Setup
             // Cleanup runs on success and failure, and a delete error never changes the exit code.
             try { if (Directory.Exists(tempDir)) Directory.Delete(tempDir, true); } catch { }
         }
+    }
+
+    private static string QuoteArgs(string[] args)
+    {
+        StringBuilder sb = new StringBuilder();
+        foreach (string a in args)
+        {
+            sb.Append(" \"").Append(a.Replace("\"", "\"\"")).Append('"');
+        }
+        return sb.ToString();
     }
 }
 
