@@ -35,7 +35,7 @@ public static class WebQueryFilter
 
     /// <summary>A capitalized 1-3 word name behind an address or honorific.</summary>
     static readonly Regex Person = new(
-        @"\b(customer|client|cliente|driver|chofer|conductor|owner|dueño|dueno|propietario|technician|técnico|tecnico|mecánico|mecanico|mr|mrs|sr|sra|señor|señora)\.?\s+((\p{Lu}[\p{L}'-]+\b\s*){1,3})",
+        @"\b(?i:(customer|client|cliente|driver|chofer|conductor|owner|dueño|dueno|propietario|technician|técnico|tecnico|mecánico|mecanico|mr|mrs|sr|sra|señor|señora))\.?\s+((\p{Lu}[\p{L}'-]+\b\s*){1,3})",
         RegexOptions.CultureInvariant);
 
     /// <summary>A field label left dangling once its value was removed:

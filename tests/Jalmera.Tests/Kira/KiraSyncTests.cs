@@ -154,6 +154,8 @@ public sealed class KiraSyncTests(KiraStandIn kira) : IClassFixture<KiraStandIn>
         var clean = Jalmera.Voice.WebQueryFilter.Clean($"Taller Sur {email} fuel pressure sensor", [desk.Kira.State.WorkshopName!, desk.Kira.Email!]);
         Assert.Equal("fuel pressure sensor", clean.Query);
         Assert.Equal(["email", "private"], clean.Removed);
+        // A name behind a capitalized role word goes too.
+        Assert.Equal("Cliente dice que el sensor de presión falla", Jalmera.Voice.WebQueryFilter.Clean("Cliente Juan Pérez dice que el sensor de presión falla").Query);
     }
 
     [Fact]
