@@ -554,6 +554,7 @@ public sealed class CircuitTracer
 			result.Edges.Add(e);
 		}
 		var visitedNodes = new HashSet<int>();
+		var loopsDone = new HashSet<int>();
 		// The trace stops growing after 800 edges, even with work still queued.
 		while (queue.Count > 0 && result.Edges.Count < 800)
 		{
@@ -561,7 +562,7 @@ public sealed class CircuitTracer
 			var edge = _edges[edgeId];
 			var far = edge.A == at ? edge.B : edge.A;
 			// A self-loop is enqueued from both ends but expanded only once.
-			if (at == far && edge.A == edge.B) continue; // loop: once
+			if (at == far && edge.A == edge.B && !loopsDone.Add(edgeId)) continue; // loop: once
 			var n = _nodes[far];
 			void visit(int next)
 			{
