@@ -339,9 +339,9 @@ public sealed class PdfPane : DockPanel
         var wanted = Pixels(_size.W, _view.Zoom);
         // Re-render only when the needed width differs by 15 % or more.
         if (Math.Abs(wanted - RenderedPixels) < wanted * 0.15) return;
-        // Sharpening takes a version too, so a page turn started meanwhile discards this finer
-        // bitmap.
-        var version = ++_version;
+        // Sharpening reads the current version without taking a new one, so a page turn started
+        // meanwhile discards this finer bitmap while one already in flight is left to finish.
+        var version = _version;
         var page = Page;
         try
         {
