@@ -113,6 +113,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
             // lines, which avoids one library request per hit that could never yield a card.
             var text = IsDiagram(hit) || PinLines(hit.Snippet).Any()
                 ? await _d.Kira.LibraryPageTextAsync(hit.DocumentId, hit.Page) ?? hit.Snippet : "";
+            if (!ReferenceEquals(Results, outcome)) return; // another search started
             var lines = PinLines(text).Take(8).ToArray();
             if (!IsDiagram(hit) && lines.Length == 0) continue;
             var card = Card(hit, ++shown);
