@@ -232,6 +232,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
             var colAt = new Dictionary<string, int>();
             foreach (var g in given)
             {
+                if (g.Kind is not ("row" or "column")) continue;
                 bool row = g.Kind == "row";
                 var pos = row ? layout.Rows : layout.Columns;
                 double v = row ? g.Y : g.X;
