@@ -217,10 +217,13 @@ public sealed class KiraAutoSync : IDisposable
 			// Retry lengthens the next wait; Done and Idle both reset to the idle tick.
 			if (outcome == Outcome.Retry)
 				{
-				Failures++;
-				// Failures 1 maps to rung 0 (15 s), and anything from 5 upward stays on the last
-				// rung (5 min). With Failures 7, the index is min(7, 5) - 1 = 4.
-				wait = _backoff[ Math.Min( Failures, _backoff.Length ) - 1 ];
+				lock ( _gate )
+					{
+					Failures++;
+					// Failures 1 maps to rung 0 (15 s), and anything from 5 upward stays on the last
+					// rung (5 min). With Failures 7, the index is min(7, 5) - 1 = 4.
+					wait = _backoff[ Math.Min( Failures, _backoff.Length ) - 1 ];
+					}
 				}
 			else
 				{
