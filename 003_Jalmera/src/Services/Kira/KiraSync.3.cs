@@ -106,7 +106,7 @@ public sealed partial class KiraSync : IDisposable
                 ["kind"] = role == "assistant" ? turn.Kind : null,
                 ["content"] = text, ["content_translated"] = null,
                 ["input_language"] = turn.Language == "en" ? "en" : "es",
-                ["audio_path"] = null, ["created_at"] = time
+                ["audio_path"] = null, ["photo_id"] = photo, ["created_at"] = time
             };
     }
 
