@@ -242,6 +242,8 @@ public sealed partial class KiraSync
 
     async Task PushMemoryAsync(KiraClient client, string access, KiraMemory m, CancellationToken token)
     {
+        DateTimeOffset stamp;
+        lock (_stateGate) stamp = m.UpdatedAt;
         // A note not yet known remotely is inserted first. Because the insert ignores an existing
         // row, a retry after a partial failure does not fail at this step.
         if (!m.Remote)
@@ -280,12 +282,12 @@ public sealed partial class KiraSync
         // case sends the patch so that the review and archive state arrive.
         if (m.Remote || m.Source == "assistant" || m.ArchivedAt is not null)
             await client.PatchAsync($"memories?id=eq.{m.Id}", patch, access, token);
-        // The note is marked clean only after every request has succeeded. An exception leaves it
-        // dirty for the next sync.
+        // The note is marked clean only after every request has succeeded and only if it was not
+        // changed meanwhile. An exception or a later edit leaves it dirty for the next sync.
         lock (_stateGate)
         {
             m.Remote = true;
-            m.Dirty = false;
+            if (m.UpdatedAt == stamp) m.Dirty = false;
             SaveMemory();
         }
     }
