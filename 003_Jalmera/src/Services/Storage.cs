@@ -256,7 +256,7 @@ public sealed class CaseStore
                 // rather than treated as a match for the search text.
                 catch (Exception e) when (
                     e is System.IO.IOException || e is System.Text.Json.JsonException ||
-                    e is System.UnauthorizedAccessException)
+                    e is System.UnauthorizedAccessException || e is System.IO.InvalidDataException)
                 {
                     ReadErrors.Add(id.ToString());
                 }

@@ -236,6 +236,10 @@ public sealed class KiraSyncTests(KiraStandIn kira) : IClassFixture<KiraStandIn>
         // The original no longer matches its recorded hash: the photo must not be published.
         var asset = desk.Photo(file, "a.png", [1, 2, 3], "00");
         desk.Kira.EnqueueTurn(file.Id, "es", "La luz sigue encendida.", "", null, false);
+        // A case folder holding another case's record does not read, and is left out.
+        var damaged = desk.Cases.CaseDirectory(Guid.NewGuid());
+        Directory.CreateDirectory(damaged);
+        File.Copy(Path.Combine(desk.Cases.CaseDirectory(file.Id), "case.json"), Path.Combine(damaged, "case.json"));
 
         var first = await desk.Kira.SyncAsync(CancellationToken.None);
         Assert.Equal((1, 1, 1, 1), (first.Cases, first.Photos, first.Messages, first.Errors));
