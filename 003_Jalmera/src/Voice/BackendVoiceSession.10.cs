@@ -312,7 +312,7 @@ public sealed partial class BackendVoiceSession : Services.IVoiceSession, IDispo
             // clock matches what the user hears (TTS streams faster than
             // realtime; buffering everything first only delayed both).
             for (var offset = 0; offset < pcm.Length; offset += 24000 / 10 * 2)
-                _rtChunks.Writer.TryWrite(pcm[offset..Math.Min(pcm.Length, offset + 24000 / 10 * 2)]);
+                _rtChunks?.Writer.TryWrite(pcm[offset..Math.Min(pcm.Length, offset + 24000 / 10 * 2)]);
             if (started) RtTrace(VoiceTraceEvent.PlaybackStarted, null, responseId,
                 metrics: new VoiceTraceMetrics(ResponseSequence:_rtResponseSeq,
                     PlaybackSequence:sequence));
@@ -343,7 +343,7 @@ public sealed partial class BackendVoiceSession : Services.IVoiceSession, IDispo
             if (complete && !_rtResponseActive)
                  CompleteTurn(_rtReply.ToString(),false);   // no more phases
         }
-        if(!complete)return;
+        if(complete)
         RtTrace(VoiceTraceEvent.PlaybackFinished,null,finished,
             metrics:new VoiceTraceMetrics(ResponseSequence:finishedResponse,
                 PlaybackSequence:playbackSequence));
@@ -352,7 +352,7 @@ public sealed partial class BackendVoiceSession : Services.IVoiceSession, IDispo
         // Speaking ends only when no response is active, wanted or being created; otherwise the
         // next response keeps the state.
         if (closed && State == VoiceState.Speaking) Change(_muted ? VoiceState.Muted : _paused ? VoiceState.Paused : VoiceState.Listening);
-        FlushFinished();
+        if (complete) FlushFinished();
         // Playback end is one of the conditions creation waits for, so a deferred response is
         // retried here.
         CreateResponseIfReady();
