@@ -356,13 +356,14 @@ public sealed class WindowsAudio : IAudioDeviceEngine
                     buffer.Prepared = true;
                     Check(Native.waveOutWrite(device_handle, buffer.Header, Buffer.HeaderSize));
                 }
-                var deadline = DateTimeOffset.UtcNow;
+                var deadline = Stopwatch.StartNew();
                 while ((Marshal.PtrToStructure<Native.Header>(buffer.Header).Flags & 1) == 0)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
+                    if (_outputPaused) deadline.Stop(); else deadline.Start();
                     // 24 kHz mono 16-bit is 48,000 bytes per second, so the limit is the clip
                     // length plus 5 seconds. For example, 480,000 bytes gives 15 seconds.
-                    if (DateTimeOffset.UtcNow - deadline > TimeSpan.FromSeconds(pcm.Length / 48000.0 + 5)) throw new InvalidOperationException("voice-device");
+                    if (deadline.Elapsed > TimeSpan.FromSeconds(pcm.Length / 48000.0 + 5)) throw new InvalidOperationException("voice-device");
                     // Type 4 asks for the position in bytes. The result is used only if the driver
                     // answered in that same unit.
                     var mm = new Native.MmTime { Type = 4 };
@@ -389,7 +390,7 @@ public sealed class WindowsAudio : IAudioDeviceEngine
                 {
                     lock (_outputGate)
                     {
-                        if (_outputHandle == device_handle) _outputHandle = 0;
+                        if (_outputHandle == device_handle) { _outputHandle = 0; _outputPaused = false; }
                         // The reset must finish before the header is unprepared and the device
                         // closed.
                         ResetOutput(device_handle, diagnostic);
