@@ -41,9 +41,8 @@ internal static class Setup
                 comspec, "/c \"\"" + launcher + "\"" + QuoteArgs(args) + "\"");
             si.WorkingDirectory = tempDir;
             si.UseShellExecute = false;
-            ProcessStartInfo psi = si;
             int code;
-            using (Process p = Process.Start(psi))
+            using (Process p = Process.Start(si))
             {
                 p.WaitForExit();
                 code = p.ExitCode;

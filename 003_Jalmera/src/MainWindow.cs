@@ -897,14 +897,12 @@ public partial class MainWindow : Window
         container.Children.Add(move);
         var body = new StackPanel();
         container.Children.Add(body);
-        var controlsPanel = new StackPanel { Orientation = Vertical ? Orientation.Vertical : Orientation.Horizontal };
-        controlsPanel.VerticalAlignment = VerticalAlignment.Center;
-        var controls = controlsPanel;
+        var controls = new StackPanel { Orientation = Vertical ? Orientation.Vertical : Orientation.Horizontal };
+        controls.VerticalAlignment = VerticalAlignment.Center;
         body.Children.Add(controls);
-        var identityPanel = new StackPanel { Orientation = Vertical ? Orientation.Vertical : Orientation.Horizontal };
-        identityPanel.Margin = new Thickness(4, 0, 6, 0);
-        identityPanel.VerticalAlignment = VerticalAlignment.Center;
-        var identity = identityPanel;
+        var identity = new StackPanel { Orientation = Vertical ? Orientation.Vertical : Orientation.Horizontal };
+        identity.Margin = new Thickness(4, 0, 6, 0);
+        identity.VerticalAlignment = VerticalAlignment.Center;
         var logo = new Button
         {
             Width = 34,

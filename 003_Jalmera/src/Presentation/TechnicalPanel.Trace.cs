@@ -128,8 +128,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         // The cache key includes the width because the render, and with it k, depend on it.
         string key = $"{source.Document!.Id}:{source.Page}:{source.Width}";
         if (_analysis.TryGetValue(key, out var cached)) return cached;
-        var bitmap = await HighResolutionAsync(source, 4);
-        var render = bitmap;
+        var render = await HighResolutionAsync(source, 4);
         // k is the render's pixels per page unit, about 4 given the scale requested.
         double k = render.PixelWidth / (double)source.Width;
         var words = await PageWordsAsync(source, render);
