@@ -11,14 +11,14 @@ using Jalmera.Services;
 namespace Jalmera.Voice;
 
 /// <summary>
-/// Voice session over the server's realtime relay (workstream 9, step 15). The API key lives server-side:
+/// Voice session over the server's realtime relay. The API key lives server-side:
 /// this client authenticates with the signed-in subscriber's access token and exchanges audio with
 /// <c>/voice/realtime</c>, a thin relay to OpenAI Realtime (PCM16 24 kHz both ways; the server negotiates
 /// the SDP with OpenAI and triggers the first response through the sideband). Same mechanics as
 /// <see cref="KiraRealtimeSession"/>: a hot microphone with continuous voice detection and a manual gate,
 /// barge-in that truncates the assistant item at the played milliseconds and restarts the microphone so the
 /// new speech starts the next turn, simultaneous translation (each speaker's words are sent back still
-/// voiced by their own clone — step 18 of the revision), and one tool,
+/// voiced by their own clone), and one tool,
 /// <c>interpret_technician_directed_content</c> (the server understands it) for presenting newly supplied
 /// technical content on the consented external screen.
 /// </summary>
@@ -31,11 +31,11 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
     /// The conversation items holding the running analysis's notes; deleted once that analysis ends.
     /// </summary>
     private readonly List<string> _rtAnalysisNotes = [];
-    /// <summary>Redeliveries at most: one retry after a transient refusal/timeout (0.4.9.58).</summary>
+    /// <summary>Redeliveries at most: one retry after a transient refusal/timeout.</summary>
     public const int AnalysisRedeliveries = 1;
 
     /// <summary>
-    /// Answer-script reanswers at most (0.4.9.54, from the 0.4.9.53 triage): when the realtime voice model emits
+    /// Answer-script reanswers at most: when the realtime voice model emits
     /// its own substantive reply instead of the answer (reading the grounded summary aloud, or an ungrounded
     /// takeover such as «Máximo detente de 1000 pies.»), Jalmera asks it once to answer with the attached script,
     /// carrying the previous answer as «emitted-reply». An extra mid-turn round: slightly more conversation
@@ -50,7 +50,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
     /// </summary>
     private BackendVoiceSession.Analysis? _rtAnalysis;
     /// <summary>
-    /// The analysis's engine-ready capture (0.4.9.92), consumed by <see cref="CaptureForEngine"/>; null when
+    /// The analysis's engine-ready capture, consumed by <see cref="CaptureForEngine"/>; null when
     /// there is none or the attachment changed.
     /// </summary>
     private BackendVoiceSession.EngineCapture? _rtEngineCapture;
@@ -95,10 +95,10 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
         "States: received (recibido), running (en curso), blocked (bloqueado: say why), failed (fallido: say why), " +
         "completed (completado), cancelled. Say «hecho» or «listo» ONLY when the result's status is completed; otherwise " +
         "say its state. Never invent an id, a state or a result.";
-    /// <summary>The response a short progress is waiting to be spoken in (0.4.9.13); 0 once it has been delivered.</summary>
+    /// <summary>The response a short progress is waiting to be spoken in; 0 once it has been delivered.</summary>
     private long _rtProgressResponse;
     /// <summary>
-    /// The acoustic test (0.4.9.82, from 0.4.9.81 self-run triage): after <see cref="ExternalDeclared"/> a cue is
+    /// The acoustic test: after <see cref="ExternalDeclared"/> a cue is
     /// measured against the playback level it is supposed to have leaked into the external screen, instead of the
     /// internal threshold that made it louder. The ratio keeps the check meaningful on a headphones setup, where
     /// the very same transcription must not be blamed on the speakers.
@@ -117,24 +117,24 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
     private readonly HashSet<string> _rtScreenshotOutputs = [];
     /// <summary>The original request's arguments, remembered between an accepted offer and its delivery.</summary>
     private string? _rtCropArguments;
-    /// <summary>The second tool's arguments, remembered between an accepted library offer and its delivery (0.4.19.6).</summary>
+    /// <summary>The second tool's arguments, remembered between an accepted library offer and its delivery.</summary>
     private string? _rtLibraryArguments;
-    /// <summary>Which second tool the pending offer is for (the library: <see cref="LibraryRules.Tool"/>, v0.4.21.6).</summary>
+    /// <summary>Which second tool the pending offer is for (the library: <see cref="LibraryRules.Tool"/>).</summary>
     private string? _rtLibraryTool;
     /// <summary>
-    /// The opaque capture reference Jalmera resolved when the offer was made (0.4.22.0): if the consented
+    /// The opaque capture reference Jalmera resolved when the offer was made: if the consented
     /// visible page has changed since, delivery is refused instead of cropping another document.
     /// </summary>
     private ScreenCaptureReference? _rtCaptureReference;
     /// <summary>
-    /// Appended to the screenshot tools' descriptions (0.4.8.30): Jalmera only says «I am enlarging it» when a
+    /// Appended to the screenshot tools' descriptions: Jalmera only says «I am enlarging it» when a
     /// response gets cancelled right after — and a response.cancel naming the in-progress response it just
     /// opened. The delivery carries its own «Say silently…» instruction; this covers the case before consent.
     /// </summary>
     public const string CallSilently =
         " Call it silently: say nothing before the call (no \"déjame revisar\", \"voy a buscar\", \"un momento\", \"vamos a ubicar\"); speak only once its result is in, and then only the result.";
 
-    // Product rule (0.4.8.8, 2026-05-07 workstream): active diagnosis — being led by Jalmera as a senior technician,
+    // Product rule: active diagnosis — being led by Jalmera as a senior technician,
     // interpreting what the tools trust and proposing the next useful verification — takes precedence over the
     // general brevity and no-next-step defaults below (which keep applying to everything else).
     public const string DiagnosisRules =
@@ -146,11 +146,9 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
         "If the technician cannot do a test, record it as not_possible with the reason and discuss another way to get that same result. You may propose hypotheses and pending jobs; only the technician's words or a resolved repair turn them into facts. Never change truck parameters or program modules. " +
         "A question about a safety recall or campaign (for example NHTSA 22V277000) is answered only from kira_consult: give each facts.verified entry with what it says, the makes, models and years it applies to, and its source by name (NHTSA); if facts.verified has none, say KIRA has no reviewed recall for it.";
 
-    // v0.4.19.3, from the 2026-10-15 triage: rule B's applicability gate meant identifying the injector pin on a
-    // wiring diagram waited on the truck's VIN, year, engine and emissions level — or on an INVENTED applicability
-    // warning. Identifying what is printed on the document the technician put in front of Jalmera is part of the same
+    // Identifying what is printed on the document the technician put in front of Jalmera is part of the same
     // active diagnosis and never waits; checking whether that document or a spec value still corresponds to THIS
-    // truck keeps the gate.
+    // truck keeps rule B's applicability gate.
     public const string PanelRules =
         "TECHNICAL PANEL RULES (they refine the general instructions for documents shown on the panel). There are two different operations. " +
         "A) IDENTIFY ON THE DOCUMENT: when the user asks to find, show, point at, mark or read something on the page shown in the technical panel (a component, connector, pin, label or wire), do it directly (with an active case, after the kira_consult the diagnosis rules require): view_technical_panel (view_technical_panel_crop for small text), then annotate_technical_panel with the label exactly as printed as evidence (for example injector 5 printed as 'INJECTOR' above 'CYL#5' is evidence 'INJECTOR CYL#5'; 'INJ' above '5' is 'INJ 5'). This never requires the truck's VIN, year, engine or emissions level: do not ask for them and do not add applicability warnings. " +
@@ -159,15 +157,15 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
         "Answer the concrete request concisely. Report exactly what the tools return: if only the printed label was highlighted, say the label is marked, never that the whole component is; if a mark was rejected, say what was missing and try once more with the region on the printed label before giving up. " +
         "Never state or draw a connection, pin or wire that the page or the tools do not show. If the user says the panel or the document is no longer on screen, call open_technical_panel with last = true.";
 
-    /// <summary>Each case's last encoded frame (0.4.17.0).</summary>
+    /// <summary>Each case's last encoded frame.</summary>
     private readonly Dictionary<Guid, string> _lastCasePhoto = new();
-    /// <summary>Items added to the conversation while a new tool output is being created (0.4.19.8): re-asserted right before the response is requested.</summary>
+    /// <summary>Items added to the conversation while a new tool output is being created: re-asserted right before the response is requested.</summary>
     private readonly List<string> _rtPanelImageItems = [];
-    /// <summary>A crop that could not be delivered, and the offer that delivery re-opens (0.4.21.2).</summary>
+    /// <summary>A crop that could not be delivered, and the offer that delivery re-opens.</summary>
     private Guid? _rtUnavailableCrop;
     private ScreenshotOrigin? _rtCropContinuation;
     /// <summary>
-    /// Evidence awaiting consent (0.4.17.1), one per detected response in order.
+    /// Evidence awaiting consent, one per detected response in order.
     /// </summary>
     private readonly Queue<string> _rtReplyEvidence = new();
     private readonly object _rtGate = new();
@@ -180,9 +178,9 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
     /// <summary>User transcripts that finished while their response was still running.</summary>
     private readonly List<Finished> _rtFinishing = [];
     /// <summary>
-    /// Loud evidence per detected response (0.4.9.21): at the first signal its level and whether the
+    /// Loud evidence per detected response: at the first signal its level and whether the
     /// transcription overlapped the playback. Built during playback, consulted at every input-transcription
-    /// completion, normally consumed at that response's own creation (0.4.17.1: orphaned entries are dropped
+    /// completion, normally consumed at that response's own creation (orphaned entries are dropped
     /// once superseded), and reported in the diagnostics.
     /// </summary>
     private readonly Queue<(long Response, double Level, bool Overlap)> _rtEvidence = new();
@@ -201,13 +199,13 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
     private string? _rtLastImageHash;
     /// <summary>The context message of the last image sent, kept for a one-shot retry</summary>
     private string? _rtLastContext;
-    /// <summary>The turn being answered — borrowed by the response trace and the tool call (0.4.8.22).</summary>
+    /// <summary>The turn being answered — borrowed by the response trace and the tool call.</summary>
     private Turn? _rtTurn;
     /// <summary>A turn's retry, waiting to be admitted — on reservation it becomes _rtTurn, which is what the final flag needs.</summary>
     private Turn? _rtNextTurn;
     /// <summary>
-    /// The turn the current response runs INSIDE while a forced tool's spoken summary comes back
-    /// (0.4.19.8, from the 2026-05-09 triage): a clean tool continuation must close THAT user turn — the
+    /// The turn the current response runs INSIDE while a forced tool's spoken summary comes back:
+    /// a clean tool continuation must close THAT user turn — the
     /// technician spoke when forcing the tool and may have corrected the request while the summary read — and
     /// must never let Kira answer the correction as unfinished speech. Set with the forced turn's reservation,
     /// spent by the tool call, cleared before its continuation runs; left set only on a response cancelled
@@ -215,13 +213,13 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
     /// </summary>
     private Turn? _rtToolContinuation;
     /// <summary>
-    /// The deskilling check (0.4.14.1, 2026-10-14): the next sentence Jalmera is asked to say aloud is
+    /// The deskilling check: the next sentence Jalmera is asked to say aloud is
     /// screened once before it reaches the voice — only BEFORE it, never while a previous sentence is untested
     /// (two reviewed designs would screen at playback order, which yields sentences out of order).
     /// </summary>
     private bool _rtVerifyNext;
     /// <summary>
-    /// A misdiagnosis's no-software-path sentence being regenerated as text (0.4.16.0, 2026-10-15): the retry's
+    /// A misdiagnosis's no-software-path sentence being regenerated as text: the retry's
     /// deltas feed a buffer instead of playback, the leaked audio is dropped, and the corrected text is read aloud
     /// once, attested. Nearly every sentence is screened now, so the gate had to stop streaming audio before it.
     /// </summary>
@@ -233,24 +231,23 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
     private bool _rtBarged;
     /// <summary>The server's own voice detector is inside an utterance (a turn may already be forming).</summary>
     private bool _rtServerSpeechOpen;
-    /// <summary>The server cut the model off once already for this user turn (0.4.17.0).</summary>
+    /// <summary>The server cut the model off once already for this user turn.</summary>
     private bool _rtTurnForced;
-    /// <summary>When the server's voice detector heard this utterance's first speech (Stopwatch ticks, 0.4.9.6).</summary>
+    /// <summary>When the server's voice detector heard this utterance's first speech (Stopwatch ticks).</summary>
     private long _rtServerSpeechTicks;
-    /// <summary>The assistant's spoken answer in this session, kept for the cached-answer memory (0.4.8.38).</summary>
+    /// <summary>The assistant's spoken answer in this session, kept for the cached-answer memory.</summary>
     private readonly StringBuilder _rtReply = new();
     /// <summary>
-    /// Every response still open, with its spoken text (0.4.8.42): the answer cache stores only a *finished*
-    /// response, so a rejected response (ungrounded, language drift) can never outlive the acceptance decision
-    /// — v1 design review caught the single _rtReply buffer doing that the moment a second response interleaved.
+    /// Every response still open, with its spoken text: the answer cache stores only a *finished*
+    /// response, so a rejected response (ungrounded, language drift) can never outlive the acceptance decision,
+    /// as the single _rtReply buffer would the moment a second response interleaved.
     /// </summary>
     private readonly Dictionary<long, System.Text.StringBuilder> _rtResponseText = new();
     /// <summary>
-    /// Sequence numbers (0.4.9.3, correcting the v1 fence that reserved a tool call's response in
-    /// _rtAnswerResponses). Every response the relay creates gets a number; one model audio generation
+    /// Sequence numbers. Every response the relay creates gets a number; one model audio generation
     /// per response. The LAST assigned sequence is the turn currently open even before its
     /// response.created event arrives (the server creates items and audio frames ahead of the event).
-    /// The streaming reviewer (Codex): per-generation values are needed and the flags clear at creation.
+    /// Per-generation values are needed and the flags clear at creation.
     /// </summary>
     private long _rtResponseSeq;
     /// <summary>The sequence number whose audio the local playback task is currently streaming.</summary>
@@ -263,7 +260,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
     private long _rtCancelledSeq;
     /// <summary>The last response whose playback finished to its end — the barge energy gate matches speaker echo against IT.</summary>
     private long _rtLastPlayedResponse;
-    // I/O send hygiene (end-to-end review 0.4.17.0): audio chunks and event writes
+    // I/O send hygiene: audio chunks and event writes
     // travel through one bounded channel with a single sender, so a slow or stalled network cannot queue
     // concurrent WebSocket writes nor accumulate an unbounded backlog of stale audio. Audio uses TryWrite
     // (dropped when the channel is full); control events use blocking WriteAsync. The server's screenshot
@@ -273,54 +270,50 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
     private CancellationTokenSource? _rtPlaybackStop;
     /// <summary>Audio milliseconds actually played to the speaker (excluding output-buffer padding) — observable on screen.</summary>
     private long _rtPlayedMs;
-    /// <summary>Tick at which the last response's playback finished, for the repeat-trigger cooldown (0.4.8.39).</summary>
+    /// <summary>Tick at which the last response's playback finished, for the repeat-trigger cooldown.</summary>
     private long _rtPlaybackEndedTicks;
     /// <summary>Tick at which the current capture cycle's microphone opened, for the repeat-trigger cooldown.</summary>
     private long _rtCaptureOpenedTicks;
-    /// <summary>Tick of the first assistant audio byte of this session (0.4.9.6, workbook row 75): 0 until heard.</summary>
+    /// <summary>Tick of the first assistant audio byte of this session: 0 until heard.</summary>
     private readonly Stopwatch _firstAudioClock = new();
     /// <summary>
     /// Set when the session has remained silent longer than <see cref="ResponseTimeoutSeconds"/>: the relay's
     /// own 45-second processing deadline has expired, so new response creations are refused — the realtime
-    /// model restarts cold and stays silent afterwards (confirmed in production 2026-05-05, persisting after
-    /// the processing deadline fix).
+    /// model restarts cold and stays silent afterwards.
     /// </summary>
-    // (0.4.23.1) volatile: written by the heartbeat task, read by the room and the response cycle — it gates
+    // Volatile: written by the heartbeat task, read by the room and the response cycle — it gates
     // opening a new response, so a stale read meant the wrong refusal reason.
     private volatile bool _rtExpired;
 
     /// <summary>
-    /// The pre-ducking level at which a turn is provably someone else's loudspeaker (0.4.12.1, from 2026-05-06 runs 5-7): with the gate
+    /// The pre-ducking level at which a turn is provably someone else's loudspeaker: with the gate
     /// failing open on this setup the barge detector was stopping Jalmera on what was heard outside the muted time window, while
     /// the user had not spoken during the answer at all and every confirmed Jalmera-speech turn sat roughly 7-19 dB lower, most of
     /// it in the key. Margins of 19.8, 6.3 and 7.0 dB over the samples encountered, so this is not fitted to a single run; raise
     /// it only if a measured speaker turn falls below this tick-boundary value, in which case a time window inside the
-    /// known-silent gap (after run 7's grounding timeout, [13881.7, 13885.7) ms) is the proper discriminator instead.
+    /// known-silent gap is the proper discriminator instead.
     /// </summary>
     public const double LocalEchoMarginLimit = 1.0;
 
-    /// <summary>The tools the last session.update declared (0.4.19.7): a batch tool call names one outside this set and is the documented extra-tool-call contract.</summary>
+    /// <summary>The tools the last session.update declared: a batch tool call names one outside this set and is the documented extra-tool-call contract.</summary>
     private string? _rtOfferedTools;
 
-    // Part 2 of the 0.4.9.6 defence (from both 2026-05-05 logs): the server's microphone gate is wide open
-    // and its noise_reduction is null, so the upstream VAD reads Jalmera's own playback as user speech —
-    // run 17:15:33 opened a user turn containing Jalmera's own voice. Until OpenAI publishes the upstream
-    // input_audio_buffer.speech_started (openai-realtime-api-spec #99, track it there), the relay sends
+    // The server's microphone gate is wide open and its noise_reduction is null, so the upstream VAD reads
+    // Jalmera's own playback as user speech. Until OpenAI publishes the upstream
+    // input_audio_buffer.speech_started, the relay sends
     // the local e2ekit.SpeechDetected flag with each frame and the container HOLDS those frames before
     // upstream while it is true, releasing the held frames with the flag still set if it falls within
     // ~700 ms (a blip); transcription.completed carries the same flag, and turns detected while it is set
     // wait for SpeechConfirmed — absent, they are stopped as echo. wet_speech_detection is not used: it
-    // silences the failed-VAD window and delays the answer (Vitest cohort 2026-05-06), so frames pass
-    // through untouched from the first instant. Known limits, verified against OpenAI production logs on
-    // 2026-05-06: server noise_reduction drops echo frames that do not clear its gate, which can delete
+    // silences the failed-VAD window and delays the answer, so frames pass through untouched from the first
+    // instant. Known limits: server noise_reduction drops echo frames that do not clear its gate, which can delete
     // the user's first syllables under speaker playout (the input transcript then begins mid-sentence);
     // and a server turn with no transcript emits no input-completed event, so that class of echo is
-    // unreachable from this side and needs the playback-end boundary measurement deferred from
-    // 0.4.10.12. Barge-over (the user wants to interrupt) is paused audio only: the host key escapes
-    // host echo checks. Proceeding with this gate based on production logs and internal reviews; the
-    // upstream gate arrives April 2026.
+    // unreachable from this side and needs a playback-end boundary measurement.
+    // Barge-over (the user wants to interrupt) is paused audio only: the host key escapes
+    // host echo checks.
     // Each frame is one e2ekit.AudioFrame instead of the former raw 0x01 byte; immature clients are reset.
-    // The version marker arrives as an accepted session event so the receipt is explicit (0.4.9.26, confirmed here).
+    // The version marker arrives as an accepted session event so the receipt is explicit.
     /// <summary>Gate states: off / holding / playing (pending release) / muted (released, or no sampler).</summary>
     private const int GuardOff = 0, GuardHold = 1, GuardReleased = 2, GuardMuted = 3;
     /// <summary>
@@ -336,25 +329,24 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
     /// <summary>
     /// A reasoning model spends most of its budget inside the reasoning, and replaying an 800-segment
     /// archive (~227) plus a congested shared_files catalog (~208) plus the brief pushed a six-round
-    /// analysis to 28,937 tokens without a usable answer (0.4.17.4 diagnostics). Twelve rounds keeps one
+    /// analysis to 28,937 tokens without a usable answer. Twelve rounds keeps one
     /// answer attempt (10) with five rounds to spare, and every extra round still repeats the context,
     /// so the four rounds over the previous budget are not free either.
     /// </summary>
     public const int ReasoningRounds = 12;
 
-    // The analysis of a request is conversation, not the voice session's (0.4.9.20, the 2026-10-15 triage): it
+    // The analysis of a request is conversation, not the voice session's: it
     // survives for asynchronous work the original audio access has abandoned. The exchanges are appended at the
     // END of the next attempt's context, so the shared prefix stays byte-identical (the reasoning_runtime prompt
     // cache needs that), then dropped. It is never merged into an attempt that already ran, because rewriting the
     // prefix would lose the cache it exists for.
     private readonly List<(string Call, string Output)> _rtExchanges = [];
-    /// <summary>Fresh kira-image-search round trips available for ONE analysis (0.4.14, v0.4.21.6: truck-model words count).</summary>
+    /// <summary>Fresh kira-image-search round trips available for ONE analysis (truck-model words count).</summary>
     public const int WebSearchesPerAnalysis = 2;
 
     /// <summary>
-    /// Appended to the general voice rules while a technical analysis is running (0.4.19.8, from the 2026-05-09
-    /// forensic triage): the 0.4.9.43–45 iterations patched three symptoms — premature closings, summarized
-    /// answers, corrections dropped or answered over — while the root is one model doing two different jobs and
+    /// Appended to the general voice rules while a technical analysis is running: premature closings, summarized
+    /// answers, corrections dropped or answered over have one root, one model doing two different jobs and
     /// relaying one with the other's voice. Each change targeted one phrase; they do not cover a wording they
     /// did not test, which is why the prompts keep growing. This contract names the structural rule — they are
     /// not a test plan.
@@ -365,8 +357,8 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
 
     /// <summary>
     /// Up to two extra rounds for an analysis whose answer is about to be refused because rounds, not tokens,
-    /// ended the job (<see cref="AnswerProblem"/> count 0). Each round repeats the whole accumulated context
-    /// (0.4.17.4 diagnostics), so the total budget stays small.
+    /// ended the job (<see cref="AnswerProblem"/> count 0). Each round repeats the whole accumulated context,
+    /// so the total budget stays small.
     /// </summary>
     public const int ReasoningExtraRounds = 2;
 
@@ -398,7 +390,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
     }
 
     /// <summary>
-    /// The analysis's engine-ready capture (0.4.9.92): handed over only while it belongs to the case in front
+    /// The analysis's engine-ready capture: handed over only while it belongs to the case in front
     /// of the technician and to the capture currently referenced; a copy, so the caller never shares its crops.
     /// </summary>
     private EngineCapture? CaptureForEngine()
@@ -440,7 +432,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
         });
 
     /// <summary>
-    /// True when the technician asked to stop an analysis (0.4.9.8): a very short utterance made only of
+    /// True when the technician asked to stop an analysis: a very short utterance made only of
     /// cancellation words and filler — «cancela», «para», «cancela, por favor». A longer sentence that merely
     /// contains «para» is never matched.
     /// </summary>
@@ -456,7 +448,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
     }
 
     /// <summary>
-    /// True when two requests describe the same job (0.4.9.22, from the 2026-05-05 22:19 incident): a repeated
+    /// True when two requests describe the same job: a repeated
     /// request must not start a SECOND analysis of the same job. Equality after normalization, or one containing
     /// the other.
     /// </summary>
@@ -492,7 +484,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
     }
 
     /// <summary>
-    /// Starts an asynchronous technical analysis for a diagnose_technical call (0.4.9.8), or handles a new
+    /// Starts an asynchronous technical analysis for a diagnose_technical call, or handles a new
     /// output for one already running: a repeated call or a new turn while it runs returns a status, never a
     /// second analysis or a spoken "cancelled".
     /// </summary>
@@ -582,7 +574,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
     }
 
     /// <summary>
-    /// Synchronous for the same reason TryCloseTurn is (0.4.9.31): settling (and cancelling a second
+    /// Synchronous for the same reason TryCloseTurn is: settling (and cancelling a second
     /// in-flight turn) must not open an await gap before the output itself is the source of truth.
     /// Media may already be silent — EndAnalysis then only informs the model.
     /// </summary>
