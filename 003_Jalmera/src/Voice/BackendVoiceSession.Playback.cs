@@ -141,7 +141,7 @@ public sealed partial class BackendVoiceSession : Services.IVoiceSession, IDispo
             _rtTextAnswer.Clear();
             // Guard 1 holds audio until DecideGuard judges the first text; a text-only verify
             // phase has no audio to hold, so it gets 0.
-            _rtGuard = VerifyBeforeSpeaking && !_rtTextPhase ? 1 : 0;
+            _rtGuard = VerifyBeforeSpeaking && !_rtTextPhase ? GuardHold : GuardOff;
             Send(new { type="response.create", response = _rtTextPhase
                 ? (object)new { tools, output_modalities=new[]{"text"} } : new { tools }});
            // Recorded after sending so the trace below reports exactly the tool names in this
@@ -232,11 +232,11 @@ public sealed partial class BackendVoiceSession : Services.IVoiceSession, IDispo
         // Without an end, a boundary or ten words, the decision waits; a final call always
         // decides.
         if (!final && !sentenceBoundary && words<10) return null;
-        // A preamble-only opening is dropped together with all its held audio, and guard 3
+        // A preamble-only opening is dropped together with all its held audio, and GuardMuted
         // discards the rest of this response's audio.
         if (Preamble.IsAnnouncement(text))
-        { _rtGuard=3; _rtHeld.Clear(); return null; }  // suppressed
-        _rtGuard = 2;
+        { _rtGuard=GuardMuted; _rtHeld.Clear(); return null; }  // suppressed
+        _rtGuard = GuardReleased;
         AppendSaid(text); _rtGuardText.Clear();
         var audio = _rtHeld.ToArray(); _rtHeld.Clear();
         return audio;
@@ -255,8 +255,8 @@ public sealed partial class BackendVoiceSession : Services.IVoiceSession, IDispo
             if (responseId is null || responseId != _rtResponseId
                 || _rtCancelledResponse == responseId || pcm.Length == 0)
                 return;
-            if (_rtGuard == 3) return;
-            if (_rtGuard == 1) { _rtHeld.Add(pcm); _rtHeldToken=token; return; }
+            if (_rtGuard == GuardMuted) return;
+            if (_rtGuard == GuardHold) { _rtHeld.Add(pcm); _rtHeldToken=token; return; }
         }
         PlayAudio(responseId, pcm, token);
     }

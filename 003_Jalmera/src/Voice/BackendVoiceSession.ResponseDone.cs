@@ -71,9 +71,9 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
                     tool = _rtLibraryTool;
                     origin = new ScreenshotOrigin(_session, CaseId, _rtTurn, historical, _rtOut);
                     // The user is asked aloud for screenshot consent only from the text phase or
-                    // guard 3. A request_screenshot from a normal spoken reply does not trigger
+                    // GuardMuted. A request_screenshot from a normal spoken reply does not trigger
                     // it.
-                    requestedScreenshot = (_rtTextPhase || _rtGuard == 3) &&
+                    requestedScreenshot = (_rtTextPhase || _rtGuard == GuardMuted) &&
                                           tool == "request_screenshot";
                 }
                 else if ((_rtTextPhase && status is "completed" or "incomplete") && _rtTextAnswer.ToString().Trim().Length > 0)
@@ -84,11 +84,11 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
                     spokenItem = _rtAssistantItem;
                     fallbackAudit = _rtAuditThis;
                 }
-                else if (_rtGuard == 3 && status is "completed" or "incomplete" &&
+                else if (_rtGuard == GuardMuted && status is "completed" or "incomplete" &&
                          Preamble.Strip(_rtGuardText.ToString()) is { Length: > 0 } cleaned &&
                          cleaned != _rtGuardText.ToString().Trim())
                 {
-                    // In guard 3, the reply is re-spoken only when stripping the preamble actually
+                    // In GuardMuted, the reply is re-spoken only when stripping the preamble actually
                     // changed it. If it did not change, the reply stands as heard.
                     fallbackText = cleaned;
                     spokenItem = _rtAssistantItem;

@@ -93,7 +93,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
         _rtResponseId = _rtCancelledResponse = _rtAssistantItem = _rtCallId = null;
         _rtReply.Clear();
         _rtPlayedMs = 0;
-        _rtGuard = 0; _rtHeld.Clear(); _rtGuardText.Clear();
+        _rtGuard = GuardOff; _rtHeld.Clear(); _rtGuardText.Clear();
         _rtLibraryArguments = _rtCropArguments = null;
         _rtCropContinuation = null;
     }
@@ -227,7 +227,7 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
                 byte[][]? decided = null;
                 var doneToken = default(CancellationToken);
                 lock (_rtGate)
-                    if (doneId == _rtResponseId && _rtGuard == 1) decided = DecideGuard(true, out doneToken);
+                    if (doneId == _rtResponseId && _rtGuard == GuardHold) decided = DecideGuard(true, out doneToken);
                 if (decided is not null)
                     foreach (var chunk in decided) PlayAudio(doneId, chunk, doneToken);
                 lock (_rtGate)
@@ -255,13 +255,13 @@ public sealed partial class BackendVoiceSession : IVoiceSession, IDisposable
                 {
                     var delta = Str("delta") ?? "";
                     var guard = _rtGuard;
-                // Guard states 1 and 3 collect text in _rtGuardText instead of the spoken reply.
-                // Only state 1 may still decide the guard, and a decision releases the held chunks
+                // GuardHold and GuardMuted collect text in _rtGuardText instead of the spoken reply.
+                // Only GuardHold may still decide the guard, and a decision releases the held chunks
                 // below.
-                if (guard is 1 or 3)
+                if (guard is GuardHold or GuardMuted)
                 {
                     _rtGuardText.Append(delta);
-                    if (guard == 1) decided = DecideGuard(false, out decidedToken);
+                    if (guard == GuardHold) decided = DecideGuard(false, out decidedToken);
                 }
                 else AppendSaid(delta);
                 }

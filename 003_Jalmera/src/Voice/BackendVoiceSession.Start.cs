@@ -183,18 +183,18 @@ public sealed partial class BackendVoiceSession : Jalmera.Services.IVoiceSession
     }
     public static byte[] JoinWav(byte[] earlier, byte[] later)
     {
-        const int One = 1899956;
+        const int MaxPcm = 1899956;
         // A buffer of 44 bytes or fewer holds only a WAV header, so the other clip is returned
         // unchanged.
         if (earlier.Length <= 44) return later;
         if (later.Length <= 44) return earlier;
-        // Keep at most One bytes of PCM, taken from the end of the later clip first; masking with
+        // Keep at most MaxPcm bytes of PCM, taken from the end of the later clip first; masking with
         // ~1 keeps both slices on whole 16-bit samples.
-        int tail = Math.Min(later.Length - 44, One) & ~1;
+        int tail = Math.Min(later.Length - 44, MaxPcm) & ~1;
         // The earlier clip fills whatever room the later one leaves. For example, a later clip of
         // 1,000,044 bytes gives tail 1,000,000 and head 899,956, limited to the PCM the earlier
         // clip has.
-        int head = Math.Clamp(One - tail, 0, earlier.Length - 44) & ~1;
+        int head = Math.Clamp(MaxPcm - tail, 0, earlier.Length - 44) & ~1;
         byte[] pcm = new byte[head + tail];
         Buffer.BlockCopy(earlier, earlier.Length - head, pcm, 0, head);
         Buffer.BlockCopy(later, later.Length - tail, pcm, head, tail);
