@@ -84,19 +84,19 @@ public sealed class CircuitTracer
 		/// unless it is a line longer than the box is high and no thicker than two line widths.
 		var inflated = text.Select(t => { t.Inflate(2, 2); return t; }).ToList();
 		const int cell = 200;
-		var near2 = new Dictionary<(int, int), List<Rect>>();
+		var textByCell = new Dictionary<(int, int), List<Rect>>();
 		foreach (var t in inflated)
 			for (var gx = (int)t.Left / cell; gx <= (int)t.Right / cell; gx++)
 				for (var gy = (int)t.Top / cell; gy <= (int)t.Bottom / cell; gy++)
 				{
-					if (!near2.TryGetValue((gx, gy), out var band)) near2[(gx, gy)] = band = new();
+					if (!textByCell.TryGetValue((gx, gy), out var band)) textByCell[(gx, gy)] = band = new();
 					band.Add(t);
 				}
 		foreach (var comp in Components(ink))
 		{
 			var (minX, maxX) = (comp.Min(p => p.x), comp.Max(p => p.x));
 			var (minY, maxY) = (comp.Min(p => p.y), comp.Max(p => p.y));
-			if (!near2.TryGetValue((minX / cell, minY / cell), out var span)) continue;
+			if (!textByCell.TryGetValue((minX / cell, minY / cell), out var span)) continue;
 			// The glyph must lie wholly inside the inflated box; a component that pokes out of
 			// every box is left as ink.
 			var hit = span.FirstOrDefault(r => r.Left <= minX && r.Right >= maxX && r.Top <= minY && r.Bottom >= maxY);

@@ -370,7 +370,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
 
         // Each located cavity, marked on the original at the coordinate the
         // views share, and described in the grid terms they agree on.
-        var located2 = new List<PanelMark>();
+        var marks = new List<PanelMark>();
         foreach (var (name, i, method) in located)
         {
             var c = layout.Cavities[i];
@@ -379,7 +379,7 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
             // The mark box is 1.8 times the cavity size, and never smaller than 6 source units, so
             // small cavities stay visible.
             double box = Math.Max(c.Size * 1.8, 6);
-            located2.Add(new PanelMark("highlight", Fraction(new(c.X - box / 2, c.Y - box / 2, box, box), source), null,
+            marks.Add(new PanelMark("highlight", Fraction(new(c.X - box / 2, c.Y - box / 2, box, box), source), null,
                 string.IsNullOrWhiteSpace(label) ? name : label + " · " + name, evidence, null, null, null, null,
                 connector.Length > 0 ? connector + " " + name : "Pin " + name, null, default, default));
             results.Add(new
@@ -403,21 +403,21 @@ public sealed partial class TechnicalPanel : Window, IVisibleToJalmera
         bool replace = a.TryGetProperty("replace", out var r2) && r2.GetBoolean();
         // Labels are added before storing, and "replace" is passed to both, so the stored marks
         // are the labelled ones.
-        located2 = await WithLabelsAsync(source, located2, replace);
-        Store(source, located2, replace);
+        marks = await WithLabelsAsync(source, marks, replace);
+        Store(source, marks, replace);
         // The view zooms to the face region with a 3% margin, and only when something was marked.
-        if (located2.Count > 0) ViewOf(source).ZoomToRegion(Inflate(Fraction(region, source), 0.03), 0);
+        if (marks.Count > 0) ViewOf(source).ZoomToRegion(Inflate(Fraction(region, source), 0.03), 0);
         return Json(new
         {
-            status = located2.Count > 0 ? "ok" : "not-determined",
-            updated = located2.Count,
-            marks = Written(located2),
+            status = marks.Count > 0 ? "ok" : "not-determined",
+            updated = marks.Count,
+            marks = Written(marks),
             grid,
             references_checked = checkedRefs,
             numbering_pattern = patternWords,
             printed_view = printedView,
             results,
-            instruction = (located2.Count > 0
+            instruction = (marks.Count > 0
                 ? "Marked on the original. Say for each cavity how it was located: READ from the printed row/column names, or DEDUCED from the printed references (say which) and the pattern; never present a deduction as a reading. Give its place as drawn (column and row, or block). "
                   + (printedView is "mating face" or "wire side"
                     ? "The view printed is the " + printedView + "; seen from the other side the columns are mirrored (column_from_left_seen_from_the_other_side), the rows are not. "
