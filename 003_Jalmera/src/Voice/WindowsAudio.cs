@@ -261,14 +261,13 @@ public sealed class WindowsAudio : IAudioDeviceEngine
                     cancellationToken.ThrowIfCancellationRequested();
                     Check(Native.waveInStart(handle));
                 }
-                // This is the start time, not a deadline. A turn is cut off as a device failure
-                // after 80 seconds.
-                var deadline = DateTimeOffset.UtcNow;
+                // A turn is cut off as a device failure after 80 seconds.
+                var started = DateTimeOffset.UtcNow;
                 var done = false;
                 while (!done)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    if (DateTimeOffset.UtcNow - deadline > TimeSpan.FromSeconds(80)) throw new InvalidOperationException("voice-device");
+                    if (DateTimeOffset.UtcNow - started > TimeSpan.FromSeconds(80)) throw new InvalidOperationException("voice-device");
                     foreach (var header in headers)
                     {
                         var value = Marshal.PtrToStructure<Native.Header>(header.Header);
@@ -356,14 +355,14 @@ public sealed class WindowsAudio : IAudioDeviceEngine
                     buffer.Prepared = true;
                     Check(Native.waveOutWrite(device_handle, buffer.Header, Buffer.HeaderSize));
                 }
-                var deadline = Stopwatch.StartNew();
+                var playing = Stopwatch.StartNew();
                 while ((Marshal.PtrToStructure<Native.Header>(buffer.Header).Flags & 1) == 0)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    if (_outputPaused) deadline.Stop(); else deadline.Start();
+                    if (_outputPaused) playing.Stop(); else playing.Start();
                     // 24 kHz mono 16-bit is 48,000 bytes per second, so the limit is the clip
                     // length plus 5 seconds. For example, 480,000 bytes gives 15 seconds.
-                    if (deadline.Elapsed > TimeSpan.FromSeconds(pcm.Length / 48000.0 + 5)) throw new InvalidOperationException("voice-device");
+                    if (playing.Elapsed > TimeSpan.FromSeconds(pcm.Length / 48000.0 + 5)) throw new InvalidOperationException("voice-device");
                     // Type 4 asks for the position in bytes. The result is used only if the driver
                     // answered in that same unit.
                     var mm = new Native.MmTime { Type = 4 };
