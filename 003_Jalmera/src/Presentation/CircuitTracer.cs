@@ -550,19 +550,17 @@ public sealed class CircuitTracer
 		{
 			if (!seenEdges.Add(e)) continue;
 			queue.Enqueue((e, _edges[e].A));
-			queue.Enqueue((e, _edges[e].B));
+			// A self-loop has one end, so it is queued and expanded once.
+			if (_edges[e].B != _edges[e].A) queue.Enqueue((e, _edges[e].B));
 			result.Edges.Add(e);
 		}
 		var visitedNodes = new HashSet<int>();
-		var loopsDone = new HashSet<int>();
 		// The trace stops growing after 800 edges, even with work still queued.
 		while (queue.Count > 0 && result.Edges.Count < 800)
 		{
 			var (edgeId, at) = queue.Dequeue();
 			var edge = _edges[edgeId];
 			var far = edge.A == at ? edge.B : edge.A;
-			// A self-loop is enqueued from both ends but expanded only once.
-			if (at == far && edge.A == edge.B && !loopsDone.Add(edgeId)) continue; // loop: once
 			var n = _nodes[far];
 			void visit(int next)
 			{
