@@ -139,8 +139,8 @@ public sealed partial class BackendVoiceSession : Services.IVoiceSession, IDispo
             _rtTextPhase = _rtVerifyNext && VerifyBeforeSpeaking;
             _rtVerifyNext = false;
             _rtTextAnswer.Clear();
-            // Guard 1 holds audio until DecideGuard judges the first text; a text-only verify
-            // phase has no audio to hold, so it gets 0.
+            // GuardHold holds audio until DecideGuard judges the first text; a text-only verify
+            // phase has no audio to hold, so it gets GuardOff.
             _rtGuard = VerifyBeforeSpeaking && !_rtTextPhase ? GuardHold : GuardOff;
             Send(new { type="response.create", response = _rtTextPhase
                 ? (object)new { tools, output_modalities=new[]{"text"} } : new { tools }});
