@@ -67,6 +67,9 @@ public sealed class KiraSyncToolsTests(KiraStandIn kira) : IClassFixture<KiraSta
         await desk.Kira.ReportLibraryGapAsync("turbo actuator", new JsonObject { ["status"] = "no_results", ["results"] = 0, ["opened"] = false }, null, None);
         var stored = await kira.Test.GetFromJsonAsync<JsonObject>($"test/library/{workshop}");
         Assert.Equal("turbo actuator", stored!["gaps"]![0]!["detail"]!["query"]!.GetValue<string>());
+        // A refused report is dropped: it never surfaces over the answer.
+        await kira.Test.PostAsJsonAsync($"test/access/{workshop}", new { open = false });
+        await desk.Kira.ReportLibraryGapAsync("turbo actuator", new JsonObject { ["status"] = "no_results" }, null, None);
     }
 
     [Theory]
@@ -89,11 +92,11 @@ public sealed class KiraSyncToolsTests(KiraStandIn kira) : IClassFixture<KiraSta
         var library = (JsonObject)Library.DeepClone();
         library["hosts"] = JsonNode.Parse("""[{"status":"detected","role":"searchable_reference","slug":"trucks","provider":"techdata","gated":true,"documents":40}]""");
         library["techdata"] = JsonNode.Parse("""[{"make":"freightliner","claimed":false,"procedures":[{"system":"Fuel system","text":"Check the filter restriction first."}]}]""");
-        var (desk, _) = await DeskAsync(library);
+        var (desk, workshop) = await DeskAsync(library);
         using var _d = desk;
+        var cascadia = KiraSync.Vehicle(new Jalmera.Services.TruckData { MakeModel = "Freightliner Cascadia" });
 
-        var outcome = Json(await desk.Kira.SearchLibraryAsync("fuel system",
-            KiraSync.Vehicle(new Jalmera.Services.TruckData { MakeModel = "Freightliner Cascadia" }), None));
+        var outcome = Json(await desk.Kira.SearchLibraryAsync("fuel system", cascadia, None));
 
         Assert.Equal("routed", outcome["status"]!.GetValue<string>());
         Assert.Equal("Check the filter restriction first.", outcome["results"]![0]!["text"]!.GetValue<string>());
@@ -101,6 +104,10 @@ public sealed class KiraSyncToolsTests(KiraStandIn kira) : IClassFixture<KiraSta
             outcome["jalmera_next"]!["reason"]!.GetValue<string>()));
         // Without a vehicle of a brand the workshop has, the colleague covers nothing.
         Assert.Equal("no_results", Json(await desk.Kira.SearchLibraryAsync("fuel system", None))["status"]!.GetValue<string>());
+        // A slice sharing only some of the words still carries its text; with no slices at all the colleague is still named.
+        Assert.Equal("Check the filter restriction first.", Json(await desk.Kira.SearchLibraryAsync("fuel filter", cascadia, None))["results"]![0]!["text"]?.GetValue<string>());
+        await kira.Test.PostAsJsonAsync($"test/library/{workshop}", new { techdata = new[] { new { make = "freightliner", claimed = false, procedures = Array.Empty<object>() } } });
+        Assert.Equal("routed", Json(await desk.Kira.SearchLibraryAsync("fuel system", cascadia, None))["status"]!.GetValue<string>());
     }
 
     [Fact]

@@ -470,7 +470,7 @@ public sealed partial class KiraSync : IDisposable
                 }),
             }, token);
         }
-        catch (Exception error) when (error is OperationCanceledException or IOException)
+        catch (Exception error) when (error is OperationCanceledException or IOException or HttpRequestException)
         {
             // The gap report is automatic and best-effort: a failure must never surface over the KIRA answer that triggered it.
         }
@@ -609,7 +609,7 @@ public sealed partial class KiraSync : IDisposable
                         var related = (slices.FirstOrDefault(slice => term is { Length: > 0 }
                                 && slice["system"]?.ToString()?.Contains(term, StringComparison.OrdinalIgnoreCase) == true)
                             ?? slices.Select(slice => (slice, n: tokens.Count(t => slice["system"]?.ToString()
-                                ?.Contains(t, StringComparison.OrdinalIgnoreCase) == true))).MaxBy(x => x.n).slice);
+                                ?.Contains(t, StringComparison.OrdinalIgnoreCase) == true))).DefaultIfEmpty().MaxBy(x => x.n).slice);
                         var finding = related is null
                             ? $"The techdata colleague offers {slices.Length} prose slices for this vehicle"
                             : $"The techdata colleague's matching procedure text (\"{StringField(related, "system")}\")";
@@ -620,9 +620,7 @@ public sealed partial class KiraSync : IDisposable
                             ["reason"] = "techdata_derived", ["licence_kind"] = "basic",
                             ["message"] = "Its printed steps are not in KIRA — the colleague's own prose text, clearly derived.",
                         });
-                        var slot = slices.FirstOrDefault(s => term is { Length: > 0 }
-                            && s["system"]?.ToString()?.Contains(term, StringComparison.OrdinalIgnoreCase) == true)
-                            ?.DeepClone() as JsonObject ?? new JsonObject();
+                        var slot = related?.DeepClone() as JsonObject ?? new JsonObject();
                         slot["librarian"] = new JsonObject
                         {
                             ["finding"] = finding,
